@@ -1,0 +1,50 @@
+using System.Collections.Immutable;
+using MeldaRix.Client.Core.Services;
+using MeldaRix.Client.Windows.Cbfs.Explorer;
+using MeldaRix.Client.Windows.Cbfs.Permissions;
+using MeldaRix.Client.Windows.Cbfs.Sync;
+using MeldaRix.Client.Windows.Ui.ContextMenu.Actions;
+using MeldaRix.Client.Windows.Models.App;
+using MeldaRix.Client.Windows.Models.Enums;
+
+namespace MeldaRix.Client.Windows.Ui.ContextMenu.Factory
+{
+    /// <summary>
+    /// Sync and unsync are the same SyncAction type. Only the SyncReason the items move to differs.
+    /// </summary>
+    public class SyncActionFactory : ISyncActionFactory
+    {
+        private readonly IPermissionService permissionService;
+        private readonly IReportingService reportingService;
+        private readonly IFileSystemNotifier fileSystemNotifier;
+        private readonly ISyncService syncService;
+
+        public SyncActionFactory(IPermissionService permissionService, IReportingService reportingService, IFileSystemNotifier fileSystemNotifier, ISyncService syncService)
+        {
+            this.permissionService = permissionService;
+            this.reportingService = reportingService;
+            this.fileSystemNotifier = fileSystemNotifier;
+            this.syncService = syncService;
+        }
+
+        public IContextMenuAction GetSyncAction(ImmutableArray<IFileSystemItem> items)
+        {
+            return GetSyncAction(items, SyncReason.Sync);
+        }
+
+        public IContextMenuAction GetUnsyncAction(ImmutableArray<IFileSystemItem> items)
+        {
+            // Unsync is expressed as moving items to SyncReason.Cloud, not as a separate action
+            // type.
+            return GetSyncAction(items, SyncReason.Cloud);
+        }
+
+        /// <summary>
+        /// Shared builder. newReason is the state the selected items are switched to.
+        /// </summary>
+        private IContextMenuAction GetSyncAction(ImmutableArray<IFileSystemItem> items, SyncReason newReason)
+        {
+            return new SyncAction(permissionService, reportingService, syncService, fileSystemNotifier, items, newReason);
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace MeldaRix.Client.Windows.Ui.Enums
+{
+    public enum WindowPlacementMode
+    {
+        Right,
+        Center,
+        RightOverlap,
+        RightNoCascade,
+        CenterOfParent
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Core.Messages;
+
+namespace MeldaRix.Client.Windows.Ui.Messages
+{
+	/// <summary>
+	/// Reports that a request link has been generated for the given items.
+	/// </summary>
+	public class GetRequestLinkCompleteMessage : LinkGenerationCompleteMessage
+	{
+		public GetRequestLinkCompleteMessage(
+			Uri uri,
+			IEnumerable<Item> items) : base(uri, items)
+		{
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace MeldaRix.Client.Windows.Ui.Messages
+{
+	/// <summary>
+	/// Signal with no data that the client instance has changed.
+	/// </summary>
+	public class MeldaRixClientChangedMessage
+	{
+	}
+}
