@@ -53,10 +53,10 @@ namespace Obrotro.ContentCollaboration.Libraries.FluentFlags {
         }
 
         /// <summary>
-        /// Experiment flags do not pass a hook to the base class, so _onExecution stays null and
-        /// runs are never timed or reported here.
+        /// Experiment flags pass the builder's hook to the base class, so their runs are timed and
+        /// reported like the others.
         /// </summary>
-        public AsyncFeatureFlag(AsyncFeatureExperimentBuilder experimentBuilder) {
+        public AsyncFeatureFlag(AsyncFeatureExperimentBuilder experimentBuilder) : base(experimentBuilder.OnExecution) {
             Name = experimentBuilder.FeatureName;
             _configurationProvider = experimentBuilder.ConfigurationProvider;
             _flagType = FeatureFlagType.Experiment;
@@ -237,7 +237,8 @@ namespace Obrotro.ContentCollaboration.Libraries.FluentFlags {
             _defaultVariant = defaultVariant;
         }
 
-        public AsyncFeatureFlag(AsyncFeatureExperimentBuilder<TRequest, TResult> experimentBuilder) {
+        public AsyncFeatureFlag(AsyncFeatureExperimentBuilder<TRequest, TResult> experimentBuilder)
+            : base(experimentBuilder.OnExecution) {
             Name = experimentBuilder.FeatureName;
             _configurationProvider = experimentBuilder.ConfigurationProvider;
             _flagType = FeatureFlagType.Experiment;
@@ -393,7 +394,8 @@ namespace Obrotro.ContentCollaboration.Libraries.FluentFlags {
             _defaultVariant = defaultVariant;
         }
 
-        public AsyncFeatureFlag(AsyncFeatureExperimentBuilder<TResult> experimentBuilder) {
+        public AsyncFeatureFlag(AsyncFeatureExperimentBuilder<TResult> experimentBuilder)
+            : base(experimentBuilder.OnExecution) {
             Name = experimentBuilder.FeatureName;
             _configurationProvider = experimentBuilder.ConfigurationProvider;
             _flagType = FeatureFlagType.Experiment;

@@ -123,6 +123,7 @@ namespace Obrotro.ContentCollaboration.Libraries.FluentFlags
         /// </summary>
         /// <param name="experimentBuilder"></param>
         public FeatureFlag(FeatureExperimentBuilder<TRequest, TResult> experimentBuilder)
+        : base(experimentBuilder.OnExecution)
         {
             Name = experimentBuilder.FeatureName;
             _configurationProvider = experimentBuilder.ConfigurationProvider;
@@ -204,7 +205,7 @@ namespace Obrotro.ContentCollaboration.Libraries.FluentFlags
             // the default variant.
             var variant = _configurationProvider.GetVariant(Name, userContext);
 
-            if (_variantActions.ContainsKey(variant))
+            if (variant != null && _variantActions.ContainsKey(variant))
             {
                 contextBuilder.WithVariant(variant);
                 return _variantActions[variant];

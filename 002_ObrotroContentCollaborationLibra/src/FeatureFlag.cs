@@ -56,9 +56,10 @@ namespace Obrotro.ContentCollaboration.Libraries.FluentFlags
         }
 
         /// <summary>
-        /// Experiment flags do not pass an OnExecution callback to the base constructor.
+        /// Experiment flags pass the builder's OnExecution callback to the base constructor too.
         /// </summary>
         public FeatureFlag(FeatureExperimentBuilder experimentBuilder)
+            : base(experimentBuilder.OnExecution)
         {
             Name = experimentBuilder.FeatureName;
             _configurationProvider = experimentBuilder.ConfigurationProvider;
@@ -127,7 +128,7 @@ namespace Obrotro.ContentCollaboration.Libraries.FluentFlags
         {
             string variant = _configurationProvider.GetVariant(Name, userContext);
 
-            if (_variantActions.ContainsKey(variant))
+            if (variant != null && _variantActions.ContainsKey(variant))
             {
                 contextBuilder.WithVariant(variant);
                 return _variantActions[variant];
