@@ -232,6 +232,46 @@ namespace BackEnd.Tests
             {
                 errors.Enqueue(message);
             }
+
+            public void Error(Exception exception)
+            {
+                errors.Enqueue(exception.Message);
+            }
+
+            public void Error(string message)
+            {
+                errors.Enqueue(message);
+            }
+
+            public void Fatal(Exception exception, string message)
+            {
+                errors.Enqueue(message);
+            }
+
+            // Only errors are collected.
+            public void Trace(string message)
+            {
+            }
+
+            public void Trace(Exception exception, string message)
+            {
+            }
+
+            public void Debug(string message)
+            {
+            }
+
+            public void Info(string message)
+            {
+            }
+
+            public void Warn(string message)
+            {
+            }
+
+            public void Warn(Exception exception, string message)
+            {
+            }
         }
     }
 }

@@ -260,7 +260,7 @@ namespace MeldaRix.Client.Windows.Ui
             loginReminderModule.Start();
 
             Logger.Info(LogTag + " RELEASE Version - " + Globals.InformationalVersionNumber);
-            Logger.Info($"{LogTag} OS Name: {EnvHelper.GetOSName()}, Version: {VersionHelper.GetOSVersion()}");
+            Logger.Info($"{LogTag} OS Name: {Helpers.VersionHelper.GetOSName()}, Version: {VersionHelper.GetOSVersion()}");
             Logger.Info($"{LogTag} Language: {CultureInfo.CurrentUICulture}");
 
             // Once this completes, it will mark the migration as complete and we can start using the new content-cache in the virtual drive .
@@ -417,11 +417,11 @@ namespace MeldaRix.Client.Windows.Ui
 
 
                 // Set up MainWindow dependencies for full native mode
+                Application.Current.MainWindow = new MainWindow();
                 var mainWindow = Application.Current.MainWindow as MainWindow;
                 mainWindow?.Init(ioc.GetInstance<IRemoteActionQueue>(),
                                     ioc.GetInstance<ILogger>(),
-                                    ioc.GetInstance<IKnownFolderService>(),
-                                     ioc.GetInstance<IUIDispatcherService>());
+                                    ioc.GetInstance<IKnownFolderService>());
 
                 // Login must wait for proxy credentials, so StartAuth runs from ProxyAuthCompleted
                 // instead of here.

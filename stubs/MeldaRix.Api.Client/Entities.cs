@@ -1,5 +1,6 @@
-// Stand-in for the MeldaRix API client library: the entities that build requests on the client's records.
+// Stand-in for the MeldaRix API client library: the entities that build requests on the client's records (MeldaRix.Api.Client.Entities).
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using MeldaRix.Api.Client.Exceptions;
@@ -14,73 +15,562 @@ namespace MeldaRix.Api.Client.Entities
         IQuery Completed(Uri url);
     }
 
+    public interface IItemsEntity
+    {
+        IQuery<Item> Get(Uri url, bool includeDeleted = true);
+        IQuery<ODataFeed<Item>> GetRecents();
+        IQuery<ODataFeed<Item>> Stream(Uri url);
+        Uri GetAlias(string id);
+        Uri GetEntityUriFromId(string id);
+    }
+
+    public interface ISharesEntity
+    {
+        IQuery<Share> Create(Share share, bool notify = false, bool direct = false);
+        IQuery<Share> Update(Uri url, Share share, bool appendItems = true, bool notify = false);
+        IQuery Delete(Uri url);
+        IQuery<Share> CreateSend(ShareSendParams parameters);
+        IQuery<ODataFeed<ShareAccessRight>> GetAccessRights(ShareActionType shareActionType);
+        IQuery<ODataFeed<Share>> GetSharesForItemByStreamId(Uri url, bool includeShareUrl = false, bool includeExpired = false);
+    }
+
     public interface IUsersEntity
     {
         IQuery<User> Get();
+        IQuery<User> Get(string id);
+        IQuery<Redirection> WebAppLink();
     }
 
-    public class ToolSurveysEntity : IToolSurveysEntity
+    public interface IAccountsEntity
     {
-        private readonly InternalMeldaRixClient client;
+        IQuery<Account> Get();
+        IQuery<AccountPreferences> GetPreferences();
+    }
 
-        public ToolSurveysEntity(InternalMeldaRixClient client)
+    public interface ICapabilitiesEntity
+    {
+        IQuery<ODataFeed<Capability>> Get();
+    }
+
+    public interface IFavoritesEntity
+    {
+        IQuery<Favorite> Create(Uri itemUrl);
+        IQuery Delete(Uri url);
+    }
+
+    public interface IAccessControlsEntity
+    {
+        IQuery<ODataFeed<AccessControl>> GetByItem(Uri url);
+    }
+
+    public interface IGroupsEntity
+    {
+        IQuery<ODataFeed<Group>> GetByUser(Uri url);
+    }
+
+    public interface IWorkflowsEntity
+    {
+        IQuery<WorkflowLink> GetLink(Uri url);
+    }
+
+    public interface IEncryptedEmailsEntity
+    {
+        IQuery<EncryptedEmail> Create(EncryptedEmailCreateParams parameters);
+        IQuery Send(Uri url, EncryptedEmailSendParams parameters);
+    }
+
+    /// <summary>
+    /// What every entity shares: its client, which holds the records, and the not-found answer.
+    /// </summary>
+    public abstract class EntityBase
+    {
+        protected EntityBase(InternalMeldaRixClient client)
         {
-            this.client = client;
+            this.Client = client;
+        }
+
+        protected InternalMeldaRixClient Client { get; }
+
+        protected static ODataException NotFound(string what)
+        {
+            return new ODataException(HttpStatusCode.NotFound, what + " not found.", ExceptionReason.NotFound);
+        }
+
+        protected static T Find<T>(IDictionary<string, T> records, Uri url, string what)
+        {
+            var id = InternalMeldaRixClient.IdFromUri(url);
+            if (id == null || !records.TryGetValue(id, out var record))
+            {
+                throw NotFound(what + " " + url);
+            }
+
+            return record;
+        }
+
+        /// <summary>
+        /// The item at an address by its id, or by its stream id the latest version of it.
+        /// </summary>
+        protected Item FindItem(Uri url)
+        {
+            return FindItem(InternalMeldaRixClient.IdFromUri(url) ?? string.Empty);
+        }
+
+        protected Item FindItem(string id)
+        {
+            if (Client.ItemRecords.TryGetValue(id, out var item))
+            {
+                return item;
+            }
+
+            return Client.ItemRecords.Values
+                .Where(record => string.Equals(record.StreamID, id, StringComparison.OrdinalIgnoreCase))
+                .OrderByDescending(record => record.CreationDate ?? DateTime.MinValue)
+                .FirstOrDefault() ?? throw NotFound("Item " + id);
+        }
+
+        protected ODataFeed<T> Feed<T>(IEnumerable<T> records) where T : class
+        {
+            var list = records.Select(Client.Answer).ToList();
+            return new ODataFeed<T> { Feed = list };
+        }
+
+        protected User RequireCurrentUser()
+        {
+            return Client.CurrentUser ?? throw NotFound("Current user");
+        }
+    }
+
+    public class ToolSurveysEntity : EntityBase, IToolSurveysEntity
+    {
+        public ToolSurveysEntity(InternalMeldaRixClient client)
+            : base(client)
+        {
         }
 
         public IQuery<ToolSurvey> GetCurrent(AppCodes appCode)
         {
-            return new Query<ToolSurvey>(() =>
+            return new Query<ToolSurvey>(Client, query =>
             {
                 ToolSurvey survey;
-                if (!client.CurrentSurveys.TryGetValue(appCode, out survey))
+                if (!Client.CurrentSurveys.TryGetValue(appCode, out survey))
                 {
-                    throw new ODataException(HttpStatusCode.NotFound, string.Format("No current survey for {0}.", appCode));
+                    throw NotFound(string.Format("Current survey for {0}", appCode));
                 }
 
                 // A copy, as a server sends one: the caller fills in its URL.
-                return new ToolSurvey
-                {
-                    url = survey.url,
-                    SurveyURL = survey.SurveyURL,
-                    MinimumNumberOfDaysToSurveyUserAgain = survey.MinimumNumberOfDaysToSurveyUserAgain
-                };
+                return Client.Answer(survey);
             });
         }
 
         public IQuery Completed(Uri url)
         {
-            return new Query(() =>
+            return new Query(Client, () =>
             {
-                if (!client.CurrentSurveys.Values.Any(survey => survey.url == url))
+                if (!Client.CurrentSurveys.Values.Any(survey => survey.url == url))
                 {
-                    throw new ODataException(HttpStatusCode.NotFound, string.Format("No survey at {0}.", url));
+                    throw NotFound(string.Format("Survey at {0}", url));
                 }
 
-                client.CompletedSurveys.Add(url);
+                Client.CompletedSurveys.Add(url);
             });
         }
     }
 
-    public class UsersEntity : IUsersEntity
+    public class ItemsEntity : EntityBase, IItemsEntity
     {
-        private readonly InternalMeldaRixClient client;
-
-        public UsersEntity(InternalMeldaRixClient client)
+        public ItemsEntity(InternalMeldaRixClient client)
+            : base(client)
         {
-            this.client = client;
+        }
+
+        public IQuery<Item> Get(Uri url, bool includeDeleted = true)
+        {
+            return new Query<Item>(Client, query => Client.Answer(FindItem(url)));
+        }
+
+        /// <summary>
+        /// The files, most recently changed first.
+        /// </summary>
+        public IQuery<ODataFeed<Item>> GetRecents()
+        {
+            return new Query<ODataFeed<Item>>(Client, query => Feed(Client.ItemRecords.Values
+                .OfType<File>()
+                .OrderByDescending(file => file.ClientModifiedDate ?? file.CreationDate ?? DateTime.MinValue)
+                .Cast<Item>()));
+        }
+
+        /// <summary>
+        /// The versions of an item: the items of its stream, in the order and number asked for.
+        /// </summary>
+        public IQuery<ODataFeed<Item>> Stream(Uri url)
+        {
+            return new Query<ODataFeed<Item>>(Client, query =>
+            {
+                var found = FindItem(url);
+                var stream = found.StreamID ?? found.Id;
+                var versions = Client.ItemRecords.Values.Where(item => string.Equals(item.StreamID ?? item.Id, stream, StringComparison.OrdinalIgnoreCase)).ToList();
+                IEnumerable<Item> ordered = versions;
+                if (query.Ordering != null)
+                {
+                    var parts = query.Ordering.Split(' ');
+                    var property = typeof(Item).GetProperty(parts[0]);
+                    ordered = parts.Length > 1 && parts[1] == "desc"
+                        ? versions.OrderByDescending(item => property.GetValue(item))
+                        : versions.OrderBy(item => property.GetValue(item));
+                }
+
+                return Feed(query.Count.HasValue ? ordered.Take(query.Count.Value) : ordered);
+            });
+        }
+
+        public Uri GetAlias(string id)
+        {
+            return Client.EntityUri("Items", id);
+        }
+
+        public Uri GetEntityUriFromId(string id)
+        {
+            return Client.EntityUri("Items", id);
+        }
+    }
+
+    public class SharesEntity : EntityBase, ISharesEntity
+    {
+        public SharesEntity(InternalMeldaRixClient client)
+            : base(client)
+        {
+        }
+
+        /// <summary>
+        /// Keeps the share under a new id, with its address and link built from that id. The sent
+        /// share gets them too.
+        /// </summary>
+        public IQuery<Share> Create(Share share, bool notify = false, bool direct = false)
+        {
+            return new Query<Share>(Client, query => Keep(share, notify));
+        }
+
+        /// <summary>
+        /// Changes the kept share by the values the sent one carries; its items are added to the
+        /// kept ones or replace them.
+        /// </summary>
+        public IQuery<Share> Update(Uri url, Share share, bool appendItems = true, bool notify = false)
+        {
+            return new Query<Share>(Client, query =>
+            {
+                var record = Find(Client.ShareRecords, url, "Share");
+                foreach (var property in typeof(Share).GetProperties().Where(p => p.CanWrite && p.Name != nameof(Share.Items)))
+                {
+                    var value = property.GetValue(share);
+                    if (value != null && !value.Equals(default(SafeEnum<ShareAccessLevel>)) && !value.Equals(default(SafeEnum<ShareSubType>)))
+                    {
+                        property.SetValue(record, value);
+                    }
+                }
+
+                if (share.Items != null)
+                {
+                    record.Items = appendItems && record.Items != null ? record.Items.Concat(share.Items).ToList() : share.Items;
+                }
+
+                if (notify)
+                {
+                    record.Settings = record.Settings ?? new ShareSettings();
+                    record.Settings.NotifyOnUse = true;
+                }
+
+                CopyIdentity(record, share);
+                return Client.Answer(record);
+            });
+        }
+
+        public IQuery Delete(Uri url)
+        {
+            return new Query(Client, () =>
+            {
+                var record = Find(Client.ShareRecords, url, "Share");
+                Client.ShareRecords.Remove(record.Id);
+            });
+        }
+
+        /// <summary>
+        /// Sends the items by email: keeps an email share of them.
+        /// </summary>
+        public IQuery<Share> CreateSend(ShareSendParams parameters)
+        {
+            return new Query<Share>(Client, query =>
+            {
+                var items = parameters.Items.Select(FindItem).ToList();
+                var share = new Share
+                {
+                    ShareSubType = ShareSubType.Email,
+                    Items = items,
+                    ExpirationDate = parameters.ExpirationDays == -1 ? DateTime.MaxValue : DateTime.UtcNow.AddDays(parameters.ExpirationDays),
+                    MaxDownloads = parameters.MaxDownloads,
+                    RequireLogin = parameters.RequireLogin,
+                    RequireUserInfo = parameters.RequireUserInfo,
+                    UsesStreamIDs = parameters.UsesStreamIDs,
+                    ShareAccessRight = parameters.ShareAccessRight,
+                    Settings = new ShareSettings { NotifyOnUse = parameters.NotifyOnDownload }
+                };
+                return Keep(share, parameters.NotifyOnDownload);
+            });
+        }
+
+        public IQuery<ODataFeed<ShareAccessRight>> GetAccessRights(ShareActionType shareActionType)
+        {
+            return new Query<ODataFeed<ShareAccessRight>>(Client, query =>
+                Feed(Client.AccessRightRecords.TryGetValue(shareActionType, out var rights) ? rights : new List<ShareAccessRight>()));
+        }
+
+        /// <summary>
+        /// The shares holding the item or another version of it; expired ones only when asked.
+        /// </summary>
+        public IQuery<ODataFeed<Share>> GetSharesForItemByStreamId(Uri url, bool includeShareUrl = false, bool includeExpired = false)
+        {
+            return new Query<ODataFeed<Share>>(Client, query =>
+            {
+                var item = FindItem(url);
+                var stream = item.StreamID ?? item.Id;
+                var feed = Feed(Client.ShareRecords.Values
+                    .Where(share => share.Items != null && share.Items.Any(i => string.Equals(i.StreamID ?? i.Id, stream, StringComparison.OrdinalIgnoreCase)))
+                    .Where(share => includeExpired || !(share.ExpirationDate < DateTime.UtcNow)));
+                if (!includeShareUrl)
+                {
+                    foreach (var share in feed.Feed)
+                    {
+                        share.Uri = null;
+                    }
+                }
+
+                return feed;
+            });
+        }
+
+        private Share Keep(Share share, bool notify)
+        {
+            var record = Client.Answer(share);
+            record.Id = "s" + Guid.NewGuid().ToString("N");
+            record.url = Client.EntityUri("Shares", record.Id);
+            record.Uri = new Uri(Client.BaseUri.GetLeftPart(UriPartial.Authority) + "/d-" + record.Id);
+            record.Settings = record.Settings ?? new ShareSettings();
+            record.Settings.NotifyOnUse = record.Settings.NotifyOnUse ?? notify;
+            Client.ShareRecords[record.Id] = record;
+            CopyIdentity(record, share);
+            return Client.Answer(record);
+        }
+
+        private static void CopyIdentity(Share from, Share to)
+        {
+            to.Id = from.Id;
+            to.url = from.url;
+            to.Uri = from.Uri;
+        }
+    }
+
+    public class UsersEntity : EntityBase, IUsersEntity
+    {
+        public UsersEntity(InternalMeldaRixClient client)
+            : base(client)
+        {
         }
 
         public IQuery<User> Get()
         {
-            return new Query<User>(() =>
+            return new Query<User>(Client, query => Client.Answer(RequireCurrentUser()));
+        }
+
+        public IQuery<User> Get(string id)
+        {
+            return new Query<User>(Client, query =>
             {
-                if (client.CurrentUser == null)
+                if (Client.CurrentUser != null && string.Equals(Client.CurrentUser.Id, id, StringComparison.OrdinalIgnoreCase))
                 {
-                    throw new ODataException(HttpStatusCode.NotFound, "No current user.");
+                    return Client.Answer(Client.CurrentUser);
                 }
 
-                return client.CurrentUser;
+                return Client.Answer(Client.UserRecords.TryGetValue(id, out var user) ? user : throw NotFound("User " + id));
+            });
+        }
+
+        /// <summary>
+        /// The web app of the current user's account.
+        /// </summary>
+        public IQuery<Redirection> WebAppLink()
+        {
+            return new Query<Redirection>(Client, query =>
+            {
+                var account = RequireCurrentUser().Account ?? throw NotFound("Account");
+                return new Redirection { Uri = new Uri("https://" + account.Subdomain + "." + Client.BaseUri.Host + "/") };
+            });
+        }
+    }
+
+    public class AccountsEntity : EntityBase, IAccountsEntity
+    {
+        public AccountsEntity(InternalMeldaRixClient client)
+            : base(client)
+        {
+        }
+
+        public IQuery<Account> Get()
+        {
+            return new Query<Account>(Client, query => Client.Answer(RequireCurrentUser().Account ?? throw NotFound("Account")));
+        }
+
+        public IQuery<AccountPreferences> GetPreferences()
+        {
+            return new Query<AccountPreferences>(Client, query =>
+                Client.Answer(RequireCurrentUser().Account?.Preferences ?? throw NotFound("Account preferences")));
+        }
+    }
+
+    public class CapabilitiesEntity : EntityBase, ICapabilitiesEntity
+    {
+        public CapabilitiesEntity(InternalMeldaRixClient client)
+            : base(client)
+        {
+        }
+
+        /// <summary>
+        /// What the current user's account may do.
+        /// </summary>
+        public IQuery<ODataFeed<Capability>> Get()
+        {
+            return new Query<ODataFeed<Capability>>(Client, query =>
+            {
+                RequireCurrentUser();
+                lock (Client.CapabilityRecords)
+                {
+                    return Feed(Client.CapabilityRecords.ToList());
+                }
+            });
+        }
+    }
+
+    public class FavoritesEntity : EntityBase, IFavoritesEntity
+    {
+        public FavoritesEntity(InternalMeldaRixClient client)
+            : base(client)
+        {
+        }
+
+        /// <summary>
+        /// Marks the item a favorite of the current user.
+        /// </summary>
+        public IQuery<Favorite> Create(Uri itemUrl)
+        {
+            return new Query<Favorite>(Client, query =>
+            {
+                RequireCurrentUser();
+                var item = FindItem(itemUrl);
+                var favorite = new Favorite { Id = "fv" + item.Id };
+                favorite.url = Client.EntityUri("Favorites", favorite.Id);
+                item.Favorite = favorite;
+                return Client.Answer(favorite);
+            });
+        }
+
+        public IQuery Delete(Uri url)
+        {
+            return new Query(Client, () =>
+            {
+                var item = Client.ItemRecords.Values.FirstOrDefault(record => record.Favorite?.url == url) ?? throw NotFound("Favorite " + url);
+                item.Favorite = null;
+            });
+        }
+    }
+
+    public class AccessControlsEntity : EntityBase, IAccessControlsEntity
+    {
+        public AccessControlsEntity(InternalMeldaRixClient client)
+            : base(client)
+        {
+        }
+
+        public IQuery<ODataFeed<AccessControl>> GetByItem(Uri url)
+        {
+            return new Query<ODataFeed<AccessControl>>(Client, query =>
+            {
+                var item = FindItem(url);
+                lock (Client.AccessControlRecords)
+                {
+                    return Feed(Client.AccessControlRecords.Where(acl => string.Equals(acl.Item?.Id, item.Id, StringComparison.OrdinalIgnoreCase)).ToList());
+                }
+            });
+        }
+    }
+
+    public class GroupsEntity : EntityBase, IGroupsEntity
+    {
+        public GroupsEntity(InternalMeldaRixClient client)
+            : base(client)
+        {
+        }
+
+        /// <summary>
+        /// The groups the user at the address is a member of.
+        /// </summary>
+        public IQuery<ODataFeed<Group>> GetByUser(Uri url)
+        {
+            return new Query<ODataFeed<Group>>(Client, query =>
+            {
+                var id = InternalMeldaRixClient.IdFromUri(url);
+                return Feed(Client.GroupRecords.Values.Where(group => group.Contacts.Any(contact => string.Equals(contact.Id, id, StringComparison.OrdinalIgnoreCase))));
+            });
+        }
+    }
+
+    public class WorkflowsEntity : EntityBase, IWorkflowsEntity
+    {
+        public WorkflowsEntity(InternalMeldaRixClient client)
+            : base(client)
+        {
+        }
+
+        /// <summary>
+        /// The workflow's page in the web app of the current user's account.
+        /// </summary>
+        public IQuery<WorkflowLink> GetLink(Uri url)
+        {
+            return new Query<WorkflowLink>(Client, query =>
+            {
+                var workflow = Find(Client.WorkflowRecords, url, "Workflow");
+                var account = RequireCurrentUser().Account ?? throw NotFound("Account");
+                return new WorkflowLink { Link = "https://" + account.Subdomain + "." + Client.BaseUri.Host + "/workflows/" + workflow.Id };
+            });
+        }
+    }
+
+    public class EncryptedEmailsEntity : EntityBase, IEncryptedEmailsEntity
+    {
+        public EncryptedEmailsEntity(InternalMeldaRixClient client)
+            : base(client)
+        {
+        }
+
+        public IQuery<EncryptedEmail> Create(EncryptedEmailCreateParams parameters)
+        {
+            return new Query<EncryptedEmail>(Client, query =>
+            {
+                var email = new EncryptedEmail
+                {
+                    Id = "ee" + Guid.NewGuid().ToString("N"),
+                    Subject = parameters.Subject,
+                    ToRecipients = parameters.ToRecipients.ToList()
+                };
+                email.url = Client.EntityUri("EncryptedEmails", email.Id);
+                Client.EncryptedEmailRecords[email.Id] = email;
+                return Client.Answer(email);
+            });
+        }
+
+        public IQuery Send(Uri url, EncryptedEmailSendParams parameters)
+        {
+            return new Query(Client, () =>
+            {
+                var email = Find(Client.EncryptedEmailRecords, url, "Encrypted email");
+                email.Sent = true;
             });
         }
     }

@@ -1,4 +1,4 @@
-// Stand-in for the MeldaRix API client library: extension methods on requests.
+// Stand-in for the MeldaRix API client library: extension methods on requests (MeldaRix.Api.Client.Extensions).
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
@@ -11,7 +11,7 @@ namespace MeldaRix.Api.Client.Extensions
         /// <summary>
         /// Selects the property the expression reads, e.g. user => user.Account.PlanName.
         /// </summary>
-        public static IQuery<T> Select<T>(this IQuery<T> query, Expression<Func<T, object>> selector) where T : class, new()
+        public static IQuery<T> Select<T>(this IQuery<T> query, Expression<Func<T, object>> selector) where T : class
         {
             // Value-typed properties come wrapped in a conversion to object.
             var body = selector.Body is UnaryExpression convert ? convert.Operand : selector.Body;

@@ -100,9 +100,11 @@ using System.Threading.Tasks;
 using MeldaRix.Client.Windows.Cbfs.AppLifecycle;
 using MeldaRix.Client.Windows.Ui.ContextMenu.Context;
 using MeldaRix.Client.Windows.Ui.Services.Conflicts;
+using MeldaRix.Client.Windows.Ui.Services.Config;
 using MeldaRix.Client.Windows.Ui.Services.EventLog;
 using MeldaRix.Client.Windows.Ui.Services.Share;
 using MeldaRix.Client.Windows.Util.Clock;
+using MeldaRix.Client.Windows.Ui.Util.Clock;
 using FluentFlags = Obrotro.ContentCollaboration.Libraries.FluentFlags;
 
 namespace MeldaRix.Client.Windows.Ui.Services

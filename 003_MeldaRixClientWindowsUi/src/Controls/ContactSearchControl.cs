@@ -1,0 +1,67 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Media.Imaging;
+using MeldaRix.Client.ViewModels;
+using MeldaRix.Client.Windows.Ui.Controls.DragDrop;
+using MeldaRix.Client.Windows.Ui.Resources;
+using MeldaRix.Client.Windows.Ui.ViewModels;
+
+namespace MeldaRix.Client.Windows.Ui.Controls
+{
+    /// <summary>
+    /// The search box for people to add to a folder. A search glyph is laid over the box as an
+    /// adorner; adorners draw above everything in the window, so callers take it away while an
+    /// overlay covers the box and put it back afterwards.
+    /// </summary>
+    public class ContactSearchControl : UserControl
+    {
+        private readonly TextBox searchTextBox;
+        private readonly AdornerContentPresenter searchAdorner;
+
+        public ContactSearchControl()
+        {
+            searchTextBox = new TextBox { Padding = new Thickness(0, 0, 24, 0) };
+            Content = searchTextBox;
+
+            var searchIcon = new System.Windows.Controls.Image
+            {
+                Source = new BitmapImage(ImageResources.Search),
+                Width = 18,
+                Height = 18,
+                IsHitTestVisible = false
+            };
+            searchAdorner = new AdornerContentPresenter(searchTextBox, searchIcon) { FullSize = false, IsHitTestVisible = false };
+
+            Loaded += (sender, e) => AddAdorner();
+        }
+
+        /// <summary>
+        /// The search runs against the people of the window's view model; the folder itself is
+        /// known to that view model already.
+        /// </summary>
+        public void Load(AddToFolderViewModel viewModel, SfWindowsItemViewModel itemToManage)
+        {
+            DataContext = viewModel;
+        }
+
+        public void AddAdorner()
+        {
+            var layer = AdornerLayer.GetAdornerLayer(searchTextBox);
+            if (layer == null || searchAdorner.Parent != null)
+            {
+                return;
+            }
+
+            // The glyph sits at the right end of the box.
+            searchAdorner.LeftOffset = searchTextBox.ActualWidth - 22;
+            searchAdorner.TopOffset = (searchTextBox.ActualHeight - 18) / 2;
+            layer.Add(searchAdorner);
+        }
+
+        public void RemoveAdorner()
+        {
+            (searchAdorner.Parent as AdornerLayer)?.Remove(searchAdorner);
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace MeldaRix.Client.Windows.Ui.Controls
+{
+    /// <summary>
+    /// The dashboard's transfers tab.
+    /// </summary>
+    public class TransferQueueControl : UserControl
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace MeldaRix.Client.Windows.Ui.Services
+{
+    /// <summary>
+    /// Checks for and installs application updates.
+    /// </summary>
+    public interface IUpdateService
+    {
+        void ReInit();
+    }
+}

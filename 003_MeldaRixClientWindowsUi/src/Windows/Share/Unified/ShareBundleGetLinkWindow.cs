@@ -1,0 +1,56 @@
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Core.Extensions;
+using MeldaRix.Client.Core.Services.Analytics;
+using MeldaRix.Client.Enums;
+using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified;
+
+namespace MeldaRix.Client.Windows.Ui.Windows.Share.Unified
+{
+    /// <summary>
+    /// One link for several items: the items and the link made for them. Shown as a dialog, it
+    /// keeps the parent folder and the items it was given.
+    /// </summary>
+    public class ShareBundleGetLinkWindow : ShareWindow
+    {
+        private readonly Grid layoutRoot = new Grid();
+
+        public ShareBundleGetLinkWindow(SendType sendType, Folder parentFolder, IList<Item> itemsToShare, IAddMoreItemsActions addMoreItemsActions, bool isDialog = false)
+        {
+            Width = 480;
+            SizeToContent = SizeToContent.Height;
+
+            var serviceLocator = Ioc.ServiceLocator;
+            var viewModel = new ShareBundleGetLinkWindowViewModel(serviceLocator.GetInstance<Client.Services.IAppService>(),
+                serviceLocator.GetInstance<GalaSoft.MvvmLight.Messaging.IMessenger>(),
+                serviceLocator.GetInstance<Core.Services.IUIDispatcherService>(),
+                serviceLocator.GetInstance<Client.Services.IIdentityService>(),
+                serviceLocator.GetInstance<Services.Share.IItemShareService>(),
+                serviceLocator.GetInstance<Core.Services.IClipboardService>(),
+                serviceLocator.GetInstance<Api.Client.Logging.ILogger>(),
+                serviceLocator.GetInstance<Cbfs.Transfer.Services.ITransferQueue>(),
+                serviceLocator.GetInstance<Cbfs.Services.IInternalActionService>(),
+                serviceLocator.GetInstance<Client.Services.Capabilities.ICapabilityService>(),
+                serviceLocator.GetInstance<Cbfs.Helpers.IVelvaNoRegistryWrapper>());
+            DataContext = viewModel;
+
+            var itemsList = new ListBox { DisplayMemberPath = nameof(Item.Name), MaxHeight = 320 };
+            itemsList.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("ShareBundleLinkControlViewModel.ItemsToShare"));
+
+            var layout = new StackPanel { Margin = new Thickness(20) };
+            layout.Children.Add(itemsList);
+            layoutRoot.Children.Add(layout);
+            Content = layoutRoot;
+
+            viewModel.Load(sendType, parentFolder, itemsToShare, isDialog, addMoreItemsActions).Forget();
+            BindChangeToSingleShareWindowEvent(false);
+        }
+
+        protected override Grid BaseLayoutRoot => layoutRoot;
+
+        protected override AnalyticsPage Page => AnalyticsPage.ShareLink;
+    }
+}

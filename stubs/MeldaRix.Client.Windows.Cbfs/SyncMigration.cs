@@ -1,0 +1,35 @@
+// Stand-in for the product's migration from the former Sync app: MeldaRix.Client.Windows.Cbfs.SyncMigration.
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using MeldaRix.Api.Client.Models;
+
+namespace MeldaRix.Client.Windows.Cbfs.SyncMigration
+{
+    public interface ISyncRootFolderFetcher
+    {
+        Task<IEnumerable<Folder>> GetSyncRoots(CancellationToken cancellationToken);
+    }
+
+    public interface IAncestorBuilder
+    {
+        Task<IEnumerable<Folder>> BuildInVelvaNo(IEnumerable<Folder> syncRoots, CancellationToken cancellationToken);
+    }
+
+    public interface ISyncItemsMigrator
+    {
+    }
+
+    public interface ISyncUninstaller
+    {
+    }
+
+    public interface ISyncMigrationItemStore
+    {
+    }
+
+    public class SyncMigrationItemStore : ISyncMigrationItemStore
+    {
+    }
+}

@@ -1,0 +1,17 @@
+// Stand-in for the product's shared send types, which the shared message-options view model exposes: MeldaRix.Client.Windows.Ui.SendType.
+namespace MeldaRix.Client.Windows.Ui
+{
+    /// <summary>
+    /// What a share window sends: files, a mix of files and folders, an encrypted message, or a
+    /// request for files.
+    /// </summary>
+    public enum SendType
+    {
+        Send,
+        SendFile,
+        SendMixed,
+        SendEncrypted,
+        EncryptedEmail,
+        RequestItems
+    }
+}

@@ -1,0 +1,40 @@
+// Stand-in for the product's utility library: MeldaRix.Client.Windows.Util and the parts of it the app imports without using a member (Controls, Singletons).
+using System;
+using System.Collections.Generic;
+
+namespace MeldaRix.Client.Windows.Util.Extensions
+{
+    public static class CollectionExtensions
+    {
+        public static void AddIf<T>(this ICollection<T> collection, bool condition, T item)
+        {
+            if (condition)
+            {
+                collection.Add(item);
+            }
+        }
+
+        /// <summary>
+        /// The items in order, keeping the first of each key.
+        /// </summary>
+        public static IEnumerable<T> DistinctBy<T, TKey>(this IEnumerable<T> source, Func<T, TKey> keySelector)
+        {
+            var seen = new HashSet<TKey>();
+            foreach (var item in source)
+            {
+                if (seen.Add(keySelector(item)))
+                {
+                    yield return item;
+                }
+            }
+        }
+    }
+}
+
+namespace MeldaRix.Client.Windows.Util.Controls
+{
+}
+
+namespace MeldaRix.Client.Windows.Util.Singletons
+{
+}
