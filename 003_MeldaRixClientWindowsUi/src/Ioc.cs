@@ -3,6 +3,7 @@ using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Threading;
 using MeldaRix.Client.Core.Services;
+using MeldaRix.Client.ViewModels.Services;
 using MeldaRix.Client.Windows.Cbfs.AppLifecycle;
 using MeldaRix.Client.Windows.Ui.Services;
 using MeldaRix.Client.Windows.Ui.ViewModels;
@@ -23,7 +24,10 @@ namespace MeldaRix.Client.Windows.Ui
 
         public static IUIDispatcherService DispatcherService => ServiceLocator.GetInstance<IUIDispatcherService>();
 
-        public static IViewModelService ViewModelService => ServiceLocator.GetInstance<IViewModelService>();
+        /// <summary>
+        /// The registered view-model service, with the shared view models it hands out.
+        /// </summary>
+        public static ViewModelService ViewModelService => (ViewModelService)ServiceLocator.GetInstance<IViewModelService>();
 
         /// <summary>
         /// Runs on the UI thread, whose dispatcher becomes the one UI work is sent to. The locator
