@@ -21,7 +21,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls
                 return;
             }
 
-            var menu = new ContextMenu
+            var menu = new System.Windows.Controls.ContextMenu
             {
                 ItemsSource = SubCommands,
                 PlacementTarget = this,
