@@ -261,7 +261,15 @@ namespace BackEnd.Tests
             {
             }
 
+            public void Debug(Exception exception, string message)
+            {
+            }
+
             public void Info(string message)
+            {
+            }
+
+            public void Info(Exception exception, string message)
             {
             }
 

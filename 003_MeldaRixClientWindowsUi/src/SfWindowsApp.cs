@@ -17,7 +17,6 @@ using MeldaRix.Client.Core.Messages;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Connection;
 using MeldaRix.Client.Services;
-using MeldaRix.Client.SQLite.Services;
 using MeldaRix.Client.Sync.AppModel;
 using MeldaRix.Client.ViewModels.Services;
 using MeldaRix.Client.Windows.Cbfs;

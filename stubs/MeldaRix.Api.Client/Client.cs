@@ -142,6 +142,7 @@ namespace MeldaRix.Api.Client
         public IDictionary<string, Workflow> WorkflowRecords { get; } = new ConcurrentDictionary<string, Workflow>(StringComparer.OrdinalIgnoreCase);
         public IDictionary<string, EncryptedEmail> EncryptedEmailRecords { get; } = new ConcurrentDictionary<string, EncryptedEmail>(StringComparer.OrdinalIgnoreCase);
         public IList<AccessControl> AccessControlRecords { get; } = new List<AccessControl>();
+        public IList<Contact> SharedContactRecords { get; } = new List<Contact>();
         public IList<Capability> CapabilityRecords { get; } = new List<Capability>();
         public IDictionary<ShareActionType, IList<ShareAccessRight>> AccessRightRecords { get; } = new ConcurrentDictionary<ShareActionType, IList<ShareAccessRight>>();
 

@@ -39,6 +39,7 @@ namespace MeldaRix.Api.Client.Entities
         IQuery<User> Get();
         IQuery<User> Get(string id);
         IQuery<Redirection> WebAppLink();
+        IQuery<ODataFeed<Contact>> GetSharedContacts();
     }
 
     public interface IAccountsEntity
@@ -61,6 +62,7 @@ namespace MeldaRix.Api.Client.Entities
     public interface IAccessControlsEntity
     {
         IQuery<ODataFeed<AccessControl>> GetByItem(Uri url);
+        IQuery<AccessControl> CreateByItem(Uri url, AccessControl accessControl, bool notifyUser = false);
     }
 
     public interface IGroupsEntity
@@ -71,6 +73,8 @@ namespace MeldaRix.Api.Client.Entities
     public interface IWorkflowsEntity
     {
         IQuery<WorkflowLink> GetLink(Uri url);
+        IQuery<ODataFeed<Workflow>> GetInitiated();
+        IQuery<ODataFeed<Workflow>> GetShared();
     }
 
     public interface IEncryptedEmailsEntity
@@ -404,6 +408,21 @@ namespace MeldaRix.Api.Client.Entities
                 return new Redirection { Uri = new Uri("https://" + account.Subdomain + "." + Client.BaseUri.Host + "/") };
             });
         }
+
+        /// <summary>
+        /// The shared address book of the current user's account.
+        /// </summary>
+        public IQuery<ODataFeed<Contact>> GetSharedContacts()
+        {
+            return new Query<ODataFeed<Contact>>(Client, query =>
+            {
+                RequireCurrentUser();
+                lock (Client.SharedContactRecords)
+                {
+                    return Feed(Client.SharedContactRecords.ToList());
+                }
+            });
+        }
     }
 
     public class AccountsEntity : EntityBase, IAccountsEntity
@@ -499,6 +518,35 @@ namespace MeldaRix.Api.Client.Entities
                 }
             });
         }
+
+        /// <summary>
+        /// Gives the principal access to the item: keeps a new access control under a new id. A
+        /// principal without an id, e.g. a person known only by address, is kept as a new user.
+        /// </summary>
+        public IQuery<AccessControl> CreateByItem(Uri url, AccessControl accessControl, bool notifyUser = false)
+        {
+            return new Query<AccessControl>(Client, query =>
+            {
+                var item = FindItem(url);
+                var principal = accessControl.Principal ?? throw new ODataException(HttpStatusCode.BadRequest, "An access control needs a principal.");
+                if (principal.Id == null)
+                {
+                    var user = new User { Id = "u" + Guid.NewGuid().ToString("N"), Email = principal.Email, Name = principal.Name };
+                    user.url = Client.EntityUri("Users", user.Id);
+                    Client.UserRecords[user.Id] = user;
+                    principal = user;
+                }
+
+                var record = new AccessControl { Id = "ac" + Guid.NewGuid().ToString("N"), Item = item, Principal = principal };
+                record.url = Client.EntityUri("AccessControls", record.Id);
+                lock (Client.AccessControlRecords)
+                {
+                    Client.AccessControlRecords.Add(record);
+                }
+
+                return Client.Answer(record);
+            });
+        }
     }
 
     public class GroupsEntity : EntityBase, IGroupsEntity
@@ -538,6 +586,32 @@ namespace MeldaRix.Api.Client.Entities
                 var workflow = Find(Client.WorkflowRecords, url, "Workflow");
                 var account = RequireCurrentUser().Account ?? throw NotFound("Account");
                 return new WorkflowLink { Link = "https://" + account.Subdomain + "." + Client.BaseUri.Host + "/workflows/" + workflow.Id };
+            });
+        }
+
+        /// <summary>
+        /// The workflows the current user started.
+        /// </summary>
+        public IQuery<ODataFeed<Workflow>> GetInitiated()
+        {
+            return new Query<ODataFeed<Workflow>>(Client, query =>
+            {
+                var user = RequireCurrentUser();
+                return Feed(Client.WorkflowRecords.Values.Where(workflow => string.Equals(workflow.Creator?.Id, user.Id, StringComparison.OrdinalIgnoreCase)));
+            });
+        }
+
+        /// <summary>
+        /// The workflows the current user takes part in, by id or by address.
+        /// </summary>
+        public IQuery<ODataFeed<Workflow>> GetShared()
+        {
+            return new Query<ODataFeed<Workflow>>(Client, query =>
+            {
+                var user = RequireCurrentUser();
+                return Feed(Client.WorkflowRecords.Values.Where(workflow => workflow.Participants.Any(participant =>
+                    (participant.Id != null && string.Equals(participant.Id, user.Id, StringComparison.OrdinalIgnoreCase))
+                    || (participant.Email != null && string.Equals(participant.Email, user.Email, StringComparison.OrdinalIgnoreCase)))));
             });
         }
     }

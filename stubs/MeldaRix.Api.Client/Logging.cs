@@ -20,7 +20,9 @@ namespace MeldaRix.Api.Client.Logging
         void Trace(string message);
         void Trace(Exception exception, string message);
         void Debug(string message);
+        void Debug(Exception exception, string message);
         void Info(string message);
+        void Info(Exception exception, string message);
         void Warn(string message);
         void Warn(Exception exception, string message);
         void Error(string message);

@@ -545,6 +545,13 @@ namespace MeldaRix.Api.Client.Models
     public class Workflow : ODataObject
     {
         public WorkflowType WorkflowType { get; set; }
+        public WorkflowStatus Status { get; set; }
+        public DateTime? Due { get; set; }
+        public DateTime? LastStatusUpdate { get; set; }
+        public string Message { get; set; }
+        public Item Item { get; set; }
+        public User Creator { get; set; }
+        public IList<Principal> Participants { get; set; } = new List<Principal>();
     }
 
     /// <summary>

@@ -100,9 +100,21 @@ namespace MeldaRix.Api.Client.Security.Authentication.OAuth2
             return new Query<OAuthToken>((InternalMeldaRixClient)client, query => Refresh(token));
         }
 
+        /// <summary>
+        /// Asks the sign-in server directly rather than through the client's request pipeline, whose
+        /// handling of a refused token calls back into the refresh.
+        /// </summary>
         public Task<OAuthToken> RefreshOAuthTokenAsync(OAuthToken token, CancellationToken cancellationToken = default(CancellationToken))
         {
-            return GetRefreshOAuthTokenQuery(token).ExecuteAsync(cancellationToken);
+            try
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                return Task.FromResult(Refresh(token));
+            }
+            catch (Exception e)
+            {
+                return Task.FromException<OAuthToken>(e);
+            }
         }
 
         private static OAuthToken Refresh(OAuthToken token)

@@ -84,9 +84,9 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth
     }
 
     /// <summary>
-    /// Creates a session from the authorization the login window hands back: the session is a
-    /// local user carrying the user the API answers with and the host the authorization names.
-    /// A silent sign-in reuses the authorization of the last session and fails without one.
+    /// Creates a session from the authorization the login window hands back: the client gets a
+    /// token for it, and the session is a local user carrying the user the API answers with and
+    /// the host the authorization names. A silent sign-in reuses the authorization of the last session and fails without one.
     /// </summary>
     public class LoginService : ILoginService
     {
@@ -118,6 +118,12 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth
             {
                 LogInNewUserStarted?.Invoke(this, EventArgs.Empty);
                 authorization = await RequestAuthorizationAsync();
+            }
+
+            if (authorization != null)
+            {
+                // The server grants a token for the authorization; its code is the refresh token.
+                client.AddOAuthCredentials(new OAuthToken { AccessToken = Guid.NewGuid().ToString("N"), RefreshToken = authorization.Code, ExpirationDate = DateTimeOffset.Now.AddHours(8) });
             }
 
             var user = authorization == null ? null : await GetCurrentUserAsync();

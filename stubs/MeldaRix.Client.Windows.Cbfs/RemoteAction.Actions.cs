@@ -14,7 +14,9 @@ using MeldaRix.Client.Core.Actions;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.ViewModels.Enums;
 using MeldaRix.Client.Windows.Cbfs.Auth.Logout;
+using MeldaRix.Client.Windows.Cbfs.Content;
 using MeldaRix.Client.Windows.Cbfs.Database;
+using MeldaRix.Client.Windows.Cbfs.Enums;
 using MeldaRix.Client.Windows.Cbfs.Transfer.Worker;
 using MeldaRix.Client.Windows.Models.Types;
 
@@ -196,21 +198,45 @@ namespace MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions
     }
 
     /// <summary>
-    /// What the drive engine does when a session ends. The drive here keeps nothing of its own
-    /// beyond the session, so each logout completes at once.
+    /// What the drive engine does when a session ends: the drive is unloaded, so the next session
+    /// mounts it afresh, and a reset, a logout that clears the cache or a remote wipe also deletes
+    /// the cached file content.
     /// </summary>
     public class LogoutActionFactory : ILogoutActionFactory
     {
+        private readonly IFilesystemProvider filesystemProvider;
+        private readonly IFileContentService fileContentService;
+
+        public LogoutActionFactory(IFilesystemProvider filesystemProvider, IFileContentService fileContentService)
+        {
+            this.filesystemProvider = filesystemProvider;
+            this.fileContentService = fileContentService;
+        }
+
         public ILogoutAction GetLogoutAction(LogoutReason logoutReason)
         {
-            return new LogoutAction();
+            var clearCache = logoutReason.RequiresAppRestart() || logoutReason == LogoutReason.RemoteWipe;
+            return new LogoutAction(this, clearCache);
         }
 
         private class LogoutAction : ILogoutAction
         {
-            public Task ExecuteAsync()
+            private readonly LogoutActionFactory factory;
+            private readonly bool clearCache;
+
+            public LogoutAction(LogoutActionFactory factory, bool clearCache)
             {
-                return Task.CompletedTask;
+                this.factory = factory;
+                this.clearCache = clearCache;
+            }
+
+            public async Task ExecuteAsync()
+            {
+                await factory.filesystemProvider.UnloadAsync(FileSystemUnloadMode.PreserveDiskCache);
+                if (clearCache)
+                {
+                    factory.fileContentService.ClearDisposable();
+                }
             }
         }
     }
@@ -451,8 +477,20 @@ namespace MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions
             try
             {
                 var server = ServerRecords.Server(client);
-                ServerRecords.Find(server, file);
-                var workflow = new Workflow { Id = "wf" + Guid.NewGuid().ToString("N"), WorkflowType = workflowType };
+                var record = ServerRecords.Find(server, file);
+                var workflow = new Workflow
+                {
+                    Id = "wf" + Guid.NewGuid().ToString("N"),
+                    WorkflowType = workflowType,
+                    Status = WorkflowStatus.InProgress,
+                    Due = due,
+                    LastStatusUpdate = DateTime.UtcNow,
+                    Message = message,
+                    Item = record,
+                    Creator = server.CurrentUser,
+                    // The participants come as (Contact, WorkflowRole) pairs.
+                    Participants = participants.OfType<ValueTuple<Contact, WorkflowRole>>().Select(participant => (Principal)participant.Item1).ToList()
+                };
                 workflow.url = server.EntityUri("Workflows", workflow.Id);
                 server.WorkflowRecords[workflow.Id] = workflow;
                 var link = await server.Workflows.GetLink(workflow.url).ExecuteAsync();

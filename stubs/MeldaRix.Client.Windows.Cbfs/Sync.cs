@@ -238,12 +238,29 @@ namespace MeldaRix.Client.Windows.Cbfs.Sync
         }
     }
 
+    /// <summary>
+    /// Brings the former Sync app's items into the drive. That app kept no folders beside this
+    /// stand-in (see SyncRootFolderFetcher), so there is nothing to move or copy.
+    /// </summary>
     public class SyncItemsMigrator : ISyncItemsMigrator
     {
+        public Task<bool> Migrate(bool copyContent, CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            return Task.FromResult(true);
+        }
     }
 
+    /// <summary>
+    /// Removes the former Sync app; none is installed beside this stand-in, so removal succeeds at
+    /// once.
+    /// </summary>
     public class SyncUninstaller : ISyncUninstaller
     {
+        public Task<bool> Uninstall()
+        {
+            return Task.FromResult(true);
+        }
     }
 
     public interface ISyncContentCopier

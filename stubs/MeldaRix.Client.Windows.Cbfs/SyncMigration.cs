@@ -19,10 +19,12 @@ namespace MeldaRix.Client.Windows.Cbfs.SyncMigration
 
     public interface ISyncItemsMigrator
     {
+        Task<bool> Migrate(bool copyContent, CancellationToken cancellationToken);
     }
 
     public interface ISyncUninstaller
     {
+        Task<bool> Uninstall();
     }
 
     public interface ISyncMigrationItemStore

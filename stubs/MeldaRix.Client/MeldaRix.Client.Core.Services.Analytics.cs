@@ -42,10 +42,12 @@ namespace MeldaRix.Client.Core.Services.Analytics
     public enum AnalyticsPage
     {
         None,
+        AddressBook,
         AddUser,
         BetaFeatures,
         ConflictResolution,
         CreateWorkflow,
+        FolderPermissions,
         InitiatedWorkflows,
         Login,
         NotifyUsers,
@@ -60,6 +62,7 @@ namespace MeldaRix.Client.Core.Services.Analytics
         SyncMigration,
         Tutorial,
         VacuumDatabase,
+        ViewDetails,
         ViewWorkflow
     }
 

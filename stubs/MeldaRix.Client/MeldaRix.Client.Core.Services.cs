@@ -45,6 +45,11 @@ namespace MeldaRix.Client.Core.Services
         Task<string> SendLogsAsync(string shareId, bool isFatal, string description, string appVersion, string logId = null);
 
         IDisposable PushRequestId(string suffix);
+
+        /// <summary>
+        /// The request id of the current flow, set by PushRequestId; null outside such a flow.
+        /// </summary>
+        string RequestId { get; }
     }
 
     public enum UiDispatcherPriority

@@ -316,4 +316,30 @@ namespace MeldaRix.Client.Core
         Create,
         Edit
     }
+
+    /// <summary>
+    /// The third-party notices that the client libraries carry: every text resource whose name ends
+    /// in ThirdPartyNotices.txt in the loaded assemblies, one after another.
+    /// </summary>
+    public static class ThirdPartyNotices
+    {
+        private const string NoticesResourceSuffix = "ThirdPartyNotices.txt";
+
+        public static string AggregateAll()
+        {
+            var notices = new System.Text.StringBuilder();
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic))
+            {
+                foreach (var resourceName in assembly.GetManifestResourceNames().Where(n => n.EndsWith(NoticesResourceSuffix, StringComparison.OrdinalIgnoreCase)))
+                {
+                    using (var reader = new System.IO.StreamReader(assembly.GetManifestResourceStream(resourceName)))
+                    {
+                        notices.AppendLine(reader.ReadToEnd());
+                    }
+                }
+            }
+
+            return notices.ToString();
+        }
+    }
 }

@@ -50,9 +50,8 @@ namespace MeldaRix.Client.ViewModels.Services
     }
 
     /// <summary>
-    /// The personal address book holds the contacts the user chose to keep; the groups are the
-    /// signed-in user's groups on the server. The API stand-in offers no shared address book, so
-    /// that one is empty.
+    /// The personal address book holds the contacts the user chose to keep; the shared one is the
+    /// account's on the server, and the groups are the signed-in user's groups on the server.
     /// </summary>
     public class ContactService : IContactService
     {
@@ -72,10 +71,10 @@ namespace MeldaRix.Client.ViewModels.Services
             return Task.FromResult(contacts);
         }
 
-        public Task<IList<Contact>> GetSharedContactsAsync(CancellationToken cancellationToken)
+        public async Task<IList<Contact>> GetSharedContactsAsync(CancellationToken cancellationToken)
         {
-            IList<Contact> contacts = new List<Contact>();
-            return Task.FromResult(contacts);
+            var contacts = await appService.MeldaRixClient.Users.GetSharedContacts().ExecuteAsync(cancellationToken);
+            return (contacts?.Feed ?? new List<Contact>()).OrderBy(DisplayName, StringComparer.CurrentCultureIgnoreCase).ToList();
         }
 
         public async Task<IList<Contact>> GetDistributionGroupsAsync(CancellationToken cancellationToken)

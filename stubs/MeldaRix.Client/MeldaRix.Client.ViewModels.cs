@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -95,6 +96,14 @@ namespace MeldaRix.Client.ViewModels
         public void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
             RaisePropertyChanged(propertyName);
+        }
+
+        /// <summary>
+        /// Names the property by an expression that reads it, e.g. () => IsBusy.
+        /// </summary>
+        public void OnPropertyChanged<T>(Expression<Func<T>> propertyExpression)
+        {
+            RaisePropertyChanged(propertyExpression);
         }
 
         public virtual void Reset()
@@ -250,6 +259,7 @@ namespace MeldaRix.Client.ViewModels
         private bool requireAllInformation;
         private bool requireCompanyInfo;
         private bool addToPersonalAddressBook;
+        private RelayCommand createContactCommand;
 
         public ContactViewModel(string key, IAppService appService, IMessenger messenger, IUIDispatcherService dispatcherService, IIdentityService identityService)
             : base(appService, messenger, dispatcherService, identityService)
@@ -305,6 +315,11 @@ namespace MeldaRix.Client.ViewModels
         /// Replaces what creating the contact does.
         /// </summary>
         public Action CreateContactOverride { get; set; }
+
+        /// <summary>
+        /// Creates the contact entered: runs CreateContactOverride when one is set.
+        /// </summary>
+        public RelayCommand CreateContactCommand => createContactCommand ??= new RelayCommand(() => CreateContactOverride?.Invoke());
 
         /// <summary>
         /// The contact's server id, or the key this view model was made with while it has none.
@@ -1266,6 +1281,7 @@ namespace MeldaRix.Client.ViewModels
     public class AddToFolderViewModel : SFViewModelBase
     {
         private Folder parent;
+        private bool notifyUsers;
 
         public AddToFolderViewModel(IAppService appService, IMessenger messenger, IUIDispatcherService dispatcherService, IIdentityService identityService)
             : base(appService, messenger, dispatcherService, identityService)
@@ -1274,6 +1290,55 @@ namespace MeldaRix.Client.ViewModels
             {
                 AccessControl = new AccessControl()
             };
+            AddToFolderCommand = new AsyncRelayCommand(ExecuteAddToFolderCommand, () => Parent != null && Contacts.Count > 0 && !IsBusy);
+            Contacts.CollectionChanged += (sender, args) => AddToFolderCommand.RaiseCanExecuteChanged();
+            PropertyChanged += (sender, args) =>
+            {
+                if (args.PropertyName == nameof(IsBusy) || args.PropertyName == nameof(Parent))
+                {
+                    AddToFolderCommand.RaiseCanExecuteChanged();
+                }
+            };
+        }
+
+        /// <summary>
+        /// The people to add.
+        /// </summary>
+        public ObservableCollection<ContactViewModel> Contacts { get; } = new ObservableCollection<ContactViewModel>();
+
+        /// <summary>
+        /// Whether the server tells the people added that they have access now.
+        /// </summary>
+        public bool NotifyUsers
+        {
+            get => notifyUsers;
+            set => Set(ref notifyUsers, value);
+        }
+
+        /// <summary>
+        /// Gives each person the folder's access, then tells of the access controls made.
+        /// </summary>
+        public AsyncRelayCommand AddToFolderCommand { get; }
+
+        private async Task ExecuteAddToFolderCommand()
+        {
+            IsBusy = true;
+            var added = new List<AccessControl>();
+            var done = await SafeActionExecute(async () =>
+            {
+                foreach (var contact in Contacts.Where(c => c.Contact != null).ToList())
+                {
+                    var accessControl = new AccessControl { Item = Parent, Principal = contact.Contact };
+                    added.Add(await MeldaRixClient.AccessControls.CreateByItem(Parent.url, accessControl, NotifyUsers).ExecuteAsync());
+                }
+            }, null);
+            IsBusy = false;
+
+            if (done)
+            {
+                Contacts.Clear();
+                MessengerInstance.Send(new AddToFolderCompleteMessage(added, new[] { Parent }));
+            }
         }
 
         /// <summary>
@@ -1303,9 +1368,15 @@ namespace MeldaRix.Client.ViewModels
         {
             this.capabilityService = capabilityService;
             CheckInCommand = new AsyncRelayCommand(ExecuteCheckInCommand, () => File != null && !IsBusy);
+            CheckOutCommand = new AsyncRelayCommand(ExecuteCheckOutCommand, () => File != null && !IsBusy);
+            DiscardCheckOutCommand = new AsyncRelayCommand(ExecuteDiscardCheckOutCommand, () => File != null && !IsBusy);
         }
 
         public event EventHandler<ActionResult<File>> CheckInComplete;
+
+        public event EventHandler<ActionResult<File>> CheckOutComplete;
+
+        public event EventHandler<ActionResult<File>> DiscardCheckOutComplete;
 
         public File File
         {
@@ -1314,6 +1385,10 @@ namespace MeldaRix.Client.ViewModels
         }
 
         public AsyncRelayCommand CheckInCommand { get; }
+
+        public AsyncRelayCommand CheckOutCommand { get; }
+
+        public AsyncRelayCommand DiscardCheckOutCommand { get; }
 
         public async Task LoadAsync(File file)
         {
@@ -1332,29 +1407,23 @@ namespace MeldaRix.Client.ViewModels
             CheckInComplete?.Invoke(this, result);
             return Task.CompletedTask;
         }
-    }
 
-    /// <summary>
-    /// The count of actions the drive could not carry out.
-    /// </summary>
-    public class ErrorsViewModel : SFViewModelBase
-    {
-        private readonly IFailedActionService failedActionService;
-
-        public ErrorsViewModel(IAppService appService, IMessenger messenger, IUIDispatcherService dispatcherService, IIdentityService identityService, IFailedActionService failedActionService)
-            : base(appService, messenger, dispatcherService, identityService)
+        /// <summary>
+        /// Nor has it a check-out request.
+        /// </summary>
+        private Task ExecuteCheckOutCommand()
         {
-            this.failedActionService = failedActionService;
-            failedActionService.FailedActionsChanged += (sender, args) =>
-            {
-                RaisePropertyChanged(nameof(Count));
-                ErrorCountChanged?.Invoke(this, Count);
-            };
+            var result = new ActionResult<File>(new NotSupportedException($"The server cannot check out {File.Name} yet."));
+            CheckOutComplete?.Invoke(this, result);
+            return Task.CompletedTask;
         }
 
-        public event EventHandler<int> ErrorCountChanged;
-
-        public int Count => failedActionService.GetFailedActions().Count;
+        private Task ExecuteDiscardCheckOutCommand()
+        {
+            var result = new ActionResult<File>(new NotSupportedException($"The server cannot discard the check-out of {File.Name} yet."));
+            DiscardCheckOutComplete?.Invoke(this, result);
+            return Task.CompletedTask;
+        }
     }
 
     /// <summary>
@@ -1462,8 +1531,7 @@ namespace MeldaRix.Client.ViewModels
     }
 
     /// <summary>
-    /// One workflow of the list. The API stand-in's workflow record holds only its kind, so the
-    /// due date, status and file are kept here.
+    /// One workflow of the list: its due date, status and file.
     /// </summary>
     public class WorkflowViewModel
     {
@@ -1474,11 +1542,11 @@ namespace MeldaRix.Client.ViewModels
 
         public Workflow Workflow { get; }
 
-        public DateTime? DueDate { get; set; }
+        public DateTime? DueDate => Workflow.Due;
 
-        public WorkflowStatus Status { get; set; }
+        public WorkflowStatus Status => Workflow.Status;
 
-        public string FileName { get; set; }
+        public string FileName => Workflow.Item?.FileName ?? Workflow.Item?.Name;
     }
 
     /// <summary>
@@ -1569,9 +1637,11 @@ namespace MeldaRix.Client.ViewModels
             IsBusy = true;
             try
             {
-                // The API stand-in has no list of workflows yet, so both views load empty.
+                var workflows = newView == DashboardView.Initiated
+                    ? await MeldaRixClient.Workflows.GetInitiated().ExecuteAsync()
+                    : await MeldaRixClient.Workflows.GetShared().ExecuteAsync();
                 loaded.Clear();
-                await Task.CompletedTask;
+                loaded.AddRange(workflows.Feed);
                 ShowFirstPage();
                 IsLoaded = true;
             }

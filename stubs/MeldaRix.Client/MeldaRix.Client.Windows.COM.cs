@@ -5,4 +5,14 @@ namespace MeldaRix.Client.Windows.COM
     {
         void Stop();
     }
+
+    /// <summary>
+    /// The drive's COM server; the app only stops it on exit, and nothing here was started.
+    /// </summary>
+    public class COMServer : ICOMServer
+    {
+        public void Stop()
+        {
+        }
+    }
 }

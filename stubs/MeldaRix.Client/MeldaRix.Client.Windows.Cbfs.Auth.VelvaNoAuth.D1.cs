@@ -18,11 +18,4 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth
 
         Task DeleteSession(LogoutReason logoutReason);
     }
-
-    /// <summary>
-    /// Builds the login page; the page type belongs to the app, so the app's factories declare Get.
-    /// </summary>
-    public interface ILoginViewFactory
-    {
-    }
 }

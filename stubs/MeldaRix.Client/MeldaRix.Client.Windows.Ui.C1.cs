@@ -3,12 +3,13 @@ namespace MeldaRix.Client.Windows.Ui
 {
     /// <summary>
     /// What a share window sends: files, a mix of files and folders, an encrypted message, or a
-    /// request for files.
+    /// request for files. Sending files is the default, which the share window that hands over to
+    /// the one-file window checks for.
     /// </summary>
     public enum SendType
     {
-        Send,
         SendFile,
+        Send,
         SendMixed,
         SendEncrypted,
         EncryptedEmail,

@@ -29,6 +29,26 @@ namespace MeldaRix.Client.Windows.Util.Extensions
             }
         }
     }
+
+    public static class EnumExtensions
+    {
+        /// <summary>
+        /// The Description attribute of each flag set in the value (its name where it has none),
+        /// in the order the flags are declared.
+        /// </summary>
+        public static IEnumerable<string> GetDescriptions(this Enum value)
+        {
+            foreach (Enum flag in Enum.GetValues(value.GetType()))
+            {
+                if (Convert.ToUInt64(flag) != 0 && value.HasFlag(flag))
+                {
+                    var field = value.GetType().GetField(flag.ToString());
+                    var description = (System.ComponentModel.DescriptionAttribute)Attribute.GetCustomAttribute(field, typeof(System.ComponentModel.DescriptionAttribute));
+                    yield return description?.Description ?? flag.ToString();
+                }
+            }
+        }
+    }
 }
 
 namespace MeldaRix.Client.Windows.Util.Controls

@@ -21,7 +21,6 @@ using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Messages;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Connection;
-using MeldaRix.Client.SQLite.DatabaseModel;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Services.Capabilities;
 using MeldaRix.Client.Windows.Cbfs.Auth;
@@ -298,7 +297,11 @@ namespace MeldaRix.Client.Windows.Ui.Auth
 
                         throw;
                     }
+
+                    return;
                 }
+
+                throw;
             }
         }
 

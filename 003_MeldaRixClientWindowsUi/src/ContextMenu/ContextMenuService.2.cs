@@ -196,7 +196,7 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu
                 result = this.ipcListener.Start();
             }
             
-            if (result != SfResult.SfError_OK)
+            if (result != SfResult.SfSuccess)
             {
                 throw new IpcException(result, "IPC listener failed to start");
             }

@@ -1,16 +1,20 @@
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
+using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.Windows.Ui.Controls.DragDrop;
+using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 
 namespace MeldaRix.Client.Windows.Ui.Controls
 {
     /// <summary>
-    /// The search box for people to add to a folder. A search glyph is laid over the box as an
+    /// The search box for people to add to a folder: the addresses typed in are added to the
+    /// people of the window's view model. A search glyph is laid over the box as an
     /// adorner; adorners draw above everything in the window, so callers take it away while an
     /// overlay covers the box and put it back afterwards.
     /// </summary>
@@ -34,6 +38,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls
             searchAdorner = new AdornerContentPresenter(searchTextBox, searchIcon) { FullSize = false, IsHitTestVisible = false };
 
             Loaded += (sender, e) => AddAdorner();
+            searchTextBox.KeyDown += SearchTextBox_KeyDown;
         }
 
         /// <summary>
@@ -43,6 +48,29 @@ namespace MeldaRix.Client.Windows.Ui.Controls
         public void Load(AddToFolderViewModel viewModel, SfWindowsItemViewModel itemToManage)
         {
             DataContext = viewModel;
+        }
+
+        /// <summary>
+        /// Enter adds the addresses typed (separated by ';') to the people of the view model, each
+        /// once.
+        /// </summary>
+        private void SearchTextBox_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key != Key.Enter || !(DataContext is AddToFolderViewModel viewModel))
+            {
+                return;
+            }
+
+            foreach (var contact in FormattedEmailParser.ParseListOfAddresses(searchTextBox.Text))
+            {
+                if (!viewModel.Contacts.Any(c => c.Email == contact.Email))
+                {
+                    viewModel.Contacts.Add(contact);
+                }
+            }
+
+            searchTextBox.Clear();
+            e.Handled = true;
         }
 
         public void AddAdorner()

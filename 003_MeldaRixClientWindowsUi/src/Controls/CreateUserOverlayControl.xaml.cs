@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using MeldaRix.Api.Models;
 using MeldaRix.Client.Core.Models.Helpers;
 using MeldaRix.Client.ViewModels;
 using Contact = MeldaRix.Api.Client.Models.Contact;

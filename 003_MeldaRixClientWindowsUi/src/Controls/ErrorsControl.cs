@@ -1,13 +1,14 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using MeldaRix.Client.ViewModels;
+using MeldaRix.Client.Windows.Ui.ViewModels;
 using MeldaRix.Client.Windows.Ui.Resources;
 
 namespace MeldaRix.Client.Windows.Ui.Controls
 {
     /// <summary>
-    /// The dashboard's errors tab: how many actions the drive could not carry out.
+    /// The dashboard's errors tab: how many items need attention, and the list of them, each with its
+    /// actions as a context menu.
     /// </summary>
     public class ErrorsControl : UserControl
     {
@@ -19,7 +20,16 @@ namespace MeldaRix.Client.Windows.Ui.Controls
             var layout = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(12) };
             layout.Children.Add(countTextBlock);
             layout.Children.Add(new TextBlock { Text = AppResources.ToolTipText_Errors });
-            Content = layout;
+
+            var list = new ListBox();
+            list.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(ErrorsViewModel.Errors)));
+            list.SetResourceReference(ItemsControl.ItemContainerStyleProperty, "DashboardItemContainerStyle");
+            DockPanel.SetDock(layout, Dock.Top);
+
+            var root = new DockPanel();
+            root.Children.Add(layout);
+            root.Children.Add(list);
+            Content = root;
         }
 
         public void Init(ErrorsViewModel errorsViewModel)

@@ -1,4 +1,3 @@
-using MeldaRix.Client.Windows.Services.Analytics;
 
 namespace MeldaRix.Client.Windows.Ui.Controls
 {

@@ -14,7 +14,10 @@ namespace MeldaRix.Client.Windows.Ui.Controls
     {
         public RecentFilesControl()
         {
-            var list = new ListBox { DisplayMemberPath = nameof(RecentFileViewModel.Name) };
+            // Each entry is drawn by the app's template for a recent file and offers its actions as a
+            // context menu.
+            var list = new ListBox();
+            list.SetResourceReference(ItemsControl.ItemContainerStyleProperty, "DashboardItemContainerStyle");
             list.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(RecentFilesViewModel.RecentFiles)));
             list.SetBinding(Selector.SelectedItemProperty, new Binding(nameof(RecentFilesViewModel.SelectedItem)) { Mode = BindingMode.TwoWay });
             Content = list;

@@ -100,7 +100,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls
             catch (ODataException odataException)
             {
                 // Handle the error if the view is created before Item Versions are initiated.
-                if (odataException.Code == 404 && !ViewModel.ItemVersions.Any())
+                if ((int)odataException.Code == 404 && !ViewModel.ItemVersions.Any())
                 {
                     // A 404 while nothing has loaded stops paging; other OData errors are
                     // swallowed and leave it on so a later scroll tries again.

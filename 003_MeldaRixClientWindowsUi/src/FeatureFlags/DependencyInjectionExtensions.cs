@@ -5,7 +5,6 @@ namespace MeldaRix.Client.Windows.Ui.FeatureFlags
     using System.Net.Http;
     using System.Threading;
     using MeldaRix.Client.Sync.AppModel;
-    using MeldaRix.Client.Sync.Win.FeatureFlags;
     using MeldaRix.Client.Windows.Cbfs;
     using MeldaRix.Client.Windows.Cbfs.FeatureFlags;
     using MeldaRix.Client.Windows.Cbfs.FeatureFlags.LaunchDarkly;
@@ -62,7 +61,7 @@ namespace MeldaRix.Client.Windows.Ui.FeatureFlags
                 ioc.Register<ILaunchDarklyContextUpdater, LaunchDarklyContextUpdater>();
                 ILaunchDarklyContextUpdater context = ioc.GetInstance<ILaunchDarklyContextUpdater>();
                 // Starts with a null user context until a real user is known.
-                context.UpdateContext(userContext: null);
+                context.UpdateContext(user: null);
 
                 // The options that register the IReadOnlyFlagRegistry
                 var flagRegistry = new FlagRegistryCreator().CreateRegistry(ioc);

@@ -1,4 +1,3 @@
-using MeldaRix.Client.Standard.Services.Cfwin.Settings;
 
 namespace MeldaRix.Client.Windows.Ui.FeatureFlags
 {

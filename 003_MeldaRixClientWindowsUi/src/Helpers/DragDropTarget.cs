@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
 using MeldaRix.Client.Core;
-using MeldaRix.Client.Sync.Win.Cbfs;
 using MeldaRix.Client.Windows.Ui.Controls;
 using MeldaRix.Client.Windows.Ui.Controls.DragDrop;
 using MeldaRix.Client.Windows.Ui.Extensions;

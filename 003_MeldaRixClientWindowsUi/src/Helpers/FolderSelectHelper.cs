@@ -38,6 +38,12 @@ namespace MeldaRix.Client.Windows.Ui.Helpers
         [DllImport("user32.dll")]
         public static extern IntPtr GetForegroundWindow(); // Required for Anti-screen scraping API.
 
+        public FolderSelectHelper(ILogger logger, GalaSoft.MvvmLight.Messaging.IMessenger messenger)
+        {
+            this.logger = logger;
+            this.messenger = messenger;
+        }
+
         /// <summary>
         /// Returns true only with a non-empty path; selectedFolder is null on every false return.
         /// </summary>

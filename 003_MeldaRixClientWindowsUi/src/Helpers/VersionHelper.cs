@@ -4,6 +4,7 @@ using System.Text;
 using Microsoft.Win32;
 using MeldaRix.Client.Core.Ioc;
 using MeldaRix.Client.Core.Services;
+using Analytics = MeldaRix.Client.Core.Services.Analytics;
 
 namespace MeldaRix.Client.Windows.Ui.Helpers
 {

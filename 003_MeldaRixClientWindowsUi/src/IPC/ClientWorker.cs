@@ -5,7 +5,6 @@ using MeldaRix.Client.Windows.Cbfs.Conflict;
 using MeldaRix.Client.Windows.Ui.ContextMenu;
 using MeldaRix.Client.Windows.Ui.Enums;
 using MeldaRix.Client.Windows.Ui.Interop;
-using MeldaRix.Client.Windows.Ui.IPC.Event;
 using System;
 using System.Text;
 
@@ -104,7 +103,7 @@ namespace MeldaRix.Client.Windows.Ui.IPC
 		{
 			var initMsg = new UTF8Encoding().GetBytes("MELDARIX.COM\0");
 			SfResult result = (SfResult)WindowsIpc.WinIpcSend(ConnectionHandle, initMsg);
-			if (result != SfResult.SfError_None)
+			if (result != SfResult.SfSuccess)
 			{
 				logger.Error($"{LogTag} ValidateHandShake: Init packet send failed. " + result);
 				return false;
@@ -112,7 +111,7 @@ namespace MeldaRix.Client.Windows.Ui.IPC
 
 			string message = string.Empty;
 			result = WindowsIpc.WinIpcReceiveString(ConnectionHandle, out message);
-			if ((uint)result != (uint)SfResult.SfError_None)
+			if ((uint)result != (uint)SfResult.SfSuccess)
 			{
 				logger.Error($"{LogTag} ValidateHandShake: Init Receive packet failed. " + result);
 				return false;
@@ -136,7 +135,7 @@ namespace MeldaRix.Client.Windows.Ui.IPC
 
 		private bool ValidateResult(SfResult result, string loggerTag)
 		{
-			if (result != SfResult.SfError_None)
+			if (result != SfResult.SfSuccess)
 			{
 				// A normal disconnect is logged as a trace; any other failure is logged as an
 				// error. Both end the loop.

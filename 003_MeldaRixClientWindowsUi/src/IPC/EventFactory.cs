@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MeldaRix.Client.Windows.Ui.IPC.Event;
 using Newtonsoft.Json;
 
 namespace MeldaRix.Client.Windows.Ui.IPC

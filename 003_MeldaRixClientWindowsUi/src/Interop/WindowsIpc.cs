@@ -63,7 +63,7 @@ namespace MeldaRix.Client.Windows.Ui.Interop
             IntPtr buf = IntPtr.Zero;
             var result = WinIpcReceive(handle, out buf, out length);
 
-            if (result == SfResult.Success)
+            if (result == SfResult.SfSuccess)
             {
                 byte[] b = new byte[length];
 
@@ -87,7 +87,7 @@ namespace MeldaRix.Client.Windows.Ui.Interop
             IntPtr buf = IntPtr.Zero;
             var result = WinIpcReceive(handle, out buf, out length);
 
-            if (result == SfResult.Success)
+            if (result == SfResult.SfSuccess)
             {
                 byte[] b = new byte[length];
 

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Timers;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Logging;
-using MeldaRix.Api.Models;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Services.Connection;
 using MeldaRix.Client.Services;

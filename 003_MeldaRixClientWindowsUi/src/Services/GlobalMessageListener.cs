@@ -22,7 +22,6 @@ using MeldaRix.Client.Core.Messages;
 using MeldaRix.Client.Core.Models.Helpers;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Connection;
-using MeldaRix.Client.Messages;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.ViewModels.Messages;
@@ -155,6 +154,21 @@ namespace MeldaRix.Client.Windows.Ui.Services
         private void HandleDriveMountedMessage(DriveMountedMessage msg)
         {
             UnsetSystemTrayIconState(SFIconState.DriveNotMounted);
+            ShowOnboardingIfNotSeen();
+        }
+
+        /// <summary>
+        /// The onboarding tour ends by opening the drive, so it is offered once the drive is
+        /// mounted, until the user has seen it once.
+        /// </summary>
+        private void ShowOnboardingIfNotSeen()
+        {
+            if (OnboardingViewModel.IsOnboardingSeen(Ioc.ServiceLocator.GetInstance<ISettingsProvider>()))
+            {
+                return;
+            }
+
+            DispatcherHelper.CheckBeginInvokeOnUI(() => WindowManager.Show<OnboardingWindow>(null));
         }
 
         private void HandleConnectorAuthMessage(ConnectorAuthMessage message)

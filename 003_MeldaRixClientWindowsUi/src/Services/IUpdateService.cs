@@ -6,5 +6,9 @@ namespace MeldaRix.Client.Windows.Ui.Services
     public interface IUpdateService
     {
         void ReInit();
+
+        void InstallUpdate();
+
+        void RemindMeLater();
     }
 }

@@ -6,7 +6,6 @@ using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Types;
 using System.Threading.Tasks;
-using MeldaRix.Api.Client.Models.Request;
 
 namespace MeldaRix.Client.Windows.Ui.Services
 {

@@ -9,11 +9,9 @@ using MeldaRix.Client.Core.Services.Connection;
 using MeldaRix.Client.Core.Services.ErrorReporting;
 using MeldaRix.Client.SQLite;
 using MeldaRix.Client.SQLite.Helpers;
-using MeldaRix.Client.SQLite.Services;
 using MeldaRix.Client.Sync.Services;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Services.Capabilities;
-using MeldaRix.Client.Survey.Services;
 using MeldaRix.Client.ViewModels.Services;
 using MeldaRix.Client.Windows.Cbfs;
 using MeldaRix.Client.Windows.Cbfs.Auth;
@@ -45,7 +43,6 @@ using MeldaRix.Client.Windows.Cbfs.ENS;
 using MeldaRix.Client.Windows.Cbfs.Eviction;
 using MeldaRix.Client.Windows.Cbfs.Explorer;
 using MeldaRix.Client.Windows.Cbfs.Fetcher;
-using MeldaRix.Client.Windows.Cbfs.Fuse;
 using MeldaRix.Client.Windows.Cbfs.GPO;
 using MeldaRix.Client.Windows.Cbfs.Helpers;
 using MeldaRix.Client.Windows.Cbfs.Interop;
@@ -77,6 +74,7 @@ using MeldaRix.Client.Windows.Cbfs.Transfer.Models;
 using MeldaRix.Client.Windows.Cbfs.Transfer.Services;
 using MeldaRix.Client.Windows.Cbfs.Transfer.Worker;
 using MeldaRix.Client.Windows.Cbfs.Transfer;
+using MeldaRix.Client.Windows.COM;
 using MeldaRix.Client.Windows.Models;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Converters;
@@ -100,6 +98,7 @@ using System.Threading.Tasks;
 using MeldaRix.Client.Windows.Cbfs.AppLifecycle;
 using MeldaRix.Client.Windows.Ui.ContextMenu.Context;
 using MeldaRix.Client.Windows.Ui.Services.Conflicts;
+using MeldaRix.Client.Windows.Ui.IPC.Addin;
 using MeldaRix.Client.Windows.Ui.Services.Config;
 using MeldaRix.Client.Windows.Ui.Services.EventLog;
 using MeldaRix.Client.Windows.Ui.Services.Share;
@@ -290,6 +289,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
             RegisterAutoCheckOutService(ioc);
             ioc.Register<IDashboardItemActionsProvider, DashboardItemActionsProvider>();
             RegisterAddInIpc(ioc);
+            RegisterSessionServices(ioc);
             ioc.Register<ILogoutActionFactory, LogoutActionFactory>();
             ioc.Register<IEventLogService, EventLogService>();
             RegisterUnhandledCrashReportServices(ioc);
@@ -298,6 +298,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
             // The notifier passed in by the caller is returned as-is for every resolution, so its
             // lifetime belongs to the caller.
             ioc.Register<IAppEventNotifier>(() => appEventNotifier);
+            ioc.Register<ICOMServer, COMServer>();
             ioc.Register<GlobalMessageListener>();
             ioc.Register<UserNotificationListener>();
             ioc.Register<IAppStateMaintainer, AppStateMaintainer>();
@@ -356,7 +357,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
             ioc.Register<ISfToolsInstallationRegistryWrapper, SfToolsInstallationRegistryWrapper>();
             ioc.Register<IUserProfileContainerHelper, UserProfileContainerHelper>();
             ioc.Register<IEnvironmentHelper, EnvironmentHelper>();
-            ioc.Register<IVersionHelper, VersionHelper>();
+            ioc.Register<IVersionHelper, Cbfs.Helpers.VersionHelper>();
             ioc.Register<IExplorerRegistryWrapper, ExplorerRegistryWrapper>();
             ioc.Register<IAuthRegistryWrapper, AuthRegistryWrapper>();
             ioc.Register<IDriveRegistryWrapper, DriveRegistryWrapper>();
@@ -839,6 +840,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
             ioc.Register<IConflictResolutionListener, ConflictResolutionListener>();
             ioc.Register<IConflictResolutionService, ConflictResolutionService>();
             ioc.Register<IConflictResolutionWindowManager, ConflictResolutionWindowManager>();
+            ioc.Register<ViewModels.ConflictResolution.IConflictResolutionViewModelFactory, ViewModels.ConflictResolution.ConflictResolutionViewModelFactory>();
             ioc.Register<IAutoConflictResolutionService, AutoConflictResolutionService>();
             ioc.Register<IConflictMessageDecider, ConflictMessageDecider>();
         }
@@ -874,6 +876,23 @@ namespace MeldaRix.Client.Windows.Ui.Services
         private void RegisterAddInIpc(SimpleIoc ioc)
         {
             ioc.GetInstance<FluentFlags.IReadOnlyFlagRegistry<string>>().Get<FluentFlags.FeatureFlag>("office-addin-registration").Execute();
+        }
+
+        /// <summary>
+        /// The services that run while a session does: the app state service starts them when the
+        /// session begins (SfWindowsApp.HandleLoginSuccess) and stops them, last first, at exit.
+        /// Each is resolved only then; the Explorer listener comes last, so a pipe that cannot be
+        /// opened stops none of the others.
+        /// </summary>
+        private void RegisterSessionServices(SimpleIoc ioc)
+        {
+            var appStateService = ioc.GetInstance<IAppStateService>();
+            appStateService.AddService(() => ioc.GetInstance<IMessageAggregatorService>().Start(), () => ioc.GetInstance<IMessageAggregatorService>().Stop());
+            appStateService.AddService(() => ioc.GetInstance<ITransferMessageAggregator>().Start(), () => ioc.GetInstance<ITransferMessageAggregator>().Stop());
+            appStateService.AddService(() => ioc.GetInstance<IConflictResolutionListener>().Start(), () => ioc.GetInstance<IConflictResolutionListener>().Stop());
+            appStateService.AddService(() => ioc.GetInstance<IAutoCheckOutService>().Start(), () => ioc.GetInstance<IAutoCheckOutService>().Stop());
+            appStateService.AddService(() => ioc.GetInstance<IAddinIpcConnectionEstablisher>().Start(), () => ioc.GetInstance<IAddinIpcConnectionEstablisher>().Stop());
+            appStateService.AddService(() => ioc.GetInstance<IContextMenuService>().Start(), () => ioc.GetInstance<IContextMenuService>().Stop());
         }
 
         private void RegisterWindowsServiceRelatedServices(SimpleIoc ioc)

@@ -51,7 +51,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
         private readonly IVersionHelper versionHelper;
         private readonly IAppUpdateRequestService appUpdateRequestService;
         private readonly OpenFilesViewModel openFilesViewModel;
-        private NetSparkle netSparkle;
+        private NetSparkle.NetSparkle netSparkle;
 
         private Version canaryVersion;
         private string appCastUrl = "https://cdn.example/downloads/app/updates.xml";
@@ -176,7 +176,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
                 WebProxy = this.meldaRixClient.Configuration.ProxyConfiguration,
                 DotNetVersion = NameAttribute.ReadName(dotNetVersion, dotNetVersion.ToString())
             };
-            this.netSparkle = new NetSparkle(netSparkleConfig);
+            this.netSparkle = new NetSparkle.NetSparkle(netSparkleConfig);
 
             this.netSparkle.UpdateAvailableEvent += this.Sparkle_UpdateAvailableEvent;
 

@@ -1,5 +1,4 @@
 using MeldaRix.Api.Client.Logging;
-using MeldaRix.Client.SQLite.Databases;
 using MeldaRix.Client.SQLite.Extensions;
 using MeldaRix.Client.SQLite.Helpers;
 using MeldaRix.Client.Sync.AppModel;

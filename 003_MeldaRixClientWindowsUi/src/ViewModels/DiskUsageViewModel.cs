@@ -74,8 +74,9 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             FreeSpace = drive.AvailableFreeSpace;
         }
 
-        public void Reset()
+        public override void Reset()
         {
+            base.Reset();
             TotalSpace = 0;
             FreeSpace = 0;
         }

@@ -493,8 +493,8 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 
         private void Login()
         {
-            // Starts interactive sign-in without refreshing a token.
-            currentApp.Login(isTokenRefreshNeeded: false);
+            // Starts interactive, not silent, sign-in.
+            currentApp.Login(silent: false);
         }
     }
 }

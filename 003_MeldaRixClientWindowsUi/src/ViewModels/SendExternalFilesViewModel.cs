@@ -8,7 +8,6 @@ using System.Windows;
 using MeldaRix.Api.Client.Exceptions;
 using MeldaRix.Api.Client.Extensions;
 using MeldaRix.Api.Client.Models;
-using MeldaRix.Api.Client.Serialization;
 using MeldaRix.Client.Commands;
 using MeldaRix.Client.Core;
 using MeldaRix.Client.Core.Actions;

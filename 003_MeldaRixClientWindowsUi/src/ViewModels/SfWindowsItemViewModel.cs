@@ -28,7 +28,6 @@ using MeldaRix.Client.ViewModels.Messages;
 using MeldaRix.Client.Windows.Cbfs.Extensions;
 using MeldaRix.Client.Windows.Cbfs.Permissions;
 using MeldaRix.Client.Windows.Cbfs.Services;
-using MeldaRix.Client.Windows.Cbfs.Services.App;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Converters;
 using MeldaRix.Client.Windows.Models.Extensions;

@@ -4,7 +4,6 @@ using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Messages;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Enums;
-using MeldaRix.Client.Extensions;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Ui.Enums;
 using MeldaRix.Client.Windows.Ui.Services.Share;
@@ -257,7 +256,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             this.sendType = sendType;
             this.shareActionType = shareActionType;
 
-            currentShareOptions = await itemShareService.GetCurrentOptions(shareActionType, forceReset: false);
+            currentShareOptions = await itemShareService.GetCurrentOptions(shareActionType, useAccessRightCache: false);
 
             // The options are fitted to this folder and these items before the access level is
             // adjusted and the first share is made.

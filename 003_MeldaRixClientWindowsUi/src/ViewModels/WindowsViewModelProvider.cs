@@ -35,6 +35,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             ioc.Register<OpenFilesViewModel>();
             ioc.Register<SyncSelectionViewModel>();
             ioc.Register<DiskUsageViewModel>();
+            ioc.Register<VacuumDatabasesViewModel>();
             ioc.Register<ResetAppConfirmationViewModel>();
             ioc.Register<LogoutConfirmationViewModel>();
 

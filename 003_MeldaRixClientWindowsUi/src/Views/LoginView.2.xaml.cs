@@ -8,6 +8,7 @@ using MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth;
 using MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth.WebPop;
 using MeldaRix.Client.Windows.Cbfs.GPO;
 using MeldaRix.Client.Windows.Ui.Windows;
+using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.WebView2;
 using System;
 using System.Collections.Generic;

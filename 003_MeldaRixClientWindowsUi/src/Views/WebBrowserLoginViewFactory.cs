@@ -6,6 +6,7 @@ using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth;
 using MeldaRix.Client.Windows.Cbfs.GPO;
 using MeldaRix.Client.Windows.Cbfs.Helpers;
+using MeldaRix.Client.Windows.Ui.Helpers;
 
 namespace MeldaRix.Client.Windows.Ui.Views
 {

@@ -23,7 +23,6 @@ using MeldaRix.Client.Windows.Ui.Enums;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.Controls;
 using System.Windows.Media.Imaging;
-using MeldaRix.Client.Resources;
 using System.Threading;
 using System.Threading.Tasks;
 

@@ -6,7 +6,6 @@ using MeldaRix.Client.ViewModels;
 using System.Threading.Tasks;
 using MeldaRix.Api.Client.Security.Authentication;
 using MeldaRix.Client.Enums;
-using MeldaRix.Client.Resources;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Api.Client.Exceptions;

@@ -61,9 +61,9 @@ namespace MeldaRix.Client.Windows.Ui.Windows
                 if (itemName != null)
                 {
                     new MessageWindow(string.Format(ViewModel.ItemType == Cbfs.RemoteAction.ItemType.Folder
-                            ? Resources.AppResources.Confirmation_FolderRenamed
-                            : Resources.AppResources.Confirmation_FileRenamed, itemName))
-                    { TitleText = Resources.AppResources.Title_ConflictResolved, HasCancelButton = false }.Show();
+                            ? Ui.Resources.AppResources.Confirmation_FolderRenamed
+                            : Ui.Resources.AppResources.Confirmation_FileRenamed, itemName))
+                    { TitleText = Ui.Resources.AppResources.Title_ConflictResolved, HasCancelButton = false }.Show();
                 }
 
                 Close();

@@ -1,11 +1,9 @@
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Client.Core.Services.Analytics;
-using MeldaRix.Client.Windows.Ipc;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
 using MeldaRix.Api.Client.Exceptions;
-using MeldaRix.Client.Windows.Ui.Managers;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Controls;
 

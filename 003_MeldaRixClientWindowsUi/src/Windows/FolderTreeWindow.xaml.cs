@@ -20,8 +20,8 @@ namespace MeldaRix.Client.Windows.Ui.Windows
             this.treeViewModel = treeViewModel;
             this.diskUsageViewModel = diskUsageViewModel;
             this.syncSelectionViewModel = syncSelectionViewModel;
-            NetworkUnavailableOverlay.MessageText = string.Format(Resources.AppResources.Message_ConnectionUnavailableNoAction,
-                Resources.AppResources.Action_ManageSync);
+            NetworkUnavailableOverlay.MessageText = string.Format(Ui.Resources.AppResources.Message_ConnectionUnavailableNoAction,
+                Ui.Resources.AppResources.Action_ManageSync);
             // Handlers are attached on Loaded and detached on Unloaded so a reloaded window does
             // not stay subscribed to a view model that outlives it.
             Loaded += OnLoaded;

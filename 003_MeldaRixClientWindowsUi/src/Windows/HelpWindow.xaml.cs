@@ -10,7 +10,6 @@ using GalaSoft.MvvmLight.Threading;
 using MeldaRix.Api.Client.Exceptions;
 using MeldaRix.Client.Commands;
 using MeldaRix.Client.Core;
-using MeldaRix.Client.Messages;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.ViewModels.Messages;
 using MeldaRix.Client.Windows.Ui.Dialogs;

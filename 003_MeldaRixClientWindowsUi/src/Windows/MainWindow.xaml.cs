@@ -10,6 +10,7 @@ using MeldaRix.Client.Windows.Cbfs.RemoteAction;
 using MeldaRix.Client.Windows.Cbfs.Services.KnownFolderRedirection;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 using Resources = MeldaRix.Client.Windows.Ui.Resources;
+using RuntimeEnvironment = MeldaRix.Client.Core.Services.RuntimeEnvironment;
 
 namespace MeldaRix.Client.Windows.Ui.Windows
 {

@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using GalaSoft.MvvmLight.Messaging;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Ui.Dialogs;

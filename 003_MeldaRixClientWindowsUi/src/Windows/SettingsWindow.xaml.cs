@@ -1,5 +1,4 @@
 using GalaSoft.MvvmLight.Threading;
-using MeldaRix.Api.WindowsClient;
 using MeldaRix.Client.Commands;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Services;
@@ -15,7 +14,7 @@ using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.Services;
 using MeldaRix.Client.Windows.Ui.Services.Analytics;
 using MeldaRix.Client.Windows.Ui.ViewModels;
-using MeldaRix.Client.Windows.Ui.ViewModels.Messengers;
+using MeldaRix.Client.Windows.Ui.Settings;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;

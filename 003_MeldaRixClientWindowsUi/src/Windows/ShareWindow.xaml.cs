@@ -8,7 +8,6 @@ using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.Windows.Ui.Resources;
-using MeldaRix.Client.Windows.Ui.ViewModels.Messages;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

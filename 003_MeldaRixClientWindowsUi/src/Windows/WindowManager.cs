@@ -48,8 +48,19 @@ namespace MeldaRix.Client.Windows.Ui.Windows
             return window;
         }
 
-        public static bool? ShowDialog<T>(Func<T> createWindow, Window owner = null) where T : Window
+        /// <summary>
+        /// With singleInstance an open window of the same type is brought forward instead of showing
+        /// another dialog, and null is returned.
+        /// </summary>
+        public static bool? ShowDialog<T>(Func<T> createWindow, bool singleInstance = true, Window owner = null) where T : Window
         {
+            var existing = singleInstance ? GetExisting<T>() : null;
+            if (existing != null)
+            {
+                existing.Activate();
+                return null;
+            }
+
             var window = createWindow();
             if (owner != null)
             {

@@ -11,6 +11,7 @@ using MeldaRix.Client.Windows.Cbfs.Permissions;
 using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Types;
+using MeldaRix.Client.Windows.Ui.Helpers;
 
 namespace MeldaRix.Client.Windows.Ui.ContextMenu.Actions
 {

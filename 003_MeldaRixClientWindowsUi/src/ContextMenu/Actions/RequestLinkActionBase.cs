@@ -3,7 +3,7 @@ using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Windows.Cbfs.Permissions;
 using MeldaRix.Client.Windows.Ui.ViewModels;
-using Ioc = MeldaRix.Client.Windows.Ui.Resources.Ioc;
+using Ioc = MeldaRix.Client.Windows.Ui.Ioc;
 
 namespace MeldaRix.Client.Windows.Ui.ContextMenu.Actions
 {

@@ -15,7 +15,6 @@ using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Converters;
 using MeldaRix.Client.Windows.Ui.ContextMenu.Actions;
-using MeldaRix.Api.Client.Validators;
 
 namespace MeldaRix.Client.Windows.Ui.ContextMenu.Factory
 {
@@ -140,7 +139,8 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Factory
         }
 
         /// <summary>
-        /// Check-in receives the same services as discard, with a fresh view model per call.
+        /// Check-in receives the same services as discard plus the dispatcher, with a fresh view
+        /// model per call.
         /// </summary>
         public IContextMenuAction GetCheckIn(FileSystemFile fileToCheckIn)
         {
@@ -155,6 +155,7 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Factory
                 this.fileSystemNotifier,
                 this.messenger,
                 this.refreshService,
+                this.dispatcherService,
                 this.logger);
         }
     }

@@ -188,7 +188,8 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Factory
         }
         public IContextMenuAction GetUnifiedShareAction(Folder parentFolder, ImmutableArray<Item> itemsToShare)
         {
-            return shareActionFactory.GetUnifiedShareAction(parentFolder, itemsToShare);
+            // The unified share is the link share with its window, chosen by the share-link-with-ui flag.
+            return shareActionFactory.GetShareByLinkAction(parentFolder, itemsToShare);
         }
 
         public IContextMenuAction GetShareByEmailAppAction(Folder parentFolder, ImmutableArray<Item> itemsToShare)

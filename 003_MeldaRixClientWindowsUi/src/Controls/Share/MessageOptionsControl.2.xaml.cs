@@ -14,7 +14,6 @@ using MeldaRix.Client.Sync.Services;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Util;
-using MeldaRix.Win;
 
 #endregion
 

@@ -1,10 +1,6 @@
 using AutoNotifier;
-using AutoNotifier.Notifications;
-using AutoNotifier.Properties;
-using LaunchDarkly.Sdk.Client;
 using Serilog;
 using MeldaRix.Api.Client.Models;
-using MeldaRix.Api.Client.Models.Connector;
 using MeldaRix.Client.Core;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Services;
@@ -14,24 +10,17 @@ using MeldaRix.Client.Models;
 using MeldaRix.Client.Survey.Wpf;
 using MeldaRix.Client.Sync.AppModel;
 using MeldaRix.Client.ViewModels;
-using MeldaRix.Client.Windows.Cbfs.Directory.Messages.Messages;
 using MeldaRix.Client.Windows.Cbfs.Transfer.Messages;
-using MeldaRix.Client.Windows.Com;
 using MeldaRix.Client.Windows.Models;
-using MeldaRix.Client.Windows.Ui.Authorization;
 using MeldaRix.Client.Windows.Ui.Controls.Share;
 using MeldaRix.Client.Windows.Ui.Extensions;
-using MeldaRix.Client.Windows.Ui.Framework;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Resources;
-using MeldaRix.Client.Windows.Ui.Resources.Converters;
 using MeldaRix.Client.Windows.Ui.Util;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 using MeldaRix.Client.Windows.Ui.Views;
 using MeldaRix.Client.Windows.Ui.Windows;
 using MeldaRix.Client.Windows.Util;
-using MeldaRix.Client.Windows.Util.Singletons;
-using MeldaRix.MvvmLight.Messaging;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Specialized;
@@ -43,7 +32,6 @@ using System.Security.Policy;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using MeldaRix.Client.Framework;
 using Constants = MeldaRix.Client.Core.Constants.Constants;
 using Point = System.Windows.Point;
 
@@ -93,7 +81,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Share
             MessageOptionsOverlay.MessageOptions.ViewModelLoaded += MessageOptions_ViewModelLoaded;
             MessageOptionsOverlay.MessageOptions.ViewModelUnloaded += MessageOptions_ViewModelUnloaded;
 
-            await MessageOptionsOverlay.MessageOptions.Load(sendType, hideEncryptionOption: hideEncryptionOption);
+            await MessageOptionsOverlay.MessageOptions.Load(sendType, isCopyLink: false, hideEncryptionOption: hideEncryptionOption);
 
             // Subscribed only after the options have loaded, so visibility changes during loading
             // do not toggle the drag-drop adorner.

@@ -14,6 +14,7 @@ using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 using MeldaRix.Client.Windows.Ui.Services;
+using MeldaRix.Client.Windows.Ui.Settings;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using MenuItem = System.Windows.Controls.MenuItem;
 

@@ -50,9 +50,9 @@ namespace MeldaRix.Client.Windows.Ui.Services.AppCrash
         /// </summary>
         public void MarkAppExitHandled(bool appCrashing)
         {
-            // A crash observed by this process is stored as ObservedCrash; any other exit is
-            // stored as UnobservedCrash.
-            var appExitType = appCrashing ? AppExitType.ObservedCrash : AppExitType.UnobservedCrash;
+            // A crash observed by this process is stored as ObservedCrash; a handled exit is
+            // stored as Normal.
+            var appExitType = appCrashing ? AppExitType.ObservedCrash : AppExitType.Normal;
             appCrashRegistryHelper.SetLastAppExitValue(appExitType);
             return;
         }

@@ -1,4 +1,3 @@
-using MeldaRix.Client.Windows.Ui.Services.FeatureToggles;
 using System.Threading.Tasks;
 
 namespace MeldaRix.Client.Windows.Ui.Services.AppCrash

@@ -51,7 +51,7 @@ string.Format(AppResources.LogsRequest_Message, AppResources.Title_VelvaNo))
             // The reported version is that of the executing assembly.
             string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
-            return reportingService.SendLogsAsync(ticket, true, string.Empty, version, false, logId);
+            return reportingService.SendLogsAsync(ticket, true, string.Empty, version, logId);
         }
 
         /// <summary>

@@ -38,6 +38,10 @@ namespace MeldaRix.Client.Windows.Ui.Services.Share
         /// This value is not set or read anywhere shown.
         /// </summary>
         public bool EffectiveLinkToLatest { get; set; }
+        /// <summary>
+        /// The download limit sent with a share after OverrideShareOptionsIfNeeded; -1 is unlimited.
+        /// </summary>
+        public int EffectiveMaxDownloads { get; set; }
         public ShareAccessRight? ShareAccessRight { get; set; }
         public ShareAccessLevel? ShareAccessLevel { get; set; }
 

@@ -1,8 +1,6 @@
 using System;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Analytics;
-using MeldaRix.Client.Windows.Override;
-using MeldaRix.Client.Windows.Ui.Services.Localization;
 using MeldaRix.Client.Windows.Ui.ViewModels.SyncMigration;
 using ILogger = MeldaRix.Api.Client.Logging.ILogger;
 

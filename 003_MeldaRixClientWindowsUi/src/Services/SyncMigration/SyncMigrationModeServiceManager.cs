@@ -7,7 +7,6 @@ using MeldaRix.Client.Windows.Cbfs.Local;
 using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Models.Converters;
 using MeldaRix.Client.Windows.Models.Types;
-using MeldaRix.Client.Windows.ModelUtils.CbfsOverride;
 using ILogger = MeldaRix.Api.Client.Logging.ILogger;
 
 namespace MeldaRix.Client.Windows.Ui.Services.SyncMigration

@@ -8,7 +8,6 @@ using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.Windows.Cbfs.Conflict;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions;
-using MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions.Uploads;
 using MeldaRix.Client.Windows.Models.Types;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels.ConflictResolution

@@ -7,7 +7,6 @@ using MeldaRix.Client.Windows.Cbfs;
 using MeldaRix.Client.Windows.Cbfs.Conflict;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions;
-using MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions.Uploads;
 using MeldaRix.Client.Windows.Cbfs.Services;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels.ConflictResolution

@@ -4,5 +4,12 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.ConflictResolution
 {
     public partial class ConflictResolutionViewModelFactoryDisabled : IConflictResolutionViewModelFactory
     {
+        /// <summary>
+        /// Conflict resolution is off, so no action gets a view model.
+        /// </summary>
+        public ConflictResolutionViewModelBase GetViewModel(IRemoteAction conflictedAction)
+        {
+            return null;
+        }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using MeldaRix.Client.Core.Models.Helpers;
-using MeldaRix.Client.Messages;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.Windows.Cbfs.SyncMigration;
 using MeldaRix.Client.Windows.Cbfs.SyncMigration.Enum;

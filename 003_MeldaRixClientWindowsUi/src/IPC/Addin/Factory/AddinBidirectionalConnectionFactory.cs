@@ -1,6 +1,5 @@
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Client.Windows.Cbfs.Conflict;
-using MeldaRix.Client.Windows.Ui.IPC.Addin.Filter;
 using MeldaRix.Client.Windows.Ui.IPC.Addin.Receiver;
 using MeldaRix.Client.Windows.Ui.IPC.Addin.Sender;
 

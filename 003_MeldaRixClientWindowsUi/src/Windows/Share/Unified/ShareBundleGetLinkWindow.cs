@@ -6,13 +6,15 @@ using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Enums;
+using MeldaRix.Client.Windows.Ui.Controls;
+using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified;
 
 namespace MeldaRix.Client.Windows.Ui.Windows.Share.Unified
 {
     /// <summary>
-    /// One link for several items: the items and the link made for them. Shown as a dialog, it
-    /// keeps the parent folder and the items it was given.
+    /// One link for several items: the items, the link made for them and the button that copies
+    /// it. Shown as a dialog, it keeps the parent folder and the items it was given.
     /// </summary>
     public class ShareBundleGetLinkWindow : ShareWindow
     {
@@ -40,8 +42,18 @@ namespace MeldaRix.Client.Windows.Ui.Windows.Share.Unified
             var itemsList = new ListBox { DisplayMemberPath = nameof(Item.Name), MaxHeight = 320 };
             itemsList.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("ShareBundleLinkControlViewModel.ItemsToShare"));
 
+            var linkTextBox = new TextBox { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 8) };
+            linkTextBox.SetBinding(TextBox.TextProperty, new Binding("ShareBundleLinkControlViewModel.BundleLinkControlViewModel.ShareLinkUrl") { Mode = BindingMode.OneWay });
+            var errorTextBlock = new TextBlock { TextWrapping = TextWrapping.Wrap };
+            errorTextBlock.SetBinding(TextBlock.TextProperty, new Binding("ShareBundleLinkControlViewModel.BundleLinkControlViewModel.ShareLinkError"));
+            var copyButton = new BetterButton { Content = AppResources.Action_GetShareLink, HorizontalAlignment = HorizontalAlignment.Right };
+            copyButton.SetBinding(System.Windows.Controls.Primitives.ButtonBase.CommandProperty, new Binding("ShareBundleLinkControlViewModel.BundleLinkControlViewModel.CopyLinkCommand"));
+
             var layout = new StackPanel { Margin = new Thickness(20) };
             layout.Children.Add(itemsList);
+            layout.Children.Add(linkTextBox);
+            layout.Children.Add(errorTextBlock);
+            layout.Children.Add(copyButton);
             layoutRoot.Children.Add(layout);
             Content = layoutRoot;
 

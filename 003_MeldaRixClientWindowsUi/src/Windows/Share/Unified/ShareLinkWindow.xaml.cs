@@ -12,7 +12,6 @@ using MeldaRix.Client.Windows.Ui.Controls.Share.Unified;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl;
-using MeldaRix.Client.Windows.Util.Controls;
 using MeldaRixUI;
 using GalaSoft.MvvmLight.Ioc;
 using MeldaRix.Client.Windows.Ui.Services.Share;

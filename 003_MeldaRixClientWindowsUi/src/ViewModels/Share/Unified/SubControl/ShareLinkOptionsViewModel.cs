@@ -12,7 +12,6 @@ using MeldaRix.Client.Enums;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Ui.Extensions;
 using MeldaRix.Client.Windows.Ui.Services.Share;
-using MeldaRix.Client.Windows.Ui.Services.Share.Permissions;
 using GalaSoft.MvvmLight.Messaging;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl

@@ -1,0 +1,32 @@
+// Stand-in for the product's drive engine (MeldaRix.Client.Windows.Cbfs.AppLifecycle): the base of the app object, which keeps the services every client app is built with.
+using MeldaRix.Client.Core.Services;
+using MeldaRix.Client.Core.Services.Analytics;
+using MeldaRix.Client.Core.Services.Connection;
+using MeldaRix.Client.Windows.Cbfs.Services.KnownFolderRedirection;
+
+namespace MeldaRix.Client.Windows.Cbfs.AppLifecycle
+{
+    /// <summary>
+    /// The notifier and connection service are taken for the app's own use; the base keeps the
+    /// reporting and known-folder services its subclass reads.
+    /// </summary>
+    public abstract class ClientApp
+    {
+        protected readonly IReportingService reportingService;
+        protected readonly IKnownFolderService knownFolderService;
+
+        protected ClientApp(IAppEventNotifier notifier, IReportingService reportingService, IConnectionService connectionService, IKnownFolderService knownFolderService)
+        {
+            this.reportingService = reportingService;
+            this.knownFolderService = knownFolderService;
+        }
+
+        /// <summary>
+        /// Reports to analytics that the drive was mounted.
+        /// </summary>
+        protected void SendDriveMountGA()
+        {
+            reportingService.SendEvent(new EventAction(EventCategory.App, "DriveMounted"));
+        }
+    }
+}

@@ -1,0 +1,464 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using GalaSoft.MvvmLight.Ioc;
+using MeldaRix.Api.Client;
+using MeldaRix.Api.Client.Logging;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Core.Services;
+using MeldaRix.Client.Core.Services.Analytics;
+using MeldaRix.Client.Core.Services.Connection;
+using MeldaRix.Client.Services;
+using MeldaRix.Client.Windows.Cbfs.Badge;
+using MeldaRix.Client.Windows.Cbfs.Conflict;
+using MeldaRix.Client.Windows.Cbfs.Enums;
+using MeldaRix.Client.Windows.Cbfs.Helpers;
+using MeldaRix.Client.Windows.Cbfs.Local;
+using MeldaRix.Client.Windows.Cbfs.Local.Items;
+using MeldaRix.Client.Windows.Cbfs.Mount;
+using MeldaRix.Client.Windows.Cbfs.Permissions.HardQuota;
+using MeldaRix.Client.Windows.Cbfs.Refresh;
+using MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions;
+using MeldaRix.Client.Windows.Cbfs.Services;
+using MeldaRix.Client.Windows.Cbfs.Sync;
+using MeldaRix.Client.Windows.Models.App;
+using MeldaRix.Client.Windows.Models.Enums;
+using MeldaRix.Client.Windows.Models.Types;
+using MeldaRix.Client.Windows.Ui.ContextMenu;
+using MeldaRix.Client.Windows.Ui.Enums;
+using MeldaRix.Client.Windows.Ui.Helpers;
+using MeldaRix.Client.Windows.Ui.Interop;
+using MeldaRix.Client.Windows.Ui.IPC;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using File = MeldaRix.Api.Client.Models.File;
+using PermissionService = MeldaRix.Client.Windows.Cbfs.Permissions.PermissionService;
+
+namespace BackEnd.Tests
+{
+    /// <summary>
+    /// The Explorer extension's side of the app (issue 5): the native pipe, the JSON requests and
+    /// answers, the menu a selection gets and the commands the handler dispatches. The drive holds
+    /// what the in-memory server lists: \Docs (a.txt, b.txt) and the personal folder \Mine (Plans).
+    /// The GetAllowedActions test sets the locator JsonHandler resolves the action service from.
+    /// </summary>
+    [Collection("ServiceLocator")]
+    public class ExplorerIntegrationTests
+    {
+        private const ItemAction AllActions = ItemAction.CanView | ItemAction.CanDownload | ItemAction.CanSend | ItemAction.CanUpload | ItemAction.CanManagePermissions;
+
+        private readonly InternalMeldaRixClient server = new InternalMeldaRixClient("https://acme.example/sf/v3", null);
+        private readonly string mountRoot = Path.Combine(Path.GetTempPath(), "ExplorerIntegration-" + Guid.NewGuid().ToString("N"));
+        private readonly LocalItemStore store = new LocalItemStore();
+        private readonly SyncService syncService = new SyncService();
+        private readonly ConflictDetectionService conflictDetectionService = new ConflictDetectionService();
+        private readonly HardQuotaService hardQuotaService = new HardQuotaService();
+        private readonly UserConnection userConnection = new UserConnection { IsUserConnected = true };
+        private readonly IdentityService identityService = new IdentityService();
+        private readonly ConcurrentQueue<string> errors = new ConcurrentQueue<string>();
+        private readonly Log log;
+        private readonly MountPointService mountPointService;
+        private readonly ItemService itemService;
+        private readonly LocalItemService localItemService;
+        private readonly InternalActionService internalActionService;
+        private readonly ContextMenuPermissionService permissionService;
+
+        public ExplorerIntegrationTests()
+        {
+            log = new Log(errors);
+            identityService.AppUser = server.CurrentUser = new User { Id = "me", Email = "me@example.com" };
+            Keep(new Folder { Id = "top", Name = "Top", Info = new ItemInfo { Actions = ItemAction.CanView } });
+            Keep(new Folder { Id = "fo-docs", Name = "Docs", Parent = new Folder { Id = "top" }, Info = new ItemInfo { Actions = AllActions } });
+            Keep(new File { Id = "fi-a", Name = "a.txt", SemanticPath = "Docs/a.txt", Parent = new Folder { Id = "fo-docs" }, Info = new ItemInfo { Actions = AllActions } });
+            Keep(new File { Id = "fi-b", Name = "b.txt", Parent = new Folder { Id = "fo-docs" }, Info = new ItemInfo { Actions = AllActions } });
+            Keep(new Folder { Id = "box", Name = "Mine", Parent = new Folder { Id = "top" }, Info = new ItemInfo { Actions = AllActions } });
+            Keep(new Folder { Id = "fo-plans", Name = "Plans", Parent = new Folder { Id = "box" }, Info = new ItemInfo { Actions = AllActions } });
+
+            var remoteItemService = new RemoteItemService(server);
+            var folderRefresher = new FolderRefresher(store, server, remoteItemService);
+            mountPointService = new MountPointService(new MountedDrive(mountRoot));
+            itemService = new ItemService(store, folderRefresher);
+            localItemService = new LocalItemService(store, syncService);
+            internalActionService = new InternalActionService(store, folderRefresher, itemService, mountPointService);
+            permissionService = new ContextMenuPermissionService(
+                new PermissionService(identityService, server),
+                new PathHelper(),
+                new SyncActions(new ForcedOfflineSyncDecider()),
+                localItemService,
+                new HardQuotaActionBlacklist(hardQuotaService, localItemService),
+                userConnection,
+                conflictDetectionService);
+        }
+
+        [Fact]
+        public void ExplorerExtensionShakesHandsThenGetsJsonAnswersOverTheNativePipe()
+        {
+            var autoConflictResolution = new AutoConflictResolution();
+            var handler = new ContextMenuActionHandler(log, new Lazy<IContextMenuActionService>(() => null), new Lazy<IBadgeService>(() => new BadgeService(mountPointService, localItemService, conflictDetectionService)));
+            var file = Held<FileSystemFile>(@"\Docs\a.txt");
+            file.FileLockInfo = new FileLock { Owner = new User { Id = "someone" } };
+            var pipeName = "ExplorerIntegration-" + Guid.NewGuid().ToString("N");
+
+            // The app's end, as Listener runs it: bind, listen, accept, and a ClientWorker for the
+            // connection.
+            using (var listener = new Listener(log, new Reporting(), handler, null, new Lazy<IAutoConflictResolutionService>(() => autoConflictResolution)))
+            {
+                Assert.Equal(SfResult.SfSuccess, WindowsIpc.WinIpcCreate(out var serverHandle));
+                Assert.Equal(SfResult.SfSuccess, WindowsIpc.WinIpcBind(serverHandle, Encoding.UTF8.GetBytes(pipeName + "\0"), 1, Encoding.UTF8.GetBytes("D:P\0")));
+                Assert.Equal(SfResult.SfSuccess, WindowsIpc.WinIpcListen(serverHandle));
+                var served = new Thread(() =>
+                {
+                    if (WindowsIpc.WinIpcAccept(serverHandle, out var connection) == SfResult.SfSuccess)
+                    {
+                        new ClientWorker(connection, listener, log, new Reporting(), handler, null, new Lazy<IAutoConflictResolutionService>(() => autoConflictResolution)).ThreadMain();
+                    }
+                });
+                served.Start();
+
+                // The extension's end.
+                Assert.Equal(SfResult.SfSuccess, WindowsIpc.WinIpcCreate(out var extension));
+                Assert.Equal(SfResult.SfSuccess, WindowsIpc.WinIpcConnect(extension, Encoding.UTF8.GetBytes(pipeName + "\0")));
+                Assert.Equal("MELDARIX.COM", Receive(extension));
+                Assert.Equal(SfResult.SfSuccess, WindowsIpc.WinIpcSend(extension, Encoding.UTF8.GetBytes("OBROTRO.COM\0")));
+
+                var badge = Ask(extension, new JObject { ["command"] = "GetBadge", ["localPath"] = Mounted(@"\Docs\a.txt") });
+                Assert.Equal((uint)SfResult.SfSuccess, (uint)badge["response"]["SfResult"]);
+                Assert.Equal((int)Badges.CheckedOut, (int)badge["badge"]);
+
+                var unknown = Ask(extension, new JObject { ["command"] = "Rename", ["localPaths"] = new JArray(Mounted(@"\Docs\a.txt")) });
+                Assert.Equal("SfError_UnknownCommand", (string)unknown["response"]["SfResult_txt"]);
+
+                var noCommand = Ask(extension, new JObject { ["localPath"] = Mounted(@"\Docs\a.txt") });
+                Assert.Equal("SfError_InvalidProtocol", (string)noCommand["response"]["SfResult_txt"]);
+
+                Ask(extension, new JObject { ["command"] = "SetAutoConflictResolutionType", ["fileConflictResolutionType"] = "SaveACopy" });
+                Assert.Equal(FileConflictResolutionType.SaveACopy, autoConflictResolution.ConfliguredResolutionType);
+
+                // Closing its end ends the worker.
+                WindowsIpc.WinIpcDestroy(extension);
+                Assert.True(served.Join(5000));
+                WindowsIpc.WinIpcDestroy(serverHandle);
+            }
+        }
+
+        [Fact]
+        public void AWrongHandshakeGetsNoAnswers()
+        {
+            var pipeName = "ExplorerIntegration-" + Guid.NewGuid().ToString("N");
+            using (var listener = new Listener(log, new Reporting(), null, null, null))
+            {
+                WindowsIpc.WinIpcCreate(out var serverHandle);
+                WindowsIpc.WinIpcBind(serverHandle, Encoding.UTF8.GetBytes(pipeName + "\0"), 1, null);
+                WindowsIpc.WinIpcListen(serverHandle);
+                var served = new Thread(() =>
+                {
+                    WindowsIpc.WinIpcAccept(serverHandle, out var connection);
+                    new ClientWorker(connection, listener, log, new Reporting(), null, null, null).ThreadMain();
+                });
+                served.Start();
+
+                WindowsIpc.WinIpcCreate(out var extension);
+                WindowsIpc.WinIpcConnect(extension, Encoding.UTF8.GetBytes(pipeName + "\0"));
+                Receive(extension);
+                WindowsIpc.WinIpcSend(extension, Encoding.UTF8.GetBytes("EXAMPLE.COM\0"));
+
+                Assert.True(served.Join(5000));
+                Assert.Equal(SfResult.SfError_IpcEnded, WindowsIpc.WinIpcReceiveString(extension, out _));
+                WindowsIpc.WinIpcDestroy(extension);
+                WindowsIpc.WinIpcDestroy(serverHandle);
+            }
+
+            Assert.Contains(errors.ToArray(), error => error.Contains("ValidateHandShake"));
+        }
+
+        [Fact]
+        public void GetAllowedActionsAnswersTheMenuOfTheSelectionAndResolvePathFindsAServerFile()
+        {
+            var actionService = new ContextMenuActionService(null, itemService, internalActionService, mountPointService, localItemService, null, permissionService, log, null, null, null, new PathResolver(itemService, new RemoteItemService(server), internalActionService, mountPointService, new PathHelper()), null, null);
+            var ioc = new SimpleIoc();
+            ioc.Register<IContextMenuActionService>(() => actionService);
+            CommonServiceLocator.ServiceLocator.SetLocatorProvider(() => ioc);
+
+            var menu = Handle(new JObject { ["command"] = "GetAllowedActions", ["localPaths"] = new JArray(Mounted(@"\Docs\a.txt"), Mounted(@"\Docs\b.txt")) });
+            var allowed = (ContextMenuAction)(int)menu["allowedActions"];
+            Assert.Equal(ContextMenuAction.ShareEmail | ContextMenuAction.ShareGetLink | ContextMenuAction.ShareEmailApp | ContextMenuAction.Download | ContextMenuAction.Sync, allowed);
+
+            // A path the drive does not hold leaves the whole selection without a menu.
+            var partly = Handle(new JObject { ["command"] = "GetAllowedActions", ["localPaths"] = new JArray(Mounted(@"\Docs\a.txt"), Mounted(@"\Docs\gone.txt")) });
+            Assert.Equal(0, (int)partly["allowedActions"]);
+            Assert.Equal("SfError_MissingPath", (string)Handle(new JObject { ["command"] = "GetAllowedActions", ["localPaths"] = new JArray() })["response"]["SfResult_txt"]);
+
+            var resolved = Handle(new JObject { ["command"] = "ResolvePath", ["fileUri"] = server.Items.GetEntityUriFromId("fi-a").ToString() });
+            Assert.Equal(Mounted(@"\Docs\a.txt"), (string)resolved["path"]);
+            Assert.Equal("SfError_UnableToResolvePath", (string)Handle(new JObject { ["command"] = "ResolvePath", ["fileUri"] = "not a uri" })["response"]["SfResult_txt"]);
+        }
+
+        [Fact]
+        public async Task TheMenuFollowsTheUserTheFolderTheQuotaAndTheSyncState()
+        {
+            // A folder in the personal folder: requests and upload go while the user is over quota.
+            var plans = new List<Item> { Held<FileSystemFolder>(@"\Mine\Plans") };
+            var withinQuota = await permissionService.GetAllowedActions(plans);
+            Assert.True(withinQuota.HasFlag(ContextMenuAction.Upload | ContextMenuAction.RequestEmail | ContextMenuAction.ManageFolderPermissions | ContextMenuAction.RefreshContent));
+            hardQuotaService.UserIsOverQuota = true;
+            var blocked = ContextMenuAction.RequestEmail | ContextMenuAction.RequestCopyLink | ContextMenuAction.RequestEmailApp | ContextMenuAction.Upload;
+            Assert.Equal(withinQuota & ~blocked, await permissionService.GetAllowedActions(plans));
+
+            // Outside the personal folder the quota blocks nothing.
+            var docs = new List<Item> { Held<FileSystemFolder>(@"\Docs") };
+            Assert.True((await permissionService.GetAllowedActions(docs)).HasFlag(ContextMenuAction.Upload));
+
+            // Synced items are offered online-only, online-only ones offline.
+            var a = Held<FileSystemFile>(@"\Docs\a.txt");
+            Assert.True((await permissionService.GetAllowedActions(a)).HasFlag(ContextMenuAction.Sync));
+            syncService.SyncItem(a);
+            var synced = await permissionService.GetAllowedActions(a);
+            Assert.True(synced.HasFlag(ContextMenuAction.Unsync) && !synced.HasFlag(ContextMenuAction.Sync));
+
+            // A file the user holds checked out is checked in, not discarded; a favorite is removed.
+            a.FileLockInfo = new FileLock { Owner = new User { Id = "me" } };
+            a.Favorite = new Favorite();
+            var mine = await permissionService.GetAllowedActions(a);
+            Assert.True(mine.HasFlag(ContextMenuAction.CheckIn | ContextMenuAction.RemoveFavorite));
+            Assert.False(mine.HasFlag(ContextMenuAction.CheckOut) || mine.HasFlag(ContextMenuAction.DiscardCheckOut) || mine.HasFlag(ContextMenuAction.Favorite));
+
+            // The top folder can only be refreshed; signed out, nothing is offered.
+            Assert.Equal(ContextMenuAction.RefreshContent, await permissionService.GetAllowedActions(Held<FileSystemFolder>(@"\")));
+            userConnection.IsUserConnected = false;
+            Assert.Equal(ContextMenuAction.Unspecified, await permissionService.GetAllowedActions(a));
+        }
+
+        [Fact]
+        public async Task EachCommandReachesItsActionWithThePathsItTakes()
+        {
+            var actions = new RecordedActions();
+            var handler = new ContextMenuActionHandler(log, new Lazy<IContextMenuActionService>(() => actions), new Lazy<IBadgeService>(() => null));
+            var paths = new List<MountPointPath> { new MountPointPath(Mounted(@"\Docs\a.txt")), new MountPointPath(Mounted(@"\Docs\b.txt")) };
+            var commands = new Dictionary<string, string>
+            {
+                ["RefreshContent"] = "RefreshContent all", ["OpenInMeldaRix"] = "OpenInMeldaRix b.txt", ["ShareEmail"] = "ShareEmail all",
+                ["ShareLink"] = "ShareLink all", ["ShareEmailApp"] = "ShareWithEmailApp all", ["InitiateWorkflow"] = "InitiateWorkflow a.txt",
+                ["RequestEmail"] = "RequestEmail a.txt", ["RequestLink"] = "RequestLink a.txt", ["RequestEmailApp"] = "RequestWithEmailApp a.txt",
+                ["AddPeopleToFolder"] = "AddPeopleToFolder a.txt", ["ManageFolderPermissions"] = "ManageFolderPermissions a.txt", ["ViewDetails"] = "ViewDetails a.txt",
+                ["AddFavorite"] = "AddFavorite a.txt", ["RemoveFavorite"] = "RemoveFavorite a.txt", ["CheckOut"] = "CheckOut a.txt", ["CheckIn"] = "CheckIn a.txt",
+                ["DiscardCheckOut"] = "DiscardCheckOut a.txt", ["Download"] = "Download all", ["Upload"] = "Upload a.txt", ["Sync"] = "Sync all", ["Unsync"] = "Unsync all",
+                ["OpenOriginalLocation"] = "OpenOriginalLocation a.txt", ["Resolve"] = "Resolve all", ["ConnectorSignIn"] = "ConnectorSignIn a.txt",
+            };
+
+            foreach (var command in commands)
+            {
+                var answer = JObject.Parse(await handler.ExecuteCommand(command.Key, paths));
+                Assert.Equal("SfSuccess", (string)answer["response"]["SfResult_txt"]);
+                Assert.Equal(command.Value, actions.Calls.Last());
+            }
+
+            Assert.Equal(commands.Count, actions.Calls.Count);
+            Assert.Equal("SfError_UnknownCommand", (string)JObject.Parse(await handler.ExecuteCommand("refreshcontent", paths))["response"]["SfResult_txt"]);
+        }
+
+        private void Keep(Item item)
+        {
+            item.url = server.Items.GetEntityUriFromId(item.Id);
+            server.ItemRecords[item.Id] = item;
+        }
+
+        private T Held<T>(string path) where T : Item
+        {
+            return itemService.GetAsync<T>(new InternalPath(path)).GetAwaiter().GetResult();
+        }
+
+        private string Mounted(string path)
+        {
+            return mountRoot + path.TrimEnd('\\').Replace('\\', Path.DirectorySeparatorChar);
+        }
+
+        private JObject Handle(JObject request)
+        {
+            return JObject.Parse(new JsonHandler(request.ToString(), log, null, null, null).Run());
+        }
+
+        private static JObject Ask(int extension, JObject request)
+        {
+            Assert.Equal(SfResult.SfSuccess, WindowsIpc.WinIpcSend(extension, Encoding.UTF8.GetBytes(request.ToString() + "\0")));
+            return JObject.Parse(Receive(extension));
+        }
+
+        private static string Receive(int extension)
+        {
+            Assert.Equal(SfResult.SfSuccess, WindowsIpc.WinIpcReceiveString(extension, out var message));
+            return message;
+        }
+
+        private class MountedDrive : IFilesystemProvider
+        {
+            private readonly string root;
+
+            public MountedDrive(string root)
+            {
+                this.root = root;
+            }
+
+            public Task LoadAsync() => Task.CompletedTask;
+
+            public Task Mount() => Task.CompletedTask;
+
+            public Task UnloadAsync(FileSystemUnloadMode unloadMode) => Task.CompletedTask;
+
+            public bool IsMounted() => true;
+
+            public MountPointPath GetCurrentMountPoint() => new MountPointPath(root);
+        }
+
+        private class UserConnection : IUserConnectionService
+        {
+            public bool IsUserConnected { get; set; }
+
+            public void Initialize()
+            {
+            }
+        }
+
+        private class AutoConflictResolution : IAutoConflictResolutionService
+        {
+            public FileConflictResolutionType ConfliguredResolutionType { get; set; }
+
+            public bool TryResolve(UploadFile uploadFile) => false;
+        }
+
+        /// <summary>
+        /// Records each action called, with the file names of its paths ("all" for the whole list).
+        /// </summary>
+        private class RecordedActions : IContextMenuActionService
+        {
+            public List<string> Calls { get; } = new List<string>();
+
+            public Task<ContextMenuAction> GetAllowedActions(IEnumerable<MountPointPath> filePaths) => throw new NotSupportedException();
+            public Task RefreshContent(IEnumerable<MountPointPath> localPaths) => Record(nameof(RefreshContent), localPaths);
+            public Task OpenInMeldaRix(MountPointPath localPath) => Record(nameof(OpenInMeldaRix), localPath);
+            public Task ShareEmail(IEnumerable<MountPointPath> localPaths) => Record(nameof(ShareEmail), localPaths);
+            public Task ShareLink(IEnumerable<MountPointPath> localPaths) => Record(nameof(ShareLink), localPaths);
+            public Task ShareWithEmailApp(IEnumerable<MountPointPath> localPaths) => Record(nameof(ShareWithEmailApp), localPaths);
+            public Task InitiateWorkflow(MountPointPath localPath) => Record(nameof(InitiateWorkflow), localPath);
+            public Task RequestEmail(MountPointPath folderPath) => Record(nameof(RequestEmail), folderPath);
+            public Task RequestLink(MountPointPath folderPath) => Record(nameof(RequestLink), folderPath);
+            public Task RequestWithEmailApp(MountPointPath folderPath) => Record(nameof(RequestWithEmailApp), folderPath);
+            public Task AddPeopleToFolder(MountPointPath folderPath) => Record(nameof(AddPeopleToFolder), folderPath);
+            public Task ManageFolderPermissions(MountPointPath folderPath) => Record(nameof(ManageFolderPermissions), folderPath);
+            public Task ViewDetails(MountPointPath localPath) => Record(nameof(ViewDetails), localPath);
+            public Task AddFavorite(MountPointPath localPath) => Record(nameof(AddFavorite), localPath);
+            public Task RemoveFavorite(MountPointPath localPath) => Record(nameof(RemoveFavorite), localPath);
+            public Task CheckOut(MountPointPath localPath) => Record(nameof(CheckOut), localPath);
+            public Task CheckIn(MountPointPath localPath) => Record(nameof(CheckIn), localPath);
+            public void ConnectorSignIn(MountPointPath folderPath) => Record(nameof(ConnectorSignIn), folderPath);
+            public Task Download(IEnumerable<MountPointPath> localPaths) => Record(nameof(Download), localPaths);
+            public Task Upload(MountPointPath folderPath) => Record(nameof(Upload), folderPath);
+            public Task DiscardCheckOut(MountPointPath localPath) => Record(nameof(DiscardCheckOut), localPath);
+            public Task Sync(IEnumerable<MountPointPath> localPaths) => Record(nameof(Sync), localPaths);
+            public Task Unsync(IEnumerable<MountPointPath> localPaths) => Record(nameof(Unsync), localPaths);
+            public Task OpenOriginalLocation(MountPointPath localPath) => Record(nameof(OpenOriginalLocation), localPath);
+            public Task Resolve(IEnumerable<MountPointPath> localPaths) => Record(nameof(Resolve), localPaths);
+            public string ResolvePath(Uri uri) => throw new NotSupportedException();
+
+            private Task Record(string action, MountPointPath path)
+            {
+                Calls.Add(action + " " + Path.GetFileName(path.ToString()));
+                return Task.CompletedTask;
+            }
+
+            private Task Record(string action, IEnumerable<MountPointPath> paths)
+            {
+                Calls.Add(action + (paths.Count() == 2 ? " all" : " " + string.Join(",", paths)));
+                return Task.CompletedTask;
+            }
+        }
+
+        private class Reporting : IReportingService
+        {
+            public string RequestId { get; private set; }
+
+            public IDisposable PushRequestId(string suffix)
+            {
+                RequestId = suffix;
+                return new Popped(this);
+            }
+
+            public void SetMetadataForSession(CustomDimension key, string value)
+            {
+            }
+
+            public void LeaveBreadcrumb(string breadcrumb)
+            {
+            }
+
+            public void HandledException(Exception exception, bool isFatal = false, Dictionary<string, string> extraLogData = null)
+            {
+            }
+
+            public void SendEvent(EventAction action)
+            {
+            }
+
+            public void SendView(AnalyticsPage screenName)
+            {
+            }
+
+            public void StartTiming(EventTiming key)
+            {
+            }
+
+            public TimeSpan? StopAndSendTiming(EventTiming key) => null;
+
+            public Task<string> SendLogsAsync(string shareId, bool isFatal, string description, string appVersion, string logId = null) => Task.FromResult<string>(null);
+
+            public void Dispose()
+            {
+            }
+
+            private class Popped : IDisposable
+            {
+                private readonly Reporting reporting;
+
+                public Popped(Reporting reporting)
+                {
+                    this.reporting = reporting;
+                }
+
+                public void Dispose()
+                {
+                    reporting.RequestId = null;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Collects the errors logged; traces and the like are dropped.
+        /// </summary>
+        private class Log : ILogger
+        {
+            private readonly ConcurrentQueue<string> errors;
+
+            public Log(ConcurrentQueue<string> errors)
+            {
+                this.errors = errors;
+            }
+
+            public void Error(string message) => errors.Enqueue(message);
+            public void Error(Exception exception) => errors.Enqueue(exception.Message);
+            public void Error(Exception exception, string message) => errors.Enqueue(message + ": " + exception?.Message);
+            public void Fatal(Exception exception, string message) => errors.Enqueue(message);
+            public void Trace(string message) { }
+            public void Trace(Exception exception, string message) { }
+            public void Debug(string message) { }
+            public void Debug(Exception exception, string message) { }
+            public void Info(string message) { }
+            public void Info(Exception exception, string message) { }
+            public void Warn(string message) { }
+            public void Warn(Exception exception, string message) { }
+        }
+    }
+}

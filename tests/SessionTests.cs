@@ -1,0 +1,510 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO.Abstractions;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using GalaSoft.MvvmLight.Ioc;
+using GalaSoft.MvvmLight.Messaging;
+using MeldaRix.Api.Client;
+using MeldaRix.Api.Client.Exceptions;
+using MeldaRix.Api.Client.Logging;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Api.Client.Requests;
+using MeldaRix.Api.Client.Security.Authentication.OAuth2;
+using MeldaRix.Client.Core;
+using MeldaRix.Client.Core.Messages;
+using MeldaRix.Client.Core.Services;
+using MeldaRix.Client.Core.Services.Connection;
+using MeldaRix.Client.Services;
+using MeldaRix.Client.Services.Capabilities;
+using MeldaRix.Client.Sync.AppModel;
+using MeldaRix.Client.Sync.Services;
+using MeldaRix.Client.Windows.Cbfs.Auth;
+using MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth;
+using MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth.WebPop;
+using MeldaRix.Client.Windows.Cbfs.ConnectorAuth;
+using MeldaRix.Client.Windows.Cbfs.Permissions.HardQuota;
+using MeldaRix.Client.Windows.Ui.Auth;
+using MeldaRix.Client.Windows.Ui.Messages;
+using MeldaRix.Client.Windows.Ui.Services;
+using MeldaRix.Client.Windows.Ui.Settings;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    /// <summary>
+    /// Sign-in, session and account: the token kept fresh and handed back when the server revokes
+    /// it, the device id, the connection and proxy checks, and the user's connected state. The
+    /// login window, the sign-in pages and SfWindowsApp are WPF and do not load under Mono.
+    /// </summary>
+    [Collection("ServiceLocator")]
+    public class SessionTests
+    {
+        [Fact]
+        public async Task AnAlmostExpiredTokenIsRefreshedOnceForCallersAtTheSameTime()
+        {
+            var session = new Session();
+            session.SignIn(TimeSpan.FromMinutes(2));
+            var oldToken = session.Token;
+
+            await Task.WhenAll(session.Refresher.RefreshIfExpired(), session.Refresher.RefreshIfExpired());
+
+            Assert.Equal(1, session.Store.Stored.Count);
+            Assert.Equal("token-id", session.Store.Stored.Single().tokenId);
+            Assert.NotEqual(oldToken.AccessToken, session.Token.AccessToken);
+            Assert.Same(session.Token, session.Store.Stored.Single().token);
+
+            // A token with hours left is not refreshed, and neither is a failed token that is no
+            // longer the current one.
+            session.SignIn(TimeSpan.FromHours(8));
+            await session.Refresher.RefreshIfExpired();
+            await session.Refresher.RefreshAfterAuthFailure(oldToken);
+            Assert.Equal(1, session.Store.Stored.Count);
+        }
+
+        [Fact]
+        public async Task AFailedRefreshReachesTheCallerAndDoesNotBlockTheNext()
+        {
+            var session = new Session();
+            session.SignIn(TimeSpan.FromHours(8), refreshToken: null);
+
+            await Assert.ThrowsAsync<OAuthErrorException>(() => session.Refresher.RefreshAfterAuthFailure(session.Token));
+
+            session.SignIn(TimeSpan.FromHours(8));
+            await session.Refresher.RefreshAfterAuthFailure(session.Token);
+            Assert.Equal(1, session.Store.Stored.Count);
+        }
+
+        [Fact]
+        public async Task ARevokedTokenIsRefreshedAndTheCallRunAgain()
+        {
+            var session = new Session();
+            session.SignIn(TimeSpan.FromHours(8));
+            var oldToken = session.Token;
+            var calls = 0;
+            var query = new Query<User>(session.Client, _ => ++calls == 1
+                ? throw new OAuthErrorException(new OAuthError { Error = "invalid_grant" })
+                : new User { Id = "u1" });
+
+            var user = await session.Client.ExecuteAsync(query);
+
+            Assert.Equal("u1", user.Id);
+            Assert.Equal(2, calls);
+            Assert.NotEqual(oldToken.AccessToken, session.Token.AccessToken);
+            Assert.Empty(session.CredentialMessages);
+        }
+
+        [Fact]
+        public async Task ACredentialTheServerRefusesEndsTheSessionAndOtherErrorsReachTheCaller()
+        {
+            var session = new Session();
+            session.SignIn(TimeSpan.FromHours(8));
+            var oldToken = session.Token;
+            var refused = new WebAuthenticationException("401", Enumerable.Empty<System.Net.Http.Headers.AuthenticationHeaderValue>(), null)
+            {
+                RequestUri = new Uri(session.Client.BaseUri, "Items(x)")
+            };
+
+            await Assert.ThrowsAsync<WebAuthenticationException>(() => session.Client.ExecuteAsync(new Query<User>(session.Client, _ => throw refused)));
+
+            Assert.True(session.CredentialMessages.TryTake(out var message, 5000));
+            Assert.Equal(CredentialStatus.Failed, message.Status);
+            Assert.Same(oldToken, session.Token);
+
+            // A record the server does not hold fails as the callers expect, with no sign-out.
+            var notFound = await Assert.ThrowsAsync<ODataException>(() => session.Client.ExecuteAsync(session.Client.Users.Get("nobody")));
+            Assert.Equal(HttpStatusCode.NotFound, notFound.Code);
+            Assert.False(session.CredentialMessages.TryTake(out _, 300));
+        }
+
+        [Fact]
+        public void TheDeviceIdIsKeptForTheNextRun()
+        {
+            var settings = new SettingsProvider("session-tests.settings", new FileSystem(), new Lazy<ILogger>(() => new Log()));
+            var deviceId = Guid.NewGuid().ToString("N");
+
+            new DeviceIdProvider(new FileSystem(), new Log(), settings, new AuthRegistryWrapper(), null).DeviceId = deviceId;
+
+            Assert.Equal(deviceId, new DeviceIdProvider(new FileSystem(), new Log(), settings, new AuthRegistryWrapper(), null).DeviceId);
+        }
+
+        [Fact]
+        public void TheAppIsOnlineOnlyWhileTheStatusHostAnswersAndIsOfflineWhenAskedTo()
+        {
+            using (var statusHost = new StatusHost())
+            {
+                var proxyHandler = new ProxyHandlerProbe();
+                var settings = new SettingsProvider("session-tests.settings", new FileSystem(), new Lazy<ILogger>(() => new Log()));
+                var connection = new ConnectionService(proxyHandler, new Log(), settings, new DefaultConnectionCapabilities(), null);
+                var changes = new BlockingCollection<ConnectionChangedEventArgs>();
+                connection.ConnectionChanged += (_, e) => changes.Add(e);
+                ConnectionService.CurrentHost = statusHost.Uri;
+                try
+                {
+                    statusHost.Reply = "MeldaRix";
+                    connection.EvaluateConnectionState();
+                    Assert.True(connection.IsConnected());
+                    Assert.True(changes.TryTake(out var online, 5000));
+                    Assert.True(online.IsConnected);
+                    Assert.True(connection.UserAllowsForConnectionCapability(ConnectionCapability.FileUploadRequests, null));
+                    // Coming online reconfigures the client with the system proxy.
+                    Assert.Equal(1, proxyHandler.Refreshes);
+                    Assert.True(settings.TryGetValue("LastHost", out string lastHost));
+                    Assert.Equal(statusHost.Uri.ToString(), lastHost);
+
+                    // Any other answer, a captive portal's page say, reads as offline.
+                    statusHost.Reply = "<html>Sign in to the hotel network</html>";
+                    connection.EvaluateConnectionState();
+                    Assert.False(connection.IsConnected());
+                    Assert.True(changes.TryTake(out var offline, 5000));
+                    Assert.False(offline.IsConnected);
+                    Assert.False(connection.UserAllowsForConnectionCapability(ConnectionCapability.FileUploadRequests, null));
+
+                    statusHost.Reply = "MeldaRix";
+                    connection.EvaluateConnectionState();
+                    Assert.True(connection.IsConnected());
+                    connection.SimulateOfflineMode = true;
+                    Assert.False(connection.IsConnected());
+                    Assert.Equal(2, proxyHandler.Refreshes);
+                }
+                finally
+                {
+                    connection.SimulateOfflineMode = true;
+                    ConnectionService.CurrentHost = null;
+                }
+            }
+        }
+
+        [Fact]
+        public void ProxyCredentialsAndAChangedSystemProxyReconfigureTheSignedInClient()
+        {
+            var ioc = new SimpleIoc();
+            var identity = new IdentityService();
+            var client = new InternalMeldaRixClient();
+            var messenger = new Messenger();
+            ioc.Register<IIdentityService>(() => identity);
+            ioc.Register<IMeldaRixClient>(() => client);
+            CommonServiceLocator.ServiceLocator.SetLocatorProvider(() => ioc);
+            var changed = 0;
+            messenger.Register<MeldaRixClientChangedMessage>(this, _ => changed++);
+            var handler = new ProxyAuthHandler(new Log(), messenger, new DefaultConfigurationFactory(new Log()));
+            var host = new Uri("https://status.example/server/status");
+            var proxy = new ProxyProbe { Proxy = new Uri("http://proxy.example:8080") };
+            var credential = new NetworkCredential("user", "secret");
+
+            // Before sign-in the proxy is not looked at.
+            handler.CheckAndUpdateCurrentProxy(proxy, host);
+            Assert.Equal(0, changed);
+
+            identity.AppUser = new User { Id = "u1" };
+            try
+            {
+                handler.FinishProxyAuth(proxy, credential);
+                Assert.Same(credential, ConnectionService.ProxyCredentials);
+                Assert.Same(proxy, client.Configuration.ProxyConfiguration);
+                Assert.Equal(1, changed);
+
+                handler.CheckAndUpdateCurrentProxy(proxy, host);
+                handler.CheckAndUpdateCurrentProxy(proxy, host);
+                Assert.Equal(2, changed);
+                proxy.Proxy = new Uri("http://other-proxy.example:8080");
+                handler.CheckAndUpdateCurrentProxy(proxy, host);
+                proxy.Proxy = null;
+                handler.CheckAndUpdateCurrentProxy(proxy, host);
+                handler.CheckAndUpdateCurrentProxy(proxy, host);
+                Assert.Equal(4, changed);
+            }
+            finally
+            {
+                ConnectionService.ProxyCredentials = null;
+            }
+        }
+
+        [Fact]
+        public async Task TheUserIsConnectedOnlyWhileSignedInAndOnline()
+        {
+            using (var statusHost = new StatusHost())
+            {
+                var messenger = new Messenger();
+                var client = new InternalMeldaRixClient { CurrentUser = new User { Id = "u1", Email = "ann@acme.example" } };
+                var identity = new IdentityService();
+                var loginService = new LoginService(messenger, client, identity, new RoamingLocalUserService(), new AppConfig(
+                    oAuthClientId: "id", oAuthClientSecret: "secret", connectors: ConnectorGroups.KnownConnectors, cbfsAppName: "VelvaNo.exe",
+                    displayName: "VelvaNo", appFolderName: "VelvaNo", rememberLoginDetails: true));
+                // The login window answers with the authorization the sign-in page got.
+                messenger.Register<StartWebPopAuthMessage>(this, _ => messenger.Send(new FinishWebPopAuthMessage(
+                    new OAuthAuthorizationCode { Code = "code", Subdomain = "acme", ApplicationControlPlane = "cloud-app.example" })));
+                var settings = new SettingsProvider("session-tests.settings", new FileSystem(), new Lazy<ILogger>(() => new Log()));
+                var connection = new ConnectionService(new ProxyHandlerProbe(), new Log(), settings, new DefaultConnectionCapabilities(), null);
+                var userConnection = new UserConnectionService(connection, loginService, new Log(), TaskScheduler.Default);
+                ConnectionService.CurrentHost = statusHost.Uri;
+                try
+                {
+                    statusHost.Reply = "MeldaRix";
+                    userConnection.Initialize();
+                    connection.EvaluateConnectionState();
+                    Assert.False(userConnection.IsUserConnected);
+
+                    Assert.True(await loginService.CreateSession(false));
+                    Assert.Equal("acme", identity.LocalUser.Subdomain);
+                    Assert.True(SpinWait.SpinUntil(() => userConnection.IsUserConnected, 5000));
+
+                    connection.SimulateOfflineMode = true;
+                    Assert.True(SpinWait.SpinUntil(() => !userConnection.IsUserConnected, 5000));
+                    connection.SimulateOfflineMode = false;
+                    Assert.True(SpinWait.SpinUntil(() => userConnection.IsUserConnected, 5000));
+
+                    await loginService.DeleteSession(MeldaRix.Client.Windows.Cbfs.Auth.Logout.LogoutReason.UserLoggedOut);
+                    Assert.False(userConnection.IsUserConnected);
+                }
+                finally
+                {
+                    connection.SimulateOfflineMode = true;
+                    ConnectionService.CurrentHost = null;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The API client as ServiceRegister builds it, over the in-memory server, with a signed-in
+        /// user whose token is stored under "token-id".
+        /// </summary>
+        private class Session
+        {
+            public Session()
+            {
+                var messenger = new Messenger();
+                messenger.Register<CredentialStatusMessage>(this, CredentialMessages.Add);
+                SFWindowsMeldaRixClient client = null;
+                var clientLazy = new Lazy<IMeldaRixClient>(() => client);
+                var tokenWrapper = new CurrentTokenWrapper(clientLazy);
+                var oAuthServiceFactory = new OAuthServiceFactory(new Lazy<IOAuthService>(() => new OAuthService(client, "id", "secret")));
+                var identity = new IdentityService { LocalUser = new GlobalDbUser { Id = "u1", OAuthTokenPath = "token-id" } };
+                Refresher = new TokenRefresher(oAuthServiceFactory, Store, identity, new RoamingLocalUserService(), tokenWrapper, new Log());
+                var connection = new ConnectionService(new ProxyHandlerProbe(), new Log(), null, new DefaultConnectionCapabilities(), null);
+                client = new SFWindowsMeldaRixClient(new DefaultConfigurationFactory(new Log()), Refresher, tokenWrapper, new ApiCallHeaders(new Reporting()),
+                    messenger, DefaultClientCapabilities.Default, new HardQuotaService(), new HardQuotaExceptionDecider(), connection, new RequestExecutor());
+                Client = client;
+            }
+
+            public SFWindowsMeldaRixClient Client { get; }
+
+            public TokenRefresher Refresher { get; }
+
+            public TokenStore Store { get; } = new TokenStore();
+
+            public BlockingCollection<CredentialStatusMessage> CredentialMessages { get; } = new BlockingCollection<CredentialStatusMessage>();
+
+            public OAuthToken Token => (Client.GetCredential(Client.BaseUri, "Bearer") as MeldaRix.Api.Client.Credentials.OAuth2Credential)?.OAuthToken;
+
+            public void SignIn(TimeSpan lifetime, string refreshToken = "refresh")
+            {
+                Client.AddOAuthCredentials(new OAuthToken { AccessToken = Guid.NewGuid().ToString("N"), RefreshToken = refreshToken, ExpirationDate = DateTimeOffset.Now + lifetime });
+            }
+        }
+
+        private class TokenStore : ICredentialStorageProvider
+        {
+            public ConcurrentBag<(OAuthToken token, string tokenId)> Stored { get; } = new ConcurrentBag<(OAuthToken token, string tokenId)>();
+
+            public void StoreOAuthToken(OAuthToken token, string tokenId)
+            {
+                Stored.Add((token, tokenId));
+            }
+        }
+
+        /// <summary>
+        /// Answers GET on its address with Reply, as the server's status page does.
+        /// </summary>
+        private class StatusHost : IDisposable
+        {
+            private readonly HttpListener listener = new HttpListener();
+
+            public StatusHost()
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                Uri = new Uri($"http://localhost:{port}/server/status");
+                listener.Prefixes.Add($"http://localhost:{port}/server/");
+                listener.Start();
+                Task.Run(Serve);
+            }
+
+            public Uri Uri { get; }
+
+            public string Reply { get; set; }
+
+            public void Dispose()
+            {
+                listener.Close();
+            }
+
+            private async Task Serve()
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try
+                    {
+                        context = await listener.GetContextAsync();
+                    }
+                    catch (Exception)
+                    {
+                        return;
+                    }
+
+                    var body = Encoding.UTF8.GetBytes(Reply ?? string.Empty);
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            }
+        }
+
+        private class ProxyHandlerProbe : IProxyAuthHandler
+        {
+            public int Refreshes { get; private set; }
+
+            public void StartProxyAuth(Uri proxyHost)
+            {
+            }
+
+            public void FinishProxyAuth(IWebProxy proxy, NetworkCredential proxyCredential)
+            {
+            }
+
+            public void CheckAndUpdateCurrentProxy(IWebProxy proxy, Uri host)
+            {
+            }
+
+            public void RefreshMeldaRixClientConfiguration(IWebProxy proxy)
+            {
+                Refreshes++;
+            }
+        }
+
+        /// <summary>
+        /// A system proxy: Proxy for every address, or none when it is null.
+        /// </summary>
+        private class ProxyProbe : IWebProxy
+        {
+            public Uri Proxy { get; set; }
+
+            public ICredentials Credentials { get; set; }
+
+            public Uri GetProxy(Uri destination)
+            {
+                return Proxy ?? destination;
+            }
+
+            public bool IsBypassed(Uri host)
+            {
+                return Proxy == null;
+            }
+        }
+
+        private class Reporting : IReportingService
+        {
+            public string RequestId => null;
+
+            public void SetMetadataForSession(MeldaRix.Client.Core.Services.Analytics.CustomDimension key, string value)
+            {
+            }
+
+            public void LeaveBreadcrumb(string breadcrumb)
+            {
+            }
+
+            public void HandledException(Exception exception, bool isFatal = false, System.Collections.Generic.Dictionary<string, string> extraLogData = null)
+            {
+            }
+
+            public void SendEvent(MeldaRix.Client.Core.Services.Analytics.EventAction action)
+            {
+            }
+
+            public void SendView(MeldaRix.Client.Core.Services.Analytics.AnalyticsPage screenName)
+            {
+            }
+
+            public void StartTiming(MeldaRix.Client.Core.Services.Analytics.EventTiming key)
+            {
+            }
+
+            public TimeSpan? StopAndSendTiming(MeldaRix.Client.Core.Services.Analytics.EventTiming key)
+            {
+                return null;
+            }
+
+            public Task<string> SendLogsAsync(string shareId, bool isFatal, string description, string appVersion, string logId = null)
+            {
+                return Task.FromResult<string>(null);
+            }
+
+            public IDisposable PushRequestId(string suffix)
+            {
+                return null;
+            }
+
+            public void Dispose()
+            {
+            }
+        }
+
+        private class Log : ILogger
+        {
+            public void Trace(string message)
+            {
+            }
+
+            public void Trace(Exception exception, string message)
+            {
+            }
+
+            public void Debug(string message)
+            {
+            }
+
+            public void Debug(Exception exception, string message)
+            {
+            }
+
+            public void Info(string message)
+            {
+            }
+
+            public void Info(Exception exception, string message)
+            {
+            }
+
+            public void Warn(string message)
+            {
+            }
+
+            public void Warn(Exception exception, string message)
+            {
+            }
+
+            public void Error(string message)
+            {
+            }
+
+            public void Error(Exception exception)
+            {
+            }
+
+            public void Error(Exception exception, string message)
+            {
+            }
+
+            public void Fatal(Exception exception, string message)
+            {
+            }
+        }
+    }
+}
