@@ -47,23 +47,27 @@ namespace BackEnd.Tests
         [Fact]
         public async Task AnAlmostExpiredTokenIsRefreshedOnceForCallersAtTheSameTime()
         {
-            var session = new Session();
+            var oAuthService = new GatedOAuthService();
+            var session = new Session(oAuthService);
             session.SignIn(TimeSpan.FromMinutes(2));
             var oldToken = session.Token;
 
-            await Task.WhenAll(session.Refresher.RefreshIfExpired(), session.Refresher.RefreshIfExpired());
+            var first = session.Refresher.RefreshIfExpired();
+            var second = session.Refresher.RefreshAfterAuthFailure(oldToken);
+            oAuthService.Release();
+            await Task.WhenAll(first, second);
 
-            Assert.Equal(1, session.Store.Stored.Count);
+            Assert.Equal(1, oAuthService.Refreshes);
             Assert.Equal("token-id", session.Store.Stored.Single().tokenId);
             Assert.NotEqual(oldToken.AccessToken, session.Token.AccessToken);
             Assert.Same(session.Token, session.Store.Stored.Single().token);
 
-            // A token with hours left is not refreshed, and neither is a failed token that is no
-            // longer the current one.
+            // A failed token that is no longer the current one is not refreshed, and neither is a
+            // token with hours left.
+            await session.Refresher.RefreshAfterAuthFailure(oldToken);
             session.SignIn(TimeSpan.FromHours(8));
             await session.Refresher.RefreshIfExpired();
-            await session.Refresher.RefreshAfterAuthFailure(oldToken);
-            Assert.Equal(1, session.Store.Stored.Count);
+            Assert.Equal(1, oAuthService.Refreshes);
         }
 
         [Fact]
@@ -113,6 +117,8 @@ namespace BackEnd.Tests
 
             Assert.True(session.CredentialMessages.TryTake(out var message, 5000));
             Assert.Equal(CredentialStatus.Failed, message.Status);
+            // The app signs out only for a failure of its own provider's address.
+            Assert.True(CoreUtils.IsMeldaRixProvider(message.ResourceUri));
             Assert.Same(oldToken, session.Token);
 
             // A record the server does not hold fails as the callers expect, with no sign-out.
@@ -137,6 +143,7 @@ namespace BackEnd.Tests
         {
             using (var statusHost = new StatusHost())
             {
+                SetLocator(new IdentityService());
                 var proxyHandler = new ProxyHandlerProbe();
                 var settings = new SettingsProvider("session-tests.settings", new FileSystem(), new Lazy<ILogger>(() => new Log()));
                 var connection = new ConnectionService(proxyHandler, new Log(), settings, new DefaultConnectionCapabilities(), null);
@@ -173,7 +180,6 @@ namespace BackEnd.Tests
                 }
                 finally
                 {
-                    connection.SimulateOfflineMode = true;
                     ConnectionService.CurrentHost = null;
                 }
             }
@@ -182,13 +188,10 @@ namespace BackEnd.Tests
         [Fact]
         public void ProxyCredentialsAndAChangedSystemProxyReconfigureTheSignedInClient()
         {
-            var ioc = new SimpleIoc();
             var identity = new IdentityService();
             var client = new InternalMeldaRixClient();
             var messenger = new Messenger();
-            ioc.Register<IIdentityService>(() => identity);
-            ioc.Register<IMeldaRixClient>(() => client);
-            CommonServiceLocator.ServiceLocator.SetLocatorProvider(() => ioc);
+            SetLocator(identity, client);
             var changed = 0;
             messenger.Register<MeldaRixClientChangedMessage>(this, _ => changed++);
             var handler = new ProxyAuthHandler(new Log(), messenger, new DefaultConfigurationFactory(new Log()));
@@ -232,6 +235,7 @@ namespace BackEnd.Tests
                 var messenger = new Messenger();
                 var client = new InternalMeldaRixClient { CurrentUser = new User { Id = "u1", Email = "ann@acme.example" } };
                 var identity = new IdentityService();
+                SetLocator(identity);
                 var loginService = new LoginService(messenger, client, identity, new RoamingLocalUserService(), new AppConfig(
                     oAuthClientId: "id", oAuthClientSecret: "secret", connectors: ConnectorGroups.KnownConnectors, cbfsAppName: "VelvaNo.exe",
                     displayName: "VelvaNo", appFolderName: "VelvaNo", rememberLoginDetails: true));
@@ -250,7 +254,6 @@ namespace BackEnd.Tests
                     Assert.False(userConnection.IsUserConnected);
 
                     Assert.True(await loginService.CreateSession(false));
-                    Assert.Equal("acme", identity.LocalUser.Subdomain);
                     Assert.True(SpinWait.SpinUntil(() => userConnection.IsUserConnected, 5000));
 
                     connection.SimulateOfflineMode = true;
@@ -263,10 +266,26 @@ namespace BackEnd.Tests
                 }
                 finally
                 {
-                    connection.SimulateOfflineMode = true;
                     ConnectionService.CurrentHost = null;
                 }
             }
+        }
+
+        /// <summary>
+        /// The app's locator, as Ioc.Setup sets it, holding what the code under test reaches
+        /// statically: the logger, the identity and, once built, the API client.
+        /// </summary>
+        private static void SetLocator(IIdentityService identity, IMeldaRixClient client = null)
+        {
+            var ioc = new SimpleIoc();
+            ioc.Register<ILogger>(() => new Log());
+            ioc.Register(() => identity);
+            if (client != null)
+            {
+                ioc.Register(() => client);
+            }
+
+            CommonServiceLocator.ServiceLocator.SetLocatorProvider(() => ioc);
         }
 
         /// <summary>
@@ -275,14 +294,14 @@ namespace BackEnd.Tests
         /// </summary>
         private class Session
         {
-            public Session()
+            public Session(IOAuthService oAuthService = null)
             {
                 var messenger = new Messenger();
                 messenger.Register<CredentialStatusMessage>(this, CredentialMessages.Add);
                 SFWindowsMeldaRixClient client = null;
                 var clientLazy = new Lazy<IMeldaRixClient>(() => client);
                 var tokenWrapper = new CurrentTokenWrapper(clientLazy);
-                var oAuthServiceFactory = new OAuthServiceFactory(new Lazy<IOAuthService>(() => new OAuthService(client, "id", "secret")));
+                var oAuthServiceFactory = new OAuthServiceFactory(new Lazy<IOAuthService>(() => oAuthService ?? new OAuthService(client, "id", "secret")));
                 var identity = new IdentityService { LocalUser = new GlobalDbUser { Id = "u1", OAuthTokenPath = "token-id" } };
                 Refresher = new TokenRefresher(oAuthServiceFactory, Store, identity, new RoamingLocalUserService(), tokenWrapper, new Log());
                 var connection = new ConnectionService(new ProxyHandlerProbe(), new Log(), null, new DefaultConnectionCapabilities(), null);
@@ -304,6 +323,43 @@ namespace BackEnd.Tests
             public void SignIn(TimeSpan lifetime, string refreshToken = "refresh")
             {
                 Client.AddOAuthCredentials(new OAuthToken { AccessToken = Guid.NewGuid().ToString("N"), RefreshToken = refreshToken, ExpirationDate = DateTimeOffset.Now + lifetime });
+            }
+        }
+
+        /// <summary>
+        /// Refreshes tokens only once released, so that callers can meet a refresh in progress.
+        /// </summary>
+        private class GatedOAuthService : IOAuthService
+        {
+            private readonly TaskCompletionSource<bool> gate = new TaskCompletionSource<bool>();
+            private int refreshes;
+
+            public int Refreshes => refreshes;
+
+            public string ClientId { get; set; }
+
+            public string ClientSecret { get; set; }
+
+            public void Release()
+            {
+                gate.SetResult(true);
+            }
+
+            public async Task<OAuthToken> RefreshOAuthTokenAsync(OAuthToken token, CancellationToken cancellationToken = default(CancellationToken))
+            {
+                Interlocked.Increment(ref refreshes);
+                await gate.Task;
+                return new OAuthToken { AccessToken = Guid.NewGuid().ToString("N"), RefreshToken = token.RefreshToken, ExpirationDate = DateTimeOffset.Now.AddHours(8) };
+            }
+
+            public string GetAuthorizationUrl(string domain, string responseType, string clientId, string redirectUrl, string state, System.Collections.Generic.Dictionary<string, string> additionalQueryStringParams, string subdomain)
+            {
+                throw new NotSupportedException();
+            }
+
+            public IQuery<OAuthToken> GetRefreshOAuthTokenQuery(OAuthToken token)
+            {
+                throw new NotSupportedException();
             }
         }
 

@@ -9,7 +9,6 @@ using MeldaRix.Client.Core.Messages;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.ViewModels.Messages;
-using MeldaRix.Client.Windows.Cbfs.AppLifecycle;
 using MeldaRix.Client.Windows.Cbfs.Conflict;
 using MeldaRix.Client.Windows.Cbfs.Enums;
 using MeldaRix.Client.Windows.Cbfs.Messages;
@@ -28,7 +27,6 @@ using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.IPC.Addin.Sender;
 using MeldaRix.Client.Windows.Ui.IPC.Addin.Manager;
 using MeldaRix.Client.Windows.Ui.Messages;
-using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.Services;
 using MeldaRix.Client.Windows.Ui.Services.Conflicts;
 using MeldaRix.Client.Windows.Ui.ViewModels;
@@ -38,9 +36,9 @@ using File = MeldaRix.Api.Client.Models.File;
 namespace BackEnd.Tests
 {
     /// <summary>
-    /// The tray's notifications and the dashboard's view models: the listeners and the aggregator as
-    /// the container of Ioc.Setup builds them, and the rules of the view models that need no WPF
-    /// type. Ioc.Setup sets the shared service locator, hence the collection.
+    /// The tray's notifications and the dashboard's view models: the listeners and the aggregator
+    /// built as the container builds them, and the rules of the view models that need no WPF type.
+    /// The aggregator reads the shared service locator, hence the collection.
     /// </summary>
     [Collection("ServiceLocator")]
     public class ShellTests
@@ -54,8 +52,7 @@ namespace BackEnd.Tests
         [Fact]
         public void FinishedUploadsBecomeOneBalloonOnceTheAggregatorRuns()
         {
-            var messenger = StartContainer();
-            var aggregator = Ioc.ServiceLocator.GetInstance<IMessageAggregatorService>();
+            var messenger = StartListeners(out var aggregator, out _);
 
             messenger.Send(Upload("a.txt", TransferStatus.Complete));
             messenger.Send(Upload("b.txt", TransferStatus.Complete));
@@ -64,8 +61,8 @@ namespace BackEnd.Tests
             try
             {
                 var balloon = NextBalloon();
-                Assert.Equal(AppResources.Notification_UploadComplete_Title, balloon.Title);
-                Assert.Equal(string.Format(AppResources.Notification_MultipleUploadsComplete, 2), balloon.Message);
+                Assert.Equal(Res("Notification_UploadComplete_Title"), balloon.Title);
+                Assert.Equal(string.Format(Res("Notification_MultipleUploadsComplete"), 2), balloon.Message);
                 Assert.False(balloons.TryTake(out _, TimeSpan.FromMilliseconds(200)));
             }
             finally
@@ -79,8 +76,7 @@ namespace BackEnd.Tests
         [Fact]
         public void MoveFailuresAreCountedAndTellOfTheRecoveryFolder()
         {
-            var messenger = StartContainer();
-            var aggregator = Ioc.ServiceLocator.GetInstance<IMessageAggregatorService>();
+            var messenger = StartListeners(out var aggregator, out _);
 
             messenger.Send(new MoveFailedNotificationMessage { MovedToRecoveryFolder = false });
             messenger.Send(new MoveFailedNotificationMessage { MovedToRecoveryFolder = true });
@@ -88,8 +84,8 @@ namespace BackEnd.Tests
             try
             {
                 var balloon = NextBalloon();
-                Assert.Equal(string.Format(AppResources.Notification_MultipleMovesFailed, 2), balloon.Title);
-                Assert.Equal(AppResources.Notification_MoveFailedRecoveryMessage, balloon.Message);
+                Assert.Equal(string.Format(Res("Notification_MultipleMovesFailed"), 2), balloon.Title);
+                Assert.Equal(Res("Notification_MoveFailedRecoveryMessage"), balloon.Message);
             }
             finally
             {
@@ -102,21 +98,20 @@ namespace BackEnd.Tests
         [Fact]
         public void GlobalListenerShowsSharesCheckInOutAndQuotaInTheTray()
         {
-            var messenger = StartContainer();
+            var messenger = StartListeners(out _, out var quota);
             var file = new File { Name = "plan.docx" };
 
             messenger.Send(new SendItemsCompleteMessage(new Item[] { file, new File { Name = "b.txt" } }, true));
-            Assert.Equal(AppResources.Notification_ShareItems_Message, NextBalloon().Message);
+            Assert.Equal(Res("Notification_ShareItems_Message"), NextBalloon().Message);
 
             messenger.Send<IOperationMessage>(new CheckOutCompleteMessage(file));
-            Assert.Equal(string.Format(AppResources.Notification_CheckOut_Message, "plan.docx"), NextBalloon().Message);
+            Assert.Equal(string.Format(Res("Notification_CheckOut_Message"), "plan.docx"), NextBalloon().Message);
             messenger.Send<IOperationMessage>(new CheckInCompleteMessage(file));
-            Assert.Equal(string.Format(AppResources.Notification_CheckIn_Message, "plan.docx"), NextBalloon().Message);
+            Assert.Equal(string.Format(Res("Notification_CheckIn_Message"), "plan.docx"), NextBalloon().Message);
 
             // Only the change into over-quota is told.
-            var quota = Ioc.ServiceLocator.GetInstance<IHardQuotaService>();
             quota.UserIsOverQuota = true;
-            Assert.Equal(AppResources.Message_UserOverQuota, NextBalloon().Title);
+            Assert.Equal(Res("Message_UserOverQuota"), NextBalloon().Title);
             quota.UserIsOverQuota = false;
             Assert.False(balloons.TryTake(out _, TimeSpan.FromMilliseconds(200)));
         }
@@ -134,11 +129,11 @@ namespace BackEnd.Tests
 
             conflicts.Detect(new ConflictDetectionEventArgs(new InternalPath(@"\Docs\plan.docx"), FileConflictType.Renamed, "Ann"));
             var balloon = NextBalloon();
-            Assert.Equal(AppResources.Notification_RemoteRename_Title, balloon.Title);
-            Assert.Equal(string.Format(AppResources.Notification_RemoteRename_Message, "plan.docx", "Ann"), balloon.Message);
+            Assert.Equal(Res("Notification_RemoteRename_Title"), balloon.Title);
+            Assert.Equal(string.Format(Res("Notification_RemoteRename_Message"), "plan.docx", "Ann"), balloon.Message);
 
             conflicts.Detect(new ConflictDetectionEventArgs(new InternalPath(@"\Docs\plan.docx"), FileConflictType.Content, "Ann"));
-            Assert.Equal(AppResources.Notification_RemoteUpdate_Title, NextBalloon().Title);
+            Assert.Equal(Res("Notification_RemoteUpdate_Title"), NextBalloon().Title);
             var sent = Assert.Single(addin.Sent);
             Assert.Equal(@"\Docs\plan.docx", sent.FilePath);
             Assert.Equal(new[] { "Load new version", "Continue" }, sent.Actions);
@@ -163,8 +158,8 @@ namespace BackEnd.Tests
 
             appState.Change(AppState.DriveMounted, waiting);
             var balloon = NextBalloon();
-            Assert.Equal(AppResources.Login_Reminder_Title, balloon.Title);
-            Assert.Equal(AppResources.Login_Reminder_Message, balloon.Message);
+            Assert.Equal(Res("Login_Reminder_Title"), balloon.Title);
+            Assert.Equal(Res("Login_Reminder_Message"), balloon.Message);
 
             appState.Current = waiting;
             queue.ChangeCount(3);
@@ -173,7 +168,7 @@ namespace BackEnd.Tests
 
             appState.Change(waiting, AppState.DriveMounted | AppState.NetworkAvailable);
             appState.Change(AppState.DriveMounted | AppState.NetworkAvailable, waiting);
-            Assert.Equal(AppResources.Login_Reminder_Title, NextBalloon().Title);
+            Assert.Equal(Res("Login_Reminder_Title"), NextBalloon().Title);
         }
 
         [Fact]
@@ -202,9 +197,9 @@ namespace BackEnd.Tests
             Assert.Equal(3, errors.Count);
             var recoverable = Assert.IsType<RecoverableErrorViewModel>(errors.Errors[0]);
             Assert.Equal("a.txt", recoverable.ItemName);
-            Assert.Equal(AppResources.Action_Resolve, Assert.Single(recoverable.Actions).Label);
-            Assert.Equal(AppResources.Message_FolderDeleteFailed, errors.Errors[1].ErrorMessage);
-            Assert.Equal(AppResources.Message_FileUploadFailed, errors.Errors[2].ErrorMessage);
+            Assert.Equal(Res("Action_Resolve"), Assert.Single(recoverable.Actions).Label);
+            Assert.Equal(Res("Message_FolderDeleteFailed"), errors.Errors[1].ErrorMessage);
+            Assert.Equal(Res("Message_FileUploadFailed"), errors.Errors[2].ErrorMessage);
 
             var counts = new List<int>();
             errors.ErrorCountChanged += (sender, count) => counts.Add(count);
@@ -212,7 +207,7 @@ namespace BackEnd.Tests
             failures.Actions.Add(new FailedAction(FailedActionType.Delete, ItemType.File, "d.txt", "Delete d.txt"));
             failures.Change();
             Assert.Equal(new[] { 2 }, counts);
-            Assert.Equal(AppResources.Message_FileDeleteFailed, errors.Errors[1].ErrorMessage);
+            Assert.Equal(Res("Message_FileDeleteFailed"), errors.Errors[1].ErrorMessage);
         }
 
         // The dashboard's sync status: only sync downloads count, and the counts start again from
@@ -250,12 +245,23 @@ namespace BackEnd.Tests
             }
         }
 
-        private IMessenger StartContainer()
+        /// <summary>
+        /// The listener and the aggregator as the container builds them, on one messenger, the
+        /// listener registered as InitApp registers it. The aggregator finds the transfers view model
+        /// through the service locator.
+        /// </summary>
+        private IMessenger StartListeners(out IMessageAggregatorService aggregator, out IHardQuotaService quota)
         {
-            Ioc.Setup(new Notifier());
-            var messenger = Ioc.Messenger;
+            var ioc = new GalaSoft.MvvmLight.Ioc.SimpleIoc();
+            ioc.Register<IMessenger, Messenger>();
+            ioc.Register<TransfersViewModel>();
+            CommonServiceLocator.ServiceLocator.SetLocatorProvider(() => ioc);
+
+            var messenger = ioc.GetInstance<IMessenger>();
             messenger.Register<ShowSystemTrayMessage>(this, balloons.Add);
-            Ioc.ServiceLocator.GetInstance<GlobalMessageListener>().RegisterMessageListeners();
+            quota = new HardQuotaService();
+            new GlobalMessageListener(null, messenger, new Dispatcher(), new LogProbe(), quota, null, null, null, null, null, null).RegisterMessageListeners();
+            aggregator = new MessageAggregatorService(new LogProbe(), messenger);
             return messenger;
         }
 
@@ -263,6 +269,14 @@ namespace BackEnd.Tests
         {
             Assert.True(balloons.TryTake(out var balloon, BalloonWait), "no balloon");
             return balloon;
+        }
+
+        /// <summary>
+        /// The app's text of that name; the generated AppResources class is internal to the app.
+        /// </summary>
+        private static string Res(string name)
+        {
+            return new System.Resources.ResourceManager("MeldaRix.Client.Windows.Ui.Resources.AppResources", typeof(Globals).Assembly).GetString(name);
         }
 
         private static bool SpinWait(Func<bool> condition)
@@ -287,16 +301,6 @@ namespace BackEnd.Tests
             var dispatcher = new Dispatcher();
             var actions = new DashboardItemActionsProvider(null, messenger, dispatcher, null);
             return new ErrorsViewModel(null, messenger, dispatcher, null, failures, conflicts, new WindowManagerProbe(), actions, null, new LogProbe());
-        }
-
-        private class Notifier : IAppEventNotifier
-        {
-            public event EventHandler ApplicationActivated;
-            public event EventHandler ApplicationClosing;
-            public event EventHandler ApplicationDeactivated;
-            public event EventHandler ApplicationLaunching;
-            public event EventHandler<ExceptionEventArgs> ApplicationUnhandledException;
-            public event EventHandler<SessionCancelEventArgs> SessionIsEnding;
         }
 
         private class Dispatcher : IUIDispatcherService

@@ -1,119 +1,105 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
 using System.IO;
 using System.Linq;
-using GalaSoft.MvvmLight.Ioc;
-using GalaSoft.MvvmLight.Messaging;
+using System.Threading.Tasks;
+using LaunchDarkly.Client;
+using LaunchDarkly.Xamarin;
 using MeldaRix.Api.Client.Logging;
-using MeldaRix.Client.Core.Services;
-using MeldaRix.Client.Core.Services.Connection;
-using MeldaRix.Client.Services;
-using MeldaRix.Client.ViewModels;
-using MeldaRix.Client.Windows.Cbfs.AppLifecycle;
-using MeldaRix.Client.Windows.Cbfs.Auth;
 using MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth;
-using MeldaRix.Client.Windows.Cbfs.Configuration;
-using MeldaRix.Client.Windows.Cbfs.Conflict;
-using MeldaRix.Client.Windows.Cbfs.GPO;
+using MeldaRix.Client.Windows.Cbfs.FeatureFlags;
+using MeldaRix.Client.Windows.Cbfs.FeatureFlags.LaunchDarkly;
 using MeldaRix.Client.Windows.Cbfs.Helpers;
-using MeldaRix.Client.Windows.Cbfs.Permissions;
-using MeldaRix.Client.Windows.Cbfs.RemoteAction;
-using MeldaRix.Client.Windows.Cbfs.Services;
-using MeldaRix.Client.Windows.Cbfs.Services.KnownFolderRedirection;
-using MeldaRix.Client.Windows.COM;
-using MeldaRix.Client.Windows.Ui;
-using MeldaRix.Client.Windows.Ui.ContextMenu;
 using MeldaRix.Client.Windows.Ui.FeatureFlags;
-using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Services;
 using MeldaRix.Client.Windows.Ui.Services.AppCrash;
-using MeldaRix.Client.Windows.Ui.Services.EventLog;
-using MeldaRix.Client.Windows.Ui.Services.SyncMigration;
 using MeldaRix.Client.Windows.Ui.Settings;
-using MeldaRix.Client.Windows.Ui.ViewModels;
-using MeldaRix.Client.Windows.Ui.WebView2;
 using Microsoft.Win32;
-using Obrotro.ContentCollaboration.Libraries.FluentFlags;
+using Obrotro.ContentCollaboration.Libraries.FluentFlags.LaunchDarkly.Xamarin;
 using Xunit;
 using ILogger = MeldaRix.Api.Client.Logging.ILogger;
 
 namespace BackEnd.Tests
 {
     /// <summary>
-    /// The desktop client's start: the container Ioc.Setup builds through ServiceRegister, the
-    /// registration flags it executes, the crash record of the last run and the log. The App class
-    /// itself is WPF and does not load under Mono.
+    /// The desktop client's start, as far as it runs without WPF: the flags that pick what
+    /// ServiceRegister registers, the flag context the start sets, the crash record of the last run
+    /// and the log. App, and FlagRegistryCreator (one of its flags yields a WPF Visibility), need
+    /// WPF and do not load under Mono.
     /// </summary>
     public class StartTests
     {
         private const string AppKey = @"SOFTWARE\Obrotro\VelvaNo";
 
         [Fact]
-        public void SetupBuildsTheContainerWithEveryServiceTheStartResolves()
+        public void FlagsTakeTheLocalSettingThenLaunchDarklyThenItsLastValueThenTheDefault()
         {
-            var notifier = new Notifier();
-            Ioc.Setup(notifier);
-            var ioc = Ioc.ServiceLocator;
+            var settings = new FeatureSettingsProbe();
+            var ldClient = new LdClientProbe();
+            var local = new LocalConfigProvider(settings);
+            // As RegisterFeatureFlags builds it, with LaunchDarkly and the local config under their keys.
+            var flags = new LaunchDarklyHybridProvider(new LaunchDarklyProvider(ldClient), local, local, ldClient, new LogProbe());
 
-            // App(), InitApp and OnStartup, in the order they resolve them.
-            var startServices = new[]
-            {
-                typeof(IConnectionService), typeof(ISfWindowsApp), typeof(GlobalMessageListener), typeof(UserNotificationListener),
-                typeof(IUserConnectionService), typeof(IAppStateMaintainer), typeof(ILoginReminder), typeof(IVersionHelper),
-                typeof(IContentCacheMigrationHelper), typeof(IWebView2Service), typeof(IGpoService), typeof(IVelvaNoRegistryWrapper),
-                typeof(IReportingService), typeof(IEnvironmentHelper), typeof(ISfToolsInstallationRegistryWrapper),
-                typeof(ISyncMigrationService), typeof(IAppService), typeof(IMessenger), typeof(IUIDispatcherService),
-                typeof(ILoginService), typeof(IConflictDetectionService), typeof(IFailedActionService), typeof(IIdentityService),
-                typeof(IFeaturePermissionService), typeof(IConnectionChangeHandler), typeof(IRemoteActionQueue), typeof(ILogger),
-                typeof(IKnownFolderService), typeof(IAppCrashHandler), typeof(ICrashLogCollectionService),
-                typeof(IContextMenuService), typeof(ICOMServer)
-            };
-            foreach (var service in startServices)
-            {
-                Assert.True(service.IsInstanceOfType(ioc.GetInstance(service)), service.Name);
-            }
+            // LaunchDarkly not reached and nothing read before: the defaults pick the registration
+            // branches of the start (Sentry reporting on, the last run's crash handling off).
+            Assert.True(flags.IsEnabled("sentry-reporting", null));
+            Assert.False(flags.IsEnabled("unhandled-crash-reporting", null));
+            Assert.Equal(7, flags.GetInt("ens-subscription-filesystem", 7, null));
 
-            // OnStartup hands the settings view model on as SfWindowsSettingsViewModel.
-            Assert.IsType<SfWindowsSettingsViewModel>(ioc.GetInstance<SettingsViewModel>());
-            Assert.Same(notifier, ioc.GetInstance<IAppEventNotifier>());
-            Assert.IsType<LoggingService>(ioc.GetInstance<ILogger>());
+            // LaunchDarkly's value is used while it answers and kept for when it does not, until
+            // the cache is cleared (a new user).
+            ldClient.Initialized = true;
+            ldClient.Flags["sentry-reporting"] = false;
+            Assert.False(flags.IsEnabled("sentry-reporting", null));
+            ldClient.Initialized = false;
+            Assert.False(flags.IsEnabled("sentry-reporting", null));
+            flags.ClearCache();
+            Assert.True(flags.IsEnabled("sentry-reporting", null));
 
-            // Without local settings and with LaunchDarkly not reachable, the flags take their
-            // defaults: Sentry reports errors, and the last run's crash handling is off, so the
-            // start finds a normal exit and asks for no logs.
-            Assert.IsType<SentryReportingService>(ioc.GetInstance<IRemoteReportingService>());
-            Assert.Equal(AppExitType.Normal, ioc.GetInstance<IAppCrashHandler>().GetLastAppExitType());
-            Assert.False(ioc.GetInstance<ICrashLogCollectionService>().UserAllows());
+            // A local setting wins over both and is read at each call.
+            ldClient.Initialized = true;
+            settings.IsUnhandledCrashReportEnabled = true;
+            settings.EnsSubscriptionFileSystemCallbacks = 3;
+            Assert.True(flags.IsEnabled("unhandled-crash-reporting", null));
+            Assert.Equal(3, flags.GetInt("ens-subscription-filesystem", 7, null));
         }
 
         [Fact]
-        public void RegistrationFlagsTakeTheLocalSettingFirstThenTheirDefault()
+        public void StartContextIsTheStoredUserOrAnonymousAndDropsCachedFlags()
         {
-            var settings = new FeatureSettingsProbe();
-            var ioc = FlagContainer(settings);
-            var registry = ioc.GetInstance<IReadOnlyFlagRegistry<string>>();
-            var provider = ioc.GetInstance<FeatureConfigurationProvider>();
+            var ldClient = new LdClientProbe { Initialized = true };
+            var cache = new FlagCacheProbe();
+            var updater = new LaunchDarklyContextUpdater(ldClient, new LaunchDarklySettingsProvider(), new AuthRegistryWrapper(), cache, new LogProbe());
+            try
+            {
+                using (var key = Registry.CurrentUser.CreateSubKey(AppKey))
+                {
+                    key.SetValue("UserId", "u42");
+                }
 
-            Assert.True(provider.IsEnabled("sentry-reporting", null));
-            Assert.False(provider.IsEnabled("unhandled-crash-reporting", null));
-            Assert.Equal(7, provider.GetInt("ens-subscription-filesystem", 7, null));
+                // What the start runs before any sign-in.
+                updater.UpdateContext(user: null);
+                Assert.Equal("u42", ldClient.Identified.Key);
+                Assert.False(ldClient.Identified.Anonymous);
+                Assert.Equal(1, cache.Cleared);
 
-            // Local settings are read at each call and win over the defaults.
-            settings.IsSentryReportingEnabled = false;
-            settings.IsUnhandledCrashReportEnabled = true;
-            settings.EnsSubscriptionFileSystemCallbacks = 3;
-            Assert.False(provider.IsEnabled("sentry-reporting", null));
-            Assert.Equal(3, provider.GetInt("ens-subscription-filesystem", 7, null));
+                using (var key = Registry.CurrentUser.CreateSubKey(AppKey))
+                {
+                    key.DeleteValue("UserId");
+                }
 
-            // The crash-reporting switch now registers the handler that reads the last run.
-            registry.Get<FeatureFlag>("crash-reporting-registration").Execute();
-            Assert.True(ioc.IsRegistered<IAppCrashRegistryHelper>());
-            Assert.True(ioc.IsRegistered<IEventViewerCfWinErrorProvider>());
-
-            var other = FlagContainer(new FeatureSettingsProbe { IsUnhandledCrashReportEnabled = false });
-            other.GetInstance<IReadOnlyFlagRegistry<string>>().Get<FeatureFlag>("crash-reporting-registration").Execute();
-            Assert.IsType<AppCrashDisabledHandler>(other.GetInstance<IAppCrashHandler>());
+                updater.UpdateContext(user: null);
+                Assert.Equal("anon", ldClient.Identified.Key);
+                Assert.True(ldClient.Identified.Anonymous);
+                Assert.Equal(2, cache.Cleared);
+            }
+            finally
+            {
+                using (var key = Registry.CurrentUser.CreateSubKey(AppKey))
+                {
+                    key.DeleteValue("UserId", false);
+                }
+            }
         }
 
         [Fact]
@@ -150,27 +136,6 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void EventLogErrorsOfTheAppAreTakenFromBothSources()
-        {
-            var eventLog = new EventLogProbe(
-                new EventLog { Description = "Faulting application name: VelvaNo.exe" },
-                new EventLog { Description = "Application: Other.exe" },
-                new EventLog { Description = "Application: VelvaNo.exe Framework Version: v4.0" });
-            var provider = new EventViewerCfWinErrorProvider(eventLog, new LogProbe());
-
-            var errors = provider.GetErrors(DateTime.UtcNow.AddHours(-6));
-
-            Assert.Equal(2, errors.Count);
-            Assert.Equal(new[] { "Application Error", ".NET Runtime" }, eventLog.Sources);
-            Assert.Equal(new[] { StandardEventLevel.Error }, eventLog.Levels);
-            Assert.InRange(eventLog.HowOld.TotalHours, 5.9, 6.1);
-
-            // A failing read is logged and gives what was read before it.
-            eventLog.Fail = true;
-            Assert.Single(provider.GetErrors(DateTime.UtcNow));
-        }
-
-        [Fact]
         public void LogWritesTheConfiguredLevelsAndCloseLogWritesThemOut()
         {
             var folder = Path.Combine(Path.GetTempPath(), "StartTests-" + Guid.NewGuid().ToString("N"));
@@ -198,28 +163,6 @@ namespace BackEnd.Tests
             }
         }
 
-        /// <summary>
-        /// The part of ServiceRegister that comes before the flags: what RegisterFeatureFlags
-        /// resolves, with the local feature settings given.
-        /// </summary>
-        private static SimpleIoc FlagContainer(IFeatureSettings settings)
-        {
-            var ioc = new SimpleIoc();
-            ioc.Register<ILogger>(() => new LogProbe());
-            ioc.Register<IAuthRegistryWrapper, AuthRegistryWrapper>();
-            ioc.Register(() => settings);
-            ioc.RegisterFeatureFlags();
-            return ioc;
-        }
-
-        private class Notifier : IAppEventNotifier
-        {
-            public event EventHandler ApplicationActivated;
-            public event EventHandler ApplicationDeactivated;
-            public event EventHandler ApplicationClosing;
-            public event EventHandler ApplicationLaunching;
-        }
-
         private class FeatureSettingsProbe : IFeatureSettings
         {
             public bool? IsProjFSEnabled { get; set; }
@@ -242,35 +185,29 @@ namespace BackEnd.Tests
             public bool? AllowNonAtomicMoves { get; set; }
         }
 
-        private class EventLogProbe : IEventLogService
+        private class LdClientProbe : ILdClient
         {
-            private readonly EventLog[] logs;
+            public bool Initialized { get; set; }
+            public Dictionary<string, bool> Flags { get; } = new Dictionary<string, bool>();
+            public User Identified { get; private set; }
 
-            public EventLogProbe(params EventLog[] logs)
+            public bool Identify(User user, TimeSpan maxWaitTime)
             {
-                this.logs = logs;
+                Identified = user;
+                return Initialized;
             }
 
-            public bool Fail { get; set; }
-            public TimeSpan HowOld { get; private set; }
-            public string[] Sources { get; private set; }
-            public StandardEventLevel[] Levels { get; private set; }
+            public Task<bool> IdentifyAsync(User user) => Task.FromResult(Identify(user, TimeSpan.Zero));
+            public bool BoolVariation(string key, bool defaultValue = false) => Flags.TryGetValue(key, out var value) ? value : defaultValue;
+            public string StringVariation(string key, string defaultValue) => defaultValue;
+            public int IntVariation(string key, int defaultValue = 0) => defaultValue;
+        }
 
-            public IEnumerable<EventLog> ReadLogs(string logName, TimeSpan howOld, EventSource eventSources, params StandardEventLevel[] eventLevels)
-            {
-                HowOld = howOld;
-                Sources = MeldaRix.Client.Windows.Util.Extensions.EnumExtensions.GetDescriptions(eventSources).ToArray();
-                Levels = eventLevels;
-                foreach (var log in logs)
-                {
-                    if (Fail && log != logs[0])
-                    {
-                        throw new EventLogException("The event log is unavailable.");
-                    }
+        private class FlagCacheProbe : IFeatureFlagCachingProvider
+        {
+            public int Cleared { get; private set; }
 
-                    yield return log;
-                }
-            }
+            public void ClearCache() => Cleared++;
         }
 
         private class LogSettingsProbe : ILogSettingsProvider

@@ -274,7 +274,10 @@ namespace MeldaRix.Api.Client.Entities
 
                 if (share.Items != null)
                 {
-                    record.Items = appendItems && record.Items != null ? record.Items.Concat(share.Items).ToList() : share.Items;
+                    // Appending adds only the items the share does not hold yet.
+                    record.Items = appendItems && record.Items != null
+                        ? record.Items.Concat(share.Items.Where(item => !record.Items.Any(kept => string.Equals(kept.Id, item.Id, StringComparison.OrdinalIgnoreCase)))).ToList()
+                        : share.Items;
                 }
 
                 if (notify)

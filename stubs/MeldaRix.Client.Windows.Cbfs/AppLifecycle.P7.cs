@@ -7,8 +7,8 @@ using MeldaRix.Client.Windows.Cbfs.Services.KnownFolderRedirection;
 namespace MeldaRix.Client.Windows.Cbfs.AppLifecycle
 {
     /// <summary>
-    /// The notifier and connection service are taken for the app's own use; the base keeps the
-    /// reporting and known-folder services its subclass reads.
+    /// Keeps the reporting and known-folder services the app reads; the notifier and the
+    /// connection service are taken but not used here.
     /// </summary>
     public abstract class ClientApp
     {

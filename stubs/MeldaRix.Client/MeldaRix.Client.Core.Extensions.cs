@@ -219,10 +219,16 @@ namespace MeldaRix.Client.Core.Extensions
 
     /// <summary>
     /// A text box that turns what is typed into tokens: ValidateText parses the text,
-    /// CanAddToken decides on each token and DataRequested looks up suggestions.
+    /// CanAddToken decides on each token and DataRequested looks up suggestions. Enter, or leaving
+    /// the box, adds the tokens to TokenItemsSource and clears the text.
     /// </summary>
     public class AutoCompleteTextBox : TextBox
     {
+        /// <summary>
+        /// The list the tokens are added to, e.g. the recipients of a share.
+        /// </summary>
+        public IList TokenItemsSource { get; set; }
+
         public Func<string, object> ValidateText { get; set; }
 
         public Func<string, Task<object>> DataRequested { get; set; }
@@ -259,6 +265,38 @@ namespace MeldaRix.Client.Core.Extensions
             {
                 Suggestions = await DataRequested(text);
             }
+        }
+
+        protected override void OnKeyDown(System.Windows.Input.KeyEventArgs e)
+        {
+            if (e.Key == System.Windows.Input.Key.Enter)
+            {
+                AddTokens();
+                e.Handled = true;
+            }
+
+            base.OnKeyDown(e);
+        }
+
+        protected override void OnLostKeyboardFocus(System.Windows.Input.KeyboardFocusChangedEventArgs e)
+        {
+            AddTokens();
+            base.OnLostKeyboardFocus(e);
+        }
+
+        private void AddTokens()
+        {
+            if (TokenItemsSource == null || Tokens.Count == 0)
+            {
+                return;
+            }
+
+            foreach (var token in Tokens.ToList())
+            {
+                TokenItemsSource.Add(token);
+            }
+
+            Text = string.Empty;
         }
     }
 }

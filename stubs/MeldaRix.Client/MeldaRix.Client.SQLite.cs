@@ -1,4 +1,4 @@
-// Stand-in for the product's database library: MeldaRix.Client.SQLite and the parts of it the app imports without using a member (DatabaseModel, Databases, Services).
+// Stand-in for the product's database library: MeldaRix.Client.SQLite.
 using SQLite;
 
 namespace MeldaRix.Client.SQLite.Extensions
@@ -13,16 +13,4 @@ namespace MeldaRix.Client.SQLite.Extensions
             connection.CloseAsync().GetAwaiter().GetResult();
         }
     }
-}
-
-namespace MeldaRix.Client.SQLite.DatabaseModel
-{
-}
-
-namespace MeldaRix.Client.SQLite.Databases
-{
-}
-
-namespace MeldaRix.Client.SQLite.Services
-{
 }

@@ -1024,6 +1024,8 @@ namespace MeldaRix.Client.ViewModels
             var share = await GenerateLinkAsync();
             if (share != null)
             {
+                // The link is left on the clipboard; the message tells the user so.
+                ClipboardService.SetUri(share.Uri);
                 MessengerInstance.Send(new LinkGenerationCompleteMessage(share.Uri, Items.Snapshot()));
             }
         }

@@ -56,7 +56,7 @@ namespace MeldaRix.Client.Windows.Ui.Auth
             IHardQuotaService hardQuotaService,
             IHardQuotaExceptionDecider hardQuotaExceptionDecider,
             IConnectionService connectionService,
-            IRequestExecutor requestExecutor) : base("https://g.cloud-api.example/api/v3", configurationFactory.GetConfiguration())
+            IRequestExecutor requestExecutor) : base("https://g.cloud-api.example/sf/v3", configurationFactory.GetConfiguration())
         {
             // Provider keys are matched case-insensitively, so "SF" and "sf" name the same entry;
             // two providers differing only in case make ToDictionary throw.

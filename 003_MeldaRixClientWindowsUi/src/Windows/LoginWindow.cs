@@ -32,6 +32,10 @@ namespace MeldaRix.Client.Windows.Ui.Windows
         private readonly IPage loginPage;
         private bool isFinished;
 
+        /// <summary>
+        /// The window answers the login service through the messenger only, so the login and
+        /// connection services the listener hands over are not kept.
+        /// </summary>
         public LoginWindow(AppConfig config, ILoginService loginService, IConnectionService connectionService, IMessenger messenger,
             IUIDispatcherService uiDispatcherService, ILogger logger, ILoginViewFactory loginViewFactory)
         {
@@ -65,9 +69,16 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 
         /// <summary>
         /// Called by the sign-in page once the server has redirected to the completion address.
+        /// The page can report one completion twice, when its navigation starts and when it ends;
+        /// only the first is passed on.
         /// </summary>
         public void Login(OAuthAuthorizationCode authorizationCode)
         {
+            if (isFinished)
+            {
+                return;
+            }
+
             logger.Info($"{LogTag} Authorization received for subdomain {authorizationCode.Subdomain}");
             Finish(authorizationCode);
             uiDispatcherService.CheckBeginInvokeOnUI(Close);

@@ -18,7 +18,6 @@ using MeldaRix.Client.Windows.Cbfs.Refresh;
 using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Cbfs.Sync;
 using MeldaRix.Client.Windows.Cbfs.Transfer.Services;
-using MeldaRix.Client.Windows.Helpers.Explorer.WindowsShellApi;
 using MeldaRix.Client.Windows.Models.Converters;
 using MeldaRix.Client.Windows.Models.Enums;
 using MeldaRix.Client.Windows.Ui.ContextMenu.Actions;

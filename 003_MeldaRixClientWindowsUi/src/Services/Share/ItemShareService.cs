@@ -482,6 +482,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.Share
                     itemsToShare = itemsToBeSharedWithPersistentLink;
                 }
 
+                shareInfo.Items = itemsToShare;
                 UpdateShareAccessLevel(parent, shareOptions, shareInfo);
 
                 var query = await this.GenerateLinkQuery(parent, itemsToShare, shareOptions, shareInfo, existingShareUrl, appendItemsToFeed);

@@ -1,0 +1,380 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading.Tasks;
+using GalaSoft.MvvmLight.Messaging;
+using MeldaRix.Api.Client;
+using MeldaRix.Api.Client.Logging;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Core.Extensions;
+using MeldaRix.Client.Core.Messages;
+using MeldaRix.Client.Core.Services;
+using MeldaRix.Client.Core.Services.Analytics;
+using MeldaRix.Client.Enums;
+using MeldaRix.Client.Services;
+using MeldaRix.Client.Services.Capabilities;
+using MeldaRix.Client.Sync.AppModel;
+using MeldaRix.Client.Sync.Services;
+using MeldaRix.Client.ViewModels;
+using MeldaRix.Client.ViewModels.Messages;
+using MeldaRix.Client.ViewModels.Services;
+using MeldaRix.Client.Windows.Ui;
+using MeldaRix.Client.Windows.Ui.Messages;
+using MeldaRix.Client.Windows.Ui.Services.Share;
+using MeldaRix.Client.Windows.Ui.ViewModels;
+using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified;
+using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl;
+using Xunit;
+using File = MeldaRix.Api.Client.Models.File;
+
+namespace BackEnd.Tests
+{
+    /// <summary>
+    /// Sharing, file requests and versions (issue 6), through the in-memory server. It holds the
+    /// folder Docs (fo1) with a.docx (f1, a later version f1b), b.pdf (f2) and the folder Plans
+    /// (fo2), and the file box (filebox) with c.txt. The account allows links of 30 days at most.
+    /// </summary>
+    public class SharingTests
+    {
+        private readonly InternalMeldaRixClient server = new InternalMeldaRixClient("https://acme.example/sf/v3", null);
+        private readonly IMessenger messenger = new Messenger();
+        private readonly Clipboard clipboard = new Clipboard();
+        private readonly Log log = new Log();
+        private readonly IdentityService identity;
+        private readonly AppService appService;
+        private readonly ItemShareService shareService;
+        private readonly Folder docs;
+        private readonly File docx;
+        private readonly File pdf;
+        private readonly Folder plans;
+        private readonly File inFileBox;
+
+        public SharingTests()
+        {
+            var account = new Account { Subdomain = "acme", Preferences = new AccountPreferences { ShareIDMaxExpirationDays = 30, EnableViewOnly = true } };
+            server.CurrentUser = new User { Id = "u1", Email = "ann@acme.example", Account = account };
+            var rights = new List<ShareAccessRight>
+            {
+                new ShareAccessRight { AccessRightType = ShareAccessRightType.FullControl },
+                new ShareAccessRight { AccessRightType = ShareAccessRightType.ViewOnline },
+                new ShareAccessRight { AccessRightType = ShareAccessRightType.EditOnline }
+            };
+            server.AccessRightRecords[ShareActionType.Link] = rights;
+            server.AccessRightRecords[ShareActionType.Email] = rights;
+
+            docs = Keep(new Folder { Id = "fo1", Name = "Docs", Zone = new Zone { ZoneType = ZoneType.ObrotroManaged } });
+            docx = Keep(new File { Id = "f1", StreamID = "st1", Name = "a.docx", FileName = "a.docx", Parent = docs, CreationDate = new DateTime(2024, 1, 1) });
+            Keep(new File { Id = "f1b", StreamID = "st1", Name = "a.docx", FileName = "a.docx", Parent = docs, CreationDate = new DateTime(2024, 2, 1) });
+            pdf = Keep(new File { Id = "f2", StreamID = "st2", Name = "b.pdf", FileName = "b.pdf", Parent = docs });
+            plans = Keep(new Folder { Id = "fo2", Name = "Plans", FileName = "Plans", Parent = docs });
+            var fileBox = Keep(new Folder { Id = "filebox", Name = "File Box" });
+            inFileBox = Keep(new File { Id = "f3", Name = "c.txt", FileName = "c.txt", Parent = fileBox });
+
+            identity = new IdentityService { AppUser = server.CurrentUser, LocalUser = new GlobalDbUser { Id = "u1", Account = account } };
+            appService = new AppService(new Lazy<IMeldaRixClient>(() => server), null, null, new Lazy<IReportingService>(() => new Reporting()), new Lazy<ILogger>(() => log));
+            shareService = new ItemShareService(server, identity, new RoamingLocalUserService(), new CapabilityService(), log);
+        }
+
+        // Jobs. The link windows' view models read the app's resources, which need WPF, so their
+        // shares are followed through the service they hand the work to.
+
+        [Fact]
+        public async Task ALinkShareOfTheItemsIsStoredWithTheUsersOptions()
+        {
+            var options = await shareService.GetCurrentOptions(ShareActionType.Link);
+            shareService.OverrideShareOptionsIfNeeded(options, docs, new List<Item> { docx }, SendType.SendFile);
+
+            var (share, result) = await shareService.CreateShare(docs, new List<Item> { docx }, options, SendType.SendFile);
+
+            Assert.True(result.IsSuccess);
+            var stored = Assert.Single(server.ShareRecords.Values);
+            Assert.Equal(stored.Id, share.Id);
+            Assert.Equal(stored.Uri, share.Uri);
+            Assert.Equal("f1", Assert.Single(stored.Items).Id);
+            Assert.True(stored.UsesStreamIDs);
+            Assert.Equal(30, (int)Math.Round((stored.ExpirationDate.Value - DateTime.Now).TotalDays));
+        }
+
+        [Fact]
+        public async Task ARequestIsStoredAndUpdatingItChangesTheStoredRequest()
+        {
+            var options = await shareService.GetCurrentOptions(ShareActionType.Link);
+            var (request, created) = await shareService.CreateRequest(docs, options, SendType.RequestItems);
+            var stored = Assert.Single(server.ShareRecords.Values);
+            Assert.True(created.IsSuccess);
+            Assert.Equal(stored.Uri, request.Uri);
+            Assert.Equal(30, stored.Settings.ExpireAfterNDays);
+
+            options.ExpirationDays = 7;
+            var (updated, result) = await shareService.UpdateRequest(request, docs, options, SendType.RequestItems);
+
+            Assert.True(result.IsSuccess);
+            Assert.Same(stored, Assert.Single(server.ShareRecords.Values));
+            Assert.Equal(7, stored.Settings.ExpireAfterNDays);
+            Assert.Equal(stored.Uri, updated.Uri);
+        }
+
+        [Fact]
+        public async Task TheContextMenuLinkActionsCopyOrMailTheLinkOfANewShareOrRequest()
+        {
+            var shareLinks = new List<GetShareLinkCompleteMessage>();
+            var requestLinks = new List<GetRequestLinkCompleteMessage>();
+            messenger.Register<GetShareLinkCompleteMessage>(this, shareLinks.Add);
+            messenger.Register<GetRequestLinkCompleteMessage>(this, requestLinks.Add);
+            var contacts = new ContactService(appService, identity);
+
+            // As ShareByLinkAction and ShareByEmailAppAction do.
+            var send = new WindowsSendItemsViewModel(appService, messenger, contacts, null, clipboard, new CapabilityService(), new Dispatcher(), identity);
+            await send.LoadAsync(docs, ShareActionType.Link);
+            send.Items.Clear();
+            send.Items.AddRange(new Item[] { docx, pdf });
+            await send.GenerateLinkCommand.ExecuteAsync();
+            var copied = Assert.Single(server.ShareRecords.Values);
+            Assert.Equal(copied.Uri, clipboard.Uri);
+
+            await send.GetLinkCommand.ExecuteAsync();
+            var mailed = server.ShareRecords.Values.Single(s => s != copied);
+            Assert.Equal(mailed.Uri, Assert.Single(shareLinks).Uri);
+            Assert.Equal(new[] { "f1", "f2" }, mailed.Items.Select(i => i.Id));
+
+            // As RequestByEmailAppAction does.
+            var request = new WindowsRequestItemsViewModel(appService, messenger, contacts, null, clipboard, new CapabilityService(), new Dispatcher(), identity);
+            await request.LoadAsync(docs, ShareActionType.Link);
+            request.Items.Clear();
+            await request.GetLinkCommand.ExecuteAsync();
+            Assert.Equal(3, server.ShareRecords.Count);
+            Assert.Contains(server.ShareRecords.Values, s => s.Uri == Assert.Single(requestLinks).Uri);
+        }
+
+        [Fact]
+        public async Task ShareByEmailSendsTheItemsToTheRecipientsThroughTheServer()
+        {
+            var sent = new List<SendItemsCompleteMessage>();
+            messenger.Register<SendItemsCompleteMessage>(this, sent.Add);
+            var command = new SendByShareEmailCommand(appService, messenger, null);
+            SendCompletedEventArgs finished = null;
+            command.SendFinished += (sender, e) => finished = e;
+            var recipient = new ContactViewModel("bob", appService, messenger, new Dispatcher(), identity) { Contact = new Contact { Email = "bob@example.com" } };
+            var information = new SendEmailInformation
+            {
+                EmailSubject = "Plans",
+                EmailMessage = "Have a look",
+                ShareOptions = await shareService.GetCurrentOptions(ShareActionType.Email),
+                Contacts = new ObservableCollection<ContactViewModel> { recipient }
+            };
+
+            await command.SendShareAsync(new List<Item> { docx }, information, docs);
+
+            Assert.False(finished.SendFailed);
+            var share = Assert.Single(server.ShareRecords.Values);
+            Assert.Equal(ShareSubType.Email, share.ShareSubType.Enum);
+            // Linking to the latest version sends the stream, which the server resolves to its latest version.
+            Assert.Equal("f1b", Assert.Single(share.Items).Id);
+            Assert.Equal("f1", Assert.Single(Assert.Single(sent).Items).Id);
+        }
+
+        [Fact]
+        public async Task TheBundleLinkFollowsTheListAndHandsOverWhenOneFileIsLeft()
+        {
+            var bundle = new ShareBundleLinkControlViewModel(appService, messenger, new Dispatcher(), identity, shareService, clipboard, log, null, null, new CapabilityService(), null, null);
+            ItemsShareChangedEventArgs handover = null;
+            bundle.ChangeToSingleShareWindow += (sender, e) => handover = e;
+
+            await bundle.Load(new List<Item> { docx, pdf, plans }, docs, SendType.SendMixed, true);
+            var first = Assert.Single(server.ShareRecords.Values);
+            Assert.Equal(first.Uri.AbsoluteUri, bundle.BundleLinkControlViewModel.ShareLinkUrl);
+            Assert.Equal(new[] { "f1", "f2", "fo2" }, first.Items.Select(i => i.Id).OrderBy(i => i));
+
+            // Removing the folder makes a new link of the two files.
+            var list = bundle.FileListViewModel.ViewItemsControlViewModel;
+            list.DeleteCommand.Execute(list.ItemsList.Single(i => i.FileItem.Id == "fo2"));
+            var second = server.ShareRecords.Values.Single(s => s != first);
+            Assert.Equal(second.Uri.AbsoluteUri, bundle.BundleLinkControlViewModel.ShareLinkUrl);
+            Assert.Null(handover);
+
+            list.DeleteCommand.Execute(list.ItemsList.Single(i => i.FileItem.Id == "f2"));
+            Assert.Equal("f1", Assert.Single(handover.NewItems).Id);
+            Assert.Equal(SendType.SendFile, handover.SendType);
+            Assert.Same(docs, handover.ParentFolder);
+        }
+
+        [Fact]
+        public void TheBundleWindowOpensItsDialogsForTheListAndHandsOverOnlyForOnePlainFile()
+        {
+            var dialogs = new List<(SendType, Folder, IList<Item>)>();
+            ShowDialogDelegate show = (sendType, parent, items) =>
+            {
+                dialogs.Add((sendType, parent, items));
+                return Task.CompletedTask;
+            };
+            ItemsShareChangedEventArgs handover = null;
+            ShareBundleControlViewModel Load()
+            {
+                var bundle = new ShareBundleControlViewModel(appService, messenger, new Dispatcher(), identity, null, null, new CapabilityService(), null, log, show, show);
+                bundle.ChangeToSingleShareWindow += (sender, e) => handover = e;
+                bundle.Load(new List<Item> { docx, plans }, docs, SendType.SendMixed);
+                return bundle;
+            }
+
+            // A folder alone is no plain file: the bundle stays, and its email dialog gets the folder.
+            var withFolder = Load();
+            var list = withFolder.FileListViewModel.ViewItemsControlViewModel;
+            list.DeleteCommand.Execute(list.ItemsList.Single(i => i.FileItem.Id == "f1"));
+            Assert.Null(handover);
+            withFolder.SendEmailCommand.Execute(null);
+            var (sendType, parent, items) = Assert.Single(dialogs);
+            Assert.Equal(SendType.SendMixed, sendType);
+            Assert.Same(docs, parent);
+            Assert.Equal("fo2", Assert.Single(items).Id);
+
+            var withFile = Load();
+            list = withFile.FileListViewModel.ViewItemsControlViewModel;
+            list.DeleteCommand.Execute(list.ItemsList.Single(i => i.FileItem.Id == "fo2"));
+            Assert.Equal("f1", Assert.Single(handover.NewItems).Id);
+            Assert.Equal(SendType.SendFile, handover.SendType);
+        }
+
+        [Fact]
+        public async Task VersionsListTheFilesStreamNewestFirstWithTheNewestAsCurrent()
+        {
+            var versions = new VersionsViewModel(docx, appService, null, new CapabilityService(), messenger, new Dispatcher(), identity, null);
+
+            await versions.LoadAsync();
+
+            Assert.Equal(new[] { "f1b", "f1" }, versions.ItemVersions.Select(v => v.Item.Id));
+            Assert.Equal(new[] { true, false }, versions.ItemVersions.Select(v => v.IsCurrent));
+            Assert.True(versions.IsLoaded);
+        }
+
+        // The rules the shares rest on
+
+        [Fact]
+        public async Task TheUsersSavedExpiryIsKeptWithinTheAccountLimit()
+        {
+            foreach (var (saved, expected) in new[] { (90, 30), (-1, 30), (7, 7) })
+            {
+                identity.LocalUser.Send_Expiration = saved;
+                var options = await shareService.GetCurrentOptions(ShareActionType.Link);
+                Assert.Equal(expected, options.ExpirationDays);
+                // Without a saved right, full control is chosen.
+                Assert.Equal(ShareAccessRightType.FullControl, options.ShareAccessRight.AccessRightType.Enum);
+            }
+        }
+
+        [Fact]
+        public async Task TheChosenRightIsFittedToTheItemsAndEditingForcesUnlimitedLatestLinks()
+        {
+            var options = await shareService.GetCurrentOptions(ShareActionType.Link);
+            var edit = options.ShareAccessRights.Single(r => r.AccessRightType == ShareAccessRightType.EditOnline);
+            options.MaxDownloads = options.EffectiveMaxDownloads = 3;
+            options.LinkToLatest = false;
+
+            // A PDF cannot be edited online: the choice falls back to full control.
+            options.ShareAccessRight = edit;
+            shareService.OverrideShareOptionsIfNeeded(options, docs, new List<Item> { pdf }, SendType.SendFile);
+            Assert.Equal(ShareAccessRightType.FullControl, options.ShareAccessRight.AccessRightType.Enum);
+            Assert.Equal(3, options.EffectiveMaxDownloads);
+
+            options.ShareAccessRight = edit;
+            shareService.OverrideShareOptionsIfNeeded(options, docs, new List<Item> { docx }, SendType.SendFile);
+            Assert.Same(edit, options.ShareAccessRight);
+            Assert.True(options.EffectiveLinkToLatest);
+            Assert.Equal(-1, options.EffectiveMaxDownloads);
+
+            // A persistent link is never limited.
+            options.ShareAccessRight = options.ShareAccessRights.Single(r => r.AccessRightType == ShareAccessRightType.FullControl);
+            shareService.OverrideShareOptionsIfNeeded(options, docs, new List<Item> { docx }, SendType.SendFile, true);
+            Assert.Equal(-1, options.EffectiveMaxDownloads);
+        }
+
+        [Fact]
+        public void ExpiryIsSavedForRequestsAndSendsButNotForFileBoxItems()
+        {
+            Assert.True(shareService.ShouldSaveExpirationOptions(docs, null, SendType.RequestItems));
+            Assert.True(shareService.ShouldSaveExpirationOptions(docs, new List<Item> { docx }, SendType.SendFile));
+            Assert.False(shareService.ShouldSaveExpirationOptions(docs, null, SendType.SendFile));
+            Assert.False(shareService.ShouldSaveExpirationOptions(docs, new List<Item> { docx, inFileBox }, SendType.SendFile));
+        }
+
+        [Fact]
+        public async Task AShareReadsBackItsOptionsAndCannotBeUpdatedOnceExpired()
+        {
+            var options = await shareService.GetCurrentOptions(ShareActionType.Link);
+            options.MaxDownloads = options.EffectiveMaxDownloads = 3;
+            var (share, created) = await shareService.CreateShare(docs, new List<Item> { pdf }, options, SendType.SendFile);
+            Assert.True(created.IsSuccess);
+
+            var readBack = await shareService.GetOptionsFromShare(server.ShareRecords[share.Id]);
+            Assert.Equal(3, readBack.MaxDownloads);
+            Assert.Equal(30, readBack.ExpirationDays);
+
+            Assert.True((await shareService.ExpireShare(share)).IsSuccess);
+            Assert.Empty(server.ShareRecords);
+            var (_, updated) = await shareService.UpdateShare(share, docs, new List<Item> { pdf }, options, SendType.SendFile);
+            Assert.Equal(ShareErrorType.InvalidParametersEncountered, updated.ErrorType);
+        }
+
+        private T Keep<T>(T item) where T : Item
+        {
+            item.url = server.EntityUri("Items", item.Id);
+            server.ItemRecords[item.Id] = item;
+            return item;
+        }
+
+        private class Clipboard : IClipboardService
+        {
+            public Uri Uri { get; private set; }
+
+            public void SetUri(Uri uri) => Uri = uri;
+        }
+
+        /// <summary>
+        /// Runs the work at once, on the calling thread.
+        /// </summary>
+        private class Dispatcher : IUIDispatcherService
+        {
+            public void CheckBeginInvokeOnUI(Action action) => action();
+
+            public void CheckBeginInvokeOnUI(Action action, UiDispatcherPriority priority) => action();
+        }
+
+        private class Reporting : IReportingService
+        {
+            public string RequestId => null;
+
+            public IDisposable PushRequestId(string suffix) => null;
+            public void SetMetadataForSession(CustomDimension key, string value) { }
+            public void LeaveBreadcrumb(string breadcrumb) { }
+            public void HandledException(Exception exception, bool isFatal = false, Dictionary<string, string> extraLogData = null) { }
+            public void SendEvent(EventAction action) { }
+            public void SendView(AnalyticsPage screenName) { }
+            public void StartTiming(EventTiming key) { }
+            public TimeSpan? StopAndSendTiming(EventTiming key) => null;
+            public Task<string> SendLogsAsync(string shareId, bool isFatal, string description, string appVersion, string logId = null) => Task.FromResult<string>(null);
+            public void Dispose() { }
+        }
+
+        /// <summary>
+        /// Keeps the errors logged; the rest is dropped.
+        /// </summary>
+        private class Log : ILogger
+        {
+            public ConcurrentQueue<string> Errors { get; } = new ConcurrentQueue<string>();
+
+            public void Error(string message) => Errors.Enqueue(message);
+            public void Error(Exception exception) => Errors.Enqueue(exception.Message);
+            public void Error(Exception exception, string message) => Errors.Enqueue(message + ": " + exception?.Message);
+            public void Fatal(Exception exception, string message) => Errors.Enqueue(message);
+            public void Trace(string message) { }
+            public void Trace(Exception exception, string message) { }
+            public void Debug(string message) { }
+            public void Debug(Exception exception, string message) { }
+            public void Info(string message) { }
+            public void Info(Exception exception, string message) { }
+            public void Warn(string message) { }
+            public void Warn(Exception exception, string message) { }
+        }
+    }
+}
