@@ -16,6 +16,7 @@ using MeldaRix.Client.Windows.Ui.Services.AppCrash;
 using MeldaRix.Client.Windows.Ui.Settings;
 using Microsoft.Win32;
 using Obrotro.ContentCollaboration.Libraries.FluentFlags.LaunchDarkly.Xamarin;
+using Serilog.Context;
 using Xunit;
 using ILogger = MeldaRix.Api.Client.Logging.ILogger;
 
@@ -143,7 +144,11 @@ namespace BackEnd.Tests
             try
             {
                 var log = new LoggingService(new LogSettingsProbe(folder), new System.IO.Abstractions.FileSystem());
-                log.Info("[App] RELEASE Version - 1.0");
+                using (LogContext.PushProperty("RequestId", "7-AppStartup| "))
+                {
+                    log.Info("[App] RELEASE Version - 1.0");
+                }
+
                 log.Debug("not written");
                 log.Error(new InvalidOperationException("boom"), "failed");
 
@@ -151,8 +156,8 @@ namespace BackEnd.Tests
                 log.Info("after close");
 
                 var text = File.ReadAllText(Directory.GetFiles(folder, "VelvaNo*.log").Single());
-                Assert.Contains("INFO|[App] RELEASE Version - 1.0", text);
-                Assert.Contains("ERROR|failed", text);
+                Assert.Contains("|INF|7-AppStartup| [App] RELEASE Version - 1.0", text);
+                Assert.Contains("|ERR|failed", text);
                 Assert.Contains("boom", text);
                 Assert.DoesNotContain("not written", text);
                 Assert.DoesNotContain("after close", text);

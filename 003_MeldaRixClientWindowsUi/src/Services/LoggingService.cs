@@ -10,10 +10,13 @@ namespace MeldaRix.Client.Windows.Ui.Services
 {
     /// <summary>
     /// The application log: messages whose level is in the configured set are queued and written
-    /// to the rolling log files in the log folder.
+    /// to the rolling log files in the log folder, after the request id that
+    /// ReportingService.PushRequestId puts in the log context.
     /// </summary>
     public class LoggingService : ILogger
     {
+        private const string OutputTemplate = "{Timestamp:yyyy-MM-dd HH:mm:ss.fff}|{Level:u3}|{RequestId:l}{Message:l}{NewLine}{Exception}";
+
         private readonly ILogSettingsProvider logSettings;
         private Serilog.ILogger log;
 
@@ -22,8 +25,10 @@ namespace MeldaRix.Client.Windows.Ui.Services
             this.logSettings = logSettings;
             this.log = new LoggerConfiguration()
                 .MinimumLevel.Verbose()
+                .Enrich.FromLogContext()
                 .WriteTo.QueuedRollingFileLogEventSink(logSettings.Path, logSettings.LogFileNamePrefix,
                     maxFileSize: logSettings.MaxFileLogSizeMB * 1024 * 1024,
+                    outputTemplate: OutputTemplate,
                     fileSystem: fileSystem)
                 .CreateLogger();
         }
@@ -69,7 +74,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
                 return;
             }
 
-            this.log.Write(ToEventLevel(level), exception, "{LogLevel:l}|{Text:l}", level.ToString().ToUpperInvariant(), message);
+            this.log.Write(ToEventLevel(level), exception, "{Text:l}", message);
         }
 
         private static LogEventLevel ToEventLevel(LogLevel level)
