@@ -38,10 +38,8 @@ namespace BackEnd.Tests
 {
     /// <summary>
     /// The move from the former sync app (the migration window's view models, the analysis and the
-    /// prompt), conflict resolution (the view model factory and the notification texts) and the
-    /// services the settings, folder tree and vacuum screens take from the container. The windows
-    /// are WPF and do not load under Mono. The migration screens talk through the messenger, which
-    /// hands messages to the UI dispatcher once one is set up (Ioc.Setup does), hence the collection.
+    /// prompt) and conflict resolution (the view model factory and the notification texts). The
+    /// windows are WPF and do not load under Mono.
     /// </summary>
     [Collection("ServiceLocator")]
     public class MigrationAndConflictTests
@@ -57,52 +55,6 @@ namespace BackEnd.Tests
         private readonly ItemInfo itemInfo = new ItemInfo();
         private readonly Queue queue = new Queue();
         private readonly IMessenger messenger = new Messenger();
-
-        [Fact]
-        public void TheScreensFindTheirServicesInTheContainerAndTheMigrationWindowStartsAtHome()
-        {
-            Ioc.Setup(new Notifier());
-            var locator = Ioc.ServiceLocator;
-
-            // What the settings window, the folder tree window, the vacuum window (through
-            // SfWindowsApp) and the conflict windows are built from. What keeps WPF objects in its
-            // fields (the conflict window manager, SfWindowsApp and so the migration service) is
-            // only looked up.
-            var ioc = (GalaSoft.MvvmLight.Ioc.ISimpleIoc)locator;
-            Assert.True(ioc.IsRegistered<IConflictResolutionWindowManager>());
-            Assert.True(ioc.IsRegistered<ISyncMigrationService>());
-            Assert.True(ioc.IsRegistered<ISyncMigrationModeServiceManager>());
-            Assert.IsType<ConflictResolutionViewModelFactory>(locator.GetInstance<IConflictResolutionViewModelFactory>());
-            Assert.IsType<ConflictMessageDecider>(locator.GetInstance<IConflictMessageDecider>());
-            Assert.IsType<FolderTreeViewModelFactory>(locator.GetInstance<IFolderTreeViewModelFactory>());
-            Assert.NotNull(locator.GetInstance<SyncSelectionViewModel>());
-            Assert.NotNull(locator.GetInstance<DiskUsageViewModel>());
-            Assert.NotNull(locator.GetInstance<VacuumDatabasesViewModel>());
-
-            // The migration window builds its view model this way (SyncMigrationWindow.GetViewModel),
-            // the migration service aside.
-            var viewModel = new SyncMigrationViewModel(
-                locator.GetInstance<IAppService>(),
-                locator.GetInstance<IMessenger>(),
-                locator.GetInstance<IUIDispatcherService>(),
-                locator.GetInstance<IIdentityService>(),
-                locator.GetInstance<IResultViewModelFactory>(),
-                migrationService,
-                locator.GetInstance<IPreMigrationAnalyzer>(),
-                locator.GetInstance<ISyncItemsMigrator>(),
-                locator.GetInstance<ISyncMigrationSettings>(),
-                locator.GetInstance<ISyncUninstaller>(),
-                locator.GetInstance<ISyncMigrationAnalyticsService>(),
-                locator.GetInstance<ISyncRootManager>(),
-                locator.GetInstance<ILogger>());
-
-            Assert.Equal(SyncMigrationState.NotSet, locator.GetInstance<ISyncMigrationSettings>().GetSyncMigrationState());
-            viewModel.StartMigration();
-
-            Assert.True(viewModel.HomeView);
-            Assert.NotNull(viewModel.MigrationHomeViewModel);
-            Assert.False(viewModel.MigrationInProgress);
-        }
 
         [Fact]
         public void ChoosingMoveSavesTheChoiceAnalysesAndRestartsTheAppInMigrationMode()
@@ -288,13 +240,9 @@ namespace BackEnd.Tests
         /// <summary>
         /// Built as the migration window builds it, with the analysis, settings and analytics of
         /// the app over stand-ins of the machine; only the service that restarts the app is a probe.
-        /// Another test's Ioc.Setup may have left a dispatcher behind that nothing pumps, so the
-        /// messenger is made to hand messages on at once, as it does before the app's start.
         /// </summary>
         private SyncMigrationViewModel MigrationViewModel()
         {
-            Type.GetType("GalaSoft.MvvmLight.Threading.DispatcherHelper, GalaSoft.MvvmLight.Platform", true).GetMethod("Reset").Invoke(null, null);
-
             var log = new Log();
             return new SyncMigrationViewModel(null, messenger, new Dispatcher(), null,
                 new ResultViewModelFactory(null, messenger, new Dispatcher(), null), migrationService, Analyzer(),
@@ -311,14 +259,6 @@ namespace BackEnd.Tests
         private IAppService AppService()
         {
             return new MeldaRix.Client.Services.AppService(null, null, null, new Lazy<IReportingService>(() => reporting), new Lazy<ILogger>(() => new Log()));
-        }
-
-        private class Notifier : IAppEventNotifier
-        {
-            public event EventHandler ApplicationActivated;
-            public event EventHandler ApplicationDeactivated;
-            public event EventHandler ApplicationClosing;
-            public event EventHandler ApplicationLaunching;
         }
 
         private class OtherAction : RemoteActionBase

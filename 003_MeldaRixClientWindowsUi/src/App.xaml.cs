@@ -248,6 +248,8 @@ namespace MeldaRix.Client.Windows.Ui
             currentApp = ServiceLocator.Current.GetInstance<ISfWindowsApp>();
             Ioc.ServiceLocator.GetInstance<GlobalMessageListener>().RegisterMessageListeners();
             Ioc.ServiceLocator.GetInstance<UserNotificationListener>().RegisterListeners();
+            // The dashboard's view model follows LoginFinished, so it is built before the first login.
+            Ioc.ServiceLocator.GetInstance<DashboardViewModel>();
             Ioc.ServiceLocator.GetInstance<IUserConnectionService>().Initialize();
             Ioc.ServiceLocator.GetInstance<IAppStateMaintainer>().Start();
 

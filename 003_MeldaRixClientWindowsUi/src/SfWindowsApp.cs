@@ -899,12 +899,11 @@ namespace MeldaRix.Client.Windows.Ui
             await HandleExitRequestAsync();
             DispatcherService.CheckBeginInvokeOnUI(() =>
             {
-                // Closing the main window is preferred over calling Shutdown directly, so the
-                // window's own close path runs.
+                // The main window is closed first, so the window's own close path runs before the
+                // explicit Shutdown that a tray app needs to end.
                 if (Application.Current.MainWindow != null)
                 {
                     Application.Current.MainWindow.Close();
-                    return;
                 }
                 Application.Current.Shutdown();
             });
