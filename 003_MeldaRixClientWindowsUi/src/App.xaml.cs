@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using Obrotro.ContentCollaboration.CrossPlatform.Utilities.Crosscut;
 using VelvaNo.Ui.Helpers;
 using GalaSoft.MvvmLight.Ioc;
 using Hardcodet.Wpf.TaskbarNotification;
@@ -21,7 +20,6 @@ using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Core.Services.Connection;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.ViewModels;
-using MeldaRix.Client.ViewModels.Constants;
 using MeldaRix.Client.ViewModels.Services;
 using MeldaRix.Client.Windows.Cbfs.AppLifecycle;
 using MeldaRix.Client.Windows.Cbfs.Auth;
@@ -32,8 +30,6 @@ using MeldaRix.Client.Windows.Cbfs.Permissions;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction;
 using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Cbfs.Services.KnownFolderRedirection;
-using MeldaRix.Client.Windows.Cbfs.Setting;
-using MeldaRix.Client.Windows.Cbfs.State;
 using MeldaRix.Client.Windows.COM;
 using Task = System.Threading.Tasks.Task;
 using MeldaRix.Client.Windows.Ui.ContextMenu;
@@ -252,6 +248,8 @@ namespace MeldaRix.Client.Windows.Ui
             currentApp = ServiceLocator.Current.GetInstance<ISfWindowsApp>();
             Ioc.ServiceLocator.GetInstance<GlobalMessageListener>().RegisterMessageListeners();
             Ioc.ServiceLocator.GetInstance<UserNotificationListener>().RegisterListeners();
+            // The dashboard's view model follows LoginFinished, so it is built before the first login.
+            Ioc.ServiceLocator.GetInstance<DashboardViewModel>();
             Ioc.ServiceLocator.GetInstance<IUserConnectionService>().Initialize();
             Ioc.ServiceLocator.GetInstance<IAppStateMaintainer>().Start();
 
@@ -260,7 +258,7 @@ namespace MeldaRix.Client.Windows.Ui
             loginReminderModule.Start();
 
             Logger.Info(LogTag + " RELEASE Version - " + Globals.InformationalVersionNumber);
-            Logger.Info($"{LogTag} OS Name: {EnvHelper.GetOSName()}, Version: {VersionHelper.GetOSVersion()}");
+            Logger.Info($"{LogTag} OS Name: {Helpers.VersionHelper.GetOSName()}, Version: {VersionHelper.GetOSVersion()}");
             Logger.Info($"{LogTag} Language: {CultureInfo.CurrentUICulture}");
 
             // Once this completes, it will mark the migration as complete and we can start using the new content-cache in the virtual drive .
@@ -417,11 +415,11 @@ namespace MeldaRix.Client.Windows.Ui
 
 
                 // Set up MainWindow dependencies for full native mode
+                Application.Current.MainWindow = new MainWindow();
                 var mainWindow = Application.Current.MainWindow as MainWindow;
                 mainWindow?.Init(ioc.GetInstance<IRemoteActionQueue>(),
                                     ioc.GetInstance<ILogger>(),
-                                    ioc.GetInstance<IKnownFolderService>(),
-                                     ioc.GetInstance<IUIDispatcherService>());
+                                    ioc.GetInstance<IKnownFolderService>());
 
                 // Login must wait for proxy credentials, so StartAuth runs from ProxyAuthCompleted
                 // instead of here.

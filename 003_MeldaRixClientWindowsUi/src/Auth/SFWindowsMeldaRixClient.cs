@@ -21,7 +21,6 @@ using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Messages;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Connection;
-using MeldaRix.Client.SQLite.DatabaseModel;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Services.Capabilities;
 using MeldaRix.Client.Windows.Cbfs.Auth;
@@ -57,7 +56,7 @@ namespace MeldaRix.Client.Windows.Ui.Auth
             IHardQuotaService hardQuotaService,
             IHardQuotaExceptionDecider hardQuotaExceptionDecider,
             IConnectionService connectionService,
-            IRequestExecutor requestExecutor) : base("https://g.cloud-api.example/api/v3", configurationFactory.GetConfiguration())
+            IRequestExecutor requestExecutor) : base("https://g.cloud-api.example/sf/v3", configurationFactory.GetConfiguration())
         {
             // Provider keys are matched case-insensitively, so "SF" and "sf" name the same entry;
             // two providers differing only in case make ToDictionary throw.
@@ -298,7 +297,11 @@ namespace MeldaRix.Client.Windows.Ui.Auth
 
                         throw;
                     }
+
+                    return;
                 }
+
+                throw;
             }
         }
 

@@ -22,11 +22,9 @@ using MeldaRix.Client.Windows.Cbfs.Conflict;
 using MeldaRix.Client.Windows.Cbfs.Database.Vacuum;
 using MeldaRix.Client.Windows.Cbfs.Helpers;
 using MeldaRix.Client.Windows.Cbfs.Permissions;
-using MeldaRix.Client.Windows.Cbfs.Utils;
 using MeldaRix.Client.Windows.Cbfs.ViewModels;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Enums;
-using MeldaRix.Client.Windows.Models.Helpers;
 using MeldaRix.Client.Windows.Models.Types;
 using Enu = MeldaRix.Client.Core.Extensions.LinqExtensions;
 using MeldaRix.Client.Windows.Ui.Messages;
@@ -159,14 +157,40 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
         private ISfWindowsApp CurrentApp => currentAppLazy.Value;
 
         [AutoNotifierChanged(nameof(OnLaunchOnStartupChanged))]
-        public bool LaunchOnStartup { get; set; }
+        public bool LaunchOnStartup
+        {
+            get => launchOnStartup;
+            set
+            {
+                if (launchOnStartup != value)
+                {
+                    launchOnStartup = value;
+                    RaisePropertyChanged(nameof(LaunchOnStartup));
+                    OnLaunchOnStartupChanged();
+                }
+            }
+        }
+        private bool launchOnStartup;
 
         public bool IsResetting { get; private set; }
 
         public bool IsAutomationModeEnabled => appConfigSettings.ContainsKey<object>("AutomationMode");
 
         [AutoNotifierChanged(nameof(SimulateOfflineModeChanged))]
-        public bool SimulateOfflineMode { get; set; }
+        public bool SimulateOfflineMode
+        {
+            get => simulateOfflineMode;
+            set
+            {
+                if (simulateOfflineMode != value)
+                {
+                    simulateOfflineMode = value;
+                    RaisePropertyChanged(nameof(SimulateOfflineMode));
+                    SimulateOfflineModeChanged();
+                }
+            }
+        }
+        private bool simulateOfflineMode;
 
         public bool BetaFeaturesEnabledByUser { get; set; }
 

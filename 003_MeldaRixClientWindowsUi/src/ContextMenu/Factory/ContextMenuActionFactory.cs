@@ -18,7 +18,6 @@ using MeldaRix.Client.Windows.Cbfs.Refresh;
 using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Cbfs.Sync;
 using MeldaRix.Client.Windows.Cbfs.Transfer.Services;
-using MeldaRix.Client.Windows.Helpers.Explorer.WindowsShellApi;
 using MeldaRix.Client.Windows.Models.Converters;
 using MeldaRix.Client.Windows.Models.Enums;
 using MeldaRix.Client.Windows.Ui.ContextMenu.Actions;
@@ -188,7 +187,8 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Factory
         }
         public IContextMenuAction GetUnifiedShareAction(Folder parentFolder, ImmutableArray<Item> itemsToShare)
         {
-            return shareActionFactory.GetUnifiedShareAction(parentFolder, itemsToShare);
+            // The unified share is the link share with its window, chosen by the share-link-with-ui flag.
+            return shareActionFactory.GetShareByLinkAction(parentFolder, itemsToShare);
         }
 
         public IContextMenuAction GetShareByEmailAppAction(Folder parentFolder, ImmutableArray<Item> itemsToShare)

@@ -14,10 +14,8 @@ using MeldaRix.Client.Core;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Models;
 using MeldaRix.Client.Enums;
-using MeldaRix.Client.Extensions;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Services.Capabilities;
-using MeldaRix.Client.Survey.Services;
 using MeldaRix.Client.Sync.AppModel;
 using MeldaRix.Client.Sync.Services;
 using MeldaRix.Client.Windows.Models.Extensions;
@@ -484,6 +482,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.Share
                     itemsToShare = itemsToBeSharedWithPersistentLink;
                 }
 
+                shareInfo.Items = itemsToShare;
                 UpdateShareAccessLevel(parent, shareOptions, shareInfo);
 
                 var query = await this.GenerateLinkQuery(parent, itemsToShare, shareOptions, shareInfo, existingShareUrl, appendItemsToFeed);

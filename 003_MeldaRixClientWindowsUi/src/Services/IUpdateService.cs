@@ -1,0 +1,14 @@
+namespace MeldaRix.Client.Windows.Ui.Services
+{
+    /// <summary>
+    /// Checks for and installs application updates.
+    /// </summary>
+    public interface IUpdateService
+    {
+        void ReInit();
+
+        void InstallUpdate();
+
+        void RemindMeLater();
+    }
+}
