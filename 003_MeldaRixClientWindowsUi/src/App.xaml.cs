@@ -13,7 +13,6 @@ using GalaSoft.MvvmLight.Ioc;
 using Hardcodet.Wpf.TaskbarNotification;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Client.Core;
-using MeldaRix.Client.Core.Directory;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Analytics;

@@ -160,13 +160,6 @@ namespace MeldaRix.Client.Services
     }
 
     /// <summary>
-    /// Brings the app's windows to the front; the app names it in an alias without using it.
-    /// </summary>
-    public interface IWindowActivationService
-    {
-    }
-
-    /// <summary>
     /// The user's settings, kept in a file.
     /// </summary>
     public interface ISettingsProvider

@@ -1,4 +1,4 @@
-// Stand-in for the product's utility library: MeldaRix.Client.Windows.Util and the parts of it the app imports without using a member (Controls, Singletons).
+// Stand-in for the product's utility library: MeldaRix.Client.Windows.Util.
 using System;
 using System.Collections.Generic;
 
@@ -49,12 +49,4 @@ namespace MeldaRix.Client.Windows.Util.Extensions
             }
         }
     }
-}
-
-namespace MeldaRix.Client.Windows.Util.Controls
-{
-}
-
-namespace MeldaRix.Client.Windows.Util.Singletons
-{
 }

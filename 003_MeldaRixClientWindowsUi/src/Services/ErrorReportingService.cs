@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using CommonServiceLocator;
-using MeldaRix.Client.Core.Contracts;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.ErrorReporting;

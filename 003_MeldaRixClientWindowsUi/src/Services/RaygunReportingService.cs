@@ -8,7 +8,6 @@ using System.Security.Cryptography.X509Certificates;
 using CommonServiceLocator;
 using Newtonsoft.Json;
 using MeldaRix.Client.Core.Services.Connection;
-using MeldaRix.Client.Core.Services.Monitoring;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Cbfs.Configuration;
 using MeldaRix.Client.Windows.Ui.Services.Reporting;

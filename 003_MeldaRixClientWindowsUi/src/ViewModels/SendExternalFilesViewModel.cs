@@ -16,7 +16,6 @@ using MeldaRix.Client.Core.Messages;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Services;
-using MeldaRix.Client.Services.Analytics;
 using MeldaRix.Client.Services.Capabilities;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.ViewModels.Enums;

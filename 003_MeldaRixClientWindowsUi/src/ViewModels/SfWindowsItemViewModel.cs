@@ -20,8 +20,6 @@ using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Services.Capabilities;
-using MeldaRix.Client.Services.Diagnostics;
-using MeldaRix.Client.Services.Items;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.ViewModels.Extensions;
 using MeldaRix.Client.ViewModels.Messages;

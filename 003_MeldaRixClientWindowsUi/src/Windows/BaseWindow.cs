@@ -11,7 +11,6 @@ using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Windows.Ui.Dialogs;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using static MeldaRix.Client.Windows.Ui.Windows.BaseWindow;
-using IWindowActivationService = MeldaRix.Client.Services.IWindowActivationService;
 using MouseEventHandler = System.Windows.Input.MouseEventHandler;
 using SizeChangedEventHandler = System.Windows.SizeChangedEventHandler;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;

@@ -11,7 +11,6 @@ using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Api.Client.Exceptions;
 using GalaSoft.MvvmLight.Threading;
 using System;
-using static MeldaRix.Client.Constants;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Commands;
 

@@ -4,7 +4,6 @@ using MeldaRix.Client.Core.Actions;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Services;
-using MeldaRix.Client.Services.Analytics;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.Windows.Ui.Controls;
 using MeldaRix.Client.Windows.Ui.Extensions;

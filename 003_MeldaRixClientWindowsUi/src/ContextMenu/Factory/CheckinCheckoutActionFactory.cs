@@ -2,7 +2,6 @@ using System.Windows;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Client.Core.Services;
-using MeldaRix.Client.Core.Validators;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Services.Capabilities;
 using MeldaRix.Client.ViewModels;

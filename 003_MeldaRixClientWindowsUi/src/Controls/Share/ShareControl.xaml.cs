@@ -4,7 +4,6 @@ using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Core;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Services;
-using MeldaRix.Client.Core.Utilities;
 using MeldaRix.Client.Enums;
 using MeldaRix.Client.Models;
 using MeldaRix.Client.Survey.Wpf;
@@ -32,7 +31,6 @@ using System.Security.Policy;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Constants = MeldaRix.Client.Core.Constants.Constants;
 using Point = System.Windows.Point;
 
 namespace MeldaRix.Client.Windows.Ui.Controls.Share

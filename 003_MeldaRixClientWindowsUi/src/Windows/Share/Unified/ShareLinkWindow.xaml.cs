@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Core.Extensions;
-using MeldaRix.Client.Core.Model;
 using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Enums;
 using MeldaRix.Client.Windows.Ui.Controls.Share;
