@@ -136,8 +136,11 @@ namespace BackEnd.Tests
                 var noCommand = Ask(extension, new JObject { ["localPath"] = Mounted(@"\Docs\a.txt") });
                 Assert.Equal("SfError_InvalidProtocol", (string)noCommand["response"]["SfResult_txt"]);
 
-                Ask(extension, new JObject { ["command"] = "SetAutoConflictResolutionType", ["fileConflictResolutionType"] = "SaveACopy" });
+                var set = Ask(extension, new JObject { ["command"] = "SetAutoConflictResolutionType", ["fileConflictResolutionType"] = "SaveACopy" });
+                Assert.Equal("SfSuccess", (string)set["response"]["SfResult_txt"]);
                 Assert.Equal(FileConflictResolutionType.SaveACopy, autoConflictResolution.ConfliguredResolutionType);
+                var notSet = Ask(extension, new JObject { ["command"] = "SetAutoConflictResolutionType", ["fileConflictResolutionType"] = "NoSuchType" });
+                Assert.Equal("SfError_UnableToSetAutoConflictResolutionType", (string)notSet["response"]["SfResult_txt"]);
 
                 // Closing its end ends the worker.
                 WindowsIpc.WinIpcDestroy(extension);

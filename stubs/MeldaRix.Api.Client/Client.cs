@@ -277,6 +277,7 @@ namespace MeldaRix.Api.Client
                 }
             }
 
+            (answer as ODataObject)?.CopyPropertiesFrom(record as ODataObject);
             return (T)answer;
         }
 

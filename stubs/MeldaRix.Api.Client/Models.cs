@@ -279,6 +279,14 @@ namespace MeldaRix.Api.Client.Models
         {
             return (T)(object)this;
         }
+
+        internal void CopyPropertiesFrom(ODataObject other)
+        {
+            foreach (var property in other.properties)
+            {
+                properties[property.Key] = property.Value;
+            }
+        }
     }
 
     /// <summary>

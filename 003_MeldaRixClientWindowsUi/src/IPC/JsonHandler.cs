@@ -343,6 +343,7 @@ namespace MeldaRix.Client.Windows.Ui.IPC
                 if (TryGetBool(SimulateOfflineModeKey, out simulateOflineMode))
                 {
                     ((ConnectionService)connectionService).SimulateOfflineMode = simulateOflineMode;
+                    return JsonResponseSerializer.FromPath(SfResult.SfSuccess, String.Empty);
                 }
                 else
                 {
@@ -367,6 +368,7 @@ namespace MeldaRix.Client.Windows.Ui.IPC
                 {
                     logger.Info($"{LogTag} AutoConflictReolutionType is set to {type}");
                     autoConflictResolutionLazy.Value.ConfliguredResolutionType = type;
+                    return JsonResponseSerializer.FromPath(SfResult.SfSuccess, String.Empty);
                 }
                 else
                 {
