@@ -187,8 +187,7 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Factory
         }
         public IContextMenuAction GetUnifiedShareAction(Folder parentFolder, ImmutableArray<Item> itemsToShare)
         {
-            // The unified share is the link share with its window, chosen by the share-link-with-ui flag.
-            return shareActionFactory.GetShareByLinkAction(parentFolder, itemsToShare);
+            return shareActionFactory.GetUnifiedShareAction(parentFolder, itemsToShare);
         }
 
         public IContextMenuAction GetShareByEmailAppAction(Folder parentFolder, ImmutableArray<Item> itemsToShare)

@@ -5,8 +5,8 @@ using MeldaRix.Client.Windows.Ui.ContextMenu.Actions;
 namespace MeldaRix.Client.Windows.Ui.ContextMenu.Factory
 {
     /// <summary>
-    /// Share actions take API Item models plus their parent Folder. The three methods differ only
-    /// in delivery: email, link or email app.
+    /// Share actions take API Item models plus their parent Folder. The methods differ only in
+    /// delivery: email, link, email app or the unified share windows.
     /// </summary>
     public interface IShareActionFactory
     {
@@ -24,5 +24,10 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Factory
         /// Gets the email app share action.
         /// </summary>
         IContextMenuAction GetShareByEmailAppAction(Folder parentFolder, ImmutableArray<Item> itemsToShare);
+
+        /// <summary>
+        /// Gets the share action of the unified share windows.
+        /// </summary>
+        IContextMenuAction GetUnifiedShareAction(Folder parentFolder, ImmutableArray<Item> itemsToShare);
     }
 }

@@ -82,5 +82,10 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Factory
                     parentFolder,
                     itemsToShare));
         }
+
+        public virtual IContextMenuAction GetUnifiedShareAction(Folder parentFolder, ImmutableArray<Item> itemsToShare)
+        {
+            return new UnifiedShareAction(permissionService, reportingService, appService, identityService, dispatcherService, parentFolder, itemsToShare);
+        }
     }
 }
