@@ -17,21 +17,15 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void ZeroCodeReadsAsMinusOneWhileBaseKeepsZero()
+        public void ZeroCodeReadsAsMinusOneAndAMessageAloneCarries1359()
         {
-            var error = new ECBFSError("zero", 0);
+            var zero = new ECBFSError("zero", 0);
+            var messageOnly = new ECBFSError("only a message");
 
-            Assert.Equal(-1, error.ErrorCode);
-            Assert.Equal(0, error.NativeErrorCode);
-        }
-
-        [Fact]
-        public void MessageOnlyFormCarries1359()
-        {
-            var error = new ECBFSError("only a message");
-
-            Assert.Equal(1359, error.ErrorCode);
-            Assert.Equal(1359, error.NativeErrorCode);
+            Assert.Equal(-1, zero.ErrorCode);
+            Assert.Equal(0, zero.NativeErrorCode);
+            Assert.Equal(1359, messageOnly.ErrorCode);
+            Assert.Equal(1359, messageOnly.NativeErrorCode);
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -8,10 +7,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Ioc;
 using MeldaRix.Api.Client;
-using MeldaRix.Api.Client.Logging;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Core.Services;
-using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Core.Services.Connection;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Windows.Cbfs.Badge;
@@ -60,8 +57,7 @@ namespace BackEnd.Tests
         private readonly HardQuotaService hardQuotaService = new HardQuotaService();
         private readonly UserConnection userConnection = new UserConnection { IsUserConnected = true };
         private readonly IdentityService identityService = new IdentityService();
-        private readonly ConcurrentQueue<string> errors = new ConcurrentQueue<string>();
-        private readonly Log log;
+        private readonly Log log = new Log();
         private readonly MountPointService mountPointService;
         private readonly ItemService itemService;
         private readonly LocalItemService localItemService;
@@ -70,7 +66,6 @@ namespace BackEnd.Tests
 
         public ExplorerIntegrationTests()
         {
-            log = new Log(errors);
             identityService.AppUser = server.CurrentUser = new User { Id = "me", Email = "me@example.com" };
             Keep(new Folder { Id = "top", Name = "Top", Info = new ItemInfo { Actions = ItemAction.CanView } });
             Keep(new Folder { Id = "fo-docs", Name = "Docs", Parent = new Folder { Id = "top" }, Info = new ItemInfo { Actions = AllActions } });
@@ -176,7 +171,7 @@ namespace BackEnd.Tests
                 WindowsIpc.WinIpcDestroy(serverHandle);
             }
 
-            Assert.Contains(errors.ToArray(), error => error.Contains("ValidateHandShake"));
+            Assert.Contains(log.Errors, error => error.Contains("ValidateHandShake"));
         }
 
         [Fact]
@@ -378,90 +373,6 @@ namespace BackEnd.Tests
                 Calls.Add(action + (paths.Count() == 2 ? " all" : " " + string.Join(",", paths)));
                 return Task.CompletedTask;
             }
-        }
-
-        private class Reporting : IReportingService
-        {
-            public string RequestId { get; private set; }
-
-            public IDisposable PushRequestId(string suffix)
-            {
-                RequestId = suffix;
-                return new Popped(this);
-            }
-
-            public void SetMetadataForSession(CustomDimension key, string value)
-            {
-            }
-
-            public void LeaveBreadcrumb(string breadcrumb)
-            {
-            }
-
-            public void HandledException(Exception exception, bool isFatal = false, Dictionary<string, string> extraLogData = null)
-            {
-            }
-
-            public void SendEvent(EventAction action)
-            {
-            }
-
-            public void SendView(AnalyticsPage screenName)
-            {
-            }
-
-            public void StartTiming(EventTiming key)
-            {
-            }
-
-            public TimeSpan? StopAndSendTiming(EventTiming key) => null;
-
-            public Task<string> SendLogsAsync(string shareId, bool isFatal, string description, string appVersion, string logId = null) => Task.FromResult<string>(null);
-
-            public void Dispose()
-            {
-            }
-
-            private class Popped : IDisposable
-            {
-                private readonly Reporting reporting;
-
-                public Popped(Reporting reporting)
-                {
-                    this.reporting = reporting;
-                }
-
-                public void Dispose()
-                {
-                    reporting.RequestId = null;
-                }
-            }
-        }
-
-        /// <summary>
-        /// Collects the errors logged; traces and the like are dropped.
-        /// </summary>
-        private class Log : ILogger
-        {
-            private readonly ConcurrentQueue<string> errors;
-
-            public Log(ConcurrentQueue<string> errors)
-            {
-                this.errors = errors;
-            }
-
-            public void Error(string message) => errors.Enqueue(message);
-            public void Error(Exception exception) => errors.Enqueue(exception.Message);
-            public void Error(Exception exception, string message) => errors.Enqueue(message + ": " + exception?.Message);
-            public void Fatal(Exception exception, string message) => errors.Enqueue(message);
-            public void Trace(string message) { }
-            public void Trace(Exception exception, string message) { }
-            public void Debug(string message) { }
-            public void Debug(Exception exception, string message) { }
-            public void Info(string message) { }
-            public void Info(Exception exception, string message) { }
-            public void Warn(string message) { }
-            public void Warn(Exception exception, string message) { }
         }
     }
 }

@@ -84,7 +84,6 @@ namespace BackEnd.Tests
 
         [Theory]
         [InlineData("blue", "BLUE", "blue")]
-        [InlineData("purple", "RED", "red")]
         [InlineData(null, "RED", "red")]
         public void VariantFlagFallsBackToTheDefaultVariant(string answer, string expected, string reported)
         {

@@ -426,49 +426,5 @@ namespace BackEnd.Tests
                 return CanMove;
             }
         }
-
-        private class Dispatcher : IUIDispatcherService
-        {
-            public void CheckBeginInvokeOnUI(Action action) => action();
-
-            public void CheckBeginInvokeOnUI(Action action, UiDispatcherPriority priority) => action();
-        }
-
-        private class Reporting : IReportingService
-        {
-            public ConcurrentQueue<EventAction> Events { get; } = new ConcurrentQueue<EventAction>();
-
-            public string[] Actions => Events.Select(e => e.Action).ToArray();
-
-            public string RequestId => null;
-
-            public void SendEvent(EventAction action) => Events.Enqueue(action);
-
-            public IDisposable PushRequestId(string suffix) => null;
-            public void SetMetadataForSession(CustomDimension key, string value) { }
-            public void LeaveBreadcrumb(string breadcrumb) { }
-            public void HandledException(Exception exception, bool isFatal = false, Dictionary<string, string> extraLogData = null) { }
-            public void SendView(AnalyticsPage screenName) { }
-            public void StartTiming(EventTiming key) { }
-            public TimeSpan? StopAndSendTiming(EventTiming key) => null;
-            public Task<string> SendLogsAsync(string shareId, bool isFatal, string description, string appVersion, string logId = null) => Task.FromResult<string>(null);
-            public void Dispose() { }
-        }
-
-        private class Log : ILogger
-        {
-            public void Trace(string message) { }
-            public void Trace(Exception exception, string message) { }
-            public void Debug(string message) { }
-            public void Debug(Exception exception, string message) { }
-            public void Info(string message) { }
-            public void Info(Exception exception, string message) { }
-            public void Warn(string message) { }
-            public void Warn(Exception exception, string message) { }
-            public void Error(string message) { }
-            public void Error(Exception exception) { }
-            public void Error(Exception exception, string message) { }
-            public void Fatal(Exception exception, string message) { }
-        }
     }
 }

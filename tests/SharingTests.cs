@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -11,7 +10,6 @@ using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Messages;
 using MeldaRix.Client.Core.Services;
-using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Enums;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Services.Capabilities;
@@ -328,53 +326,6 @@ namespace BackEnd.Tests
             public Uri Uri { get; private set; }
 
             public void SetUri(Uri uri) => Uri = uri;
-        }
-
-        /// <summary>
-        /// Runs the work at once, on the calling thread.
-        /// </summary>
-        private class Dispatcher : IUIDispatcherService
-        {
-            public void CheckBeginInvokeOnUI(Action action) => action();
-
-            public void CheckBeginInvokeOnUI(Action action, UiDispatcherPriority priority) => action();
-        }
-
-        private class Reporting : IReportingService
-        {
-            public string RequestId => null;
-
-            public IDisposable PushRequestId(string suffix) => null;
-            public void SetMetadataForSession(CustomDimension key, string value) { }
-            public void LeaveBreadcrumb(string breadcrumb) { }
-            public void HandledException(Exception exception, bool isFatal = false, Dictionary<string, string> extraLogData = null) { }
-            public void SendEvent(EventAction action) { }
-            public void SendView(AnalyticsPage screenName) { }
-            public void StartTiming(EventTiming key) { }
-            public TimeSpan? StopAndSendTiming(EventTiming key) => null;
-            public Task<string> SendLogsAsync(string shareId, bool isFatal, string description, string appVersion, string logId = null) => Task.FromResult<string>(null);
-            public void Dispose() { }
-        }
-
-        /// <summary>
-        /// Keeps the errors logged; the rest is dropped.
-        /// </summary>
-        private class Log : ILogger
-        {
-            public ConcurrentQueue<string> Errors { get; } = new ConcurrentQueue<string>();
-
-            public void Error(string message) => Errors.Enqueue(message);
-            public void Error(Exception exception) => Errors.Enqueue(exception.Message);
-            public void Error(Exception exception, string message) => Errors.Enqueue(message + ": " + exception?.Message);
-            public void Fatal(Exception exception, string message) => Errors.Enqueue(message);
-            public void Trace(string message) { }
-            public void Trace(Exception exception, string message) { }
-            public void Debug(string message) { }
-            public void Debug(Exception exception, string message) { }
-            public void Info(string message) { }
-            public void Info(Exception exception, string message) { }
-            public void Warn(string message) { }
-            public void Warn(Exception exception, string message) { }
         }
     }
 }

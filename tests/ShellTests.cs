@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using GalaSoft.MvvmLight.Messaging;
-using MeldaRix.Api.Client.Logging;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Core.Messages;
 using MeldaRix.Client.Core.Services;
@@ -152,7 +151,7 @@ namespace BackEnd.Tests
             messenger.Register<ShowSystemTrayMessage>(this, balloons.Add);
             var appState = new AppStateProbe();
             var queue = new ActionQueueProbe();
-            var reminder = new LoginReminder(appState, queue, messenger, new LoginReminderSettings(new AppConfigProbe()), new LogProbe());
+            var reminder = new LoginReminder(appState, queue, messenger, new LoginReminderSettings(new AppConfigProbe()), new Log());
             reminder.Start();
             const AppState waiting = AppState.DriveMounted | AppState.NetworkAvailable | AppState.HasPendingActions;
 
@@ -228,9 +227,9 @@ namespace BackEnd.Tests
                 messenger.Send(SyncStatus(TransferType.SyncDownload, TransferStatus.Queued));
                 messenger.Send(SyncStatus(TransferType.Upload, TransferStatus.Queued));
                 messenger.Send(SyncStatus(TransferType.SyncDownload, TransferStatus.Complete));
-                Assert.True(SpinWait(() => status.IsSyncing));
+                // The aggregator may hand the four on in two batches.
+                Assert.True(SpinWait(() => status.IsSyncing && status.ItemsCompleted == 1));
                 Assert.Equal(2, status.TotalItems);
-                Assert.Equal(1, status.ItemsCompleted);
 
                 messenger.Send(SyncStatus(TransferType.SyncDownload, TransferStatus.Complete));
                 Assert.True(SpinWait(() => !status.IsSyncing));
@@ -260,8 +259,8 @@ namespace BackEnd.Tests
             var messenger = ioc.GetInstance<IMessenger>();
             messenger.Register<ShowSystemTrayMessage>(this, balloons.Add);
             quota = new HardQuotaService();
-            new GlobalMessageListener(null, messenger, new Dispatcher(), new LogProbe(), quota, null, null, null, null, null, null).RegisterMessageListeners();
-            aggregator = new MessageAggregatorService(new LogProbe(), messenger);
+            new GlobalMessageListener(null, messenger, new Dispatcher(), new Log(), quota, null, null, null, null, null, null).RegisterMessageListeners();
+            aggregator = new MessageAggregatorService(new Log(), messenger);
             return messenger;
         }
 
@@ -300,20 +299,7 @@ namespace BackEnd.Tests
             var messenger = new Messenger();
             var dispatcher = new Dispatcher();
             var actions = new DashboardItemActionsProvider(null, messenger, dispatcher, null);
-            return new ErrorsViewModel(null, messenger, dispatcher, null, failures, conflicts, new WindowManagerProbe(), actions, null, new LogProbe());
-        }
-
-        private class Dispatcher : IUIDispatcherService
-        {
-            public void CheckBeginInvokeOnUI(Action action)
-            {
-                action();
-            }
-
-            public void CheckBeginInvokeOnUI(Action action, UiDispatcherPriority priority)
-            {
-                action();
-            }
+            return new ErrorsViewModel(null, messenger, dispatcher, null, failures, conflicts, new WindowManagerProbe(), actions, null, new Log());
         }
 
         private class ConflictsProbe : IConflictDetectionService
@@ -502,22 +488,6 @@ namespace BackEnd.Tests
                 IsPaused = false;
                 SyncStatusChanged?.Invoke(this, true);
             }
-        }
-
-        private class LogProbe : ILogger
-        {
-            public void Trace(string message) { }
-            public void Trace(Exception exception, string message) { }
-            public void Debug(string message) { }
-            public void Debug(Exception exception, string message) { }
-            public void Info(string message) { }
-            public void Info(Exception exception, string message) { }
-            public void Warn(string message) { }
-            public void Warn(Exception exception, string message) { }
-            public void Error(string message) { }
-            public void Error(Exception exception) { }
-            public void Error(Exception exception, string message) { }
-            public void Fatal(Exception exception, string message) { }
         }
     }
 }

@@ -18,7 +18,6 @@ using Microsoft.Win32;
 using Obrotro.ContentCollaboration.Libraries.FluentFlags.LaunchDarkly.Xamarin;
 using Serilog.Context;
 using Xunit;
-using ILogger = MeldaRix.Api.Client.Logging.ILogger;
 
 namespace BackEnd.Tests
 {
@@ -39,7 +38,7 @@ namespace BackEnd.Tests
             var ldClient = new LdClientProbe();
             var local = new LocalConfigProvider(settings);
             // As RegisterFeatureFlags builds it, with LaunchDarkly and the local config under their keys.
-            var flags = new LaunchDarklyHybridProvider(new LaunchDarklyProvider(ldClient), local, local, ldClient, new LogProbe());
+            var flags = new LaunchDarklyHybridProvider(new LaunchDarklyProvider(ldClient), local, local, ldClient, new Log());
 
             // LaunchDarkly not reached and nothing read before: the defaults pick the registration
             // branches of the start (Sentry reporting on, the last run's crash handling off).
@@ -70,7 +69,7 @@ namespace BackEnd.Tests
         {
             var ldClient = new LdClientProbe { Initialized = true };
             var cache = new FlagCacheProbe();
-            var updater = new LaunchDarklyContextUpdater(ldClient, new LaunchDarklySettingsProvider(), new AuthRegistryWrapper(), cache, new LogProbe());
+            var updater = new LaunchDarklyContextUpdater(ldClient, new LaunchDarklySettingsProvider(), new AuthRegistryWrapper(), cache, new Log());
             try
             {
                 using (var key = Registry.CurrentUser.CreateSubKey(AppKey))
@@ -112,7 +111,7 @@ namespace BackEnd.Tests
                 key.DeleteValue("LastEventViewerCheckTime", false);
             }
 
-            var logger = new LogProbe();
+            var logger = new Log();
             var registry = new AppCrashRegistryHelper(new RegistryHelper(), logger);
 
             // Nothing recorded: a first run counts as a normal exit and nothing is written.
@@ -228,24 +227,6 @@ namespace BackEnd.Tests
             public int MaxLogFiles => 8;
             public string Path { get; }
             public string LogFileNamePrefix => "VelvaNo";
-        }
-
-        private class LogProbe : ILogger
-        {
-            public List<string> Errors { get; } = new List<string>();
-
-            public void Trace(string message) { }
-            public void Trace(Exception exception, string message) { }
-            public void Debug(string message) { }
-            public void Debug(Exception exception, string message) { }
-            public void Info(string message) { }
-            public void Info(Exception exception, string message) { }
-            public void Warn(string message) { }
-            public void Warn(Exception exception, string message) { }
-            public void Error(string message) => Errors.Add(message);
-            public void Error(Exception exception) => Errors.Add(exception.Message);
-            public void Error(Exception exception, string message) => Errors.Add(message);
-            public void Fatal(Exception exception, string message) => Errors.Add(message);
         }
     }
 }

@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Concurrent;
-using System.Threading;
+using System.Diagnostics;
 using MeldaRix.Api.Client;
-using MeldaRix.Api.Client.Logging;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Survey;
 using Microsoft.Win32;
@@ -22,7 +21,7 @@ namespace BackEnd.Tests
         private static readonly Uri SurveyAddress = new Uri("https://api.example/ToolSurveys(7)");
 
         private readonly InternalMeldaRixClient client = new InternalMeldaRixClient();
-        private readonly ConcurrentQueue<string> errors = new ConcurrentQueue<string>();
+        private readonly Log log = new Log();
         private readonly BlockingCollection<string> events = new BlockingCollection<string>();
         private readonly NpsSurveyProvider provider;
 
@@ -38,7 +37,7 @@ namespace BackEnd.Tests
             client.CurrentSurveys[AppCodes.VelvaNo] = new ToolSurvey { url = SurveyAddress, SurveyURL = SurveyUrl, MinimumNumberOfDaysToSurveyUserAgain = 30 };
 
             var tool = new Tool { Name = "VelvaNo", Version = "5.1.0", AppCode = AppCodes.VelvaNo, OperatingSystem = "Windows 10" };
-            provider = new NpsSurveyProvider(client, tool, logger: new Logger(errors)) { SurveyPollInterval = TimeSpan.FromMilliseconds(50) };
+            provider = new NpsSurveyProvider(client, tool, logger: log) { SurveyPollInterval = TimeSpan.FromMilliseconds(50) };
             provider.SurveyAvailable += (sender, args) => events.Add(args.Survey.SurveyURL);
             provider.ClearCurrentSurvey += (sender, args) => events.Add("clear");
         }
@@ -92,47 +91,37 @@ namespace BackEnd.Tests
         // Poll
 
         [Fact]
-        public void PollOffersTheCurrentSurveyWithItsEmptyArgumentsFilled()
+        public void PollOffersTheCurrentSurveyWithTheEmptyArgumentsItCanFill()
         {
             provider.Start();
 
             Assert.Equal("https://survey.example/jfe/form/SV_1?email=ann%40example.com&tool=VelvaNo&version=5.1.0&os=Windows%2010"
                 + "&account=acme&industry=Legal%20%26%20Tax&plan=Business&lang=en", Next());
+
+            // A user without an account leaves the account's arguments as they are.
+            client.CurrentUser.Account = null;
+            const string left = "https://survey.example/jfe/form/SV_1?email=ann%40example.com&tool=VelvaNo&version=5.1.0&os=Windows%2010"
+                + "&account=&industry=&plan=&lang=en";
+            Assert.Equal(left, Until(left));
+            Assert.Contains("Metadata mapping failed", log.Errors);
         }
 
         [Fact]
-        public void PollFollowsTheSettingsSavedSinceTheLastTick()
+        public void PollFollowsTheSettingsSavedSinceTheLastTickAndClearsWhenThereIsNoSurvey()
         {
             Save(false, DateTime.Now.AddDays(-29));
             provider.Start();
             Assert.Equal("clear", Next());
 
             Save(false, DateTime.Now.AddDays(-31));
-            Assert.StartsWith("https://survey.example/", Latest());
+            Assert.StartsWith("https://survey.example/", Until("https://survey.example/"));
+
+            client.CurrentSurveys.Clear();
+            Assert.Equal("clear", Until("clear"));
+            Assert.Empty(log.Errors);
 
             Save(true, DateTime.MinValue);
             AssertQuiet();
-        }
-
-        [Fact]
-        public void PollClearsWithoutErrorWhenThereIsNoSurvey()
-        {
-            client.CurrentSurveys.Clear();
-            provider.Start();
-
-            Assert.Equal("clear", Next());
-            Assert.Empty(errors);
-        }
-
-        [Fact]
-        public void PollLeavesArgumentsItCannotFill()
-        {
-            client.CurrentUser.Account = null;
-            provider.Start();
-
-            Assert.Equal("https://survey.example/jfe/form/SV_1?email=ann%40example.com&tool=VelvaNo&version=5.1.0&os=Windows%2010"
-                + "&account=&industry=&plan=&lang=en", Next());
-            Assert.Contains("Metadata mapping failed", errors);
         }
 
         // Opt-out and completion
@@ -150,8 +139,8 @@ namespace BackEnd.Tests
             AssertQuiet();
 
             provider.SetOptOut(false);
-            Assert.Equal("clear", Next());
-            Assert.StartsWith("https://survey.example/", Next());
+            Assert.Equal("clear", Until("clear"));
+            Assert.StartsWith("https://survey.example/", Until("https://survey.example/"));
             Assert.False(new RegistrySurveySettingsProvider().NpsOptOut);
         }
 
@@ -177,7 +166,7 @@ namespace BackEnd.Tests
             provider.SetSurveyCompleted(new ToolSurvey { url = new Uri("https://api.example/ToolSurveys(8)") });
 
             Assert.Empty(client.CompletedSurveys);
-            Assert.Single(errors);
+            Assert.Single(log.Errors);
             Assert.Equal("clear", Next());
             Assert.InRange(new RegistrySurveySettingsProvider().NpsLastTaken, before, DateTime.Now);
         }
@@ -195,90 +184,28 @@ namespace BackEnd.Tests
             return events.TryTake(out next, TimeSpan.FromSeconds(10)) ? next : "nothing";
         }
 
-        // Past events are dropped; a tick that began before the change may still send one, so the
-        // second event is read.
-        private string Latest()
+        // Takes events until one starts with the text given; a tick that began before a change may
+        // still send the old answer.
+        private string Until(string start)
         {
-            Drop();
-            Next();
-            return Next();
+            var waited = Stopwatch.StartNew();
+            var next = Next();
+            while (!next.StartsWith(start) && next != "nothing" && waited.Elapsed < TimeSpan.FromSeconds(10))
+            {
+                next = Next();
+            }
+
+            return next;
         }
 
+        // Quiet once no event has come for 300 ms; events of ticks that began before the change
+        // are taken first, while a poll that still runs sends one every 50 ms.
         private void AssertQuiet()
         {
-            Thread.Sleep(300);
-            Drop();
-            Thread.Sleep(300);
-            Assert.Empty(events);
-        }
-
-        private void Drop()
-        {
-            while (events.TryTake(out _))
+            var waited = Stopwatch.StartNew();
+            while (events.TryTake(out _, 300))
             {
-            }
-        }
-
-        private class Logger : ILogger
-        {
-            private readonly ConcurrentQueue<string> errors;
-
-            public Logger(ConcurrentQueue<string> errors)
-            {
-                this.errors = errors;
-            }
-
-            public void Error(Exception exception, string message)
-            {
-                errors.Enqueue(message);
-            }
-
-            public void Error(Exception exception)
-            {
-                errors.Enqueue(exception.Message);
-            }
-
-            public void Error(string message)
-            {
-                errors.Enqueue(message);
-            }
-
-            public void Fatal(Exception exception, string message)
-            {
-                errors.Enqueue(message);
-            }
-
-            // Only errors are collected.
-            public void Trace(string message)
-            {
-            }
-
-            public void Trace(Exception exception, string message)
-            {
-            }
-
-            public void Debug(string message)
-            {
-            }
-
-            public void Debug(Exception exception, string message)
-            {
-            }
-
-            public void Info(string message)
-            {
-            }
-
-            public void Info(Exception exception, string message)
-            {
-            }
-
-            public void Warn(string message)
-            {
-            }
-
-            public void Warn(Exception exception, string message)
-            {
+                Assert.True(waited.Elapsed < TimeSpan.FromSeconds(3), "the poll still sends");
             }
         }
     }

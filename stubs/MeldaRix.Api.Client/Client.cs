@@ -27,8 +27,6 @@ namespace MeldaRix.Api.Client
         ISharesEntity Shares { get; }
         IUsersEntity Users { get; }
         IAccountsEntity Accounts { get; }
-        ICapabilitiesEntity Capabilities { get; }
-        IFavoritesEntity Favorites { get; }
         IAccessControlsEntity AccessControls { get; }
         IGroupsEntity Groups { get; }
         IWorkflowsEntity Workflows { get; }
@@ -38,8 +36,6 @@ namespace MeldaRix.Api.Client
         void AddOAuthCredentials(OAuthToken token);
         NetworkCredential GetCredential(Uri uri, string authenticationType);
         FileUploader GetFileUploader(UploadSpecificationRequest uploadSpecificationRequest, Stream stream);
-        Task ExecuteAsync(IQuery query, CancellationToken token = default(CancellationToken));
-        Task<T> ExecuteAsync<T>(IQuery<T> query, CancellationToken token = default(CancellationToken)) where T : class;
     }
 
     public interface IInternalMeldaRixClient : IMeldaRixClient
@@ -92,7 +88,6 @@ namespace MeldaRix.Api.Client
     {
         private readonly ConcurrentDictionary<Type, Type> registeredTypes = new ConcurrentDictionary<Type, Type>();
         private readonly ConcurrentDictionary<string, ICredentials> credentials = new ConcurrentDictionary<string, ICredentials>();
-        private IRequestExecutor requestExecutor;
 
         public InternalMeldaRixClient()
             : this("https://api.example/api/v3", null)
@@ -107,8 +102,6 @@ namespace MeldaRix.Api.Client
             this.Shares = new SharesEntity(this);
             this.Users = new UsersEntity(this);
             this.Accounts = new AccountsEntity(this);
-            this.Capabilities = new CapabilitiesEntity(this);
-            this.Favorites = new FavoritesEntity(this);
             this.AccessControls = new AccessControlsEntity(this);
             this.Groups = new GroupsEntity(this);
             this.Workflows = new WorkflowsEntity(this);
@@ -123,8 +116,6 @@ namespace MeldaRix.Api.Client
         public ISharesEntity Shares { get; }
         public IUsersEntity Users { get; }
         public IAccountsEntity Accounts { get; }
-        public ICapabilitiesEntity Capabilities { get; }
-        public IFavoritesEntity Favorites { get; }
         public IAccessControlsEntity AccessControls { get; }
         public IGroupsEntity Groups { get; }
         public IWorkflowsEntity Workflows { get; }
@@ -143,7 +134,6 @@ namespace MeldaRix.Api.Client
         public IDictionary<string, EncryptedEmail> EncryptedEmailRecords { get; } = new ConcurrentDictionary<string, EncryptedEmail>(StringComparer.OrdinalIgnoreCase);
         public IList<AccessControl> AccessControlRecords { get; } = new List<AccessControl>();
         public IList<Contact> SharedContactRecords { get; } = new List<Contact>();
-        public IList<Capability> CapabilityRecords { get; } = new List<Capability>();
         public IDictionary<ShareActionType, IList<ShareAccessRight>> AccessRightRecords { get; } = new ConcurrentDictionary<ShareActionType, IList<ShareAccessRight>>();
 
         public virtual void SetConfiguration(Configuration configuration)
@@ -153,7 +143,7 @@ namespace MeldaRix.Api.Client
 
         public void RegisterRequestExecutor(IRequestExecutor requestExecutor)
         {
-            this.requestExecutor = requestExecutor;
+            // The in-memory client answers requests itself.
         }
 
         /// <summary>

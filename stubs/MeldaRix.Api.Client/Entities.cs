@@ -48,17 +48,6 @@ namespace MeldaRix.Api.Client.Entities
         IQuery<AccountPreferences> GetPreferences();
     }
 
-    public interface ICapabilitiesEntity
-    {
-        IQuery<ODataFeed<Capability>> Get();
-    }
-
-    public interface IFavoritesEntity
-    {
-        IQuery<Favorite> Create(Uri itemUrl);
-        IQuery Delete(Uri url);
-    }
-
     public interface IAccessControlsEntity
     {
         IQuery<ODataFeed<AccessControl>> GetByItem(Uri url);
@@ -444,62 +433,6 @@ namespace MeldaRix.Api.Client.Entities
         {
             return new Query<AccountPreferences>(Client, query =>
                 Client.Answer(RequireCurrentUser().Account?.Preferences ?? throw NotFound("Account preferences")));
-        }
-    }
-
-    public class CapabilitiesEntity : EntityBase, ICapabilitiesEntity
-    {
-        public CapabilitiesEntity(InternalMeldaRixClient client)
-            : base(client)
-        {
-        }
-
-        /// <summary>
-        /// What the current user's account may do.
-        /// </summary>
-        public IQuery<ODataFeed<Capability>> Get()
-        {
-            return new Query<ODataFeed<Capability>>(Client, query =>
-            {
-                RequireCurrentUser();
-                lock (Client.CapabilityRecords)
-                {
-                    return Feed(Client.CapabilityRecords.ToList());
-                }
-            });
-        }
-    }
-
-    public class FavoritesEntity : EntityBase, IFavoritesEntity
-    {
-        public FavoritesEntity(InternalMeldaRixClient client)
-            : base(client)
-        {
-        }
-
-        /// <summary>
-        /// Marks the item a favorite of the current user.
-        /// </summary>
-        public IQuery<Favorite> Create(Uri itemUrl)
-        {
-            return new Query<Favorite>(Client, query =>
-            {
-                RequireCurrentUser();
-                var item = FindItem(itemUrl);
-                var favorite = new Favorite { Id = "fv" + item.Id };
-                favorite.url = Client.EntityUri("Favorites", favorite.Id);
-                item.Favorite = favorite;
-                return Client.Answer(favorite);
-            });
-        }
-
-        public IQuery Delete(Uri url)
-        {
-            return new Query(Client, () =>
-            {
-                var item = Client.ItemRecords.Values.FirstOrDefault(record => record.Favorite?.url == url) ?? throw NotFound("Favorite " + url);
-                item.Favorite = null;
-            });
         }
     }
 

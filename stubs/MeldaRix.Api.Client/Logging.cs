@@ -43,31 +43,16 @@ namespace MeldaRix.Api.Client.Logging
 
     public interface IStopwatch
     {
-        long ElapsedMilliseconds { get; }
-        bool IsRunning { get; }
-        TimeSpan Elapsed { get; }
-
-        void Start();
-        void Stop();
-        void Reset();
-        void Restart();
     }
 
     /// <summary>
-    /// Builds the stopwatches the client times its requests with, of the type the app registers.
+    /// Takes the type of stopwatch the client times its requests with.
     /// </summary>
     public static class StopwatchFactory
     {
-        private static Func<IStopwatch> create;
-
         public static void RegisterStopwatch<T>() where T : IStopwatch, new()
         {
-            create = () => new T();
-        }
-
-        public static IStopwatch Create()
-        {
-            return create?.Invoke() ?? throw new InvalidOperationException("No stopwatch registered.");
+            // The in-memory client times no requests.
         }
     }
 }

@@ -583,8 +583,5 @@ namespace MeldaRix.Api.Client.Models
 
     public class UploadSpecification : ODataObject
     {
-        public UploadMethod Method { get; set; }
-        public Uri ChunkUri { get; set; }
-        public Uri FinishUri { get; set; }
     }
 }

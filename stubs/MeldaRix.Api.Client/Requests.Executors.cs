@@ -2,7 +2,7 @@
 namespace MeldaRix.Api.Client.Requests.Executors
 {
     /// <summary>
-    /// Sends requests for a client; the in-memory client answers them itself and only keeps it.
+    /// Sends requests for a client; the in-memory client answers them itself.
     /// </summary>
     public interface IRequestExecutor
     {

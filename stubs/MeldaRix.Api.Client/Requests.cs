@@ -46,11 +46,9 @@ namespace MeldaRix.Api.Client.Requests
             this.run = run;
         }
 
-        public IDictionary<string, string> Headers { get; } = new Dictionary<string, string>();
-
+        // The in-memory server reads no headers.
         public IQuery AddHeader(string key, string value)
         {
-            Headers[key] = value;
             return this;
         }
 
@@ -88,31 +86,23 @@ namespace MeldaRix.Api.Client.Requests
             this.run = run;
         }
 
-        public Uri BaseUri { get; private set; }
-        public IDictionary<string, string> Headers { get; } = new Dictionary<string, string>();
-        public IList<string> Expands { get; } = new List<string>();
         public string Ordering { get; private set; }
         public int? Count { get; private set; }
 
+        // The in-memory server reads no headers.
         public IQuery AddHeader(string key, string value)
         {
-            Headers[key] = value;
             return this;
         }
 
+        // One server holds every record, and answers carry them whole.
         public IQuery<T> WithBaseUri(Uri baseUri)
         {
-            BaseUri = baseUri;
             return this;
         }
 
         public IQuery<T> Expand(string expand)
         {
-            foreach (var part in expand.Split(','))
-            {
-                Expands.Add(part.Trim());
-            }
-
             return this;
         }
 

@@ -60,11 +60,12 @@ namespace MeldaRix.Api.Client.Security.Authentication.OAuth2
     }
 
     /// <summary>
-    /// Builds the sign-in address and refreshes tokens. The in-memory server grants a refreshed
-    /// token for as long as the old one was valid.
+    /// Builds the sign-in address and refreshes tokens. The in-memory server grants each refreshed
+    /// token the same lifetime.
     /// </summary>
     public class OAuthService : IOAuthService
     {
+        private static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(8);
         private readonly IMeldaRixClient client;
 
         public OAuthService(IMeldaRixClient client, string clientId, string clientSecret)
@@ -124,12 +125,11 @@ namespace MeldaRix.Api.Client.Security.Authentication.OAuth2
                 throw new OAuthErrorException(new OAuthError { Error = "invalid_grant", ErrorDescription = "No refresh token." });
             }
 
-            var lifetime = token.ExpirationDate - DateTimeOffset.Now;
             return new OAuthToken
             {
                 AccessToken = Guid.NewGuid().ToString("N"),
                 RefreshToken = token.RefreshToken,
-                ExpirationDate = DateTimeOffset.Now + (lifetime > TimeSpan.Zero ? lifetime : TimeSpan.FromHours(8))
+                ExpirationDate = DateTimeOffset.Now + TokenLifetime
             };
         }
     }

@@ -44,22 +44,12 @@ namespace MeldaRix.Api.Client.Transfers
         }
 
         /// <summary>
-        /// The specification for this request, for the client to run: chunks go to the folder's
-        /// upload address, and the file is finished there.
+        /// The specification for this request, for the client to run; the in-memory server needs no
+        /// upload address.
         /// </summary>
         internal IQuery<UploadSpecification> Specify()
         {
-            return new Query<UploadSpecification>(null, query =>
-            {
-                var folder = Parent ?? Target;
-                var upload = new Uri(folder + "/Upload?method=" + Method + "&fileName=" + Uri.EscapeDataString(FileName ?? string.Empty));
-                return new UploadSpecification
-                {
-                    Method = Method,
-                    ChunkUri = upload,
-                    FinishUri = new Uri(upload + "&finish=true")
-                };
-            });
+            return new Query<UploadSpecification>(null, query => new UploadSpecification());
         }
     }
 }

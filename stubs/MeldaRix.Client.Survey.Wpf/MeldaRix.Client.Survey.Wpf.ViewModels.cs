@@ -30,21 +30,12 @@ namespace MeldaRix.Client.Survey.Wpf.ViewModels
 
         public ICommand CloseCommand { get; set; }
 
-        public bool IsCompleted { get; private set; }
-
         /// <summary>
-        /// Records the completion once, with the provider when there is one.
+        /// Records the completion with the provider when there is one.
         /// </summary>
         public void Complete()
         {
-            if (IsCompleted)
-            {
-                return;
-            }
-
-            IsCompleted = true;
             surveyProvider?.SetSurveyCompleted(Survey);
-            RaisePropertyChanged(nameof(IsCompleted));
         }
 
         public void OptOut(bool optOut)

@@ -1,19 +1,36 @@
-// Stand-in for the product's drive engine: MeldaRix.Client.Windows.Cbfs.AppLifecycle.
-using System;
+// Stand-in for the product's drive engine: MeldaRix.Client.Windows.Cbfs.AppLifecycle (the app's notifier and the base of the app object).
+using MeldaRix.Client.Core.Services;
+using MeldaRix.Client.Core.Services.Analytics;
+using MeldaRix.Client.Core.Services.Connection;
+using MeldaRix.Client.Windows.Cbfs.Services.KnownFolderRedirection;
 
 namespace MeldaRix.Client.Windows.Cbfs.AppLifecycle
 {
-    /// <summary>
-    /// Tells the engine what the application goes through.
-    /// </summary>
     public interface IAppEventNotifier
     {
-        event EventHandler ApplicationActivated;
+    }
 
-        event EventHandler ApplicationDeactivated;
+    /// <summary>
+    /// Keeps the reporting and known-folder services the app reads; the notifier and the
+    /// connection service are taken but not used here.
+    /// </summary>
+    public abstract class ClientApp
+    {
+        protected readonly IReportingService reportingService;
+        protected readonly IKnownFolderService knownFolderService;
 
-        event EventHandler ApplicationClosing;
+        protected ClientApp(IAppEventNotifier notifier, IReportingService reportingService, IConnectionService connectionService, IKnownFolderService knownFolderService)
+        {
+            this.reportingService = reportingService;
+            this.knownFolderService = knownFolderService;
+        }
 
-        event EventHandler ApplicationLaunching;
+        /// <summary>
+        /// Reports to analytics that the drive was mounted.
+        /// </summary>
+        protected void SendDriveMountGA()
+        {
+            reportingService.SendEvent(new EventAction(EventCategory.App, "DriveMounted"));
+        }
     }
 }

@@ -61,22 +61,18 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.ConnectorAuth.SSO
     }
 
     /// <summary>
-    /// Connector single sign-on on a VDA is not rebuilt: loading only marks the service ready, and
-    /// there are no VDA connectors to sign in to.
+    /// Connector single sign-on on a VDA is not rebuilt: there is nothing to load and no VDA
+    /// connector to sign in to.
     /// </summary>
     public class ConnectorSsoAuthService : IConnectorSsoAuthService
     {
-        private bool isLoaded;
-
         public Task Load()
         {
-            isLoaded = true;
             return Task.CompletedTask;
         }
 
         public void Unload()
         {
-            isLoaded = false;
         }
 
         public Task AuthenticateConnectorsForVda()

@@ -86,7 +86,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth
     /// <summary>
     /// Creates a session from the authorization the login window hands back: the client gets a
     /// token for it, and the session is a local user carrying the user the API answers with and
-    /// the host the authorization names. A silent sign-in reuses the authorization of the last session and fails without one.
+    /// the host the authorization names. A silent sign-in reuses the last authorization, if any.
     /// </summary>
     public class LoginService : ILoginService
     {

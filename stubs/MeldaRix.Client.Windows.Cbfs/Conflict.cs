@@ -1,6 +1,5 @@
 // Stand-in for the product's conflict handling: MeldaRix.Client.Windows.Cbfs.Conflict.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using MeldaRix.Api.Client.Models;
@@ -59,27 +58,26 @@ namespace MeldaRix.Client.Windows.Cbfs.Conflict
     }
 
     /// <summary>
-    /// Holds the conflicted actions and files by item id.
+    /// Conflicts come from remote actions, and no remote action runs here, so there is none.
     /// </summary>
     public class ConflictDetectionService : IConflictDetectionService
     {
-        private readonly ConcurrentDictionary<LocalId, IRemoteAction> conflictedActions = new ConcurrentDictionary<LocalId, IRemoteAction>();
-        private readonly ConcurrentDictionary<LocalId, ConflictedFile> conflictedFiles = new ConcurrentDictionary<LocalId, ConflictedFile>();
-
         public event EventHandler<ConflictedActionCollectionChangedEventArgs> ConflictedActionCollectionChanged;
 
         public event EventHandler<ConflictDetectionEventArgs> FileConflictDetected;
 
-        public IEnumerable<IRemoteAction> ConflictedActions => conflictedActions.Values;
+        public IEnumerable<IRemoteAction> ConflictedActions => new IRemoteAction[0];
 
         public bool TryGetConflictedAction(LocalId id, out IRemoteAction action)
         {
-            return conflictedActions.TryGetValue(id, out action);
+            action = null;
+            return false;
         }
 
         public bool TryGetCurrentConflictedFile(LocalId id, out ConflictedFile conflictedFile)
         {
-            return conflictedFiles.TryGetValue(id, out conflictedFile);
+            conflictedFile = null;
+            return false;
         }
 
         /// <summary>

@@ -6,17 +6,8 @@ namespace MeldaRix.Client.Windows.Cbfs.ConnectorAuth
     public static class ConnectorGroups
     {
         /// <summary>
-        /// The connector kinds the app can sign in to.
+        /// The connector kinds the app can sign in to; none is configured here.
         /// </summary>
-        public static readonly IReadOnlyList<string> KnownConnectors = new[]
-        {
-            "SharePoint",
-            "SharePointOnline",
-            "OneDriveForBusiness",
-            "Office365",
-            "GoogleDrive",
-            "NetworkShare",
-            "PersonalCloud"
-        };
+        public static readonly IReadOnlyList<string> KnownConnectors = new string[0];
     }
 }

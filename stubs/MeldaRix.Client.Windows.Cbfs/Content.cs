@@ -1,9 +1,5 @@
 // Stand-in for the product's file content engine: MeldaRix.Client.Windows.Cbfs.Content and .Buffer, .Cache.
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Threading.Tasks;
 using MeldaRix.Client.Windows.Cbfs.Configuration;
 using MeldaRix.Client.Windows.Cbfs.Configuration.Cache;
@@ -23,7 +19,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Content
     }
 
     /// <summary>
-    /// Serves file content from the disk cache under the cache path. Clearing disposable content
+    /// The content of the drive's files in the disk cache under the cache path; nothing is held in
+    /// memory, so loading and unloading leave the cache as it is. Clearing disposable content
     /// deletes every cached part the registry does not hold back and answers the bytes freed.
     /// </summary>
     public class FileContentService : IFileContentService
@@ -31,7 +28,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Content
         private readonly IFilePartCache filePartCache;
         private readonly IContentCachePathProvider contentCachePathProvider;
         private readonly INonDisposableContentRegistry nonDisposableContentRegistry;
-        private bool isLoaded;
 
         public FileContentService(IFilePartCache filePartCache, IContentCachePathProvider contentCachePathProvider, INonDisposableContentRegistry nonDisposableContentRegistry)
         {
@@ -42,16 +38,11 @@ namespace MeldaRix.Client.Windows.Cbfs.Content
 
         public Task Load()
         {
-            isLoaded = true;
             return Task.CompletedTask;
         }
 
-        /// <summary>
-        /// Unloads the content; the disk cache stays for the next load.
-        /// </summary>
         public void Clear(FileSystemUnloadMode mode)
         {
-            isLoaded = false;
         }
 
         public long ClearDisposable()
@@ -97,15 +88,13 @@ namespace MeldaRix.Client.Windows.Cbfs.Content
     }
 
     /// <summary>
-    /// Content held back from clearing and eviction, by part id.
+    /// Content held back from clearing and eviction, by part id. Nothing holds content back here.
     /// </summary>
     public class NonDisposableContentRegistry : INonDisposableContentRegistry
     {
-        private readonly ConcurrentDictionary<string, bool> nonDisposableIds = new ConcurrentDictionary<string, bool>();
-
         public bool IsDisposable(string id)
         {
-            return !nonDisposableIds.ContainsKey(id);
+            return true;
         }
     }
 }

@@ -245,7 +245,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
     /// </summary>
     public class UserProfileContainerHelper : IUserProfileContainerHelper
     {
-        private const string UpmPolicyKey = "SOFTWARE\\Policies\\Citrix\\UserProfileManager";
+        private const string UpmPolicyKey = "SOFTWARE\\Policies\\Obrotro\\UserProfileManager";
 
         public bool IsUpmEnabled
         {
@@ -398,8 +398,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Helpers
     public static class OAuthHelper
     {
         /// <summary>
-        /// The app's OAuth client is the same in every environment; its id is the one the app
-        /// config carries.
+        /// The placeholder credentials the app config is built with, the same in every environment.
         /// </summary>
         public static string GetOAuthClientId(SFEnvironmentType environmentType)
         {

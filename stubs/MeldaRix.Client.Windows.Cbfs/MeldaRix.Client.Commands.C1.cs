@@ -41,7 +41,6 @@ namespace MeldaRix.Client.Commands
 
         private readonly ITransferQueue transferQueue;
         private readonly IInternalActionService internalActionService;
-        private readonly HashSet<string> finishedUploads = new HashSet<string>();
         private Folder destination;
         private bool canUploadToDestination;
         private bool isFrozen;
@@ -49,19 +48,13 @@ namespace MeldaRix.Client.Commands
         private bool hasEncryptedEmailViolation;
         private bool isRunning;
         private bool cancelled;
-        private double uploadProgress;
 
         public UploadExternalFilesViewModel(IAppService appService, IMessenger messenger, IUIDispatcherService dispatcherService, ITransferQueue transferQueue, IInternalActionService internalActionService, IIdentityService identityService)
             : base(appService, messenger, dispatcherService, identityService)
         {
             this.transferQueue = transferQueue;
             this.internalActionService = internalActionService;
-            selectedItems.CollectionChanged += (sender, args) =>
-            {
-                RaisePropertyChanged(nameof(HasConnectorItems));
-                SelectedItemsChanged?.Invoke(this, args);
-            };
-            CancelCommand = new RelayCommand(ExecuteCancelCommand);
+            selectedItems.CollectionChanged += (sender, args) => SelectedItemsChanged?.Invoke(this, args);
         }
 
         public event NotifyCollectionChangedEventHandler SelectedItemsChanged;
@@ -74,8 +67,6 @@ namespace MeldaRix.Client.Commands
         public string Key { get; private set; }
 
         public ObservableCollection<Item> SelectedItems => selectedItems;
-
-        public RelayCommand CancelCommand { get; }
 
         public Folder Destination
         {
@@ -112,22 +103,11 @@ namespace MeldaRix.Client.Commands
 
         public bool HasConnectorItems => selectedItems.Any(CoreUtils.IsConnectorItem);
 
-        /// <summary>
-        /// The share of the uploads done, from 0 to 1.
-        /// </summary>
-        public double UploadProgress
-        {
-            get => uploadProgress;
-            private set => Set(ref uploadProgress, value);
-        }
-
         protected Dictionary<MountPointPath, Item> ItemsToUpload { get; } = new Dictionary<MountPointPath, Item>();
 
         protected IEnumerable<Item> MeldaRixItems => meldaRixItems;
 
         protected Func<bool, Task> CurrentCompleteAction { get; set; }
-
-        protected ShareActionType ShareActionType { get; private set; }
 
         /// <summary>
         /// The local path of the encrypted email's message file while it is queued.
@@ -140,7 +120,6 @@ namespace MeldaRix.Client.Commands
             try
             {
                 Key = key;
-                ShareActionType = shareActionType;
                 Destination = parentFolder ?? items.FirstOrDefault()?.Parent as Folder;
                 AddExistingItems(items);
                 await InnerLoadAsync();
@@ -191,23 +170,10 @@ namespace MeldaRix.Client.Commands
         }
 
         /// <summary>
-        /// Counts the finished uploads of this share for the progress shown.
+        /// No screen shows the progress of the uploads, so the status messages are not counted.
         /// </summary>
         public void OnStatusMessageReceived(TransferStatusMessage message)
         {
-            if (!message.TransferType.IsUpload() || ItemsToUpload.Count == 0)
-            {
-                return;
-            }
-
-            if (message.TransferStatus == TransferStatus.Complete || message.TransferStatus == TransferStatus.Failed)
-            {
-                lock (LockObject)
-                {
-                    finishedUploads.Add(message.TransferQueueItem.Id);
-                    UploadProgress = Math.Min(1d, (double)finishedUploads.Count / ItemsToUpload.Count);
-                }
-            }
         }
 
         public override void Reset()
@@ -218,7 +184,6 @@ namespace MeldaRix.Client.Commands
                 selectedItems.Clear();
                 meldaRixItems.Clear();
                 ItemsToUpload.Clear();
-                finishedUploads.Clear();
                 CurrentCompleteAction = null;
                 actionFailed = false;
                 isRunning = false;
@@ -232,7 +197,6 @@ namespace MeldaRix.Client.Commands
             IsEncryptedEmail = false;
             HasEncryptedEmailViolation = false;
             EeFileLocalPath = null;
-            UploadProgress = 0;
         }
 
         protected virtual Task InnerLoadAsync()
@@ -296,12 +260,6 @@ namespace MeldaRix.Client.Commands
 
         protected void InitializeProgressTrackingData()
         {
-            lock (LockObject)
-            {
-                finishedUploads.Clear();
-            }
-
-            UploadProgress = 0;
         }
 
         /// <summary>

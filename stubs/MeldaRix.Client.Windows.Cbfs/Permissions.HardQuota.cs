@@ -105,8 +105,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Permissions.HardQuota
     /// </summary>
     public class UserOverQuotaDecider : IUserOverQuotaDecider
     {
-        public const string StorageLimitBytesProperty = "StorageLimitBytes";
-        public const string StorageUsedBytesProperty = "StorageUsedBytes";
+        private const string StorageLimitBytesProperty = "StorageLimitBytes";
+        private const string StorageUsedBytesProperty = "StorageUsedBytes";
 
         public bool HardQuotaExceeded(User user)
         {

@@ -60,8 +60,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Permissions
 
         Task<bool> CanInitiateWorkflow(File file, Folder parent);
 
-        Task<bool> CanSendForSignatureAsync(Item item, Folder parent);
-
         bool CanDelete(File file, Folder parent);
 
         bool CanRead(File file, Folder parent);
@@ -218,14 +216,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Permissions
         public Task<bool> CanInitiateWorkflow(File file, Folder parent)
         {
             return Task.FromResult(file != null && IsOnServer(file) && Allows(file, parent, ItemAction.CanView | ItemAction.CanSend));
-        }
-
-        /// <summary>
-        /// A file that is not already an e-signature document can be sent to be signed.
-        /// </summary>
-        public Task<bool> CanSendForSignatureAsync(Item item, Folder parent)
-        {
-            return Task.FromResult(item is File file && file.ESignatureDocument != true && IsOnServer(file) && Allows(file, parent, ItemAction.CanSend));
         }
 
         public bool CanDelete(File file, Folder parent)

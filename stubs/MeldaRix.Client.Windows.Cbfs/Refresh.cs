@@ -1,5 +1,4 @@
 // Stand-in for the product's folder refresh pipeline: MeldaRix.Client.Windows.Cbfs.Refresh.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;

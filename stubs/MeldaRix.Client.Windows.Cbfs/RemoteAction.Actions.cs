@@ -78,26 +78,15 @@ namespace MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions
     }
 
     /// <summary>
-    /// The remote actions waiting to run. Nothing writes to the drive here, so it stays empty.
+    /// The remote actions waiting to run. Nothing writes to the drive here, so none waits.
     /// </summary>
     public class ForestActionQueue : IRemoteActionQueue
     {
-        private readonly List<IRemoteAction> actions = new List<IRemoteAction>();
-
         public event EventHandler<QueueState> StateChanged;
 
         public event EventHandler<int> ActionCountChanged;
 
-        public QueueState State
-        {
-            get
-            {
-                lock (actions)
-                {
-                    return actions.Count > 0 ? QueueState.HasRunnableActions : QueueState.None;
-                }
-            }
-        }
+        public QueueState State => QueueState.None;
     }
 
     public interface IRemoteActionScheduler
@@ -117,20 +106,15 @@ namespace MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions
     }
 
     /// <summary>
-    /// The remote actions that failed for good, newest last.
+    /// The remote actions that failed for good. No remote action runs here, so none has failed.
     /// </summary>
     public class FailedActionService : IFailedActionService
     {
-        private readonly List<FailedAction> failedActions = new List<FailedAction>();
-
         public event EventHandler FailedActionsChanged;
 
         public IReadOnlyCollection<FailedAction> GetFailedActions()
         {
-            lock (failedActions)
-            {
-                return failedActions.ToList();
-            }
+            return new FailedAction[0];
         }
     }
 

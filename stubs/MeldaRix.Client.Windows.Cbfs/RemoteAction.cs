@@ -1,6 +1,5 @@
 // Stand-in for the product's remote action queue: MeldaRix.Client.Windows.Cbfs.RemoteAction.
 using System;
-using System.Collections.Generic;
 using MeldaRix.Client.Windows.Models.Types;
 
 namespace MeldaRix.Client.Windows.Cbfs.RemoteAction
@@ -74,28 +73,24 @@ namespace MeldaRix.Client.Windows.Cbfs.RemoteAction
     /// </summary>
     public class RenameItem : RemoteActionBase
     {
+        private readonly string originalName;
         private readonly ItemType itemType;
 
         public RenameItem(LocalId id, InternalPath originalPath, InternalPath newPath, ItemType itemType)
             : base(id, newPath)
         {
-            OriginalName = originalPath.GetFileName().ToString();
-            PathName = newPath.GetFileName().ToString();
+            originalName = originalPath.GetFileName().ToString();
             this.itemType = itemType;
         }
 
-        public string OriginalName { get; }
-
-        public string PathName { get; }
-
         public override string GetItemName()
         {
-            return OriginalName;
+            return originalName;
         }
 
         public override string GetNewItemName()
         {
-            return PathName;
+            return Path.GetFileName().ToString();
         }
 
         public override ItemType GetItemType()
@@ -105,7 +100,7 @@ namespace MeldaRix.Client.Windows.Cbfs.RemoteAction
 
         public override string ToString()
         {
-            return $"Rename {OriginalName} to {PathName}";
+            return $"Rename {originalName} to {GetNewItemName()}";
         }
     }
 }

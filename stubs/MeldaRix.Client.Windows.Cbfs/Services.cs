@@ -310,26 +310,18 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
     /// </summary>
     public class RunningFiles : IRunningFiles
     {
-        private readonly Dictionary<LocalId, MountPointPath> openFiles = new Dictionary<LocalId, MountPointPath>();
-
         public event EventHandler<MountPointPath> FileOpen;
 
         public event EventHandler<MountPointPath> FileClosed;
 
         public IReadOnlyList<MountPointPath> GetCurrentOpenFiles()
         {
-            lock (openFiles)
-            {
-                return openFiles.Values.ToList();
-            }
+            return new MountPointPath[0];
         }
 
         public bool IsFileOpenLocally(LocalId localId)
         {
-            lock (openFiles)
-            {
-                return openFiles.ContainsKey(localId);
-            }
+            return false;
         }
     }
 

@@ -1,6 +1,11 @@
 // Stand-in for the product's sync engine (which paths of the drive are kept offline): MeldaRix.Client.Windows.Cbfs.Sync.
+using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Windows.Cbfs.SyncMigration;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Enums;
 using MeldaRix.Client.Windows.Models.Types;
@@ -135,7 +140,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Sync
 
             lock (rootsLock)
             {
-                this.syncRootSet = new SyncRootSet(syncRootSet.Array);
+                this.syncRootSet = syncRootSet;
             }
 
             return true;
@@ -203,15 +208,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Sync
     public class SyncStateDecider : ISyncStateDecider
     {
     }
-}
-
-namespace MeldaRix.Client.Windows.Cbfs.Sync
-{
-    using System.Collections.Generic;
-    using System.Threading;
-    using System.Threading.Tasks;
-    using MeldaRix.Api.Client.Models;
-    using MeldaRix.Client.Windows.Cbfs.SyncMigration;
 
     /// <summary>
     /// The folders the former Sync app kept offline. No Sync app is installed beside this

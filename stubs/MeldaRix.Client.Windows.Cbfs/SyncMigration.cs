@@ -1,6 +1,5 @@
 // Stand-in for the product's migration from the former Sync app: MeldaRix.Client.Windows.Cbfs.SyncMigration.
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using MeldaRix.Api.Client.Models;

@@ -1,7 +1,6 @@
 // Stand-in for the product's downloads: MeldaRix.Client.Windows.Cbfs.Transfer.Downloads.
 using System.IO;
 using System.Threading.Tasks;
-using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Types;
 using File = MeldaRix.Api.Client.Models.File;

@@ -40,6 +40,19 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
         }
     }
 
+    /// <summary>
+    /// One transfer a queue holds, under an id of its own.
+    /// </summary>
+    public abstract class TransferQueueItem
+    {
+        public string Id { get; } = Guid.NewGuid().ToString("N");
+
+        /// <summary>
+        /// Why the server refused the transfer, when it did.
+        /// </summary>
+        public SafeEnum<ExceptionReason> ODataExceptionReason { get; set; }
+    }
+
     public class TransferViewModel
     {
         public Item Item { get; set; }

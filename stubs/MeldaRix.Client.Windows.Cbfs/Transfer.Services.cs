@@ -1,7 +1,6 @@
 // Stand-in for the product's transfer queues (uploads and downloads of the drive): MeldaRix.Client.Windows.Cbfs.Transfer.Services.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;

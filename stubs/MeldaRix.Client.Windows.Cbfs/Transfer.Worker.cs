@@ -1,7 +1,6 @@
 // Stand-in for the product's transfer worker pool: MeldaRix.Client.Windows.Cbfs.Transfer.Worker.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using MeldaRix.Api.Client.Logging;

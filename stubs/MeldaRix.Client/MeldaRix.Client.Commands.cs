@@ -6,9 +6,7 @@ using System.Windows.Input;
 namespace MeldaRix.Client.Commands
 {
     /// <summary>
-    /// MvvmLight's RelayCommand, callable without a parameter. It keeps its delegates alive (so a
-    /// lambda's closure is not collected) and re-queries CanExecute only when
-    /// RaiseCanExecuteChanged is called.
+    /// MvvmLight's RelayCommand, callable without a parameter; it keeps its delegates alive.
     /// </summary>
     public class RelayCommand : GalaSoft.MvvmLight.Command.RelayCommand
     {
@@ -37,11 +35,6 @@ namespace MeldaRix.Client.Commands
     {
         public RelayCommand(Action<T> execute)
             : base(execute, true)
-        {
-        }
-
-        public RelayCommand(Action<T> execute, Func<T, bool> canExecute)
-            : base(execute, canExecute, true)
         {
         }
     }
@@ -117,60 +110,38 @@ namespace MeldaRix.Client.Commands
     public class AsyncRelayCommand<T> : ICommand
     {
         private readonly Func<T, Task> execute;
-        private readonly Func<T, bool> canExecute;
         private bool isExecuting;
 
         public AsyncRelayCommand(Func<T, Task> execute)
-            : this(execute, null)
-        {
-        }
-
-        public AsyncRelayCommand(Func<T, Task> execute, Func<T, bool> canExecute)
         {
             this.execute = execute ?? throw new ArgumentNullException(nameof(execute));
-            this.canExecute = canExecute;
         }
 
         public event EventHandler CanExecuteChanged;
 
         public bool CanExecute(object parameter)
         {
-            return !isExecuting && (canExecute == null || canExecute(Cast(parameter)));
+            return !isExecuting;
         }
 
         public async void Execute(object parameter)
         {
-            await ExecuteAsync(Cast(parameter));
-        }
-
-        public async Task ExecuteAsync(T parameter)
-        {
-            if (!CanExecute(parameter))
+            if (isExecuting)
             {
                 return;
             }
 
             isExecuting = true;
-            RaiseCanExecuteChanged();
+            CanExecuteChanged?.Invoke(this, EventArgs.Empty);
             try
             {
-                await execute(parameter);
+                await execute(parameter is T value ? value : default(T));
             }
             finally
             {
                 isExecuting = false;
-                RaiseCanExecuteChanged();
+                CanExecuteChanged?.Invoke(this, EventArgs.Empty);
             }
-        }
-
-        public void RaiseCanExecuteChanged()
-        {
-            CanExecuteChanged?.Invoke(this, EventArgs.Empty);
-        }
-
-        private static T Cast(object parameter)
-        {
-            return parameter is T value ? value : default(T);
         }
     }
 }

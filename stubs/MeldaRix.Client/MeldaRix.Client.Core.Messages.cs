@@ -24,7 +24,6 @@ namespace MeldaRix.Client.Core.Messages
         {
             Exception = exception;
             Action = action;
-            Source = source;
         }
 
         public Exception Exception { get; }
@@ -33,30 +32,19 @@ namespace MeldaRix.Client.Core.Messages
         /// The breadcrumb of the step that failed.
         /// </summary>
         public string Action { get; }
-
-        public object Source { get; }
     }
 
     public class CredentialStatusMessage
     {
         public CredentialStatusMessage(IMeldaRixClient client, User user, Uri resourceUri, CredentialStatus status, Exception exception)
         {
-            Client = client;
-            User = user;
             ResourceUri = resourceUri;
             Status = status;
-            Exception = exception;
         }
-
-        public IMeldaRixClient Client { get; }
-
-        public User User { get; }
 
         public Uri ResourceUri { get; }
 
         public CredentialStatus Status { get; }
-
-        public Exception Exception { get; }
     }
 
     public class LinkGenerationCompleteMessage
@@ -64,12 +52,9 @@ namespace MeldaRix.Client.Core.Messages
         public LinkGenerationCompleteMessage(Uri uri, IEnumerable<Item> items)
         {
             Uri = uri;
-            Items = items?.ToList() ?? new List<Item>();
         }
 
         public Uri Uri { get; }
-
-        public IReadOnlyList<Item> Items { get; }
     }
 
     public class SendItemsCompleteMessage
@@ -77,12 +62,9 @@ namespace MeldaRix.Client.Core.Messages
         public SendItemsCompleteMessage(IEnumerable<Item> items, bool viaMeldaRix)
         {
             Items = items?.ToList() ?? new List<Item>();
-            ViaMeldaRix = viaMeldaRix;
         }
 
         public IReadOnlyList<Item> Items { get; }
-
-        public bool ViaMeldaRix { get; }
     }
 
     public class AddToFolderCompleteMessage
@@ -156,10 +138,7 @@ namespace MeldaRix.Client.Core.Messages
     {
         public CreateEncryptedEmailCompleteMessage(EncryptedEmail encryptedEmail)
         {
-            EncryptedEmail = encryptedEmail;
         }
-
-        public EncryptedEmail EncryptedEmail { get; }
     }
 
     public class SendEncryptedEmailCompleteMessage

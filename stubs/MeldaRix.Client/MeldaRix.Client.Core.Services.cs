@@ -464,7 +464,7 @@ namespace MeldaRix.Client.Core.Services
     }
 
     /// <summary>
-    /// One entry of a list of items: the item and how it is shown.
+    /// One entry of a list of items.
     /// </summary>
     public class FileItemViewModel : SFViewModelBase
     {
@@ -475,15 +475,9 @@ namespace MeldaRix.Client.Core.Services
 
         public Item FileItem { get; private set; }
 
-        public bool IsSelected { get; private set; }
-
-        public bool IsExternalLink { get; private set; }
-
         public void SetItemInfo(Item item, bool isSelected, bool isExternalLink)
         {
             FileItem = item;
-            IsSelected = isSelected;
-            IsExternalLink = isExternalLink;
             OnPropertyChanged(nameof(FileItem));
         }
     }
@@ -535,7 +529,6 @@ namespace MeldaRix.Client.Core.Services
     /// </summary>
     public interface IExceptionDatabase : IDatabase
     {
-
         Task<int> GetCount();
 
         Task<DatabaseInsertResult> Insert(Exception exception);
@@ -694,20 +687,10 @@ namespace MeldaRix.Client.Core.Services
     }
 
     /// <summary>
-    /// The view models shared across the app, and those registered under a key.
+    /// The access-control view models registered under a key.
     /// </summary>
     public interface IViewModelService
     {
-        AboutViewModel About { get; }
-
-        SettingsViewModel Settings { get; }
-
-        SendMessageOptionsViewModel SendMessageOptions { get; }
-
-        SendMessageOptionsViewModel DefaultSendMessageOptions { get; }
-
-        UserAuthenticationViewModel UserAuthentication { get; }
-
         AccessControlViewModel GetAccessControlViewModel(string key);
 
         void Unregister<T>(string key);
@@ -811,10 +794,14 @@ namespace MeldaRix.Client.Core.Services
     public static class RuntimeEnvironment
     {
         private static readonly Lazy<bool> IsXenAppLazy = new Lazy<bool>(() =>
-            (Environment.GetEnvironmentVariable("SESSIONNAME") ?? string.Empty).StartsWith("ICA", StringComparison.OrdinalIgnoreCase));
+        {
+            var sessionName = Environment.GetEnvironmentVariable("SESSIONNAME");
+            return !string.IsNullOrEmpty(sessionName) && !sessionName.Equals("Console", StringComparison.OrdinalIgnoreCase);
+        });
 
         /// <summary>
-        /// True inside a Citrix (ICA) session, where the client runs on a shared server.
+        /// True in a remote session (any session but the console), where the client runs on a
+        /// shared server.
         /// </summary>
         public static bool IsXenApp => IsXenAppLazy.Value;
     }

@@ -27,11 +27,7 @@ namespace MeldaRix.Client.Core
         {
             OAuthClientId = oAuthClientId;
             OAuthClientSecret = oAuthClientSecret;
-            Connectors = connectors?.ToList() ?? new List<string>();
-            CbfsAppName = cbfsAppName;
             DisplayName = displayName;
-            AppFolderName = appFolderName;
-            RememberLoginDetails = rememberLoginDetails;
             Name = displayName;
         }
 
@@ -48,15 +44,7 @@ namespace MeldaRix.Client.Core
 
         public string OAuthClientSecret { get; set; }
 
-        public IReadOnlyList<string> Connectors { get; }
-
-        public string CbfsAppName { get; }
-
         public string DisplayName { get; }
-
-        public string AppFolderName { get; }
-
-        public bool RememberLoginDetails { get; }
 
         /// <summary>
         /// The key under HKCU\SOFTWARE\Obrotro that holds the application's settings.
@@ -97,26 +85,12 @@ namespace MeldaRix.Client.Core
         }
 
         /// <summary>
-        /// The provider is the path segment in front of the API version, e.g. "sf" in
-        /// https://host/sf/v3/Items(id); null when the URI has none.
+        /// The provider of the address in lower case, e.g. "sf"; null when the URI has none.
         /// </summary>
         public static string GetProvider(Uri uri)
         {
-            if (uri == null || !uri.IsAbsoluteUri)
-            {
-                return null;
-            }
-
-            var segments = uri.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-            for (var i = 1; i < segments.Length; i++)
-            {
-                if (segments[i].Length > 1 && (segments[i][0] == 'v' || segments[i][0] == 'V') && segments[i].Skip(1).All(char.IsDigit))
-                {
-                    return segments[i - 1].ToLowerInvariant();
-                }
-            }
-
-            return null;
+            var provider = uri != null && uri.IsAbsoluteUri ? MeldaRixClient.GetProvider(uri) : null;
+            return string.IsNullOrEmpty(provider) ? null : provider.ToLowerInvariant();
         }
 
         public static string GetProvider(Item item)

@@ -113,23 +113,15 @@ namespace MeldaRix.Client.Services.Capabilities
     }
 
     /// <summary>
-    /// The capabilities of one item, as the capability service knows them.
+    /// The capabilities of one item; the app registers its factory.
     /// </summary>
     public class ItemCapabilities
     {
-        private readonly ICapabilityService capabilityService;
-
         public ItemCapabilities(ICapabilityService capabilityService, Item item)
         {
-            this.capabilityService = capabilityService;
-            Item = item;
         }
 
         public delegate ItemCapabilities Factory(Item item);
-
-        public Item Item { get; }
-
-        public IDictionary<CapabilityName, Capability> Capabilities => capabilityService.GetCachedCapabilities(Item);
     }
 
     /// <summary>

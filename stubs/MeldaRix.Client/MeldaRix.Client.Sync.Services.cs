@@ -89,7 +89,7 @@ namespace MeldaRix.Client.Sync.Services
 
     public class SyncRegistryProvider : ISyncRegistryProvider
     {
-        private const string SyncKey = @"SOFTWARE\Obrotro\VelvaNo Sync";
+        private const string SyncKey = @"SOFTWARE\Obrotro\Sync";
         private const string SyncRootValue = "SyncRoot";
 
         public string SyncRootPath
@@ -214,24 +214,16 @@ namespace MeldaRix.Client.Sync.Services
     }
 
     /// <summary>
-    /// The record of which sync items a migration has brought over, open between Initialize and
-    /// Uninitialize.
+    /// The record of which sync items a migration has brought over; the stand-in keeps none.
     /// </summary>
     public class SyncMigrationItemService : ISyncMigrationItemService
     {
-        private int initializeCount;
-
         public void Initialize()
         {
-            Interlocked.Increment(ref initializeCount);
         }
 
         public void Uninitialize()
         {
-            if (Interlocked.Decrement(ref initializeCount) < 0)
-            {
-                Interlocked.Exchange(ref initializeCount, 0);
-            }
         }
     }
 }

@@ -1259,18 +1259,16 @@ namespace MeldaRix.Client.ViewModels
         }
 
         /// <summary>
-        /// The receipt names the product, version and time of the upload, so support can find it.
+        /// Uploads the logs through the reporting service; the receipt is the upload's log id.
         /// </summary>
         private async Task ExecuteSendLogs()
         {
             MessengerInstance.Send(new SendLogsStartMessage());
             IsBusy = true;
             string receiptId = null;
-            await SafeActionExecute(() =>
+            await SafeActionExecute(async () =>
             {
-                AppService.LoggingService.Info($"Sending logs of {productId} {appVersion}");
-                receiptId = $"{productId}-{appVersion}-{DateTime.UtcNow:yyyyMMddHHmmss}";
-                return Task.CompletedTask;
+                receiptId = await ReportingService.SendLogsAsync(productId, false, string.Empty, appVersion);
             }, null);
             IsBusy = false;
             MessengerInstance.Send(new SendLogsCompleteMessage(receiptId));

@@ -91,7 +91,7 @@ namespace MeldaRix.Client.Windows.Models.App
         public SyncState LastCrawlSyncState { get; set; }
 
         /// <summary>
-        /// The address of the folder on the server; a link folder points at its target.
+        /// The address of the folder on the server.
         /// </summary>
         public Uri GetUrl()
         {

@@ -1,5 +1,4 @@
-// Stand-in for the product's updater: MeldaRix.Client.Windows.NetSparkle. It reads no app cast
-// and downloads nothing: no update is ever found, and a download asked for fails.
+// Stand-in for the product's updater: MeldaRix.Client.Windows.NetSparkle.
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -84,6 +83,9 @@ namespace MeldaRix.Client.Windows.NetSparkle
         }
     }
 
+    /// <summary>
+    /// Reads no app cast and downloads nothing: no update is ever found, and a download fails.
+    /// </summary>
     public class NetSparkle : IDisposable
     {
         private readonly NetSparkleConfiguration configuration;

@@ -16,21 +16,10 @@ namespace GalaSoft.MvvmLight.Ioc
             where TInterface : class
             where TClass : class, TInterface;
 
-        Registration Register<TInterface, TClass>(string key)
-            where TInterface : class
-            where TClass : class, TInterface;
-
-        Registration Register<TInterface, TClass>(bool autoStart)
-            where TInterface : class
-            where TClass : class, TInterface;
-
         Registration Register<TClass>()
             where TClass : class;
 
         void Register<TClass>(Func<TClass> factory)
-            where TClass : class;
-
-        void Register<TClass>(Func<TClass> factory, string key)
             where TClass : class;
 
         bool IsRegistered<T>();

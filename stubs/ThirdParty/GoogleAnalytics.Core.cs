@@ -47,19 +47,9 @@ namespace GoogleAnalytics.Core
 
     public interface IPlatformInfoProvider
     {
-        event EventHandler ViewPortResolutionChanged;
-
-        event EventHandler ScreenResolutionChanged;
-
-        string AnonymousClientId { get; set; }
-
-        int? ScreenColorDepthBits { get; }
-
-        Dimensions ScreenResolution { get; set; }
+        string AnonymousClientId { get; }
 
         string UserLanguage { get; }
-
-        Dimensions ViewPortResolution { get; }
 
         void OnTracking();
 

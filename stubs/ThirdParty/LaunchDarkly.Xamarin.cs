@@ -63,26 +63,19 @@ namespace LaunchDarkly.Xamarin
 
     public sealed class LdClient : ILdClient
     {
-        private LdClient(Configuration configuration, User user)
+        private LdClient()
         {
-            Configuration = configuration;
-            User = user;
         }
-
-        public Configuration Configuration { get; }
-
-        public User User { get; private set; }
 
         public bool Initialized => false;
 
         public static LdClient Init(Configuration configuration, User user, TimeSpan maxWaitTime)
         {
-            return new LdClient(configuration, user);
+            return new LdClient();
         }
 
         public bool Identify(User user, TimeSpan maxWaitTime)
         {
-            User = user;
             return Initialized;
         }
 

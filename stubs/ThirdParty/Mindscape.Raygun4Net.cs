@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Threading.Tasks;
 using Mindscape.Raygun4Net.Messages;
 
@@ -10,11 +9,8 @@ namespace Mindscape.Raygun4Net
 {
     public class RaygunClient
     {
-        private readonly string apiKey;
-
         public RaygunClient(string apiKey)
         {
-            this.apiKey = apiKey;
         }
 
         public RaygunIdentifierMessage UserInfo { get; set; }

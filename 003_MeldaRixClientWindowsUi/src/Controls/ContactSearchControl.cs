@@ -13,10 +13,8 @@ using MeldaRix.Client.Windows.Ui.ViewModels;
 namespace MeldaRix.Client.Windows.Ui.Controls
 {
     /// <summary>
-    /// The search box for people to add to a folder: the addresses typed in are added to the
-    /// people of the window's view model. A search glyph is laid over the box as an
-    /// adorner; adorners draw above everything in the window, so callers take it away while an
-    /// overlay covers the box and put it back afterwards.
+    /// The search box for people to add to a folder. Its search glyph is an adorner, which draws
+    /// above everything, so callers take it away while an overlay covers the box.
     /// </summary>
     public class ContactSearchControl : UserControl
     {

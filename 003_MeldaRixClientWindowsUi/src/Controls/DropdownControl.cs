@@ -1,11 +1,15 @@
+using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 
 namespace MeldaRix.Client.Windows.Ui.Controls
 {
     /// <summary>
-    /// A labelled drop-down list. ShowHelp marks the choice as one that needs a word of help
-    /// (a file box destination limits how long access lasts); the label then asks for attention.
+    /// A labelled drop-down list of ItemsSource; SelectedItem binds two-way. ShowHelp marks the
+    /// choice as one that needs a word of help (a file box destination limits how long access
+    /// lasts); the label then asks for attention.
     /// </summary>
     public class DropdownControl : UserControl
     {
@@ -17,14 +21,25 @@ namespace MeldaRix.Client.Windows.Ui.Controls
             DependencyProperty.Register(nameof(ShowHelp), typeof(bool), typeof(DropdownControl),
                 new PropertyMetadata(false, ShowHelp_Changed));
 
+        public static readonly DependencyProperty ItemsSourceProperty =
+            DependencyProperty.Register(nameof(ItemsSource), typeof(IEnumerable), typeof(DropdownControl));
+
+        public static readonly DependencyProperty SelectedItemProperty =
+            DependencyProperty.Register(nameof(SelectedItem), typeof(object), typeof(DropdownControl),
+                new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+
         private readonly TextBlock labelTextBlock;
 
         public DropdownControl()
         {
             labelTextBlock = new TextBlock { Visibility = Visibility.Collapsed, Margin = new Thickness(0, 0, 0, 4) };
+            var comboBox = new ComboBox();
+            comboBox.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(ItemsSource)) { Source = this });
+            comboBox.SetBinding(Selector.SelectedItemProperty, new Binding(nameof(SelectedItem)) { Source = this, Mode = BindingMode.TwoWay });
+
             var layout = new StackPanel();
             layout.Children.Add(labelTextBlock);
-            layout.Children.Add(new ComboBox());
+            layout.Children.Add(comboBox);
             Content = layout;
         }
 
@@ -38,6 +53,18 @@ namespace MeldaRix.Client.Windows.Ui.Controls
         {
             get { return (bool)GetValue(ShowHelpProperty); }
             set { SetValue(ShowHelpProperty, value); }
+        }
+
+        public IEnumerable ItemsSource
+        {
+            get { return (IEnumerable)GetValue(ItemsSourceProperty); }
+            set { SetValue(ItemsSourceProperty, value); }
+        }
+
+        public object SelectedItem
+        {
+            get { return GetValue(SelectedItemProperty); }
+            set { SetValue(SelectedItemProperty, value); }
         }
 
         private static void LabelText_Changed(DependencyObject d, DependencyPropertyChangedEventArgs e)

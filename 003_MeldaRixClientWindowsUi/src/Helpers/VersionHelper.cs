@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32;
-using MeldaRix.Client.Core.Ioc;
 using MeldaRix.Client.Core.Services;
 using Analytics = MeldaRix.Client.Core.Services.Analytics;
 

@@ -1,7 +1,3 @@
-using System.Collections.Generic;
-using System.Threading.Tasks;
-using MeldaRix.Client.Sync.AppModel;
-
 namespace MeldaRix.Client.Windows.Ui.Users
 {
     /// <summary>
@@ -9,6 +5,5 @@ namespace MeldaRix.Client.Windows.Ui.Users
     /// </summary>
     public interface IGlobalDatabase
     {
-        Task<List<ILocalUser>> GetAllAsync();
     }
 }

@@ -9,15 +9,14 @@ using MeldaRix.Client.Windows.Cbfs.Configuration;
 namespace MeldaRix.Client.Windows.Ui.ViewModels
 {
     /// <summary>
-    /// Size and free space of the disk that holds the content cache.
+    /// How full the disk that holds the content cache is.
     /// </summary>
     public class DiskUsageViewModel : SFViewModelBase
     {
         private readonly ICacheRootPathProvider cacheRootPathProvider;
         private readonly IFileSystem fileSystem;
 
-        private long totalSpace;
-        private long freeSpace;
+        private double usedPercentage;
 
         public DiskUsageViewModel(
             IAppService appService,
@@ -32,36 +31,14 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             this.fileSystem = fileSystem;
         }
 
-        public long TotalSpace
-        {
-            get => totalSpace;
-            private set
-            {
-                totalSpace = value;
-                OnPropertyChanged(nameof(TotalSpace));
-                OnPropertyChanged(nameof(UsedSpace));
-                OnPropertyChanged(nameof(UsedPercentage));
-            }
-        }
-
-        public long FreeSpace
-        {
-            get => freeSpace;
-            private set
-            {
-                freeSpace = value;
-                OnPropertyChanged(nameof(FreeSpace));
-                OnPropertyChanged(nameof(UsedSpace));
-                OnPropertyChanged(nameof(UsedPercentage));
-            }
-        }
-
-        public long UsedSpace => TotalSpace - FreeSpace;
-
         /// <summary>
         /// 0 to 100; 0 while nothing is loaded.
         /// </summary>
-        public double UsedPercentage => TotalSpace > 0 ? 100.0 * UsedSpace / TotalSpace : 0;
+        public double UsedPercentage
+        {
+            get => usedPercentage;
+            private set => Set(ref usedPercentage, value);
+        }
 
         /// <summary>
         /// Reads the drive of the content cache folder.
@@ -70,15 +47,13 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
         {
             var root = Path.GetPathRoot(cacheRootPathProvider.ContentCacheRootPath);
             var drive = fileSystem.DriveInfo.FromDriveName(root);
-            TotalSpace = drive.TotalSize;
-            FreeSpace = drive.AvailableFreeSpace;
+            UsedPercentage = drive.TotalSize > 0 ? 100.0 * (drive.TotalSize - drive.AvailableFreeSpace) / drive.TotalSize : 0;
         }
 
         public override void Reset()
         {
             base.Reset();
-            TotalSpace = 0;
-            FreeSpace = 0;
+            UsedPercentage = 0;
         }
     }
 }

@@ -18,7 +18,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
         /// <summary>
         /// The settings key that records that the tour was seen.
         /// </summary>
-        public const string OnboardingSeenKey = "OnboardingSeen";
+        private const string OnboardingSeenKey = "OnboardingSeen";
 
         private readonly ISettingsProvider settingsProvider;
 

@@ -28,8 +28,8 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             NewVersion = newVersion;
             ReleaseNotesLink = releaseNotesLink;
             OpenFilesViewModel = openFilesViewModel;
-            InstallCommand = new RelayCommand(ExecuteInstallCommand, () => !IsInstalling);
-            RemindMeLaterCommand = new RelayCommand(ExecuteRemindMeLaterCommand, () => !IsInstalling);
+            InstallCommand = new RelayCommand(ExecuteInstallCommand, () => !isInstalling);
+            RemindMeLaterCommand = new RelayCommand(ExecuteRemindMeLaterCommand, () => !isInstalling);
         }
 
         public string InstalledVersion { get; }
@@ -43,19 +43,6 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
         public RelayCommand InstallCommand { get; }
 
         public RelayCommand RemindMeLaterCommand { get; }
-
-        public bool IsInstalling
-        {
-            get => isInstalling;
-            private set
-            {
-                if (Set(ref isInstalling, value))
-                {
-                    InstallCommand.RaiseCanExecuteChanged();
-                    RemindMeLaterCommand.RaiseCanExecuteChanged();
-                }
-            }
-        }
 
         public int DownloadProgress
         {
@@ -73,7 +60,9 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 
         private void ExecuteInstallCommand()
         {
-            IsInstalling = true;
+            isInstalling = true;
+            InstallCommand.RaiseCanExecuteChanged();
+            RemindMeLaterCommand.RaiseCanExecuteChanged();
             UpdateService.InstallUpdate();
         }
 

@@ -7,10 +7,8 @@ using MeldaRix.Client.Windows.Ui.Resources;
 namespace MeldaRix.Client.Windows.Ui.Controls.Share.Unified
 {
     /// <summary>
-    /// The link of the share link window, the button that copies it and the one that sends the
-    /// items by email instead, bound to the window's ShareLinkWindowViewModel.
-    /// SubControlsLayoutChanged is raised when its parts change size, so the window can fit
-    /// itself to them.
+    /// The link of the share link window, with buttons to copy it or send the items by email.
+    /// SubControlsLayoutChanged tells the window its parts changed size.
     /// </summary>
     public class GetLinkControl : UserControl
     {

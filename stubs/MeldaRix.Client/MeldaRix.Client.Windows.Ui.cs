@@ -3,8 +3,7 @@ namespace MeldaRix.Client.Windows.Ui
 {
     /// <summary>
     /// What a share window sends: files, a mix of files and folders, an encrypted message, or a
-    /// request for files. Sending files is the default, which the share window that hands over to
-    /// the one-file window checks for.
+    /// request for files. Sending files is the default.
     /// </summary>
     public enum SendType
     {

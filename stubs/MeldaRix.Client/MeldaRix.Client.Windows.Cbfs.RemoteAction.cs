@@ -1,6 +1,4 @@
 // Stand-in for the product's remote action types that the client libraries share with the sync engine: MeldaRix.Client.Windows.Cbfs.RemoteAction.
-using System;
-
 namespace MeldaRix.Client.Windows.Cbfs.RemoteAction
 {
     public enum ItemType
