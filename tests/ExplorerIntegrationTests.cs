@@ -6,11 +6,16 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Ioc;
+using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client;
+using MeldaRix.Api.Client.Logging;
 using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Core.Messages;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Connection;
 using MeldaRix.Client.Services;
+using MeldaRix.Client.Services.Capabilities;
+using MeldaRix.Client.ViewModels.Messages;
 using MeldaRix.Client.Windows.Cbfs.Badge;
 using MeldaRix.Client.Windows.Cbfs.Conflict;
 using MeldaRix.Client.Windows.Cbfs.Enums;
@@ -27,10 +32,12 @@ using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Enums;
 using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Windows.Ui.ContextMenu;
+using MeldaRix.Client.Windows.Ui.ContextMenu.Factory;
 using MeldaRix.Client.Windows.Ui.Enums;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Interop;
 using MeldaRix.Client.Windows.Ui.IPC;
+using MeldaRix.Client.Windows.Ui.Messages;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using File = MeldaRix.Api.Client.Models.File;
@@ -257,6 +264,39 @@ namespace BackEnd.Tests
 
             Assert.Equal(commands.Count, actions.Calls.Count);
             Assert.Equal("SfError_UnknownCommand", (string)JObject.Parse(await handler.ExecuteCommand("refreshcontent", paths))["response"]["SfResult_txt"]);
+        }
+
+        [Fact]
+        public async Task CheckOutLocksTheServersFileForTheUserAndCheckInOrDiscardReleasesIt()
+        {
+            var messenger = new Messenger();
+            var sent = new List<object>();
+            messenger.Register<object>(this, true, message => sent.Add(message));
+            var appService = new AppService(new Lazy<IMeldaRixClient>(() => server), null, null, new Lazy<IReportingService>(() => new Reporting()), new Lazy<ILogger>(() => log));
+            var checkInCheckOut = new CheckinCheckoutActionFactory(new PermissionService(identityService, server), appService, localItemService, null, new Reporting(), null, new FileSystemNotifier(), messenger, new Dispatcher(), log, new CapabilityService(), identityService, null, null);
+            var factory = new ContextMenuActionFactory(null, checkInCheckOut, null, null, null, null, null, null, null, log, null, null, null, null, null, null);
+            var actionService = new ContextMenuActionService(appService, itemService, internalActionService, mountPointService, localItemService, null, permissionService, log, null, null, factory, null, messenger, null);
+            var handler = new ContextMenuActionHandler(log, new Lazy<IContextMenuActionService>(() => actionService), new Lazy<IBadgeService>(() => null));
+            var a = new List<MountPointPath> { new MountPointPath(Mounted(@"\Docs\a.txt")) };
+            var record = (File)server.ItemRecords["fi-a"];
+
+            await handler.ExecuteCommand("CheckOut", a);
+            Assert.Equal("me", record.FileLockInfo.Owner.Id);
+            Assert.Equal("me", Held<FileSystemFile>(@"\Docs\a.txt").FileLockInfo.Owner.Id);
+            await handler.ExecuteCommand("CheckIn", a);
+            Assert.True(record.FileLockInfo == null && Held<FileSystemFile>(@"\Docs\a.txt").FileLockInfo == null);
+            await handler.ExecuteCommand("CheckOut", a);
+            await handler.ExecuteCommand("DiscardCheckOut", a);
+            Assert.True(record.FileLockInfo == null && record.LockedBy == null);
+
+            // Another user checked the file out since the drive listed it: the server refuses, and
+            // the user is told by whom.
+            record.FileLockInfo = new FileLock { Owner = new User { Id = "ann", FullName = "Ann Smith" } };
+            await handler.ExecuteCommand("CheckOut", a);
+            Assert.Equal("ann", record.FileLockInfo.Owner.Id);
+            var expected = new[] { nameof(CheckOutCompleteMessage), nameof(CheckInCompleteMessage), nameof(CheckOutCompleteMessage), nameof(DiscardCheckOutCompleteMessage), nameof(ShowErrorMessageWindowMessage) };
+            Assert.Equal(expected, sent.Select(message => message.GetType().Name));
+            Assert.Equal("a.txt is checked out by Ann Smith.", ((ShowErrorMessageWindowMessage)sent.Last()).Message);
         }
 
         private void Keep(Item item)

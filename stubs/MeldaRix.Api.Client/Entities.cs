@@ -20,6 +20,9 @@ namespace MeldaRix.Api.Client.Entities
         IQuery<Item> Get(Uri url, bool includeDeleted = true);
         IQuery<ODataFeed<Item>> GetRecents();
         IQuery<ODataFeed<Item>> Stream(Uri url);
+        IQuery<File> CheckOut(Uri url);
+        IQuery<File> CheckIn(Uri url);
+        IQuery<File> DiscardCheckOut(Uri url);
         Uri GetAlias(string id);
         Uri GetEntityUriFromId(string id);
     }
@@ -216,6 +219,33 @@ namespace MeldaRix.Api.Client.Entities
             });
         }
 
+        /// <summary>
+        /// Locks the file for the current user.
+        /// </summary>
+        public IQuery<File> CheckOut(Uri url)
+        {
+            return new Query<File>(Client, query =>
+            {
+                var file = FindLockable(url);
+                file.LockedBy = RequireCurrentUser();
+                file.FileLockInfo = new FileLock { Owner = file.LockedBy };
+                return Client.Answer(file);
+            });
+        }
+
+        /// <summary>
+        /// Releases the lock; the file keeps its version, as no new one is uploaded with it.
+        /// </summary>
+        public IQuery<File> CheckIn(Uri url)
+        {
+            return new Query<File>(Client, query => Unlock(url));
+        }
+
+        public IQuery<File> DiscardCheckOut(Uri url)
+        {
+            return new Query<File>(Client, query => Unlock(url));
+        }
+
         public Uri GetAlias(string id)
         {
             return Client.EntityUri("Items", id);
@@ -224,6 +254,29 @@ namespace MeldaRix.Api.Client.Entities
         public Uri GetEntityUriFromId(string id)
         {
             return Client.EntityUri("Items", id);
+        }
+
+        private File Unlock(Uri url)
+        {
+            var file = FindLockable(url);
+            file.LockedBy = null;
+            file.FileLockInfo = null;
+            return Client.Answer(file);
+        }
+
+        /// <summary>
+        /// The file at the address, refused while another user holds it checked out.
+        /// </summary>
+        private File FindLockable(Uri url)
+        {
+            var file = FindItem(url) as File ?? throw NotFound("File " + url);
+            var owner = file.FileLockInfo?.Owner ?? file.LockedBy;
+            if (owner != null && !string.Equals(owner.Id, RequireCurrentUser().Id, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new ODataException(HttpStatusCode.Conflict, $"{file.Name} is checked out by {owner.FullName ?? owner.Email ?? owner.Id}.", ExceptionReason.Conflict);
+            }
+
+            return file;
         }
     }
 

@@ -940,6 +940,7 @@ namespace MeldaRix.Client.ViewModels
     /// </summary>
     public class SendItemsViewModel : ShareBaseViewModel
     {
+        private string subject;
         private string message;
         private EncryptedEmail encryptedEmail;
         private Item encryptedEmailMessageItem;
@@ -964,6 +965,12 @@ namespace MeldaRix.Client.ViewModels
         }
 
         public ObservableCollection<ContactViewModel> CcContacts { get; } = new ObservableCollection<ContactViewModel>();
+
+        public string Subject
+        {
+            get => subject;
+            set => Set(ref subject, value);
+        }
 
         public string Message
         {
@@ -1040,6 +1047,7 @@ namespace MeldaRix.Client.ViewModels
                 {
                     Items = items.Select(i => MessageOptions.EffectiveLinkToLatest && i.StreamID != null ? i.StreamID : i.Id).ToList(),
                     Emails = Contacts.Concat(CcContacts).Select(c => c.Email).Where(e => !string.IsNullOrEmpty(e)).ToList(),
+                    Subject = Subject,
                     Body = Message,
                     CcSender = MessageOptions.SendMeACopy,
                     ExpirationDays = MessageOptions.ExpirationDays,
@@ -1071,6 +1079,7 @@ namespace MeldaRix.Client.ViewModels
                 EncryptedEmail = await client.EncryptedEmails.Create(new EncryptedEmailCreateParams
                 {
                     ToRecipients = Contacts.Where(c => !string.IsNullOrEmpty(c.Email)).Select(c => new Principal { Email = c.Email }).ToList(),
+                    Subject = Subject,
                     ExpirationDays = days > 0 ? days : (int?)null,
                     NotifyOnUse = MessageOptions.NotifyMe,
                     RequireLogin = MessageOptions.RequireRecipientLogin,
@@ -1114,6 +1123,7 @@ namespace MeldaRix.Client.ViewModels
         {
             base.Reset();
             CcContacts.Clear();
+            Subject = null;
             Message = null;
             EncryptedEmail = null;
             EncryptedEmailMessageItem = null;
@@ -1398,31 +1408,39 @@ namespace MeldaRix.Client.ViewModels
             CheckInCommand.RaiseCanExecuteChanged();
         }
 
-        /// <summary>
-        /// The API stand-in has no check-in request yet, so the check-in fails and says so.
-        /// </summary>
-        private Task ExecuteCheckInCommand()
+        private async Task ExecuteCheckInCommand()
         {
-            var result = new ActionResult<File>(new NotSupportedException($"The server cannot check in {File.Name} yet."));
-            CheckInComplete?.Invoke(this, result);
-            return Task.CompletedTask;
+            CheckInComplete?.Invoke(this, await RequestAsync(MeldaRixClient.Items.CheckIn(File.url)));
+        }
+
+        private async Task ExecuteCheckOutCommand()
+        {
+            CheckOutComplete?.Invoke(this, await RequestAsync(MeldaRixClient.Items.CheckOut(File.url)));
+        }
+
+        private async Task ExecuteDiscardCheckOutCommand()
+        {
+            DiscardCheckOutComplete?.Invoke(this, await RequestAsync(MeldaRixClient.Items.DiscardCheckOut(File.url)));
         }
 
         /// <summary>
-        /// Nor has it a check-out request.
+        /// The server's answer, or its refusal, for the caller to handle.
         /// </summary>
-        private Task ExecuteCheckOutCommand()
+        private async Task<ActionResult<File>> RequestAsync(Api.Client.Requests.IQuery<File> request)
         {
-            var result = new ActionResult<File>(new NotSupportedException($"The server cannot check out {File.Name} yet."));
-            CheckOutComplete?.Invoke(this, result);
-            return Task.CompletedTask;
-        }
-
-        private Task ExecuteDiscardCheckOutCommand()
-        {
-            var result = new ActionResult<File>(new NotSupportedException($"The server cannot discard the check-out of {File.Name} yet."));
-            DiscardCheckOutComplete?.Invoke(this, result);
-            return Task.CompletedTask;
+            IsBusy = true;
+            try
+            {
+                return new ActionResult<File>(await request.ExecuteAsync());
+            }
+            catch (Exception exception)
+            {
+                return new ActionResult<File>(exception);
+            }
+            finally
+            {
+                IsBusy = false;
+            }
         }
     }
 

@@ -28,6 +28,9 @@ namespace MeldaRix.Client.Windows.Ui.Controls
             DependencyProperty.Register(nameof(SelectedItem), typeof(object), typeof(DropdownControl),
                 new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
 
+        public static readonly DependencyProperty ItemTemplateProperty =
+            DependencyProperty.Register(nameof(ItemTemplate), typeof(DataTemplate), typeof(DropdownControl));
+
         private readonly TextBlock labelTextBlock;
 
         public DropdownControl()
@@ -36,6 +39,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls
             var comboBox = new ComboBox();
             comboBox.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(ItemsSource)) { Source = this });
             comboBox.SetBinding(Selector.SelectedItemProperty, new Binding(nameof(SelectedItem)) { Source = this, Mode = BindingMode.TwoWay });
+            comboBox.SetBinding(ItemsControl.ItemTemplateProperty, new Binding(nameof(ItemTemplate)) { Source = this });
 
             var layout = new StackPanel();
             layout.Children.Add(labelTextBlock);
@@ -65,6 +69,12 @@ namespace MeldaRix.Client.Windows.Ui.Controls
         {
             get { return GetValue(SelectedItemProperty); }
             set { SetValue(SelectedItemProperty, value); }
+        }
+
+        public DataTemplate ItemTemplate
+        {
+            get { return (DataTemplate)GetValue(ItemTemplateProperty); }
+            set { SetValue(ItemTemplateProperty, value); }
         }
 
         private static void LabelText_Changed(DependencyObject d, DependencyPropertyChangedEventArgs e)
