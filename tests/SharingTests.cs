@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Messaging;
@@ -18,6 +19,9 @@ using MeldaRix.Client.Sync.Services;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.ViewModels.Messages;
 using MeldaRix.Client.ViewModels.Services;
+using MeldaRix.Client.Windows.Cbfs.Transfer.Models;
+using MeldaRix.Client.Windows.Cbfs.Transfer.Services;
+using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Windows.Ui;
 using MeldaRix.Client.Windows.Ui.Messages;
 using MeldaRix.Client.Windows.Ui.Services.Share;
@@ -235,6 +239,34 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public async Task TheBundleListTakesTheFilesUploadedToItAndTheRemovalsOfItsViewAllWindow()
+        {
+            ShowDialogDelegate none = (sendType, parent, items) => Task.CompletedTask;
+            var bundle = new ShareBundleControlViewModel(appService, messenger, new Dispatcher(), identity, new Uploads(server), null, new CapabilityService(), null, log, none, none);
+            bundle.Load(new List<Item> { docx, plans }, docs, SendType.SendMixed);
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+            System.IO.File.WriteAllText(path, "d");
+
+            // The share window hands its list to the upload window, which adds the picked file and closes.
+            var upload = new UploadItemsWindowViewModel(appService, messenger, new Dispatcher(), identity);
+            var closed = false;
+            upload.UploadWindowClose += (sender, e) => closed = true;
+            upload.Load(bundle.FileListViewModel);
+            await upload.UploadAsync(new[] { path });
+            System.IO.File.Delete(path);
+            Assert.True(closed);
+            var uploaded = bundle.ItemsToShare.Last();
+            Assert.Same(docs, server.ItemRecords[uploaded.Id].Parent);
+            Assert.Equal(new[] { "f1", "fo2", uploaded.Id }, bundle.ItemsToShare.Select(i => i.Id));
+
+            // The view-all window shows the same list: what it removes leaves the share.
+            var viewAll = new ViewAllItemsWindowViewModel(appService, messenger, new Dispatcher(), identity, bundle.FileListViewModel.ViewItemsControlViewModel);
+            var list = viewAll.ViewItemsControlViewModel;
+            list.DeleteCommand.Execute(list.ItemsList.Single(i => i.FileItem.Id == "fo2"));
+            Assert.Equal(new[] { "f1", uploaded.Id }, bundle.ItemsToShare.Select(i => i.Id));
+        }
+
+        [Fact]
         public async Task VersionsListTheFilesStreamNewestFirstWithTheNewestAsCurrent()
         {
             var versions = new VersionsViewModel(docx, appService, null, new CapabilityService(), messenger, new Dispatcher(), identity, null);
@@ -319,6 +351,25 @@ namespace BackEnd.Tests
             item.url = server.EntityUri("Items", item.Id);
             server.ItemRecords[item.Id] = item;
             return item;
+        }
+
+        /// <summary>
+        /// Uploads each file into the server at once, as the drive's queue does when a worker takes it.
+        /// </summary>
+        private class Uploads : ITransferQueue
+        {
+            private readonly Transferer transferer;
+
+            public Uploads(IMeldaRixClient server) => transferer = new Transferer(null, new FileUploader(server));
+
+            public TransferQueueItemTask EnqueueExternalUpload(MountPointPath localFilePath, Uri destinationUrl)
+            {
+                var task = new TransferQueueItemTask(new ExternalUploadQueueItem(localFilePath.ToString(), destinationUrl), TransferType.ExternalUpload, null);
+                task.Complete(transferer.Transfer(task).Result);
+                return task;
+            }
+
+            public TransferQueueItemTask EnqueueExternalDownload(MeldaRix.Client.Windows.Models.App.FileSystemFile file, MountPointPath destinationPath, Item rootItem, string rootId) => null;
         }
 
         private class Clipboard : IClipboardService

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Services;
@@ -8,7 +10,8 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
 {
     /// <summary>
     /// View model of the window shown while more items are added to a share: it holds what the
-    /// share window offers for adding them. The window closes when UploadWindowClose is raised.
+    /// share window offers for adding them, and is busy while they upload. The window closes when
+    /// UploadWindowClose is raised.
     /// </summary>
     public class UploadItemsWindowViewModel : SFViewModelBase
     {
@@ -25,6 +28,25 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
         {
             this.AddMoreItemsActions = addMoreItemsActions;
             this.IsLoaded = true;
+        }
+
+        /// <summary>
+        /// Adds the files to the share through what the share window offers, then asks the window
+        /// to close.
+        /// </summary>
+        public async Task UploadAsync(IList<string> paths)
+        {
+            this.IsBusy = true;
+            try
+            {
+                await this.AddMoreItemsActions.AddFilesAsync(paths);
+            }
+            finally
+            {
+                this.IsBusy = false;
+            }
+
+            this.UploadWindowClose?.Invoke(this, EventArgs.Empty);
         }
 
         public override void Reset()

@@ -11,7 +11,6 @@ using MeldaRix.Client.Windows.Ui.Controls.Share.Unified;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl;
-using MeldaRixUI;
 using GalaSoft.MvvmLight.Ioc;
 using MeldaRix.Client.Windows.Ui.Services.Share;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share;

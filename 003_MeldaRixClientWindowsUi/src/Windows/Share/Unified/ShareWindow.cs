@@ -9,7 +9,6 @@ using MeldaRix.Client.Enums;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl;
-using MeldaRixUI;
 
 namespace MeldaRix.Client.Windows.Ui.Windows.Share.Unified
 {
@@ -60,6 +59,31 @@ namespace MeldaRix.Client.Windows.Ui.Windows.Share.Unified
             var window = new ShareEmailWindow(true);
             await window.Load(sendType, parentFolder, itemsToShare);
             window.Owner = this;
+            window.ShowDialog();
+        }
+
+        /// <summary>
+        /// Shows every item of the list over this window; items removed there leave the list.
+        /// </summary>
+        protected void ShowAllItems(FileListViewModel fileListViewModel)
+        {
+            var serviceLocator = Ioc.ServiceLocator;
+            var viewModel = new ViewAllItemsWindowViewModel(serviceLocator.GetInstance<Client.Services.IAppService>(),
+                serviceLocator.GetInstance<GalaSoft.MvvmLight.Messaging.IMessenger>(),
+                serviceLocator.GetInstance<Core.Services.IUIDispatcherService>(),
+                serviceLocator.GetInstance<Client.Services.IIdentityService>(),
+                fileListViewModel.ViewItemsControlViewModel);
+            var window = new ViewAllItemsWindow(viewModel) { Owner = this };
+            window.ShowDialog();
+        }
+
+        /// <summary>
+        /// Uploads the files the user picks and adds them to the share through the actions given.
+        /// </summary>
+        protected void ShowUploadItems(IAddMoreItemsActions addMoreItemsActions)
+        {
+            var window = new UploadItemsWindow { Owner = this };
+            window.LoadInit(addMoreItemsActions);
             window.ShowDialog();
         }
 

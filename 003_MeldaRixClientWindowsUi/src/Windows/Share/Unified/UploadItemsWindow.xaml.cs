@@ -1,12 +1,14 @@
 using System.ComponentModel;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using Obrotro.ContentCollaboration.Libraries.FluentFlags;
 using MeldaRix.Client.Core.Services.Analytics;
+using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified;
-using MeldaRixUI;
 using GalaSoft.MvvmLight.Ioc;
 
 namespace MeldaRix.Client.Windows.Ui.Windows.Share.Unified
@@ -25,6 +27,23 @@ namespace MeldaRix.Client.Windows.Ui.Windows.Share.Unified
             base.Closing += UploadItemsWindow_Closing;
             // This needs the named overlay, which exists only after InitializeComponent.
             NetworkUnavailableOverlay.MessageText = string.Format(AppResources.Message_ConnectionUnavailableNoAction, string.Format(AppResources.Action_ShareEmail, Globals.AppTitle));
+            SendProgressOverlay.SetBinding(VisibilityProperty, new Binding(nameof(UploadItemsWindowViewModel.IsBusy)) { Converter = new BooleanToVisibilityConverter() });
+            ContentRendered += UploadItemsWindow_ContentRendered;
+        }
+
+        /// <summary>
+        /// Asks for the files once the window shows; choosing none closes it.
+        /// </summary>
+        private async void UploadItemsWindow_ContentRendered(object sender, System.EventArgs e)
+        {
+            ContentRendered -= UploadItemsWindow_ContentRendered;
+            if (!Ioc.ServiceLocator.GetInstance<IFilesSelectHelper>().TryGetFilesSelection(AppResources.ExecuteUploadCommand_All_files, out var files))
+            {
+                Close();
+                return;
+            }
+
+            await ((UploadItemsWindowViewModel)DataContext).UploadAsync(files.ToList());
         }
 
         /// <summary>

@@ -2,8 +2,8 @@ using System.Windows;
 using System.Windows.Controls;
 using Obrotro.ContentCollaboration.Libraries.FluentFlags;
 using MeldaRix.Client.Core.Services.Analytics;
+using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified;
-using MeldaRixUI;
 
 namespace MeldaRix.Client.Windows.Ui.Windows.Share.Unified
 {
@@ -15,6 +15,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows.Share.Unified
         {
             DataContext = viewModel;
             InitializeComponent();
+            BackButton.Content = AppResources.Action_Close;
         }
 
         #endregion

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Api.Client.Models;
@@ -10,16 +11,20 @@ using MeldaRix.Client.Services;
 using MeldaRix.Client.Services.Capabilities;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.Windows.Cbfs.Services;
+using MeldaRix.Client.Windows.Cbfs.Transfer.Models;
 using MeldaRix.Client.Windows.Cbfs.Transfer.Services;
+using MeldaRix.Client.Windows.Models.Types;
 
 namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
 {
     /// <summary>
-    /// The list of items of a bundle share. Removing items from an editable list raises
-    /// ItemsToShareChanged with the items left, their folder and the send type they make.
+    /// The list of items of a bundle share. Removing items from an editable list, or adding local
+    /// files to it, raises ItemsToShareChanged with the items now in it, their folder and the send
+    /// type they make.
     /// </summary>
-    public class FileListViewModel : SFViewModelBase
+    public class FileListViewModel : SFViewModelBase, IAddMoreItemsActions
     {
+        private readonly ITransferQueue transferQueue;
         private IList<Item> items = new List<Item>();
         private Folder parentFolder;
         private IAddMoreItemsActions addMoreItemsActions;
@@ -37,6 +42,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
             Action<bool> setBusy)
             : base(appService, messenger, dispatcherService, identityService)
         {
+            this.transferQueue = transferQueue;
             this.ViewItemsControlViewModel = new ViewItemsControlViewModel(appService, messenger, dispatcherService, identityService);
             this.ViewItemsControlViewModel.ItemsDeleted += this.ViewItemsControlViewModel_ItemsDeleted;
         }
@@ -75,6 +81,28 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
             this.IsLoaded = true;
         }
 
+        /// <summary>
+        /// The files go into the folder of the items; those the server did not take are left out.
+        /// </summary>
+        public async Task AddFilesAsync(IList<string> paths)
+        {
+            var uploads = paths.Select(path => this.transferQueue.EnqueueExternalUpload(new MountPointPath(path), this.parentFolder.url)).ToList();
+            var uploaded = new List<Item>();
+            foreach (var upload in uploads)
+            {
+                if (await upload == TransferStatus.Complete && upload.Item != null)
+                {
+                    uploaded.Add(upload.Item);
+                }
+            }
+
+            // A new list, as a removal makes, so that those who keep the old one see the change.
+            this.items = this.items.Concat(uploaded).ToList();
+            // Reloading the list raises no ItemsDeleted.
+            this.ViewItemsControlViewModel.Load(this.items, this.AddMoreItemsVisibility == false);
+            this.OnItemsToShareChanged();
+        }
+
         public override void Cleanup()
         {
             this.ViewItemsControlViewModel.ItemsDeleted -= this.ViewItemsControlViewModel_ItemsDeleted;
@@ -94,7 +122,11 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
         {
             var removedIds = new HashSet<string>(e.RemovedItems.Select(i => i.Id));
             this.items = this.items.Where(i => removedIds.Contains(i.Id) == false).ToList();
+            this.OnItemsToShareChanged();
+        }
 
+        private void OnItemsToShareChanged()
+        {
             this.ItemsToShareChanged?.Invoke(this, new ItemsShareChangedEventArgs
             {
                 NewItems = this.items,
