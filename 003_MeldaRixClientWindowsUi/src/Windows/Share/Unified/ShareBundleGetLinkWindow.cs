@@ -42,15 +42,8 @@ namespace MeldaRix.Client.Windows.Ui.Windows.Share.Unified
             var itemsList = new ListBox { DisplayMemberPath = nameof(Item.Name), MaxHeight = 320 };
             itemsList.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("ShareBundleLinkControlViewModel.ItemsToShare"));
 
-            var fileList = viewModel.ShareBundleLinkControlViewModel.FileListViewModel;
-            var viewAllButton = new BetterButton { Content = AppResources.Action_ViewAll, MinWidth = 72 };
-            viewAllButton.Click += (sender, e) => ShowAllItems(fileList);
-            var addItemsButton = new BetterButton { Content = AppResources.Action_Add, MinWidth = 72, Margin = new Thickness(8, 0, 0, 0) };
-            addItemsButton.SetBinding(VisibilityProperty, new Binding("ShareBundleLinkControlViewModel.FileListViewModel.AddMoreItemsVisibility") { Converter = new BooleanToVisibilityConverter() });
-            addItemsButton.Click += (sender, e) => ShowUploadItems(fileList);
-            var listButtons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
-            listButtons.Children.Add(viewAllButton);
-            listButtons.Children.Add(addItemsButton);
+            var listButtons = ItemListButtons(viewModel.ShareBundleLinkControlViewModel.FileListViewModel, "ShareBundleLinkControlViewModel.FileListViewModel");
+            listButtons.Margin = new Thickness(0, 8, 0, 0);
 
             var linkTextBox = new TextBox { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 8) };
             linkTextBox.SetBinding(TextBox.TextProperty, new Binding("ShareBundleLinkControlViewModel.BundleLinkControlViewModel.ShareLinkUrl") { Mode = BindingMode.OneWay });

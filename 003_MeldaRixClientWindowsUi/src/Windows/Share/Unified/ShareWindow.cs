@@ -63,9 +63,26 @@ namespace MeldaRix.Client.Windows.Ui.Windows.Share.Unified
         }
 
         /// <summary>
+        /// The "view all" and "add" buttons under a bundle's item list; "add" shows only while the
+        /// list can be changed. fileListPath is the list's binding path from this window's view model.
+        /// </summary>
+        protected StackPanel ItemListButtons(FileListViewModel fileList, string fileListPath)
+        {
+            var viewAllButton = new Controls.BetterButton { Content = Ui.Resources.AppResources.Action_ViewAll, MinWidth = 72 };
+            viewAllButton.Click += (sender, e) => ShowAllItems(fileList);
+            var addItemsButton = new Controls.BetterButton { Content = Ui.Resources.AppResources.Action_Add, MinWidth = 72, Margin = new Thickness(8, 0, 0, 0) };
+            addItemsButton.SetBinding(VisibilityProperty, new System.Windows.Data.Binding(fileListPath + ".AddMoreItemsVisibility") { Converter = new BooleanToVisibilityConverter() });
+            addItemsButton.Click += (sender, e) => ShowUploadItems(fileList);
+            var listButtons = new StackPanel { Orientation = Orientation.Horizontal };
+            listButtons.Children.Add(viewAllButton);
+            listButtons.Children.Add(addItemsButton);
+            return listButtons;
+        }
+
+        /// <summary>
         /// Shows every item of the list over this window; items removed there leave the list.
         /// </summary>
-        protected void ShowAllItems(FileListViewModel fileListViewModel)
+        private void ShowAllItems(FileListViewModel fileListViewModel)
         {
             var serviceLocator = Ioc.ServiceLocator;
             var viewModel = new ViewAllItemsWindowViewModel(serviceLocator.GetInstance<Client.Services.IAppService>(),
@@ -80,7 +97,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows.Share.Unified
         /// <summary>
         /// Uploads the files the user picks and adds them to the share through the actions given.
         /// </summary>
-        protected void ShowUploadItems(IAddMoreItemsActions addMoreItemsActions)
+        private void ShowUploadItems(IAddMoreItemsActions addMoreItemsActions)
         {
             var window = new UploadItemsWindow { Owner = this };
             window.LoadInit(addMoreItemsActions);
