@@ -3,18 +3,24 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using GalaSoft.MvvmLight.Ioc;
 using LaunchDarkly.Client;
 using LaunchDarkly.Xamarin;
 using MeldaRix.Api.Client.Logging;
+using MeldaRix.Client.Windows.Cbfs.Auth;
 using MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth;
+using MeldaRix.Client.Windows.Cbfs.Conflict;
 using MeldaRix.Client.Windows.Cbfs.FeatureFlags;
 using MeldaRix.Client.Windows.Cbfs.FeatureFlags.LaunchDarkly;
 using MeldaRix.Client.Windows.Cbfs.Helpers;
+using MeldaRix.Client.Windows.Ui.Auth;
 using MeldaRix.Client.Windows.Ui.FeatureFlags;
+using MeldaRix.Client.Windows.Ui.IPC.Addin;
 using MeldaRix.Client.Windows.Ui.Services;
 using MeldaRix.Client.Windows.Ui.Services.AppCrash;
 using MeldaRix.Client.Windows.Ui.Settings;
 using Microsoft.Win32;
+using Obrotro.ContentCollaboration.Libraries.FluentFlags;
 using Obrotro.ContentCollaboration.Libraries.FluentFlags.LaunchDarkly.Xamarin;
 using Serilog.Context;
 using Xunit;
@@ -24,8 +30,8 @@ namespace BackEnd.Tests
     /// <summary>
     /// The desktop client's start, as far as it runs without WPF: the flags that pick what
     /// ServiceRegister registers, the flag context the start sets, the crash record of the last run
-    /// and the log. App, and FlagRegistryCreator (one of its flags yields a WPF Visibility), need
-    /// WPF and do not load under Mono.
+    /// and the log. App needs WPF and does not load under Mono; the Visibility one flag of the
+    /// registry yields comes from the PresentationCore stand-in.
     /// </summary>
     public class StartTests
     {
@@ -62,6 +68,28 @@ namespace BackEnd.Tests
             settings.EnsSubscriptionFileSystemCallbacks = 3;
             Assert.True(flags.IsEnabled("unhandled-crash-reporting", null));
             Assert.Equal(3, flags.GetInt("ens-subscription-filesystem", 7, null));
+        }
+
+        [Fact]
+        public void TheAppsFlagRegistryTakesTheLocalOverridesOfTheConfigFile()
+        {
+            // As ServiceRegister builds it; this test project's App.config turns OfficeAddin on,
+            // and the offline LaunchDarkly client answers every flag with its default.
+            var ioc = new SimpleIoc();
+            ioc.Register<ILogger>(() => new Log());
+            ioc.Register<IAuthRegistryWrapper, AuthRegistryWrapper>();
+            ioc.Register<IFeatureSettings, FeatureSettings>();
+            ioc.Register<IConflictDetectionService>(() => null);
+            ioc.RegisterFeatureFlags();
+            var registry = ioc.GetInstance<IReadOnlyFlagRegistry<string>>();
+
+            registry.Get<FeatureFlag>("office-addin-registration").Execute();
+            registry.Get<FeatureFlag>("sfclient-config-factory-registration").Execute();
+
+            Assert.IsType<AddinIpcConnectionEstablisher>(ioc.GetInstance<IAddinIpcConnectionEstablisher>());
+            Assert.IsType<DefaultConfigurationFactory>(ioc.GetInstance<IMeldaRixClientConfigurationFactory>());
+            Assert.False(registry.Get<FeatureFlag<bool>>("handle-non-atomic-moves").Execute());
+            Assert.Equal(7, registry.Get<FeatureFlag<int>>("ens-subscription-file-system").Execute());
         }
 
         [Fact]

@@ -1,4 +1,4 @@
-// Stand-in for the Google Analytics SDK: GoogleAnalytics.Core. Hits are built in memory and queued; with no network, dispatching drops them.
+// Stand-in for the Google Analytics SDK: GoogleAnalytics.Core. Hits are built in memory and queued; with no network, dispatching keeps them.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -68,12 +68,18 @@ namespace GoogleAnalytics.Core
         }
 
         /// <summary>
-        /// Takes every queued hit off the queue; there is no endpoint to send them to.
+        /// The hits dispatched, kept in place of the analytics server.
+        /// </summary>
+        public ConcurrentQueue<IDictionary<string, string>> Dispatched { get; } = new ConcurrentQueue<IDictionary<string, string>>();
+
+        /// <summary>
+        /// Takes every queued hit off the queue and keeps it as dispatched.
         /// </summary>
         public Task Dispatch()
         {
-            while (hits.TryDequeue(out _))
+            while (hits.TryDequeue(out var hit))
             {
+                Dispatched.Enqueue(hit);
             }
 
             return Task.CompletedTask;

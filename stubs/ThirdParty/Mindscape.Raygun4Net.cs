@@ -1,6 +1,7 @@
-// Stand-in for Raygun4Net: Mindscape.Raygun4Net (the client and the message builder). No network: sending completes without a receiver.
+// Stand-in for Raygun4Net: Mindscape.Raygun4Net (the client and the message builder). No network: the client keeps what it is sent.
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Mindscape.Raygun4Net.Messages;
@@ -15,8 +16,14 @@ namespace Mindscape.Raygun4Net
 
         public RaygunIdentifierMessage UserInfo { get; set; }
 
+        /// <summary>
+        /// The messages sent, kept in place of the crash-report server.
+        /// </summary>
+        public ConcurrentQueue<RaygunMessage> Sent { get; } = new ConcurrentQueue<RaygunMessage>();
+
         public Task SendInBackground(RaygunMessage raygunMessage)
         {
+            Sent.Enqueue(raygunMessage);
             return Task.CompletedTask;
         }
     }

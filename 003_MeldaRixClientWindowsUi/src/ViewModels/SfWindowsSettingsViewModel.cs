@@ -157,40 +157,15 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
         private ISfWindowsApp CurrentApp => currentAppLazy.Value;
 
         [AutoNotifierChanged(nameof(OnLaunchOnStartupChanged))]
-        public bool LaunchOnStartup
-        {
-            get => launchOnStartup;
-            set
-            {
-                if (launchOnStartup != value)
-                {
-                    launchOnStartup = value;
-                    RaisePropertyChanged(nameof(LaunchOnStartup));
-                    OnLaunchOnStartupChanged();
-                }
-            }
-        }
-        private bool launchOnStartup;
+        public bool LaunchOnStartup { get; set; }
 
         public bool IsResetting { get; private set; }
 
         public bool IsAutomationModeEnabled => appConfigSettings.ContainsKey<object>("AutomationMode");
 
         [AutoNotifierChanged(nameof(SimulateOfflineModeChanged))]
-        public bool SimulateOfflineMode
-        {
-            get => simulateOfflineMode;
-            set
-            {
-                if (simulateOfflineMode != value)
-                {
-                    simulateOfflineMode = value;
-                    RaisePropertyChanged(nameof(SimulateOfflineMode));
-                    SimulateOfflineModeChanged();
-                }
-            }
-        }
-        private bool simulateOfflineMode;
+        [PropertyChanged.OnChangedMethod(nameof(SimulateOfflineModeChanged))]
+        public bool SimulateOfflineMode { get; set; }
 
         public bool BetaFeaturesEnabledByUser { get; set; }
 
