@@ -8,6 +8,11 @@ namespace MeldaRix.Client.Windows.Ui.Services.AppCrash
         NotSet,
         Normal,
         ObservedCrash,
-        UnobservedCrash
+
+        /// <summary>
+        /// Stored at start until the run's exit is marked, so a run that ends unmarked reads as
+        /// NotSet, the crash nobody saw (App.HandleLastInstanceCrashesIfAny).
+        /// </summary>
+        UnobservedCrash = NotSet
     }
 }
