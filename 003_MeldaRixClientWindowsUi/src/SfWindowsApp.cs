@@ -554,6 +554,7 @@ namespace MeldaRix.Client.Windows.Ui
                 $" BetaFeaturesEnabledByAdmin: {BetaFeaturesService.IsBetaFeaturesEnabledByAdmin()}");
 
             UpdateHardQuotaState(identityService.AppUser);
+            ServiceLocator.Current.GetInstance<IUpdateService>().InitAsync().Forget();
 
             await PerformConnectorSsoTasksOnLogin();
 

@@ -1,3 +1,5 @@
+using System.Threading.Tasks;
+
 namespace MeldaRix.Client.Windows.Ui.Services
 {
     /// <summary>
@@ -5,6 +7,8 @@ namespace MeldaRix.Client.Windows.Ui.Services
     /// </summary>
     public interface IUpdateService
     {
+        Task InitAsync();
+
         void ReInit();
 
         void InstallUpdate();
