@@ -26,8 +26,12 @@ namespace MeldaRix.Client.Windows.Cbfs.Database
 
         public bool IsInitialized => path != null;
 
+        /// <summary>
+        /// The folder of the file is made when missing.
+        /// </summary>
         public void Initialize(string path)
         {
+            fileSystem.Directory.CreateDirectory(fileSystem.Path.GetDirectoryName(path));
             this.path = path;
         }
 
@@ -60,6 +64,9 @@ namespace MeldaRix.Client.Windows.Cbfs.Database
             return new SQLiteAsyncConnection(path);
         }
 
+        /// <summary>
+        /// A deleted database is no longer initialized: the next Initialize and Create make it anew.
+        /// </summary>
         protected Task DeleteDatabaseFile()
         {
             if (path != null && fileSystem.File.Exists(path))
@@ -67,6 +74,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Database
                 fileSystem.File.Delete(path);
             }
 
+            path = null;
             return Task.CompletedTask;
         }
     }
