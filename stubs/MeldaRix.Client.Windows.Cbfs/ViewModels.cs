@@ -1,4 +1,7 @@
 // Stand-in for the product's drive settings view model: MeldaRix.Client.Windows.Cbfs.ViewModels.
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using GalaSoft.MvvmLight;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Services;
@@ -44,6 +47,16 @@ namespace MeldaRix.Client.Windows.Cbfs.ViewModels
         public string CurrentMountPoint => settingsProvider.TryGetValue(MountPointSetting, out string mountPoint) && !string.IsNullOrEmpty(mountPoint)
             ? mountPoint
             : filesystemProvider.GetCurrentMountPoint().ToString();
+
+        /// <summary>
+        /// The drive's place now and the drive letters no disk of the machine uses.
+        /// </summary>
+        public IEnumerable<string> AvailableDrives => Enumerable.Range('D', 'Z' - 'D' + 1)
+            .Select(letter => $"{(char)letter}:\\")
+            .Where(drive => !Directory.Exists(drive))
+            .Prepend(CurrentMountPoint)
+            .Distinct()
+            .ToList();
 
         public string SelectedDrive
         {
