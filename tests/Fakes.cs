@@ -41,11 +41,14 @@ namespace BackEnd.Tests
     }
 
     /// <summary>
-    /// Keeps the analytics events sent; the rest is dropped.
+    /// Keeps the analytics events sent and the exceptions reported; the rest is dropped.
     /// </summary>
     internal class Reporting : IReportingService
     {
         public ConcurrentQueue<EventAction> Events { get; } = new ConcurrentQueue<EventAction>();
+
+        public ConcurrentQueue<(Exception exception, bool isFatal, Dictionary<string, string> data)> Exceptions { get; } =
+            new ConcurrentQueue<(Exception exception, bool isFatal, Dictionary<string, string> data)>();
 
         public string[] Actions => Events.Select(e => e.Action).ToArray();
 
@@ -56,7 +59,7 @@ namespace BackEnd.Tests
         public IDisposable PushRequestId(string suffix) => null;
         public void SetMetadataForSession(CustomDimension key, string value) { }
         public void LeaveBreadcrumb(string breadcrumb) { }
-        public void HandledException(Exception exception, bool isFatal = false, Dictionary<string, string> extraLogData = null) { }
+        public void HandledException(Exception exception, bool isFatal = false, Dictionary<string, string> extraLogData = null) => Exceptions.Enqueue((exception, isFatal, extraLogData));
         public void SendView(AnalyticsPage screenName) { }
         public void StartTiming(EventTiming key) { }
         public TimeSpan? StopAndSendTiming(EventTiming key) => null;

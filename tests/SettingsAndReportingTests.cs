@@ -1,0 +1,390 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Abstractions;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using GalaSoft.MvvmLight.Messaging;
+using MeldaRix.Api.Client;
+using MeldaRix.Api.Client.Logging;
+using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Core;
+using MeldaRix.Client.Core.Services;
+using MeldaRix.Client.Core.Services.Connection;
+using MeldaRix.Client.Services;
+using MeldaRix.Client.Sync.AppModel;
+using MeldaRix.Client.Windows.Cbfs.Capabilities;
+using MeldaRix.Client.Windows.Cbfs.Database;
+using MeldaRix.Client.Windows.Cbfs.Database.Vacuum;
+using MeldaRix.Client.Windows.Cbfs.Diff.RemoteItems;
+using MeldaRix.Client.Windows.Cbfs.Exceptions;
+using MeldaRix.Client.Windows.Cbfs.GPO;
+using MeldaRix.Client.Windows.Cbfs.Helpers;
+using MeldaRix.Client.Windows.Cbfs.Local.Items;
+using MeldaRix.Client.Windows.Cbfs.Refresh;
+using MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions;
+using MeldaRix.Client.Windows.Cbfs.Services;
+using MeldaRix.Client.Windows.Cbfs.Sync;
+using MeldaRix.Client.Windows.Cbfs.SyncMigration.Database;
+using MeldaRix.Client.Windows.Cbfs.Transfer.Database;
+using MeldaRix.Client.Windows.Models.App;
+using MeldaRix.Client.Windows.Models.Converters;
+using MeldaRix.Client.Windows.Models.Enums;
+using MeldaRix.Client.Windows.Models.Types;
+using MeldaRix.Client.Windows.Ui.Helpers;
+using MeldaRix.Client.Windows.Ui.Messages;
+using MeldaRix.Client.Windows.Ui.Services;
+using MeldaRix.Client.Windows.Ui.Services.AppCrash;
+using MeldaRix.Client.Windows.Ui.Services.Config;
+using MeldaRix.Client.Windows.Ui.Settings;
+using MeldaRix.Client.Windows.Ui.ViewModels;
+using Microsoft.Win32;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    /// <summary>
+    /// Settings, manage sync, vacuum, updates, the last run's crash, the log bundle and the user's
+    /// databases (issue 10). Their windows are WPF and do not load under Mono.
+    /// </summary>
+    public class SettingsAndReportingTests
+    {
+        private readonly Log log = new Log();
+        private readonly Reporting reporting = new Reporting();
+        private readonly FileSystem fileSystem = new FileSystem();
+
+        [Fact]
+        public void SettingsAreKeptForTheNextRunAndAResetOrAnUnreadableFileLeavesNone()
+        {
+            var file = NewFile();
+            var settings = Settings(file);
+            settings.BetaFeaturesEnabledByUser = true;
+            settings.Add("MountPoint", @"M:\");
+            var analyticsId = settings.AnalyticsId;
+            settings.Save();
+
+            var next = Settings(file);
+            Assert.True(next.BetaFeaturesEnabledByUser);
+            Assert.True(next.TryGetValue("MountPoint", out string mountPoint));
+            Assert.Equal(@"M:\", mountPoint);
+            Assert.Equal(analyticsId, next.AnalyticsId);
+
+            next.ResetSettings();
+            Assert.Empty(Settings(file).Keys);
+
+            System.IO.File.WriteAllText(Path.Combine(next.RoamingStorageRootDirectoryPath, file), "not settings");
+            Assert.Empty(Settings(file).Keys);
+        }
+
+        [Fact]
+        public async Task FoldersChosenInManageSyncAreSavedAsSyncRootsWithTheirSize()
+        {
+            var server = new InternalMeldaRixClient("https://acme.example/sf/v3", null);
+            foreach (var folder in new[]
+            {
+                new Folder { Id = "top" },
+                new Folder { Id = "docs", Name = "Docs", FileSizeBytes = 500, Parent = new Folder { Id = "top" } },
+                new Folder { Id = "plans", Name = "Plans", FileSizeBytes = 200, Parent = new Folder { Id = "docs" } }
+            })
+            {
+                server.ItemRecords[folder.Id] = folder;
+            }
+
+            var store = new LocalItemStore();
+            var itemService = new ItemService(store, new FolderRefresher(store, server, new RemoteItemService(server)));
+            var syncService = new SyncService();
+            var identity = new IdentityService();
+            var appService = new AppService(new Lazy<IMeldaRixClient>(() => server), null, null, new Lazy<IReportingService>(() => reporting), new Lazy<ILogger>(() => log));
+            var selection = new SyncSelectionViewModel(appService, new Messenger(), new Dispatcher(), itemService, syncService, identity, new PathHelper());
+            var factory = new FolderTreeViewModelFactory(appService, new Messenger(), new Dispatcher(), itemService, selection, null, new ModelConverter(), log, identity, new ForcedOfflineSyncDecider());
+            var saved = 0;
+            selection.SyncSelectionSavedEvent += (_, __) => saved++;
+
+            // As the settings window opens the tree (its root folder) and the window loads it.
+            var root = factory.GetViewModel(new FileSystemFolder { LocalId = new LocalId(0u), ParentPath = InternalPath.Root }, false);
+            await selection.LoadTempStateAsync();
+            await root.LoadAsync();
+            var docs = root.Children.Single();
+            docs.IsSelected = true;
+            await docs.LoadAsync();
+            var plans = docs.Children.Single();
+            Assert.True(plans.IsSelected);
+            plans.IsSelected = false;
+
+            Assert.Equal(300, selection.TempSyncSelectionSize);
+            Assert.Empty(syncService.SyncRoots);
+            await selection.SaveCommand.ExecuteAsync();
+
+            Assert.Equal(new[] { ("Docs", SyncReason.Sync), ("Docs/Plans", SyncReason.Cloud) },
+                syncService.SyncRoots.Select(r => (string.Join("/", r.Path.Segments), r.SyncReason)));
+            Assert.Equal(1, saved);
+            Assert.Contains("save_syncselection", reporting.Actions);
+        }
+
+        [Fact]
+        public async Task TheVacuumCompactsWhatItFoundAndAFailedRunEndsWithNothingFreed()
+        {
+            var vacuum = new VacuumProbe();
+            var viewModel = VacuumViewModel(vacuum);
+
+            Assert.Equal(0, await viewModel.VacuumDatabases(CancellationToken.None));
+            Assert.True(await viewModel.ShouldVacuum(CancellationToken.None));
+            Assert.Equal(4096, await viewModel.VacuumDatabases(CancellationToken.None));
+            Assert.True(viewModel.VacuumDone);
+            Assert.Equal(100, viewModel.ProgressPercentage);
+
+            vacuum.Fails = true;
+            Assert.Equal(0, await viewModel.VacuumDatabases(CancellationToken.None));
+            Assert.True(viewModel.VacuumDone);
+            Assert.Equal(0, viewModel.SpaceFreed);
+            Assert.False(await VacuumViewModel(vacuum).ShouldVacuum(CancellationToken.None));
+        }
+
+        [Fact]
+        public void AnInstallTheServiceFailsIsReportedAndTheNextStartReportsTheUpgradeFailedOnce()
+        {
+            var file = NewFile();
+            var installer = new InstallerProbe();
+            var messenger = new Messenger();
+            var closed = 0;
+            messenger.Register<CloseUpdateAvailableWindowMessage>(this, _ => closed++);
+
+            UpdateService(Settings(file), installer, messenger).InstallUpdate();
+
+            Assert.Equal(new[] { "upgrade_start" }, reporting.Actions);
+            Assert.IsType<AppUpdateInstallException>(reporting.Exceptions.Single().exception);
+            Assert.Equal(1, closed);
+
+            UpdateService(Settings(file), installer, messenger);
+            UpdateService(Settings(file), installer, messenger);
+            Assert.Equal(new[] { "upgrade_start", "upgrade_finish" }, reporting.Actions);
+            Assert.Equal("failure", reporting.Events.Last().Label);
+
+            // A start on a newer version than the one the install left reports it a success.
+            var settings = Settings(file);
+            settings.Add("PreviousVersion", "0.0.0.1");
+            settings.Save();
+            UpdateService(Settings(file), installer, messenger);
+            Assert.Equal("success", reporting.Events.Last().Label);
+        }
+
+        [Fact]
+        public void TheUpdateCanaryIsTheHighestVersionKnownUnlessTheRegistrySetsOne()
+        {
+            var file = NewFile();
+            var settings = Settings(file);
+            settings.Add("AutoUpdateCanaryVersion", new Version(99, 0));
+            settings.Save();
+            Assert.Equal(new Version(99, 0), CanaryAfterInstall(file, null));
+
+            // The registry's version wins even when lower; one that does not parse is ignored.
+            Assert.Equal(new Version(0, 5), CanaryAfterInstall(file, "0.5"));
+            Assert.Equal(new Version(99, 0), CanaryAfterInstall(file, "not a version"));
+            Assert.All(reporting.Exceptions, e => Assert.IsType<AppUpdateInstallException>(e.exception));
+        }
+
+        [Fact]
+        public async Task ARunThatEndedUnmarkedIsReportedWithTheAppsEventLogErrorsSinceTheLastCheck()
+        {
+            var record = new CrashRecord { ExitType = AppExitType.UnobservedCrash };
+            var errors = new CrashErrorsProbe();
+            var handler = new AppCrashHandler(record, reporting, errors, log);
+
+            // The start sees the crash nobody saw (App reports it), and the run starts as one.
+            Assert.Equal(AppExitType.NotSet, handler.GetLastAppExitType());
+            Assert.Equal(AppExitType.UnobservedCrash, record.ExitType);
+            var lastCheck = record.CheckTime = DateTime.UtcNow.AddHours(-1);
+
+            Assert.True(await handler.ReportUnhandledAppCrashAsync("unobservedCrash-3f2a9c"));
+
+            var report = reporting.Exceptions.Single();
+            Assert.IsType<UnhandledAppCrashException>(report.exception);
+            Assert.True(report.isFatal);
+            Assert.Equal("unobservedCrash-3f2a9c", report.data["Id"]);
+            Assert.Equal("Faulting application name: VelvaNo.exe", report.data["EventViewerDetails"]);
+            Assert.Equal(lastCheck, errors.Since);
+            Assert.InRange(record.CheckTime.Value, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
+
+            // A failed read reports nothing and keeps the time, so the next start reads it again.
+            errors.Fails = true;
+            lastCheck = record.CheckTime;
+            Assert.False(await handler.ReportUnhandledAppCrashAsync("unobservedCrash-9b0e11"));
+            Assert.Single(reporting.Exceptions);
+            Assert.Equal(lastCheck, record.CheckTime);
+        }
+
+        [Fact]
+        public async Task TheLogsAreSentAsOneZipOfEveryFileInTheLogFolder()
+        {
+            var logSettings = new LogSettingsProvider(new AppConfigSettingsProvider(), Settings(NewFile()), fileSystem);
+            var folder = logSettings.Path;
+            System.IO.File.WriteAllText(Path.Combine(folder, "VelvaNo.log"), "today");
+            System.IO.File.WriteAllText(Path.Combine(folder, "VelvaNo_101500_20240301.zip"), "earlier");
+            var compression = new CompressionService(fileSystem, logSettings, log, new GpoService());
+
+            using (var bundle = new StreamReader(await compression.GetCompressedLogs(), System.Text.Encoding.GetEncoding("ISO-8859-1")))
+            {
+                // A zip names its entries in plain text.
+                var zip = bundle.ReadToEnd();
+                Assert.Contains("VelvaNo.log", zip);
+                Assert.Contains("VelvaNo_101500_20240301.zip", zip);
+            }
+
+            compression.DeleteCompressedFile();
+            Assert.Equal(new[] { "VelvaNo.log", "VelvaNo_101500_20240301.zip" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n));
+
+            var gone = new CompressionService(fileSystem, logSettings, log, new GpoService());
+            Directory.Delete(folder, true);
+            var missing = await Assert.ThrowsAsync<Exception>(() => gone.GetCompressedLogs());
+            Assert.Equal("No Logs directory found while attempting to send logs", missing.InnerException.Message);
+        }
+
+        [Fact]
+        public async Task EachUserDatabaseIsMadeInTheUsersFolderAFileThatIsNoDatabaseAnewAndAllDeletedWithIt()
+        {
+            var settings = Settings(NewFile());
+            var leftOver = Path.Combine(settings.RoamingStorageRootDirectoryPath, "exceptions.db");
+            System.IO.File.WriteAllText(leftOver, "from an earlier version");
+            var manager = DatabaseManager(settings, out var userFolder);
+            var databases = manager.UserDatabases;
+            Assert.False(System.IO.File.Exists(leftOver));
+            Directory.CreateDirectory(userFolder);
+            System.IO.File.WriteAllText(Path.Combine(userFolder, "exceptions.db"), new string('x', 4096));
+
+            await manager.InitializeUserDatabases(new GlobalDbUser { Id = "u1", UserDBGuid = Path.GetFileName(userFolder) });
+
+            Assert.All(databases, db => Assert.True(db.IsInitialized));
+            Assert.Equal(0, await databases.OfType<ExceptionDatabase>().Single().GetCount());
+            // The exception database's own failure is logged, not reported.
+            Assert.Contains("exceptions.db", log.Errors.Single());
+            Assert.Empty(reporting.Exceptions);
+
+            await manager.DeleteDatabases();
+            Assert.All(databases, db => Assert.False(db.IsInitialized));
+            Assert.False(Directory.Exists(userFolder));
+        }
+
+        private SettingsProvider Settings(string file)
+        {
+            return new SettingsProvider(file, fileSystem, new Lazy<ILogger>(() => log));
+        }
+
+        private static string NewFile()
+        {
+            return Guid.NewGuid().ToString("N") + ".cfg";
+        }
+
+        private VacuumDatabasesViewModel VacuumViewModel(IDbVacuumService vacuum)
+        {
+            var appService = new AppService(null, null, null, new Lazy<IReportingService>(() => reporting), new Lazy<ILogger>(() => log));
+            return new VacuumDatabasesViewModel(appService, new Messenger(), new Dispatcher(), vacuum, new IdentityService());
+        }
+
+        private UpdateService UpdateService(ISettingsProvider settings, IAppUpdateRequestService installer, IMessenger messenger)
+        {
+            var appConfig = new AppConfig(null, null, null, null, "VelvaNo", null, false);
+            return new UpdateService(null, settings, new Offline(), log, reporting, messenger, null, null,
+                new UpdateServiceRegistryWrapper(new RegistryHelper(), appConfig), null, null, installer, null);
+        }
+
+        private Version CanaryAfterInstall(string file, string registryCanary)
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Obrotro\VelvaNo"))
+            {
+                key.SetValue("MaxCanaryVersion", registryCanary ?? string.Empty);
+                var installer = new InstallerProbe();
+                UpdateService(Settings(file), installer, new Messenger()).InstallUpdate();
+                key.DeleteValue("MaxCanaryVersion");
+                return installer.Canary;
+            }
+        }
+
+        private SFWindowsDatabaseManager DatabaseManager(ISettingsProvider settings, out string userFolder)
+        {
+            var dbPathProvider = new DbPathProvider(new CacheRootPathProvider(new GpoService(), settings, log));
+            userFolder = Path.Combine(dbPathProvider.DbFolderPath, Guid.NewGuid().ToString("N"));
+            var fs = fileSystem;
+            return new SFWindowsDatabaseManager(new LocalItemDatabase(fs), new PendingActionDatabase(fs), new DirectoryEntryDatabase(fs),
+                new DbRemoteItemStore(fs), new ExceptionDatabase(fs), new PendingUploadStateDatabase(fs), new NonDisposableContentDatabase(fs),
+                new ConflictedFilesDatabase(fs), new CapabilityDatabase(fs), new DeltaTokenDatabase(fs), settings, log, reporting, dbPathProvider,
+                new SyncMigrationDatabase(fs));
+        }
+
+        private class VacuumProbe : IDbVacuumService
+        {
+            public bool Fails { get; set; }
+            public Progress<float> ProgressInFraction { get; } = new Progress<float>();
+
+            public bool IsManualVacuumSupported() => true;
+
+            public Task<IEnumerable<string>> GetDbNamesToVacuumAsync(CancellationToken cancellationToken) =>
+                Fails ? throw new IOException("locked") : Task.FromResult<IEnumerable<string>>(new[] { "items.db" });
+
+            public Task<long> VacuumDatabases(IEnumerable<string> dbFileNames, CancellationToken cancellationToken)
+            {
+                ((IProgress<float>)ProgressInFraction).Report(0.5f);
+                return Fails ? throw new IOException("locked") : Task.FromResult(4096L * dbFileNames.Count());
+            }
+        }
+
+        private class InstallerProbe : IAppUpdateRequestService
+        {
+            public Version Canary { get; private set; }
+
+            public bool ShouldRequestServiceForUpdate => true;
+
+            public Task RequestUpdate(Version canaryVersion, Action<int> progress)
+            {
+                Canary = canaryVersion;
+                progress(40);
+                throw new AppUpdateInstallException("The installer service failed", new IOException("disk full"));
+            }
+        }
+
+        private class Offline : IConnectionService
+        {
+            public event EventHandler<ConnectionChangedEventArgs> ConnectionChanged;
+            public ConnectionCapability ConnectionCapabilities => default;
+            public bool IsConnected() => false;
+            public void Start() { }
+            public void EvaluateConnectionState() { }
+            public bool IsConnectionTypeAvailable(ConnectionType type) => false;
+        }
+
+        private class CrashRecord : IAppCrashRegistryHelper
+        {
+            public AppExitType? ExitType;
+            public DateTime? CheckTime;
+
+            public bool TryGetLastAppExitValue(out AppExitType appExitType)
+            {
+                appExitType = ExitType ?? AppExitType.UnobservedCrash;
+                return ExitType.HasValue;
+            }
+
+            public bool TryGetLastEventViewerCheckTime(out DateTime time)
+            {
+                time = CheckTime ?? default;
+                return CheckTime.HasValue;
+            }
+
+            public void SetLastAppExitValue(AppExitType appExitType) => ExitType = appExitType;
+            public void SetLastEventViewerCheckTime(DateTime time) => CheckTime = time.ToUniversalTime();
+        }
+
+        private class CrashErrorsProbe : IEventViewerCfWinErrorProvider
+        {
+            public bool Fails;
+            public DateTime Since;
+
+            public IReadOnlyCollection<CfWinEventViewerError> GetErrors(DateTime lastReadTimeUtc)
+            {
+                Since = lastReadTimeUtc;
+                return Fails
+                    ? throw new InvalidOperationException("The event log is not readable")
+                    : new[] { new CfWinEventViewerError { Details = "Faulting application name: VelvaNo.exe" } };
+            }
+        }
+    }
+}
