@@ -15,6 +15,7 @@ using MeldaRix.Client.Core.Services.Connection;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.Sync.AppModel;
 using MeldaRix.Client.Windows.Cbfs.Capabilities;
+using MeldaRix.Client.Windows.Cbfs.Configuration;
 using MeldaRix.Client.Windows.Cbfs.Database;
 using MeldaRix.Client.Windows.Cbfs.Database.Vacuum;
 using MeldaRix.Client.Windows.Cbfs.Diff.RemoteItems;
@@ -37,9 +38,11 @@ using MeldaRix.Client.Windows.Ui.Messages;
 using MeldaRix.Client.Windows.Ui.Services;
 using MeldaRix.Client.Windows.Ui.Services.AppCrash;
 using MeldaRix.Client.Windows.Ui.Services.Config;
+using MeldaRix.Client.Windows.Ui.Services.Logging;
 using MeldaRix.Client.Windows.Ui.Settings;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 using Microsoft.Win32;
+using Mindscape.Raygun4Net.Messages;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -215,6 +218,38 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void ErrorsGoToTheCrashReportServerOnlineAndWaitOnDiskForTheConnectionOffline()
+        {
+            // The reporter the start registers when the sentry-reporting flag is off.
+            var settings = Settings(NewFile());
+            var connection = new Connection { Connected = true };
+            var raygun = new RaygunReportingService(connection, settings, new ErrorReportingOptions(), new OfflineErrorLogStore<RaygunMessage>(log, fileSystem, settings, "RaygunIO"));
+            var sent = raygun.RaygunClient.Sent;
+            while (sent.TryDequeue(out _))
+            {
+            }
+
+            raygun.SetMetadata("Tenant", "acme");
+            raygun.SetMetadata("Tenant", "ignored");
+            raygun.Send(new InvalidOperationException("online"), false, new Dictionary<string, string> { ["Path"] = "a.txt" });
+            Assert.True(sent.TryDequeue(out var live));
+            Assert.Equal(new[] { "NonFatal", "Live" }, live.Details.Tags);
+            Assert.Equal("acme", live.Details.UserCustomData["Tenant"]);
+            Assert.Equal("a.txt", live.Details.UserCustomData["Path"]);
+
+            connection.Connected = false;
+            raygun.Send(new IOException("offline"), true);
+            Assert.Empty(sent);
+
+            connection.Connected = true;
+            connection.Changed();
+            Assert.True(sent.TryDequeue(out var queued));
+            Assert.Equal(new[] { "Fatal", "Queued" }, queued.Details.Tags);
+            Assert.Equal("IOException: offline", queued.Details.Error.Message);
+            Assert.Empty(sent);
+        }
+
+        [Fact]
         public async Task TheLogsAreSentAsOneZipOfEveryFileInTheLogFolder()
         {
             var logSettings = new LogSettingsProvider(new AppConfigSettingsProvider(), Settings(NewFile()), fileSystem);
@@ -284,7 +319,7 @@ namespace BackEnd.Tests
         private UpdateService UpdateService(ISettingsProvider settings, IAppUpdateRequestService installer, IMessenger messenger)
         {
             var appConfig = new AppConfig(null, null, null, null, "VelvaNo", null, false);
-            return new UpdateService(null, settings, new Offline(), log, reporting, messenger, null, null,
+            return new UpdateService(null, settings, new Connection(), log, reporting, messenger, null, null,
                 new UpdateServiceRegistryWrapper(new RegistryHelper(), appConfig), null, null, installer, null);
         }
 
@@ -342,14 +377,16 @@ namespace BackEnd.Tests
             }
         }
 
-        private class Offline : IConnectionService
+        private class Connection : IConnectionService
         {
+            public bool Connected;
             public event EventHandler<ConnectionChangedEventArgs> ConnectionChanged;
             public ConnectionCapability ConnectionCapabilities => default;
-            public bool IsConnected() => false;
+            public bool IsConnected() => Connected;
+            public void Changed() => ConnectionChanged?.Invoke(this, new ConnectionChangedEventArgs { IsConnected = Connected });
             public void Start() { }
             public void EvaluateConnectionState() { }
-            public bool IsConnectionTypeAvailable(ConnectionType type) => false;
+            public bool IsConnectionTypeAvailable(ConnectionType type) => Connected;
         }
 
         private class CrashRecord : IAppCrashRegistryHelper
