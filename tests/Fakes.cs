@@ -66,4 +66,22 @@ namespace BackEnd.Tests
         public Task<string> SendLogsAsync(string shareId, bool isFatal, string description, string appVersion, string logId = null) => Task.FromResult<string>(null);
         public void Dispose() { }
     }
+
+    /// <summary>
+    /// Log options with the folder a test names.
+    /// </summary>
+    internal class LogSettingsProbe : ILogSettingsProvider
+    {
+        public LogSettingsProbe(string path)
+        {
+            Path = path;
+        }
+
+        public LogLevel LogLevel => LogLevel.Info | LogLevel.Warn | LogLevel.Error | LogLevel.Fatal;
+        public int MaxFileLogSizeMB => 10;
+        public int MaxNumZipFiles => 15;
+        public int MaxLogFiles => 8;
+        public string Path { get; }
+        public string LogFileNamePrefix => "VelvaNo";
+    }
 }

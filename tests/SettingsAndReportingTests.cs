@@ -252,8 +252,9 @@ namespace BackEnd.Tests
         [Fact]
         public async Task TheLogsAreSentAsOneZipOfEveryFileInTheLogFolder()
         {
-            var logSettings = new LogSettingsProvider(new AppConfigSettingsProvider(), Settings(NewFile()), fileSystem);
-            var folder = logSettings.Path;
+            var folder = Path.Combine(Path.GetTempPath(), "Logs-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var logSettings = new LogSettingsProbe(folder);
             System.IO.File.WriteAllText(Path.Combine(folder, "VelvaNo.log"), "today");
             System.IO.File.WriteAllText(Path.Combine(folder, "VelvaNo_101500_20240301.zip"), "earlier");
             var compression = new CompressionService(fileSystem, logSettings, log, new GpoService());

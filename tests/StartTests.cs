@@ -241,20 +241,5 @@ namespace BackEnd.Tests
 
             public void ClearCache() => Cleared++;
         }
-
-        private class LogSettingsProbe : ILogSettingsProvider
-        {
-            public LogSettingsProbe(string path)
-            {
-                Path = path;
-            }
-
-            public LogLevel LogLevel => LogLevel.Info | LogLevel.Warn | LogLevel.Error | LogLevel.Fatal;
-            public int MaxFileLogSizeMB => 10;
-            public int MaxNumZipFiles => 15;
-            public int MaxLogFiles => 8;
-            public string Path { get; }
-            public string LogFileNamePrefix => "VelvaNo";
-        }
     }
 }
