@@ -190,14 +190,16 @@ namespace BackEnd.Tests
         [Fact]
         public async Task ARunThatEndedUnmarkedIsReportedWithTheAppsEventLogErrorsSinceTheLastCheck()
         {
-            var record = new CrashRecord { ExitType = AppExitType.UnobservedCrash };
+            // After a normal run, a run starts (nothing to report) and ends unmarked.
+            DateTime? lastCheck = DateTime.UtcNow.AddHours(-1);
+            var record = new CrashRecord { ExitType = AppExitType.Normal, CheckTime = lastCheck };
             var errors = new CrashErrorsProbe();
+            Assert.Equal(AppExitType.Normal, new AppCrashHandler(record, reporting, errors, log).GetLastAppExitType());
             var handler = new AppCrashHandler(record, reporting, errors, log);
 
-            // The start sees the crash nobody saw (App reports it), and the run starts as one.
+            // The next start sees the crash nobody saw (App reports it), and the run starts as one.
             Assert.Equal(AppExitType.NotSet, handler.GetLastAppExitType());
             Assert.Equal(AppExitType.UnobservedCrash, record.ExitType);
-            var lastCheck = record.CheckTime = DateTime.UtcNow.AddHours(-1);
 
             Assert.True(await handler.ReportUnhandledAppCrashAsync("unobservedCrash-3f2a9c"));
 

@@ -142,10 +142,11 @@ namespace BackEnd.Tests
             var logger = new Log();
             var registry = new AppCrashRegistryHelper(new RegistryHelper(), logger);
 
-            // Nothing recorded: a first run counts as a normal exit and nothing is written.
+            // Nothing recorded: a first run counts as a normal exit, and the run starts as an
+            // unobserved crash; the check time is left to the crash report.
             Assert.Equal(AppExitType.Normal, new AppCrashHandler(registry, null, null, logger).GetLastAppExitType());
-            Assert.False(registry.TryGetLastAppExitValue(out _));
-            Assert.False(registry.TryGetLastEventViewerCheckTime(out _));
+            Assert.True(registry.TryGetLastAppExitValue(out var first));
+            Assert.Equal(AppExitType.UnobservedCrash, first);
 
             // A crash the dispatcher handler saw is read as such once, then the current run starts
             // as an unobserved crash until its own exit is marked.
@@ -155,7 +156,7 @@ namespace BackEnd.Tests
             Assert.Equal(AppExitType.ObservedCrash, next.GetLastAppExitType());
             Assert.True(registry.TryGetLastAppExitValue(out var current));
             Assert.Equal(AppExitType.UnobservedCrash, current);
-            Assert.True(registry.TryGetLastEventViewerCheckTime(out _));
+            Assert.False(registry.TryGetLastEventViewerCheckTime(out _));
 
             // A handled shutdown (SfWindowsApp) is a normal exit for the next start.
             next.MarkAppExitHandled(false);

@@ -1,4 +1,5 @@
 // Stand-in for the product's drive engine: MeldaRix.Client.Windows.Cbfs.AppLifecycle (the app's notifier and the base of the app object).
+using System;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Core.Services.Connection;
@@ -8,11 +9,17 @@ namespace MeldaRix.Client.Windows.Cbfs.AppLifecycle
 {
     public interface IAppEventNotifier
     {
+        event EventHandler ApplicationActivated;
+        event EventHandler ApplicationClosing;
+        event EventHandler ApplicationDeactivated;
+        event EventHandler ApplicationLaunching;
+        event EventHandler<ExceptionEventArgs> ApplicationUnhandledException;
+        event EventHandler<SessionCancelEventArgs> SessionIsEnding;
     }
 
     /// <summary>
-    /// Keeps the reporting and known-folder services the app reads; the notifier and the
-    /// connection service are taken but not used here.
+    /// Keeps the reporting and known-folder services the app reads and reports the notifier's
+    /// unhandled exceptions as fatal; the connection service is taken but not used here.
     /// </summary>
     public abstract class ClientApp
     {
@@ -23,6 +30,7 @@ namespace MeldaRix.Client.Windows.Cbfs.AppLifecycle
         {
             this.reportingService = reportingService;
             this.knownFolderService = knownFolderService;
+            notifier.ApplicationUnhandledException += (sender, e) => reportingService.HandledException(e.Exception, true);
         }
 
         /// <summary>

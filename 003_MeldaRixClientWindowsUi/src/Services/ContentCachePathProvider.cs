@@ -41,7 +41,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
                     currentUserDBGuid = identityService.LocalUser.UserDBGuid;
                 }
 
-                var userCachePath = fileSystem.Path.Combine(cacheRootPath.Value, currentUserDBGuid);
+                var userCachePath = fileSystem.Path.Combine(cacheRootPath.Value, currentUserDBGuid ?? string.Empty);
                 // Each read of CachePath may create the user directory, so the getter touches the
                 // disk.
                 if (!fileSystem.Directory.Exists(userCachePath))

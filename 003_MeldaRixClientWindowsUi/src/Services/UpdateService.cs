@@ -24,6 +24,7 @@ using MeldaRix.Client.Windows.NetSparkle;
 using MeldaRix.Client.Windows.Ui.Exceptions;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Messages;
+using MeldaRix.Client.Windows.Ui.Services.AppCrash;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 using MeldaRix.Client.Windows.Ui.Windows;
 using VersionHelper = MeldaRix.Client.Windows.Cbfs.Helpers.VersionHelper;
@@ -459,6 +460,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
                     this.logger.Info($"{LogPrefix} Service installed update. Shutting down app.");
                     // Shutdown runs only after RequestUpdate completes without throwing. Any
                     // failure keeps the app running and closes the dialog.
+                    Ioc.ServiceLocator.GetInstance<IAppCrashHandler>().MarkAppExitHandled(false);
                     Application.Current.Shutdown();
                 });
             }
@@ -501,6 +503,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
                         // Shutdown follows at once because RestartAppAfterUpdate is false, and the
                         // installer needs the app to exit.
                         this.netSparkle.InstallNewVersion(e.InstallerTempPath);
+                        Ioc.ServiceLocator.GetInstance<IAppCrashHandler>().MarkAppExitHandled(false);
                         Application.Current.Shutdown();
                     });
                 }

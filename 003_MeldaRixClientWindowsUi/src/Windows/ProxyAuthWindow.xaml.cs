@@ -30,12 +30,13 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 
         /// <summary>
         /// Credentials the control can add without prompting close the window unseen, and
-        /// ProxyAuthCompleted is not raised on that path.
+        /// ProxyAuthCompleted is raised on that path too.
         /// </summary>
         public override void Show()
         {
             if (ProxyAuthControl.TryAddProxyCredentials())
             {
+                ProxyAuthCompleted?.Invoke(this, EventArgs.Empty);
                 Close();
                 return;
             }

@@ -98,7 +98,8 @@ namespace MeldaRix.Client.Windows.Ui.Services.AppCrash
         /// <summary>
         /// Gets how the last app instance has exited.
         /// If not found, it assumes it has been closed cleanly, setting it to 'Normal' with no extra handling.
-        /// Otherwise it sets the stored value to 'UnobservedCrash' and resets the event viewer check time.
+        /// Either way it sets the stored value to 'UnobservedCrash' for the current run; the event viewer
+        /// check time is left for ReportUnhandledAppCrashes to advance.
         /// </summary>
         private AppExitType GetAppExitType()
         {
@@ -107,14 +108,9 @@ namespace MeldaRix.Client.Windows.Ui.Services.AppCrash
                 exitType = AppExitType.Normal;
             }
 
-            // A non-normal value is reset to UnobservedCrash for the current run, so a run that
-            // ends without marking its exit is seen as unobserved next time.
-            if (exitType != AppExitType.Normal)
-            {
-                appCrashRegistryHelper.SetLastAppExitValue(AppExitType.UnobservedCrash);
-                // Moves the check time to now, so later reports search only from this point.
-                SetEventViewerReadNow();
-            }
+            // The value is reset to UnobservedCrash for the current run, so a run that ends
+            // without marking its exit is seen as unobserved next time.
+            appCrashRegistryHelper.SetLastAppExitValue(AppExitType.UnobservedCrash);
 
             return exitType;
         }
