@@ -1,19 +1,29 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
 using System.Windows.Media;
 
 namespace MeldaRix.Client.Windows.Ui.Controls
 {
     /// <summary>
-    /// A banner showing one message across a view. With no message it takes no space. Its close
-    /// button hides it and raises Dismissed.
+    /// A banner showing one message across a view. With no message it takes no space. With a
+    /// Command the message is a link that runs it. Its close button runs DismissCommand, or hides
+    /// the banner when there is none, and raises Dismissed.
     /// </summary>
     public class MessageBannerControl : UserControl
     {
         public static readonly DependencyProperty MessageProperty =
             DependencyProperty.Register(nameof(Message), typeof(string), typeof(MessageBannerControl),
                 new PropertyMetadata(null, Message_Changed));
+
+        public static readonly DependencyProperty CommandProperty =
+            DependencyProperty.Register(nameof(Command), typeof(ICommand), typeof(MessageBannerControl),
+                new PropertyMetadata(null, Message_Changed));
+
+        public static readonly DependencyProperty DismissCommandProperty =
+            DependencyProperty.Register(nameof(DismissCommand), typeof(ICommand), typeof(MessageBannerControl));
 
         private readonly Border banner;
         private readonly TextBlock messageTextBlock;
@@ -47,16 +57,42 @@ namespace MeldaRix.Client.Windows.Ui.Controls
             set { SetValue(MessageProperty, value); }
         }
 
+        public ICommand Command
+        {
+            get { return (ICommand)GetValue(CommandProperty); }
+            set { SetValue(CommandProperty, value); }
+        }
+
+        /// <summary>
+        /// Hides the banner through what it changes, so a bound Visibility stays bound.
+        /// </summary>
+        public ICommand DismissCommand
+        {
+            get { return (ICommand)GetValue(DismissCommandProperty); }
+            set { SetValue(DismissCommandProperty, value); }
+        }
+
         private static void Message_Changed(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var control = (MessageBannerControl)d;
-            control.messageTextBlock.Text = (string)e.NewValue;
-            control.banner.Visibility = string.IsNullOrEmpty((string)e.NewValue) ? Visibility.Collapsed : Visibility.Visible;
+            control.messageTextBlock.Inlines.Clear();
+            control.messageTextBlock.Inlines.Add(control.Command == null
+                ? (Inline)new Run(control.Message)
+                : new Hyperlink(new Run(control.Message)) { Command = control.Command });
+            control.banner.Visibility = string.IsNullOrEmpty(control.Message) ? Visibility.Collapsed : Visibility.Visible;
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
-            Visibility = Visibility.Collapsed;
+            if (DismissCommand == null)
+            {
+                Visibility = Visibility.Collapsed;
+            }
+            else
+            {
+                DismissCommand.Execute(null);
+            }
+
             Dismissed?.Invoke(this, EventArgs.Empty);
         }
     }
