@@ -22,6 +22,7 @@ using MeldaRix.Client.Windows.Cbfs.SyncMigration.Enum;
 using MeldaRix.Client.Windows.Cbfs.Transfer.Services;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Types;
+using MeldaRix.Client.Windows.Util.Event;
 using MeldaRix.Client.Windows.Ui.Messages;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.Services;
@@ -71,6 +72,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
         private bool allowDriveRemount = true;
         private bool isDriveAvailable;
         private bool isLoggedIn;
+        private bool isUserConnected;
         private bool canOpenWorkflowsDashboard;
         private bool shouldShowRecoveryFolderLink;
         private bool _hasExceededStorageQuota;
@@ -169,6 +171,10 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             this.currentApp.LoginFinished += CurrentApp_LoginFinished;
             this.currentApp.LogoutFinished += CurrentAppOnLogoutFinished;
             this.currentApp.DriveMountStarted += CurrentApp_DriveMountStarted;
+            // The network overlay follows the signed-in user's connection from here on, as the tray
+            // icon follows the connection.
+            ((IChannelEventPublisher<bool>)AppService.UserConnectionService).Subscribe(UserConnectionChanged);
+            IsUserConnected = AppService.UserConnectionService.IsUserConnected;
 
             this.SyncStatusViewModel = syncStatusViewModel;
             this.syncTransferQueue = syncTransferQueue;
@@ -489,6 +495,21 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             }
         }
 
+        public bool IsUserConnected
+        {
+            get => isUserConnected;
+            private set
+            {
+                if (isUserConnected == value)
+                {
+                    return;
+                }
+
+                isUserConnected = value;
+                OnPropertyChanged(nameof(IsUserConnected));
+            }
+        }
+
         public bool CanOpenWorkflowsDashboard
         {
             get => canOpenWorkflowsDashboard;
@@ -739,6 +760,11 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
                 IsLoggedIn = false;
                 CanOpenWorkflowsDashboard = false;
             });
+        }
+
+        private void UserConnectionChanged(bool userConnected)
+        {
+            DispatcherService.CheckBeginInvokeOnUI(() => { IsUserConnected = userConnected; });
         }
 
         private void ErrorsCollectionChanged(object sender, int actionsCount)
