@@ -254,6 +254,7 @@ namespace BackEnd.Tests
             var ioc = new GalaSoft.MvvmLight.Ioc.SimpleIoc();
             ioc.Register<IMessenger, Messenger>();
             ioc.Register<TransfersViewModel>();
+            ioc.Register<IUIDispatcherService, Dispatcher>();
             CommonServiceLocator.ServiceLocator.SetLocatorProvider(() => ioc);
 
             var messenger = ioc.GetInstance<IMessenger>();

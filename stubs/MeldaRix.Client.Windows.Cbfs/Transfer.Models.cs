@@ -1,8 +1,12 @@
 // Stand-in for the product's transfer models: MeldaRix.Client.Windows.Cbfs.Transfer.Models.
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Core.Services;
+using MeldaRix.Client.ViewModels.Services;
 using MeldaRix.Client.Windows.Cbfs.Transfer.Messages;
 
 namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
@@ -62,21 +66,43 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
         public TransferQueueItem TransferQueueItem { get; set; }
 
         public TransferType TransferType { get; set; }
+
+        public TransferStatus TransferStatus { get; set; }
+
+        /// <summary>
+        /// The server refused the transfer.
+        /// </summary>
+        public bool HasError => TransferQueueItem.ODataExceptionReason.Enum != null;
+
+        /// <summary>
+        /// What the transfer is doing, in the words of the queue page.
+        /// </summary>
+        public string ProgressText => TransferStatus == TransferStatus.Queued ? ViewModelResources.Current.Page_Queue_Waiting
+            : TransferType.IsUpload() ? ViewModelResources.Current.Page_Queue_UploadInProgress : ViewModelResources.Current.Page_Queue_DownloadInProgress;
     }
 
     /// <summary>
-    /// Counts the transfers still pending from the status messages the transfer queues send.
+    /// Keeps the transfers from the status messages the transfer queues send, and counts those
+    /// still pending.
     /// </summary>
     public class TransfersViewModel
     {
+        private readonly IUIDispatcherService dispatcherService;
         private readonly object pendingLock = new object();
         private readonly HashSet<string> pendingUploads = new HashSet<string>();
         private readonly HashSet<string> pendingDownloads = new HashSet<string>();
 
-        public TransfersViewModel(IMessenger messenger)
+        public TransfersViewModel(IMessenger messenger, IUIDispatcherService dispatcherService)
         {
+            this.dispatcherService = dispatcherService;
             messenger.Register<TransferStatusMessage>(this, HandleTransferStatusMessage);
         }
+
+        /// <summary>
+        /// Newest first, changed on the UI thread: a new transfer goes to the top, and a transfer
+        /// whose status changes is replaced where it stands.
+        /// </summary>
+        public ObservableCollection<TransferViewModel> Transfers { get; } = new ObservableCollection<TransferViewModel>();
 
         public bool HasPendingUploads
         {
@@ -113,6 +139,29 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Models
                 {
                     pending.Remove(message.TransferQueueItem.Id);
                 }
+            }
+
+            dispatcherService.CheckBeginInvokeOnUI(() => Keep(message));
+        }
+
+        private void Keep(TransferStatusMessage message)
+        {
+            var transfer = new TransferViewModel
+            {
+                Item = message.Item,
+                LastModified = DateTime.Now,
+                TransferQueueItem = message.TransferQueueItem,
+                TransferType = message.TransferType,
+                TransferStatus = message.TransferStatus
+            };
+            var index = Transfers.TakeWhile(t => t.TransferQueueItem != message.TransferQueueItem).Count();
+            if (index == Transfers.Count)
+            {
+                Transfers.Insert(0, transfer);
+            }
+            else
+            {
+                Transfers[index] = transfer;
             }
         }
     }

@@ -202,6 +202,7 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Services
 
         private async void Run(TransferQueueItemTask task)
         {
+            Send(task, TransferStatus.InProgress);
             TransferStatus status;
             try
             {
