@@ -21,13 +21,14 @@ namespace MeldaRix.Client.Windows.Models.Enums
     }
 
     /// <summary>
-    /// Whether a path is kept offline (Sync), online only (Cloud), or taken out of sync (Unsync).
+    /// Whether a path is kept offline (Sync) or online only (Cloud); taking a path out of sync
+    /// (Unsync) leaves it online only, so the two are one state.
     /// </summary>
     public enum SyncReason
     {
         Cloud,
         Sync,
-        Unsync
+        Unsync = Cloud
     }
 
     /// <summary>
