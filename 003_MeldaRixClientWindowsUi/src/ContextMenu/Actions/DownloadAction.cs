@@ -50,6 +50,11 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Actions
 		/// GetItemsToTransfer read it afterwards, so it stays null if the picker is cancelled.
 		/// </summary>
 		private string destinationPath;
+		/// <summary>
+		/// The selected items left after the overwrite prompts; set by GetItemsToTransfer, which
+		/// runs before Transfer.
+		/// </summary>
+		private IReadOnlyCollection<IFileSystemItem> itemsToBeDownloaded;
 
 		public DownloadAction(
 			IPermissionService permissionService,
@@ -133,7 +138,7 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Actions
 
 		protected override async Task Transfer()
 		{
-			await DownloadToLocationAsync(destinationPath, itemsToDownload);
+			await DownloadToLocationAsync(destinationPath, itemsToBeDownloaded);
 		}
 
 		protected override Task<string> GetDestinationFolder()
@@ -143,8 +148,8 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Actions
 
 		protected override async Task<IEnumerable<string>> GetItemsToTransfer()
 		{
-			await GetItemsToBeDownloaded(itemsToDownload, destinationPath);
-			return itemsToDownload.Select(item => item.LocalPath.ToString());
+			itemsToBeDownloaded = await GetItemsToBeDownloaded(itemsToDownload, destinationPath);
+			return itemsToBeDownloaded.Select(item => item.LocalPath.ToString());
 		}
 
 		private string GetDestinationPath()
