@@ -141,7 +141,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
             this.messenger.Register<SpaceFreedNotificationMessage>(this, HandleSpaceFreedNotificationMessage);
             this.messenger.Register<ConnectorAuthMessage>(this, HandleConnectorAuthMessage);
             this.messenger.Register<SendLogsStartMessage>(this, SendLogsStartMessageHandler);
-            this.messenger.Register<AddPeopleToFolderStartMessage>(this, HandleAddPeopleToFolderStartMessage);
+            this.messenger.TryRegisterOnUIThread<AddPeopleToFolderStartMessage>(this, HandleAddPeopleToFolderStartMessage);
             this.messenger.Register<ItemsAddedToQueueMessage>(this, HandleItemsAddedToQueueMessage);
             // Registered with derived types included, so every type that implements
             // IOperationMessage reaches the one handler.
