@@ -127,6 +127,7 @@ namespace MeldaRix.Api.Client
         public IDictionary<AppCodes, ToolSurvey> CurrentSurveys { get; } = new ConcurrentDictionary<AppCodes, ToolSurvey>();
         public IList<Uri> CompletedSurveys { get; } = new List<Uri>();
         public IDictionary<string, Item> ItemRecords { get; } = new ConcurrentDictionary<string, Item>(StringComparer.OrdinalIgnoreCase);
+        public IDictionary<string, byte[]> FileContents { get; } = new ConcurrentDictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
         public IDictionary<string, Share> ShareRecords { get; } = new ConcurrentDictionary<string, Share>(StringComparer.OrdinalIgnoreCase);
         public IDictionary<string, User> UserRecords { get; } = new ConcurrentDictionary<string, User>(StringComparer.OrdinalIgnoreCase);
         public IDictionary<string, Group> GroupRecords { get; } = new ConcurrentDictionary<string, Group>(StringComparer.OrdinalIgnoreCase);

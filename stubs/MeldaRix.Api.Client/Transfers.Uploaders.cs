@@ -1,6 +1,8 @@
 // Stand-in for the MeldaRix API client library: uploaders (MeldaRix.Api.Client.Transfers.Uploaders).
 using System;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using MeldaRix.Api.Client.Models;
@@ -44,8 +46,8 @@ namespace MeldaRix.Api.Client.Transfers.Uploaders
     }
 
     /// <summary>
-    /// Uploads a stream into the folder its request names; the in-memory server keeps it as a
-    /// file of that folder.
+    /// Uploads a stream into the folder its request names; the in-memory server keeps it, with its
+    /// content, as a file of that folder: a new version of the file of that name there, if any.
     /// </summary>
     public class FileUploader
     {
@@ -65,6 +67,10 @@ namespace MeldaRix.Api.Client.Transfers.Uploaders
             await client.ExecuteAsync(request, cancellationToken).ConfigureAwait(false);
             var parentId = InternalMeldaRixClient.IdFromUri(request.Parent);
             client.ItemRecords.TryGetValue(parentId ?? string.Empty, out var parent);
+            var content = new MemoryStream();
+            await stream.CopyToAsync(content).ConfigureAwait(false);
+            var earlier = client.ItemRecords.Values.OfType<Models.File>()
+                .FirstOrDefault(record => parentId != null && string.Equals(record.Parent?.Id, parentId, StringComparison.OrdinalIgnoreCase) && string.Equals(record.Name, request.FileName, StringComparison.OrdinalIgnoreCase));
             var file = new Models.File
             {
                 Id = "fi" + Guid.NewGuid().ToString("N"),
@@ -72,11 +78,13 @@ namespace MeldaRix.Api.Client.Transfers.Uploaders
                 FileName = request.FileName,
                 Description = request.Details,
                 FileSizeBytes = stream.Length,
+                Hash = BitConverter.ToString(MD5.Create().ComputeHash(content.ToArray())).Replace("-", string.Empty).ToLowerInvariant(),
                 CreationDate = DateTime.UtcNow,
                 Parent = parent
             };
             file.url = client.EntityUri("Items", file.Id);
-            file.StreamID = file.Id;
+            file.StreamID = earlier?.StreamID ?? file.Id;
+            client.FileContents[file.Id] = content.ToArray();
             client.ItemRecords[file.Id] = file;
             return client.Answer(file);
         }

@@ -1,6 +1,8 @@
 // Stand-in for the product's downloads: MeldaRix.Client.Windows.Cbfs.Transfer.Downloads.
 using System.IO;
 using System.Threading.Tasks;
+using MeldaRix.Api.Client;
+using MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Types;
 using File = MeldaRix.Api.Client.Models.File;
@@ -8,8 +10,8 @@ using File = MeldaRix.Api.Client.Models.File;
 namespace MeldaRix.Client.Windows.Cbfs.Transfer.Downloads
 {
     /// <summary>
-    /// Writes a file's content into a stream. The in-memory server keeps no file content, so
-    /// nothing is written.
+    /// Writes a file's content, as the in-memory server keeps it for that version, into a stream; a
+    /// file the server holds no content of is empty.
     /// </summary>
     public interface IDownloader
     {
@@ -18,9 +20,21 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Downloads
 
     public class Downloader : IDownloader
     {
-        public Task Download(File file, Stream destination)
+        private readonly IMeldaRixClient client;
+
+        public Downloader(IMeldaRixClient client)
         {
-            return destination.FlushAsync();
+            this.client = client;
+        }
+
+        public async Task Download(File file, Stream destination)
+        {
+            if (ServerRecords.Server(client).FileContents.TryGetValue(file.Id, out var content))
+            {
+                await destination.WriteAsync(content, 0, content.Length);
+            }
+
+            await destination.FlushAsync();
         }
     }
 
