@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -28,6 +29,11 @@ using MeldaRix.Client.Windows.Cbfs.Refresh;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions;
 using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Cbfs.Sync;
+using MeldaRix.Client.Windows.Cbfs.Transfer.Downloads;
+using MeldaRix.Client.Windows.Cbfs.Transfer.Messages;
+using MeldaRix.Client.Windows.Cbfs.Transfer.Models;
+using MeldaRix.Client.Windows.Cbfs.Transfer.Services;
+using MeldaRix.Client.Windows.Cbfs.Transfer.Worker;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Enums;
 using MeldaRix.Client.Windows.Models.Types;
@@ -38,6 +44,7 @@ using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Interop;
 using MeldaRix.Client.Windows.Ui.IPC;
 using MeldaRix.Client.Windows.Ui.Messages;
+using MeldaRix.Client.Windows.Ui.ViewModels;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using File = MeldaRix.Api.Client.Models.File;
@@ -299,6 +306,78 @@ namespace BackEnd.Tests
             Assert.Equal("a.txt is checked out by Ann Smith.", ((ShowErrorMessageWindowMessage)sent.Last()).Message);
         }
 
+        [Fact]
+        public async Task UnsyncFromExplorerTakesASyncedFileBackOnline()
+        {
+            var factory = new ContextMenuActionFactory(null, null, null, null, new SyncActionFactory(null, new Reporting(), new FileSystemNotifier(), syncService), null, null, null, null, log, null, null, null, null, null, null);
+            var handler = Handler(factory, new Messenger());
+            var a = new List<MountPointPath> { new MountPointPath(Mounted(@"\Docs\a.txt")) };
+
+            Assert.Equal("SfSuccess", (string)JObject.Parse(await handler.ExecuteCommand("Sync", a))["response"]["SfResult_txt"]);
+            Assert.Equal(SyncReason.Sync, Assert.Single(syncService.SyncRoots).SyncReason);
+            Assert.Equal("SfSuccess", (string)JObject.Parse(await handler.ExecuteCommand("Unsync", a))["response"]["SfResult_txt"]);
+            Assert.Empty(syncService.SyncRoots);
+        }
+
+        /// <summary>
+        /// A file uploaded from Explorer into \Docs comes back byte for byte through the transfer the
+        /// Download command queues for it (the command itself asks about overwriting in a WPF window
+        /// before it queues); uploaded again, it gets a second version, and opening the first version
+        /// gives the first bytes.
+        /// </summary>
+        [Fact]
+        public async Task AnUploadedFileDownloadsByteForByteAndItsEarlierVersionOpensWithItsBytes()
+        {
+            var messenger = new Messenger();
+            var uploaded = new BlockingCollection<QueueItemCompleteMessage>();
+            messenger.Register<QueueItemCompleteMessage>(this, message =>
+            {
+                if (message.Type == TransferType.ExternalUpload)
+                {
+                    uploaded.Add(message);
+                }
+            });
+            var transferer = new Transferer(new FileDownloader(new Downloader(server)), new MeldaRix.Client.Windows.Cbfs.Transfer.Services.FileUploader(server));
+            var queue = new TransferQueue(new TransferQueueItemFactory(store), new WorkerPool<TransferQueueItemTask, TransferStatus>(log, "[TQ]", new[] { new TransferWorker(transferer) }, null), messenger, userConnection, new TransferConfig(1, 0), log);
+            var picker = new Picker();
+            var transfers = new TransferActionFactory(new PermissionService(identityService, server), null, null, new Reporting(), internalActionService, queue, messenger, new Dispatcher(), mountPointService, itemService, log, null, null, picker, null);
+            var handler = Handler(new ContextMenuActionFactory(null, null, transfers, null, null, null, null, null, null, log, null, null, null, null, null, null), messenger);
+            var docs = new List<MountPointPath> { new MountPointPath(Mounted(@"\Docs")) };
+            var local = Directory.CreateDirectory(mountRoot + "-local").FullName;
+            picker.Picked = Path.Combine(local, "report.bin");
+            var first = Guid.NewGuid().ToByteArray().Concat(new byte[] { 0, 255, 13, 10 }).ToArray();
+
+            try
+            {
+                System.IO.File.WriteAllBytes(picker.Picked, first);
+                await handler.ExecuteCommand("Upload", docs);
+                Assert.True(uploaded.TryTake(out var upload, 10000) && upload.Status == TransferStatus.Complete);
+                var file = Held<FileSystemFile>(@"\Docs\report.bin");
+                Assert.Equal(TransferStatus.Complete, await queue.EnqueueExternalDownload(file, new MountPointPath(Path.Combine(local, "out")), file, Guid.NewGuid().ToString("D")));
+                Assert.Equal(first, System.IO.File.ReadAllBytes(Path.Combine(local, "out", "report.bin")));
+
+                System.IO.File.WriteAllText(picker.Picked, "second version");
+                await handler.ExecuteCommand("Upload", docs);
+                Assert.True(uploaded.TryTake(out upload, 10000) && upload.Status == TransferStatus.Complete);
+
+                var ioc = new SimpleIoc();
+                ioc.Register<IDownloader>(() => new Downloader(server));
+                CommonServiceLocator.ServiceLocator.SetLocatorProvider(() => ioc);
+                var appService = new AppService(new Lazy<IMeldaRixClient>(() => server), null, null, new Lazy<IReportingService>(() => new Reporting()), new Lazy<ILogger>(() => log));
+                var versions = new VersionsViewModel(server.Answer(file), appService, new PermissionService(identityService, server), new CapabilityService(), messenger, new Dispatcher(), identityService, new Settings(local));
+                await versions.LoadAsync();
+                Assert.Equal(2, versions.ItemVersions.Count);
+                versions.SelectedVersions.Add(versions.ItemVersions[1]);
+                await versions.OpenVersionCommand.ExecuteAsync();
+                var opened = Directory.GetFiles(Path.Combine(local, "Versions"), "report.bin", SearchOption.AllDirectories);
+                Assert.Equal(first, System.IO.File.ReadAllBytes(Assert.Single(opened)));
+            }
+            finally
+            {
+                Directory.Delete(local, true);
+            }
+        }
+
         private void Keep(Item item)
         {
             item.url = server.Items.GetEntityUriFromId(item.Id);
@@ -313,6 +392,13 @@ namespace BackEnd.Tests
         private string Mounted(string path)
         {
             return mountRoot + path.TrimEnd('\\').Replace('\\', Path.DirectorySeparatorChar);
+        }
+
+        private ContextMenuActionHandler Handler(ContextMenuActionFactory factory, IMessenger messenger)
+        {
+            var appService = new AppService(new Lazy<IMeldaRixClient>(() => server), null, null, new Lazy<IReportingService>(() => new Reporting()), new Lazy<ILogger>(() => log));
+            var actionService = new ContextMenuActionService(appService, itemService, internalActionService, mountPointService, localItemService, null, permissionService, log, null, null, factory, null, messenger, null);
+            return new ContextMenuActionHandler(log, new Lazy<IContextMenuActionService>(() => actionService), new Lazy<IBadgeService>(() => null));
         }
 
         private JObject Handle(JObject request)
@@ -366,6 +452,46 @@ namespace BackEnd.Tests
             public FileConflictResolutionType ConfliguredResolutionType { get; set; }
 
             public bool TryResolve(UploadFile uploadFile) => false;
+        }
+
+        /// <summary>
+        /// The file picker: it picks the path set.
+        /// </summary>
+        private class Picker : IFilesSelectHelper
+        {
+            public string Picked { get; set; }
+
+            public bool TryGetFilesSelection(string filter, out IEnumerable<string> files)
+            {
+                files = new[] { Picked };
+                return true;
+            }
+
+            public bool TryGetFileSelection(string filter, out string file) => throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Settings whose local storage is the test's own folder.
+        /// </summary>
+        private class Settings : ISettingsProvider
+        {
+            public Settings(string root)
+            {
+                LocalStorageRootDirectoryPath = root;
+            }
+
+            public object this[string key] { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+            public string LocalStorageRootDirectoryPath { get; }
+            public string RoamingStorageRootDirectoryPath => LocalStorageRootDirectoryPath;
+            public string WorkspaceCustomerId { get; set; }
+            public string WorkspaceUsername { get; set; }
+            public bool BetaFeaturesEnabledByUser { get; set; }
+            public bool BetaFeaturesEnabledByAdmin { get; set; }
+            public bool OfflineBetaBannerDismissed { get; set; }
+            public string AnalyticsId => null;
+            public bool TryGetValue<T>(string key, out T value) => throw new NotSupportedException();
+            public bool Remove(string key) => throw new NotSupportedException();
+            public void Save() { }
         }
 
         /// <summary>
