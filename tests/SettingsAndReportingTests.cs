@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Abstractions;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Messaging;
@@ -41,8 +42,10 @@ using MeldaRix.Client.Windows.Ui.Services.Config;
 using MeldaRix.Client.Windows.Ui.Services.Logging;
 using MeldaRix.Client.Windows.Ui.Settings;
 using MeldaRix.Client.Windows.Ui.ViewModels;
+using MeldaRix.Client.Windows.NetSparkle;
 using Microsoft.Win32;
 using Mindscape.Raygun4Net.Messages;
+using SQLite;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -126,22 +129,34 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public async Task TheVacuumCompactsWhatItFoundAndAFailedRunEndsWithNothingFreed()
+        public async Task TheVacuumCompactsTheDatabasesWithFreePagesAndAFailedRunEndsWithNothingFreed()
         {
-            var vacuum = new VacuumProbe();
-            var viewModel = VacuumViewModel(vacuum);
+            var dbFolder = Path.Combine(Path.GetTempPath(), "db-" + Guid.NewGuid().ToString("N"));
+            var items = Path.Combine(dbFolder, "u1", "localitems.db");
+            Directory.CreateDirectory(Path.GetDirectoryName(items));
+            AddFreePages(items);
+            var size = new FileInfo(items).Length;
+            var viewModel = VacuumViewModel(new DbVacuumService(new DbFolder { DbFolderPath = dbFolder }));
 
-            Assert.Equal(0, await viewModel.VacuumDatabases(CancellationToken.None));
             Assert.True(await viewModel.ShouldVacuum(CancellationToken.None));
-            Assert.Equal(4096, await viewModel.VacuumDatabases(CancellationToken.None));
+            var freed = await viewModel.VacuumDatabases(CancellationToken.None);
+            Assert.InRange(freed, 1, size);
+            Assert.Equal(size - new FileInfo(items).Length, freed);
+            Assert.Equal(freed, viewModel.SpaceFreed);
             Assert.True(viewModel.VacuumDone);
             Assert.Equal(100, viewModel.ProgressPercentage);
+            Assert.False(await viewModel.ShouldVacuum(CancellationToken.None));
 
-            vacuum.Fails = true;
+            // A database gone before its turn fails the run; a file that is no database fails the lookup.
+            AddFreePages(items);
+            Assert.True(await viewModel.ShouldVacuum(CancellationToken.None));
+            System.IO.File.Delete(items);
             Assert.Equal(0, await viewModel.VacuumDatabases(CancellationToken.None));
             Assert.True(viewModel.VacuumDone);
             Assert.Equal(0, viewModel.SpaceFreed);
-            Assert.False(await VacuumViewModel(vacuum).ShouldVacuum(CancellationToken.None));
+            System.IO.File.WriteAllText(items, new string('x', 4096));
+            Assert.False(await viewModel.ShouldVacuum(CancellationToken.None));
+            Directory.Delete(dbFolder, true);
         }
 
         [Fact]
@@ -185,6 +200,46 @@ namespace BackEnd.Tests
             Assert.Equal(new Version(0, 5), CanaryAfterInstall(file, "0.5"));
             Assert.Equal(new Version(99, 0), CanaryAfterInstall(file, "not a version"));
             Assert.All(reporting.Exceptions, e => Assert.IsType<AppUpdateInstallException>(e.exception));
+        }
+
+        [Fact]
+        public void TheUpdateCheckOffersTheNewestItemUpToTheCanaryCeilingAndRefusesAnUnsignedInstaller()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "AppCast-" + Guid.NewGuid().ToString("N"));
+            var installers = Directory.CreateDirectory(Path.Combine(folder, "installers")).FullName;
+            var installer = Path.Combine(folder, "VelvaNo-200.0.msi");
+            System.IO.File.WriteAllText(installer, "unsigned");
+            var appCast = Path.Combine(folder, "updates.xml");
+            System.IO.File.WriteAllText(appCast, "<rss xmlns:sparkle=\"http://www.andymatuschak.org/xml-namespaces/sparkle\"><channel>"
+                + string.Concat(new[] { "0.1", "200.0", "300.0" }.Select(v => $"<item><enclosure url=\"{new Uri(installer).AbsoluteUri}\" sparkle:version=\"{v}\" /></item>"))
+                + "</channel></rss>");
+
+            // As UpdateService.InitNetSparkle configures it (its installer log path needs Windows) with
+            // the registry's app cast and canary ceiling and the signature check on.
+            var updater = new NetSparkle(new NetSparkleConfiguration(new Uri(appCast).AbsoluteUri)
+            {
+                CanaryMaxVersion = new Version(250, 0),
+                RequireDsaSignatureCheck = true,
+                DsaPublicKeyPath = "MeldaRix.Client.Windows.Ui.Resources.NetSparkle_DSA.pub",
+                InstallerDirectory = installers
+            });
+            var offered = new TaskCompletionSource<NetSparkleAppCastItem>();
+            var downloaded = new TaskCompletionSource<DownloadCompletedEventArgs>();
+            updater.UpdateAvailableEvent += (_, e) => offered.TrySetResult(e.UpdateItem);
+            updater.DownloadCompletedEvent += (_, e) => downloaded.TrySetResult(e);
+
+            updater.StartLoop(true, TimeSpan.FromHours(1));
+            Assert.True(offered.Task.Wait(TimeSpan.FromSeconds(10)));
+            updater.StopLoop();
+            Assert.Equal("200.0", offered.Task.Result.Version);
+
+            updater.DownloadInstaller(offered.Task.Result);
+            Assert.True(downloaded.Task.Wait(TimeSpan.FromSeconds(10)));
+            Assert.False(downloaded.Task.Result.Success);
+            Assert.IsType<CryptographicException>(downloaded.Task.Result.Exception);
+            Assert.Empty(Directory.GetFiles(installers));
+            updater.Dispose();
+            Directory.Delete(folder, true);
         }
 
         [Fact]
@@ -324,6 +379,15 @@ namespace BackEnd.Tests
                 new UpdateServiceRegistryWrapper(new RegistryHelper(), appConfig), null, null, installer, null);
         }
 
+        private static void AddFreePages(string path)
+        {
+            using (var db = new SQLiteConnection(path))
+            {
+                db.Execute("CREATE TABLE filler AS WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 100) SELECT randomblob(4000) AS data FROM n");
+                db.Execute("DROP TABLE filler");
+            }
+        }
+
         private Version CanaryAfterInstall(string file, string registryCanary)
         {
             using (var key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Obrotro\VelvaNo"))
@@ -347,21 +411,9 @@ namespace BackEnd.Tests
                 new SyncMigrationDatabase(fs));
         }
 
-        private class VacuumProbe : IDbVacuumService
+        private class DbFolder : IDbPathProvider
         {
-            public bool Fails { get; set; }
-            public Progress<float> ProgressInFraction { get; } = new Progress<float>();
-
-            public bool IsManualVacuumSupported() => true;
-
-            public Task<IEnumerable<string>> GetDbNamesToVacuumAsync(CancellationToken cancellationToken) =>
-                Fails ? throw new IOException("locked") : Task.FromResult<IEnumerable<string>>(new[] { "items.db" });
-
-            public Task<long> VacuumDatabases(IEnumerable<string> dbFileNames, CancellationToken cancellationToken)
-            {
-                ((IProgress<float>)ProgressInFraction).Report(0.5f);
-                return Fails ? throw new IOException("locked") : Task.FromResult(4096L * dbFileNames.Count());
-            }
+            public string DbFolderPath { get; set; }
         }
 
         private class InstallerProbe : IAppUpdateRequestService

@@ -79,11 +79,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Database
         }
     }
 
-    public interface IDbPathProvider
-    {
-        string DbFolderPath { get; }
-    }
-
     public interface IConflictedFilesDatabase : IDatabase
     {
     }

@@ -23,6 +23,7 @@ using MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions;
 using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Windows.NetSparkle;
 using Microsoft.Win32;
+using SQLite;
 
 namespace MeldaRix.Client.Core.Services
 {
@@ -558,26 +559,61 @@ namespace MeldaRix.Client.Core.Services
     }
 
     /// <summary>
-    /// Compacting the drive's databases by hand needs the drive engine, which is not rebuilt: it
-    /// is offered as unsupported and finds nothing to compact.
+    /// Compacts the user's SQLite databases under the database folder with SQLite's VACUUM: a
+    /// database with free pages needs it, and the bytes freed are the files' size difference.
     /// </summary>
     public class DbVacuumService : IDbVacuumService
     {
+        private readonly IDbPathProvider dbPathProvider;
+
+        public DbVacuumService(IDbPathProvider dbPathProvider)
+        {
+            this.dbPathProvider = dbPathProvider;
+        }
+
         public Progress<float> ProgressInFraction { get; } = new Progress<float>();
 
         public bool IsManualVacuumSupported()
         {
-            return false;
+            return true;
         }
 
         public Task<IEnumerable<string>> GetDbNamesToVacuumAsync(CancellationToken cancellationToken)
         {
-            return Task.FromResult(Enumerable.Empty<string>());
+            return Task.Run(() => Directory.Exists(dbPathProvider.DbFolderPath)
+                ? Directory.GetFiles(dbPathProvider.DbFolderPath, "*.db", SearchOption.AllDirectories).Where(HasFreePages).ToList()
+                : Enumerable.Empty<string>(), cancellationToken);
         }
 
         public Task<long> VacuumDatabases(IEnumerable<string> dbFileNames, CancellationToken cancellationToken)
         {
-            return Task.FromResult(0L);
+            return Task.Run(() =>
+            {
+                var paths = dbFileNames.ToList();
+                var freed = 0L;
+                for (var i = 0; i < paths.Count; i++)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    var size = new FileInfo(paths[i]).Length;
+                    using (var connection = new SQLiteConnection(paths[i]))
+                    {
+                        connection.Execute("VACUUM");
+                    }
+
+                    freed += size - new FileInfo(paths[i]).Length;
+                    ((IProgress<float>)ProgressInFraction).Report((i + 1f) / paths.Count);
+                }
+
+                return freed;
+            }, cancellationToken);
+        }
+
+        private static bool HasFreePages(string path)
+        {
+            using (var connection = new SQLiteConnection(path))
+            {
+                return connection.ExecuteScalar<long>("PRAGMA freelist_count") > 0;
+            }
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the product's drive engine (MeldaRix.Client.Windows.Cbfs.Database): the database contract, here so the client libraries' databases can share it.
+// Stand-in for the product's drive engine (MeldaRix.Client.Windows.Cbfs.Database): the database contract and the database folder, here so the client libraries' databases and vacuum can share them.
 using System.Threading.Tasks;
 using SQLite;
 
@@ -21,5 +21,10 @@ namespace MeldaRix.Client.Windows.Cbfs.Database
         Task Flush();
 
         SQLiteAsyncConnection GetAsyncConnection();
+    }
+
+    public interface IDbPathProvider
+    {
+        string DbFolderPath { get; }
     }
 }

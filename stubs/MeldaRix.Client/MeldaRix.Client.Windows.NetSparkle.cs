@@ -3,7 +3,13 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Linq;
 using MeldaRix.Client.Core.Services;
 
 namespace MeldaRix.Client.Windows.NetSparkle
@@ -45,6 +51,10 @@ namespace MeldaRix.Client.Windows.NetSparkle
         public string Version { get; set; }
 
         public string ReleaseNotesLink { get; set; }
+
+        public string DownloadLink { get; set; }
+
+        public string DSASignature { get; set; }
     }
 
     public class NetSparkleLoggingEventArgs : EventArgs
@@ -84,12 +94,16 @@ namespace MeldaRix.Client.Windows.NetSparkle
     }
 
     /// <summary>
-    /// Reads no app cast and downloads nothing: no update is ever found, and a download fails.
+    /// Reads the app cast at AppCastUrl (Sparkle's RSS: each item's enclosure carries its
+    /// version, installer link and DSA signature) and offers the newest item above the installed
+    /// version and not above the canary ceiling; the installer it downloads must carry a signature
+    /// the public key verifies while the check is required.
     /// </summary>
     public class NetSparkle : IDisposable
     {
+        private static readonly XNamespace Sparkle = "http://www.andymatuschak.org/xml-namespaces/sparkle";
         private readonly NetSparkleConfiguration configuration;
-        private bool looping;
+        private Timer loop;
 
         public NetSparkle(NetSparkleConfiguration configuration)
         {
@@ -110,33 +124,60 @@ namespace MeldaRix.Client.Windows.NetSparkle
         }
 
         /// <summary>
-        /// The check loop reads no app cast here, so it never finds an update.
+        /// Checks the app cast every frequency, the first time at once when asked to.
         /// </summary>
         public void StartLoop(bool startImmediately, TimeSpan frequency)
         {
             ThrowIfDisposed();
-            looping = true;
-            NetSparkleLogging.Log(NetSparkleLogging.LogLevel.Debug, $"Update loop started every {frequency}; no app cast is read from {configuration.AppCastUrl}");
+            loop?.Dispose();
+            loop = new Timer(_ => CheckForUpdate(), null, startImmediately ? TimeSpan.Zero : frequency, frequency);
+            NetSparkleLogging.Log(NetSparkleLogging.LogLevel.Debug, $"Update loop started every {frequency} on {configuration.AppCastUrl}");
         }
 
         public void StopLoop()
         {
-            if (looping)
+            if (loop != null)
             {
-                looping = false;
+                loop.Dispose();
+                loop = null;
                 NetSparkleLogging.Log(NetSparkleLogging.LogLevel.Debug, "Update loop stopped");
             }
         }
 
         /// <summary>
-        /// Nothing is downloaded here, so the download reports failure.
+        /// Fetches the item's installer into InstallerDirectory in the background and reports it;
+        /// one whose signature is not verified while the check is required is deleted and
+        /// reported as a failure.
         /// </summary>
         public void DownloadInstaller(NetSparkleAppCastItem item)
         {
             ThrowIfDisposed();
-            var exception = new WebException($"No installer can be downloaded for version {item?.Version}");
-            NetSparkleLogging.Log(NetSparkleLogging.LogLevel.Error, exception.Message, exception);
-            DownloadCompletedEvent?.Invoke(this, new DownloadCompletedEventArgs(false, null, exception));
+            var link = new Uri(item.DownloadLink);
+            var installerPath = Path.Combine(configuration.InstallerDirectory, Path.GetFileName(link.LocalPath));
+            Task.Run(async () =>
+            {
+                try
+                {
+                    using (var client = new WebClient { Proxy = configuration.WebProxy })
+                    {
+                        client.DownloadProgressChanged += (sender, args) => DownloadProgressChangedEvent?.Invoke(this, args);
+                        await client.DownloadFileTaskAsync(link, installerPath);
+                    }
+
+                    if (configuration.RequireDsaSignatureCheck && !IsSignatureVerified(installerPath, item.DSASignature))
+                    {
+                        File.Delete(installerPath);
+                        throw new CryptographicException($"The signature of the installer for version {item.Version} can't be verified against {configuration.DsaPublicKeyPath}");
+                    }
+
+                    DownloadCompletedEvent?.Invoke(this, new DownloadCompletedEventArgs(true, installerPath));
+                }
+                catch (Exception exception)
+                {
+                    NetSparkleLogging.Log(NetSparkleLogging.LogLevel.Error, exception.Message, exception);
+                    DownloadCompletedEvent?.Invoke(this, new DownloadCompletedEventArgs(false, null, exception));
+                }
+            });
         }
 
         /// <summary>
@@ -157,6 +198,68 @@ namespace MeldaRix.Client.Windows.NetSparkle
         {
             StopLoop();
             AlreadyDisposed = true;
+        }
+
+        private void CheckForUpdate()
+        {
+            try
+            {
+                var item = FindUpdate();
+                NetSparkleLogging.Log(NetSparkleLogging.LogLevel.Info, item == null ? "No update available" : $"Update available: {item.Version}");
+                if (item != null)
+                {
+                    UpdateAvailableEvent?.Invoke(this, new UpdateAvailableEventArgs(item));
+                }
+            }
+            catch (Exception exception)
+            {
+                NetSparkleLogging.Log(NetSparkleLogging.LogLevel.Error, $"Update check of {configuration.AppCastUrl} failed", exception);
+            }
+        }
+
+        private NetSparkleAppCastItem FindUpdate()
+        {
+            var installed = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version;
+            string appCast;
+            using (var client = new WebClient { Proxy = configuration.WebProxy })
+            {
+                appCast = client.DownloadString(configuration.AppCastUrl);
+            }
+
+            return XDocument.Parse(appCast).Descendants("item")
+                .Select(item => new NetSparkleAppCastItem
+                {
+                    AppVersionInstalled = installed.ToString(),
+                    Version = (string)item.Element("enclosure")?.Attribute(Sparkle + "version"),
+                    ReleaseNotesLink = (string)item.Element(Sparkle + "releaseNotesLink"),
+                    DownloadLink = (string)item.Element("enclosure")?.Attribute("url"),
+                    DSASignature = (string)item.Element("enclosure")?.Attribute(Sparkle + "dsaSignature")
+                })
+                .Where(item => Version.TryParse(item.Version, out var version) && version > installed
+                    && (configuration.CanaryMaxVersion == null || version <= configuration.CanaryMaxVersion))
+                .OrderByDescending(item => Version.Parse(item.Version))
+                .FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The public key is the app's resource of that name, in the XML form DSA keys are saved in.
+        /// </summary>
+        private bool IsSignatureVerified(string installerPath, string signature)
+        {
+            using (var key = Assembly.GetEntryAssembly()?.GetManifestResourceStream(configuration.DsaPublicKeyPath))
+            {
+                if (key == null || string.IsNullOrEmpty(signature))
+                {
+                    return false;
+                }
+
+                using (var reader = new StreamReader(key))
+                using (var dsa = new DSACryptoServiceProvider())
+                {
+                    dsa.FromXmlString(reader.ReadToEnd());
+                    return dsa.VerifyData(File.ReadAllBytes(installerPath), Convert.FromBase64String(signature));
+                }
+            }
         }
 
         private void ThrowIfDisposed()

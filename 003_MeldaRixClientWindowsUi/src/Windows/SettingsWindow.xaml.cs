@@ -279,6 +279,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
                 // Unhooked before the final save so that property changes raised while saving do
                 // not run the reset, beta or user-property handlers.
                 ViewModel.PropertyChanged -= ViewModel_PropertyChanged;
+                ViewModel.DisposableContentFreed -= ViewModel_DisposableContentFreed;
 
                 // Save the suite settings.
                 await ViewModel.SaveSettingsAsync();
