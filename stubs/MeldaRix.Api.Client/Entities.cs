@@ -293,7 +293,7 @@ namespace MeldaRix.Api.Client.Entities
         /// </summary>
         public IQuery<Share> Create(Share share, bool notify = false, bool direct = false)
         {
-            return new Query<Share>(Client, query => Keep(share, notify));
+            return new Query<Share>(Client, query => Keep(share, notify, query.BaseUri));
         }
 
         /// <summary>
@@ -343,7 +343,8 @@ namespace MeldaRix.Api.Client.Entities
         }
 
         /// <summary>
-        /// Sends the items by email: keeps an email share of them.
+        /// Sends the items by email: keeps an email share of them with its recipients, subject and
+        /// message.
         /// </summary>
         public IQuery<Share> CreateSend(ShareSendParams parameters)
         {
@@ -354,6 +355,9 @@ namespace MeldaRix.Api.Client.Entities
                 {
                     ShareSubType = ShareSubType.Email,
                     Items = items,
+                    Recipients = parameters.Emails,
+                    Subject = parameters.Subject,
+                    Message = parameters.Body,
                     ExpirationDate = parameters.ExpirationDays == -1 ? DateTime.MaxValue : DateTime.UtcNow.AddDays(parameters.ExpirationDays),
                     MaxDownloads = parameters.MaxDownloads,
                     RequireLogin = parameters.RequireLogin,
@@ -362,7 +366,7 @@ namespace MeldaRix.Api.Client.Entities
                     ShareAccessRight = parameters.ShareAccessRight,
                     Settings = new ShareSettings { NotifyOnUse = parameters.NotifyOnDownload }
                 };
-                return Keep(share, parameters.NotifyOnDownload);
+                return Keep(share, parameters.NotifyOnDownload, query.BaseUri);
             });
         }
 
@@ -396,9 +400,15 @@ namespace MeldaRix.Api.Client.Entities
             });
         }
 
-        private Share Keep(Share share, bool notify)
+        /// <summary>
+        /// A share of no items is a request. Its folder is the one it names, else the item the
+        /// query was based on.
+        /// </summary>
+        private Share Keep(Share share, bool notify, Uri baseUri)
         {
             var record = Client.Answer(share);
+            record.Parent = record.Parent ?? (Client.ItemRecords.TryGetValue(InternalMeldaRixClient.IdFromUri(baseUri) ?? string.Empty, out var parent) ? parent : null);
+            record.ShareType = record.ShareType ?? (record.Items == null || record.Items.Count == 0 ? ShareType.Request : ShareType.Send);
             record.Id = "s" + Guid.NewGuid().ToString("N");
             record.url = Client.EntityUri("Shares", record.Id);
             record.Uri = new Uri(Client.BaseUri.GetLeftPart(UriPartial.Authority) + "/d-" + record.Id);
@@ -509,8 +519,9 @@ namespace MeldaRix.Api.Client.Entities
         }
 
         /// <summary>
-        /// Gives the principal access to the item: keeps a new access control under a new id. A
-        /// principal without an id, e.g. a person known only by address, is kept as a new user.
+        /// Gives the principal the access control's rights on the item: keeps a new access control
+        /// under a new id. A principal without an id, e.g. a person known only by address, is kept
+        /// as a new user.
         /// </summary>
         public IQuery<AccessControl> CreateByItem(Uri url, AccessControl accessControl, bool notifyUser = false)
         {
@@ -526,7 +537,7 @@ namespace MeldaRix.Api.Client.Entities
                     principal = user;
                 }
 
-                var record = new AccessControl { Id = "ac" + Guid.NewGuid().ToString("N"), Item = item, Principal = principal };
+                var record = new AccessControl { Id = "ac" + Guid.NewGuid().ToString("N"), Item = item, Principal = principal, Actions = accessControl.Actions };
                 record.url = Client.EntityUri("AccessControls", record.Id);
                 lock (Client.AccessControlRecords)
                 {

@@ -170,6 +170,12 @@ namespace MeldaRix.Api.Client.Models
         Email
     }
 
+    public enum ShareType
+    {
+        Send,
+        Request
+    }
+
     [Flags]
     public enum ItemAction
     {
@@ -460,6 +466,7 @@ namespace MeldaRix.Api.Client.Models
     {
         public Item Item { get; set; }
         public Principal Principal { get; set; }
+        public ItemAction Actions { get; set; }
     }
 
     public class ShareAccessRight : ODataObject
@@ -505,6 +512,11 @@ namespace MeldaRix.Api.Client.Models
         public ShareAccessRight ShareAccessRight { get; set; }
         public SafeEnum<ShareAccessLevel> ShareAccessLevel { get; set; }
         public SafeEnum<ShareSubType> ShareSubType { get; set; }
+        public ShareType? ShareType { get; set; }
+        public Item Parent { get; set; }
+        public IList<string> Recipients { get; set; }
+        public string Subject { get; set; }
+        public string Message { get; set; }
         public IList<Item> Items { get; set; }
     }
 

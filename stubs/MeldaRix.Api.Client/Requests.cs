@@ -86,6 +86,7 @@ namespace MeldaRix.Api.Client.Requests
             this.run = run;
         }
 
+        public Uri BaseUri { get; private set; }
         public string Ordering { get; private set; }
         public int? Count { get; private set; }
 
@@ -95,9 +96,10 @@ namespace MeldaRix.Api.Client.Requests
             return this;
         }
 
-        // One server holds every record, and answers carry them whole.
+        // One server holds every record; the base names the item a request is made in.
         public IQuery<T> WithBaseUri(Uri baseUri)
         {
+            BaseUri = baseUri;
             return this;
         }
 

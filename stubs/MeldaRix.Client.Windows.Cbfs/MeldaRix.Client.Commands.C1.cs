@@ -121,8 +121,9 @@ namespace MeldaRix.Client.Commands
             {
                 Key = key;
                 Destination = parentFolder ?? items.FirstOrDefault()?.Parent as Folder;
-                AddExistingItems(items);
+                // The derived view model makes in InnerLoadAsync what the items are handed on to.
                 await InnerLoadAsync();
+                AddExistingItems(items);
                 IsLoaded = true;
             }
             finally
@@ -190,7 +191,7 @@ namespace MeldaRix.Client.Commands
                 cancelled = false;
             }
 
-            Key = null;
+            // Key stays: the derived reset still needs it to release what it resolved by it.
             Destination = null;
             CanUploadToDestination = false;
             IsFrozen = false;

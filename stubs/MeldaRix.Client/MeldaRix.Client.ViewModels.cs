@@ -413,7 +413,8 @@ namespace MeldaRix.Client.ViewModels
             AccessControl = new AccessControl
             {
                 Item = source.AccessControl?.Item ?? Folder,
-                Principal = AccessControl?.Principal
+                Principal = AccessControl?.Principal,
+                Actions = source.AccessControl?.Actions ?? 0
             };
         }
 
@@ -789,13 +790,15 @@ namespace MeldaRix.Client.ViewModels
     }
 
     /// <summary>
-    /// What a send and a request share: the items, the folder they come from, the recipients and
-    /// the message options.
+    /// What a send and a request share: the items, the folder they come from, the recipients, the
+    /// subject and message, and the message options.
     /// </summary>
     public abstract class ShareBaseViewModel : SFViewModelBase
     {
         private readonly IContactService contactService;
         private Folder parent;
+        private string subject;
+        private string message;
 
         protected ShareBaseViewModel(IAppService appService, IMessenger messenger, IContactService contactService, IViewModelService vmService, IClipboardService clipboardService, ICapabilityService capabilityService, IUIDispatcherService dispatcherService, IIdentityService identityService)
             : base(appService, messenger, dispatcherService, identityService)
@@ -823,6 +826,18 @@ namespace MeldaRix.Client.ViewModels
             set => Set(ref parent, value);
         }
 
+        public string Subject
+        {
+            get => subject;
+            set => Set(ref subject, value);
+        }
+
+        public string Message
+        {
+            get => message;
+            set => Set(ref message, value);
+        }
+
         public IDictionary<CapabilityName, Capability> Capabilities { get; private set; } = new Dictionary<CapabilityName, Capability>();
 
         public virtual async Task LoadAsync(Folder parent, ShareActionType shareActionType)
@@ -832,6 +847,7 @@ namespace MeldaRix.Client.ViewModels
             {
                 Parent = parent ?? Items.FirstOrDefault()?.Parent as Folder;
                 MessageOptions.ShareActionType = shareActionType;
+                await MessageOptions.LoadAsync();
                 if (Parent != null)
                 {
                     Capabilities = await CapabilityService.GetCapabilitiesAsync(Parent);
@@ -890,6 +906,7 @@ namespace MeldaRix.Client.ViewModels
             return new Share
             {
                 Items = Items.ToList(),
+                Parent = Parent,
                 ExpirationDate = days > 0 ? DateTime.UtcNow.AddDays(days) : (DateTime?)null,
                 MaxDownloads = MessageOptions.MaxDownloads,
                 RequireLogin = MessageOptions.RequireRecipientLogin,
@@ -921,6 +938,8 @@ namespace MeldaRix.Client.ViewModels
             Items.Clear();
             Contacts.Clear();
             Parent = null;
+            Subject = null;
+            Message = null;
             Capabilities = new Dictionary<CapabilityName, Capability>();
         }
     }
@@ -940,8 +959,6 @@ namespace MeldaRix.Client.ViewModels
     /// </summary>
     public class SendItemsViewModel : ShareBaseViewModel
     {
-        private string subject;
-        private string message;
         private EncryptedEmail encryptedEmail;
         private Item encryptedEmailMessageItem;
 
@@ -965,18 +982,6 @@ namespace MeldaRix.Client.ViewModels
         }
 
         public ObservableCollection<ContactViewModel> CcContacts { get; } = new ObservableCollection<ContactViewModel>();
-
-        public string Subject
-        {
-            get => subject;
-            set => Set(ref subject, value);
-        }
-
-        public string Message
-        {
-            get => message;
-            set => Set(ref message, value);
-        }
 
         public EncryptedEmail EncryptedEmail
         {
@@ -1058,7 +1063,7 @@ namespace MeldaRix.Client.ViewModels
                     IsViewOnly = MessageOptions.SelectedAccessRight?.IsViewOnly == true,
                     UsesStreamIDs = MessageOptions.EffectiveLinkToLatest && items.All(i => i.StreamID != null)
                 };
-                await MeldaRixClient.Shares.CreateSend(parameters).ExecuteAsync();
+                await MeldaRixClient.Shares.CreateSend(parameters).WithBaseUri(Parent?.url).ExecuteAsync();
             }, SendItemsBreadcrumb.ViaMeldaRix);
             IsBusy = false;
 
@@ -1123,8 +1128,6 @@ namespace MeldaRix.Client.ViewModels
         {
             base.Reset();
             CcContacts.Clear();
-            Subject = null;
-            Message = null;
             EncryptedEmail = null;
             EncryptedEmailMessageItem = null;
         }
@@ -1151,17 +1154,6 @@ namespace MeldaRix.Client.ViewModels
 
         public AsyncRelayCommand RequestCommand { get; }
 
-        public override async Task LoadAsync(Folder parent, ShareActionType shareActionType)
-        {
-            Items.Clear();
-            if (parent != null)
-            {
-                Items.Add(parent);
-            }
-
-            await base.LoadAsync(parent, shareActionType);
-        }
-
         protected bool CanExecuteGenerateLinkCommand()
         {
             return IsLoaded && !IsBusy && Parent != null;
@@ -1173,26 +1165,19 @@ namespace MeldaRix.Client.ViewModels
         }
 
         /// <summary>
-        /// Creates the request share of the parent folder and has the server send it to the
-        /// recipients.
+        /// Creates the request share of the parent folder, which the server sends to the recipients
+        /// with the subject and message.
         /// </summary>
         private async Task ExecuteRequestCommand()
         {
             IsBusy = true;
             var requested = await SafeActionExecute(async () =>
             {
-                var share = await MeldaRixClient.Shares.Create(ComposeShare(), MessageOptions.NotifyMe).ExecuteAsync();
-                var parameters = new ShareSendParams
-                {
-                    Items = new List<string> { Parent.Id },
-                    Emails = Contacts.Select(c => c.Email).Where(e => !string.IsNullOrEmpty(e)).ToList(),
-                    Body = share.Uri?.ToString(),
-                    CcSender = MessageOptions.SendMeACopy,
-                    ExpirationDays = MessageOptions.ExpirationDays,
-                    NotifyOnDownload = MessageOptions.NotifyMe,
-                    RequireLogin = MessageOptions.RequireRecipientLogin
-                };
-                await MeldaRixClient.Shares.CreateSend(parameters).ExecuteAsync();
+                var share = ComposeShare();
+                share.Recipients = Contacts.Select(c => c.Email).Where(e => !string.IsNullOrEmpty(e)).ToList();
+                share.Subject = Subject;
+                share.Message = Message;
+                await MeldaRixClient.Shares.Create(share, MessageOptions.NotifyMe).ExecuteAsync();
             }, ShareItemsBreadcrumb.RequestFile);
             IsBusy = false;
 
@@ -1326,7 +1311,7 @@ namespace MeldaRix.Client.ViewModels
         }
 
         /// <summary>
-        /// Gives each person the folder's access, then tells of the access controls made.
+        /// Gives each person the common access to the folder, then tells of the access controls made.
         /// </summary>
         public AsyncRelayCommand AddToFolderCommand { get; }
 
@@ -1338,7 +1323,7 @@ namespace MeldaRix.Client.ViewModels
             {
                 foreach (var contact in Contacts.Where(c => c.Contact != null).ToList())
                 {
-                    var accessControl = new AccessControl { Item = Parent, Principal = contact.Contact };
+                    var accessControl = new AccessControl { Item = Parent, Principal = contact.Contact, Actions = CommonAccessControl.AccessControl.Actions };
                     added.Add(await MeldaRixClient.AccessControls.CreateByItem(Parent.url, accessControl, NotifyUsers).ExecuteAsync());
                 }
             }, null);
