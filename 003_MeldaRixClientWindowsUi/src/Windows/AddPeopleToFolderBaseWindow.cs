@@ -1,18 +1,22 @@
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Client.Commands;
+using MeldaRix.Client.Core.Messages;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.Services;
 using MeldaRix.Client.ViewModels;
+using MeldaRix.Client.Windows.Ui.Controls;
 using MeldaRix.Client.Windows.Ui.ViewModels;
 
 namespace MeldaRix.Client.Windows.Ui.Windows
 {
     /// <summary>
     /// Base of the windows that add people to a folder: it loads the folder's add-people view
-    /// model and leaves creating a new user to the window.
+    /// model, takes in the people created in the window's new-user overlay and closes once they
+    /// were added; creating a new user is left to the window.
     /// </summary>
     public abstract class AddPeopleToFolderBaseWindow : BaseWindow
     {
@@ -56,5 +60,30 @@ namespace MeldaRix.Client.Windows.Ui.Windows
         }
 
         protected abstract void ExecuteCreateNewUserCommand();
+
+        /// <summary>
+        /// The window has done its work once the people were added to its folder.
+        /// </summary>
+        protected override void RegisterMessages()
+        {
+            Ioc.Messenger.Register<AddToFolderCompleteMessage>(this, message => Dispatcher.Invoke(() =>
+            {
+                if (ViewModel != null && message.Folders.Contains(ViewModel.Parent))
+                {
+                    Close();
+                }
+            }));
+        }
+
+        /// <summary>
+        /// A person created in the new-user overlay joins the people to add once the overlay hides.
+        /// </summary>
+        protected void AddCreatedUser(CreateUserOverlayControl createUserOverlay)
+        {
+            if (createUserOverlay.DataContext is ContactViewModel contact && contact.IsSelected)
+            {
+                ViewModel.Contacts.Add(contact);
+            }
+        }
     }
 }

@@ -28,7 +28,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 
 		/// <summary>
 		/// Drops the search box adorner while the overlay covers it and restores it when the
-		/// overlay hides.
+		/// overlay hides, taking in the person created there.
 		/// </summary>
 		private void CreateUserOverlay_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
 		{
@@ -39,6 +39,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 			else
 			{
 				SearchControl.AddAdorner();
+				AddCreatedUser(CreateUserOverlay);
 			}
 		}
 

@@ -12,6 +12,8 @@ using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Messages;
 using MeldaRix.Client.Core.Services.Analytics;
 using MeldaRix.Client.ViewModels;
+using MeldaRix.Client.Windows.Models.Types;
+using MeldaRix.Client.Windows.Ui.ContextMenu;
 using MeldaRix.Client.Windows.Ui.Controls;
 using MeldaRix.Client.Windows.Ui.Helpers;
 using MeldaRix.Client.Windows.Ui.Resources;
@@ -55,6 +57,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 
             RequestCommand = new RelayCommand(ExecuteRequestCommand, CanExecuteRequestCommand);
             Recipients.AddressBookButton.Click += AddressBookButton_Click;
+            RequestDestinationControl.EditRequestDestination += RequestDestinationControl_EditRequestDestination;
             // RequestButton binds to this window's RequestCommand, not the view model's, so
             // recipient text errors can block it.
             RequestButton.DataContext = this;
@@ -209,6 +212,18 @@ namespace MeldaRix.Client.Windows.Ui.Windows
         private void AddressBookButton_Click(object sender, RoutedEventArgs e)
         {
             WindowManager.Show<AddressBookWindow>(() => new AddressBookWindow(ViewModel.Contacts, false), false, this);
+        }
+
+        /// <summary>
+        /// The folder picked on the drive becomes the destination, as requesting by email from its
+        /// context menu makes it.
+        /// </summary>
+        private void RequestDestinationControl_EditRequestDestination(object sender, EventArgs e)
+        {
+            if (ServiceLocator.Current.GetInstance<IFolderSelectHelper>().TrySelectFolder(out var folderPath))
+            {
+                ServiceLocator.Current.GetInstance<IContextMenuActionService>().RequestEmail(new MountPointPath(folderPath)).Forget(null);
+            }
         }
 
         private void OnMessageOptionsButtonClick(object sender, RoutedEventArgs e)

@@ -206,6 +206,12 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 			this.SortPopup.IsOpen = true;
 		}
 
+		private async void RefreshButton_Click(object sender, RoutedEventArgs e)
+		{
+			await this.ViewModel.LoadAsync();
+			this.UpdateState();
+		}
+
 		private void SortButton_Click(object sender, RoutedEventArgs e)
 		{
 			e.Handled = true;
