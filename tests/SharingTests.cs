@@ -1,13 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Immutable;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Api.Client.Models;
+using MeldaRix.Client.Core.Actions;
 using MeldaRix.Client.Core.Extensions;
 using MeldaRix.Client.Core.Messages;
 using MeldaRix.Client.Core.Services;
@@ -19,10 +22,14 @@ using MeldaRix.Client.Sync.Services;
 using MeldaRix.Client.ViewModels;
 using MeldaRix.Client.ViewModels.Messages;
 using MeldaRix.Client.ViewModels.Services;
+using MeldaRix.Client.Windows.Cbfs.Permissions;
+using MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions;
+using MeldaRix.Client.Windows.Cbfs.Services;
 using MeldaRix.Client.Windows.Cbfs.Transfer.Models;
 using MeldaRix.Client.Windows.Cbfs.Transfer.Services;
 using MeldaRix.Client.Windows.Models.Types;
 using MeldaRix.Client.Windows.Ui;
+using MeldaRix.Client.Windows.Ui.ContextMenu.Actions;
 using MeldaRix.Client.Windows.Ui.Messages;
 using MeldaRix.Client.Windows.Ui.Services.Share;
 using MeldaRix.Client.Windows.Ui.ViewModels;
@@ -38,6 +45,7 @@ namespace BackEnd.Tests
     /// folder Docs (fo1) with a.docx (f1, a later version f1b), b.pdf (f2) and the folder Plans
     /// (fo2), and the file box (filebox) with c.txt. The account allows links of 30 days at most.
     /// </summary>
+    [Collection("ServiceLocator")]
     public class SharingTests
     {
         private readonly InternalMeldaRixClient server = new InternalMeldaRixClient("https://acme.example/sf/v3", null);
@@ -52,6 +60,7 @@ namespace BackEnd.Tests
         private readonly File pdf;
         private readonly Folder plans;
         private readonly File inFileBox;
+        private bool closed;
 
         public SharingTests()
         {
@@ -278,6 +287,107 @@ namespace BackEnd.Tests
             Assert.True(versions.IsLoaded);
         }
 
+        [Fact]
+        public async Task TheShareWindowSendsByEmailThroughTheServerAndClosesWithoutAnError()
+        {
+            var ui = UseAppLocator();
+            var send = await OpenSendWindow(ShareActionType.Link);
+            send.SendItemsViewModel.Contacts.Add(Person("bob@example.com"));
+            send.SendItemsViewModel.Subject = "Plans";
+            send.SendItemsViewModel.Message = "Have a look";
+
+            Assert.True(send.SendCommand.CanExecute());
+            send.SendCommand.Execute();
+
+            Assert.True(closed);
+            Assert.Empty(ui.Exceptions);
+            Assert.Null(send.SendItemsViewModel);
+            var share = Assert.Single(server.ShareRecords.Values);
+            Assert.Equal(ShareType.Send, share.ShareType);
+            Assert.Same(docs, share.Parent);
+            Assert.Equal(new[] { "bob@example.com" }, share.Recipients);
+            Assert.Equal("Plans", share.Subject);
+            Assert.Equal("Have a look", share.Message);
+        }
+
+        [Fact]
+        public async Task TheWorkflowWindowStartsTheWorkflowOnTheFileAndClosesWithoutAnError()
+        {
+            var ui = UseAppLocator();
+            var started = new List<WorkflowStartedMessage>();
+            messenger.Register<WorkflowStartedMessage>(this, started.Add);
+            var workflow = await OpenSendWindow(ShareActionType.Email);
+            workflow.WorkflowOptions = new WorkflowOptionsViewModel(appService, messenger, ui, identity) { Due = DateTime.Now.AddDays(30) };
+            workflow.SendItemsViewModel.Contacts.Add(Person("bob@example.com"));
+
+            Assert.True(workflow.StartWorkflowCommand.CanExecute());
+            workflow.StartWorkflowCommand.Execute();
+
+            Assert.True(closed);
+            Assert.Empty(ui.Exceptions);
+            var record = Assert.Single(server.WorkflowRecords.Values);
+            Assert.Equal("f1", record.Item.Id);
+            Assert.Equal("bob@example.com", Assert.Single(record.Participants).Email);
+            Assert.Equal(record.Id, Assert.Single(started).Workflow.Id);
+        }
+
+        [Fact]
+        public async Task TheRequestWindowSendsARequestIntoItsFolderWithItsSubjectAndMessage()
+        {
+            UseAppLocator();
+            var requested = new List<RequestFileCompleteMessage>();
+            messenger.Register<RequestFileCompleteMessage>(this, requested.Add);
+            var request = CommonServiceLocator.ServiceLocator.Current.GetInstance<WindowsRequestItemsViewModel>("window");
+            await request.LoadAsync(docs, ShareActionType.Link);
+            request.Contacts.Add(Person("bob@example.com"));
+            request.Subject = "Plans";
+            request.Message = "Please add yours";
+
+            await request.RequestCommand.ExecuteAsync();
+
+            Assert.Single(requested);
+            var share = Assert.Single(server.ShareRecords.Values);
+            Assert.Equal(ShareType.Request, share.ShareType);
+            Assert.Same(docs, share.Parent);
+            Assert.Equal(new[] { "bob@example.com" }, share.Recipients);
+            Assert.Equal("Plans", share.Subject);
+            Assert.Equal("Please add yours", share.Message);
+        }
+
+        [Fact]
+        public async Task ALinkFromTheContextMenuCarriesTheUsersSavedExpiry()
+        {
+            var ui = UseAppLocator();
+            identity.LocalUser.Send_Expiration = 7;
+
+            await new ShareByLinkAction(new PermissionService(identity, server), new Reporting(), appService, identity, ui, docs, ImmutableArray.Create<Item>(docx)).Execute();
+
+            var link = Assert.Single(server.ShareRecords.Values);
+            Assert.Equal(link.Uri, clipboard.Uri);
+            Assert.Equal(7, link.Settings.ExpireAfterNDays);
+        }
+
+        [Fact]
+        public async Task CloningAPersonsAccessGivesTheNewPersonTheSameRights()
+        {
+            var rights = ItemAction.CanView | ItemAction.CanDownload | ItemAction.CanUpload;
+            server.AccessControlRecords.Add(new AccessControl { Id = "ac1", Item = docs, Principal = new User { Id = "u2", Email = "carol@example.com" }, Actions = rights });
+            var carol = new AccessControlViewModel("ac1", appService, messenger, null, new Dispatcher(), identity)
+            {
+                AccessControl = Assert.Single((await server.AccessControls.GetByItem(docs.url).ExecuteAsync()).Feed)
+            };
+
+            // As CloneUserWindow loads and its Done button runs.
+            var clone = new AddToFolderViewModel(appService, messenger, new Dispatcher(), identity) { Parent = docs };
+            clone.CommonAccessControl.CopyAccessControl(carol);
+            clone.Contacts.Add(Person("dan@example.com"));
+            await clone.AddToFolderCommand.ExecuteAsync();
+
+            var added = server.AccessControlRecords.Single(a => a.Principal.Email == "dan@example.com");
+            Assert.Same(docs, added.Item);
+            Assert.Equal(rights, added.Actions);
+        }
+
         // The rules the shares rest on
 
         [Fact]
@@ -346,6 +456,55 @@ namespace BackEnd.Tests
             Assert.Equal(ShareErrorType.InvalidParametersEncountered, updated.ErrorType);
         }
 
+        /// <summary>
+        /// The app's locator as Ioc.Setup fills it for the share, workflow and request windows and
+        /// the context menu, over the in-memory server; Docs lets its items be viewed, downloaded,
+        /// sent and uploaded to.
+        /// </summary>
+        private UiThread UseAppLocator()
+        {
+            var ui = new UiThread();
+            var ioc = new SimpleIoc();
+            ioc.Register<ISimpleIoc>(() => ioc);
+            ioc.Register<IAppService>(() => appService);
+            ioc.Register(() => messenger);
+            ioc.Register<IIdentityService>(() => identity);
+            ioc.Register<IUIDispatcherService>(() => ui);
+            ioc.Register<IClipboardService>(() => clipboard);
+            ioc.Register<ICapabilityService>(() => new CapabilityService());
+            ioc.Register<IContactService>(() => new ContactService(appService, identity));
+            ioc.Register<IViewModelService, ViewModelService>();
+            ioc.Register<ITransferQueue>(() => null);
+            ioc.Register<IInternalActionService>(() => null);
+            ioc.Register<IActionService>(() => new ActionService(new ItemActions(server), new FolderActions(server), new WorkflowActions(server)));
+            new WindowsViewModelProvider().RegisterViewModels(ioc);
+            CommonServiceLocator.ServiceLocator.SetLocatorProvider(() => ioc);
+            docs.Info = new ItemInfo { Actions = ItemAction.CanView | ItemAction.CanDownload | ItemAction.CanUpload | ItemAction.CanSend };
+            return ui;
+        }
+
+        /// <summary>
+        /// As ShareWindow and CreateWorkflowWindow load their view model for a.docx: a successful
+        /// upload closes the window, and closing resets the view model.
+        /// </summary>
+        private async Task<SendExternalFilesViewModel> OpenSendWindow(ShareActionType actionType)
+        {
+            var key = Guid.NewGuid().ToString();
+            var window = CommonServiceLocator.ServiceLocator.Current.GetInstance<SendExternalFilesViewModel>(key);
+            await window.LoadAsync(key, new List<Item> { docx }, null, actionType);
+            window.ItemsUploaded += (sender, success) =>
+            {
+                closed = success;
+                window.Reset();
+            };
+            return window;
+        }
+
+        private ContactViewModel Person(string email)
+        {
+            return new ContactViewModel(email, appService, messenger, new Dispatcher(), identity) { Contact = new Contact { Email = email } };
+        }
+
         private T Keep<T>(T item) where T : Item
         {
             item.url = server.EntityUri("Items", item.Id);
@@ -370,6 +529,29 @@ namespace BackEnd.Tests
             }
 
             public TransferQueueItemTask EnqueueExternalDownload(MeldaRix.Client.Windows.Models.App.FileSystemFile file, MountPointPath destinationPath, Item rootItem, string rootId) => null;
+        }
+
+        /// <summary>
+        /// The UI thread: runs each action at once and keeps what it throws, as the app's handler
+        /// of the dispatcher's unhandled exceptions does.
+        /// </summary>
+        private class UiThread : IUIDispatcherService
+        {
+            public List<Exception> Exceptions { get; } = new List<Exception>();
+
+            public void CheckBeginInvokeOnUI(Action action) => CheckBeginInvokeOnUI(action, UiDispatcherPriority.Normal);
+
+            public void CheckBeginInvokeOnUI(Action action, UiDispatcherPriority priority)
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception exception)
+                {
+                    Exceptions.Add(exception);
+                }
+            }
         }
 
         private class Clipboard : IClipboardService
