@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Core;
@@ -55,6 +56,7 @@ namespace MeldaRix.Client.Commands
             this.transferQueue = transferQueue;
             this.internalActionService = internalActionService;
             selectedItems.CollectionChanged += (sender, args) => SelectedItemsChanged?.Invoke(this, args);
+            CancelCommand = new RelayCommand(ExecuteCancelCommand);
         }
 
         public event NotifyCollectionChangedEventHandler SelectedItemsChanged;
@@ -65,6 +67,8 @@ namespace MeldaRix.Client.Commands
         public event EventHandler<bool> ItemsUploaded;
 
         public string Key { get; private set; }
+
+        public RelayCommand CancelCommand { get; }
 
         public ObservableCollection<Item> SelectedItems => selectedItems;
 
