@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.IO.Abstractions;
 using System.Linq;
 using System.Net;
@@ -26,11 +27,14 @@ using MeldaRix.Client.Sync.Services;
 using MeldaRix.Client.Windows.Cbfs.Auth;
 using MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth;
 using MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth.WebPop;
+using MeldaRix.Client.Windows.Cbfs.Auth.Logout;
 using MeldaRix.Client.Windows.Cbfs.ConnectorAuth;
+using MeldaRix.Client.Windows.Cbfs.GPO;
 using MeldaRix.Client.Windows.Cbfs.Permissions.HardQuota;
 using MeldaRix.Client.Windows.Ui.Auth;
 using MeldaRix.Client.Windows.Ui.Messages;
 using MeldaRix.Client.Windows.Ui.Services;
+using MeldaRix.Client.Windows.Ui.Services.Config;
 using MeldaRix.Client.Windows.Ui.Settings;
 using Xunit;
 
@@ -236,13 +240,13 @@ namespace BackEnd.Tests
                 var client = new InternalMeldaRixClient { CurrentUser = new User { Id = "u1", Email = "ann@acme.example" } };
                 var identity = new IdentityService();
                 SetLocator(identity);
+                var settings = new SettingsProvider("session-tests.settings", new FileSystem(), new Lazy<ILogger>(() => new Log()));
                 var loginService = new LoginService(messenger, client, identity, new RoamingLocalUserService(), new AppConfig(
                     oAuthClientId: "id", oAuthClientSecret: "secret", connectors: ConnectorGroups.KnownConnectors, cbfsAppName: "VelvaNo.exe",
-                    displayName: "VelvaNo", appFolderName: "VelvaNo", rememberLoginDetails: true));
+                    displayName: "VelvaNo", appFolderName: "VelvaNo", rememberLoginDetails: true), new DbPathProvider(new CacheRootPathProvider(new GpoService(), settings, new Log())));
                 // The login window answers with the authorization the sign-in page got.
                 messenger.Register<StartWebPopAuthMessage>(this, _ => messenger.Send(new FinishWebPopAuthMessage(
                     new OAuthAuthorizationCode { Code = "code", Subdomain = "acme", ApplicationControlPlane = "cloud-app.example" })));
-                var settings = new SettingsProvider("session-tests.settings", new FileSystem(), new Lazy<ILogger>(() => new Log()));
                 var connection = new ConnectionService(new ProxyHandlerProbe(), new Log(), settings, new DefaultConnectionCapabilities(), null);
                 var userConnection = new UserConnectionService(connection, loginService, new Log(), TaskScheduler.Default);
                 ConnectionService.CurrentHost = statusHost.Uri;
@@ -261,13 +265,130 @@ namespace BackEnd.Tests
                     connection.SimulateOfflineMode = false;
                     Assert.True(SpinWait.SpinUntil(() => userConnection.IsUserConnected, 5000));
 
-                    await loginService.DeleteSession(MeldaRix.Client.Windows.Cbfs.Auth.Logout.LogoutReason.UserLoggedOut);
+                    await loginService.DeleteSession(LogoutReason.UserLoggedOut);
                     Assert.False(userConnection.IsUserConnected);
                 }
                 finally
                 {
                     ConnectionService.CurrentHost = null;
                 }
+            }
+        }
+
+        [Fact]
+        public async Task ACodeSignsItsUserInAndEachUserWorksOnDatabasesOfTheirOwnThatSigningOutClosesAndClearingTheCacheDeletes()
+        {
+            var app = new App();
+
+            await app.SignIn("ann");
+            Assert.Equal("ann", app.Identity.AppUser.Id);
+            Assert.Equal("acme", app.Identity.LocalUser.Subdomain);
+            var annFolder = app.UserFolder;
+            Assert.All(app.Databases.UserDatabases, db => Assert.Equal(Path.Combine(annFolder, db.Name), db.GetAsyncConnection().DatabasePath));
+            Assert.Equal(annFolder, Path.GetDirectoryName(app.Identity.LocalUser.OAuthTokenPath));
+
+            await app.SignOut(LogoutReason.UserLoggedOutWithCacheCleared);
+            Assert.All(app.Databases.UserDatabases, db => Assert.False(db.IsInitialized));
+            Assert.False(Directory.Exists(annFolder));
+            // The next sign-in compares its user with this one to restart for a user switch.
+            Assert.Equal("ann", app.Identity.AppUser.Id);
+
+            await app.SignIn("bob");
+            var bobFolder = app.UserFolder;
+            Assert.NotEqual(annFolder, bobFolder);
+            Assert.All(app.Databases.UserDatabases, db => Assert.Equal(Path.Combine(bobFolder, db.Name), db.GetAsyncConnection().DatabasePath));
+
+            // Every sign-out closes the user's databases; only clearing the cache deletes them.
+            await app.SignOut(LogoutReason.UserLoggedOut);
+            Assert.All(app.Databases.UserDatabases, db => Assert.False(db.IsInitialized));
+            Assert.True(Directory.Exists(bobFolder));
+            Directory.Delete(bobFolder, true);
+        }
+
+        [Fact]
+        public async Task AWipeTheServerOrdersIsCarriedOutOnceAtTheCheck()
+        {
+            var app = new App();
+            await app.SignIn("ann");
+            var folder = app.UserFolder;
+            Task logout = null;
+            var finished = 0;
+            // As SfWindowsApp answers a wipe: the user is signed out with the wipe as the reason.
+            app.Wipe.RemoteWipeStarted += (_, __) => logout = app.SignOut(LogoutReason.RemoteWipe);
+            app.Wipe.RemoteWipeFinished += (_, __) => finished++;
+
+            Assert.False(await app.Wipe.PerformRemoteWipe());
+            app.Server.RemoteWipeRequested = true;
+            Assert.True(await app.Wipe.PerformRemoteWipe());
+            await logout;
+
+            Assert.Equal(1, finished);
+            Assert.All(app.Databases.UserDatabases, db => Assert.False(db.IsInitialized));
+            Assert.False(Directory.Exists(folder));
+            Assert.False(await app.Wipe.PerformRemoteWipe());
+        }
+
+        [Fact]
+        public async Task TheLoginWindowsAnswerReachesTheSignInAfterACollection()
+        {
+            var app = new App(answer: false);
+            var session = app.Login.CreateSession(false);
+
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            app.Messenger.Send(new FinishWebPopAuthMessage(new OAuthAuthorizationCode { Code = "ann", Subdomain = "acme" }));
+
+            Assert.Same(session, await Task.WhenAny(session, Task.Delay(5000)));
+            Assert.True(await session);
+        }
+
+        /// <summary>
+        /// The app's container as Ioc.Setup builds it, on the in-memory server, with the login
+        /// window answering each sign-in with the code of the user signing in, and sign-in and
+        /// sign-out taken in SfWindowsApp's steps.
+        /// </summary>
+        private class App
+        {
+            private readonly SimpleIoc ioc = new SimpleIoc();
+            private string code;
+
+            public App(bool answer = true)
+            {
+                CommonServiceLocator.ServiceLocator.SetLocatorProvider(() => ioc);
+                new ServiceRegister().RegisterServices(ioc, null);
+                if (answer)
+                {
+                    Messenger.Register<StartWebPopAuthMessage>(this, _ => Messenger.Send(new FinishWebPopAuthMessage(
+                        new OAuthAuthorizationCode { Code = code, Subdomain = "acme", ApplicationControlPlane = "cloud-app.example" })));
+                }
+            }
+
+            public IMessenger Messenger => ioc.GetInstance<IMessenger>();
+
+            public ILoginService Login => ioc.GetInstance<ILoginService>();
+
+            public IIdentityService Identity => ioc.GetInstance<IIdentityService>();
+
+            public SFWindowsDatabaseManager Databases => (SFWindowsDatabaseManager)ioc.GetInstance<ISFWindowsDatabaseManager>();
+
+            public IRemoteWipeService Wipe => ioc.GetInstance<IRemoteWipeService>();
+
+            public InternalMeldaRixClient Server => (InternalMeldaRixClient)ioc.GetInstance<IMeldaRixClient>();
+
+            public string UserFolder => Path.Combine(ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Database.IDbPathProvider>().DbFolderPath, Identity.LocalUser.UserDBGuid);
+
+            public async Task SignIn(string user)
+            {
+                code = user;
+                await Wipe.CheckAndPerformRemoteWipeIfNeeded();
+                Assert.True(await Login.CreateSession(false));
+                await Databases.InitializeUserDatabases(Identity.LocalUser);
+            }
+
+            public async Task SignOut(LogoutReason reason)
+            {
+                await ioc.GetInstance<ILogoutActionFactory>().GetLogoutAction(reason).ExecuteAsync();
+                await Login.DeleteSession(reason);
             }
         }
 

@@ -136,6 +136,22 @@ namespace MeldaRix.Api.Client
         public IList<Contact> SharedContactRecords { get; } = new List<Contact>();
         public IDictionary<ShareActionType, IList<ShareAccessRight>> AccessRightRecords { get; } = new ConcurrentDictionary<ShareActionType, IList<ShareAccessRight>>();
 
+        /// <summary>
+        /// The server side's order to wipe this device; the client takes it at its next check.
+        /// </summary>
+        public bool RemoteWipeRequested { get; set; }
+
+        /// <summary>
+        /// Signs in the user the authorization's code was issued for: the user the server holds
+        /// under the code, else one it makes of the code and the authorization's subdomain.
+        /// </summary>
+        public void SignIn(OAuthAuthorizationCode authorization)
+        {
+            CurrentUser = UserRecords.TryGetValue(authorization.Code, out var user)
+                ? user
+                : UserRecords[authorization.Code] = new User { Id = authorization.Code, Username = authorization.Code, Account = new Account { Subdomain = authorization.Subdomain } };
+        }
+
         public virtual void SetConfiguration(Configuration configuration)
         {
             this.Configuration = configuration;

@@ -1,5 +1,6 @@
 // Stand-in for the product's sign-in: MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth.
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Win32;
@@ -14,6 +15,8 @@ using MeldaRix.Client.Sync.AppModel;
 using MeldaRix.Client.Sync.Services;
 using MeldaRix.Client.Windows.Cbfs.Auth.Logout;
 using MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth.WebPop;
+using MeldaRix.Client.Windows.Cbfs.Database;
+using MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions;
 
 namespace MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth
 {
@@ -84,9 +87,10 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth
     }
 
     /// <summary>
-    /// Creates a session from the authorization the login window hands back: the client gets a
-    /// token for it, and the session is a local user carrying the user the API answers with and
-    /// the host the authorization names. A silent sign-in reuses the last authorization, if any.
+    /// Creates a session from the authorization the login window hands back: its code signs its
+    /// user in on the server, the client gets a token for it, and the session is a local user
+    /// carrying the user the API answers with and the host the authorization names. A silent
+    /// sign-in reuses the last authorization, if any.
     /// </summary>
     public class LoginService : ILoginService
     {
@@ -95,15 +99,17 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth
         private readonly IIdentityService identityService;
         private readonly ILocalUserService localUserService;
         private readonly AppConfig config;
+        private readonly IDbPathProvider dbPathProvider;
         private OAuthAuthorizationCode authorization;
 
-        public LoginService(IMessenger messenger, IMeldaRixClient client, IIdentityService identityService, ILocalUserService localUserService, AppConfig config)
+        public LoginService(IMessenger messenger, IMeldaRixClient client, IIdentityService identityService, ILocalUserService localUserService, AppConfig config, IDbPathProvider dbPathProvider)
         {
             this.messenger = messenger;
             this.client = client;
             this.identityService = identityService;
             this.localUserService = localUserService;
             this.config = config;
+            this.dbPathProvider = dbPathProvider;
         }
 
         public event EventHandler LogInNewUserStarted;
@@ -118,6 +124,10 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth
             {
                 LogInNewUserStarted?.Invoke(this, EventArgs.Empty);
                 authorization = await RequestAuthorizationAsync();
+                if (authorization != null)
+                {
+                    ServerRecords.Server(client).SignIn(authorization);
+                }
             }
 
             if (authorization != null)
@@ -140,21 +150,26 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth
             return isSessionCreated;
         }
 
+        /// <summary>
+        /// The user stays the app's last user until the next session replaces it: the app's next
+        /// sign-in compares the two to restart for a user switch.
+        /// </summary>
         public Task DeleteSession(LogoutReason logoutReason)
         {
             authorization = null;
-            identityService.AppUser = null;
             identityService.LocalUser = null;
             DeleteSessionFinished?.Invoke(this, false);
             return Task.CompletedTask;
         }
 
         /// <summary>
-        /// A user who signed in before keeps the folder of their databases.
+        /// A user who signed in before keeps the folder of their databases, which also holds where
+        /// their token is kept.
         /// </summary>
         private async Task<ILocalUser> CreateLocalUserAsync(User user, OAuthAuthorizationCode host)
         {
             var lastUser = await localUserService.GetLastLoggedInUserAsync();
+            var userDBGuid = lastUser != null && lastUser.Id == user.Id ? lastUser.UserDBGuid : Guid.NewGuid().ToString("N");
             return new GlobalDbUser
             {
                 Id = user.Id,
@@ -163,7 +178,8 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth
                 Subdomain = host.Subdomain,
                 AppControlPlane = host.ApplicationControlPlane,
                 ApiControlPlane = host.ApplicationControlPlane,
-                UserDBGuid = lastUser != null && lastUser.Id == user.Id ? lastUser.UserDBGuid : Guid.NewGuid().ToString("N")
+                UserDBGuid = userDBGuid,
+                OAuthTokenPath = Path.Combine(dbPathProvider.DbFolderPath, userDBGuid, "oauth.token")
             };
         }
 
@@ -173,7 +189,9 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth
         private async Task<OAuthAuthorizationCode> RequestAuthorizationAsync()
         {
             var finished = new TaskCompletionSource<OAuthAuthorizationCode>();
-            messenger.Register<FinishWebPopAuthMessage>(this, message => finished.TrySetResult(message.AuthorizationCode));
+            // Kept alive: the messenger holds a handler weakly otherwise, and a collection while the
+            // user signs in would drop the answer.
+            messenger.Register<FinishWebPopAuthMessage>(this, message => finished.TrySetResult(message.AuthorizationCode), keepTargetAlive: true);
             try
             {
                 messenger.Send(new StartWebPopAuthMessage(config));

@@ -182,19 +182,22 @@ namespace MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions
     }
 
     /// <summary>
-    /// What the drive engine does when a session ends: the drive is unloaded, so the next session
-    /// mounts it afresh, and a reset, a logout that clears the cache or a remote wipe also deletes
-    /// the cached file content.
+    /// What the drive engine does when a session ends: the drive is unloaded and the user's
+    /// databases closed, so the next session mounts the drive afresh on databases of its user, and
+    /// a reset, a logout that clears the cache or a remote wipe also deletes the cached file
+    /// content and the user's databases.
     /// </summary>
     public class LogoutActionFactory : ILogoutActionFactory
     {
         private readonly IFilesystemProvider filesystemProvider;
         private readonly IFileContentService fileContentService;
+        private readonly IDatabaseManager databaseManager;
 
-        public LogoutActionFactory(IFilesystemProvider filesystemProvider, IFileContentService fileContentService)
+        public LogoutActionFactory(IFilesystemProvider filesystemProvider, IFileContentService fileContentService, IDatabaseManager databaseManager)
         {
             this.filesystemProvider = filesystemProvider;
             this.fileContentService = fileContentService;
+            this.databaseManager = databaseManager;
         }
 
         public ILogoutAction GetLogoutAction(LogoutReason logoutReason)
@@ -217,9 +220,11 @@ namespace MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions
             public async Task ExecuteAsync()
             {
                 await factory.filesystemProvider.UnloadAsync(FileSystemUnloadMode.PreserveDiskCache);
+                await factory.databaseManager.UninitializeCurrentUserDatabases();
                 if (clearCache)
                 {
                     factory.fileContentService.ClearDisposable();
+                    await factory.databaseManager.DeleteDatabases();
                 }
             }
         }

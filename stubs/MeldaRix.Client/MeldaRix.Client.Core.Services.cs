@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Messaging;
+using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Client.Security.Authentication.OAuth2;
 using MeldaRix.Client.Core.Services.Analytics;
@@ -522,6 +523,10 @@ namespace MeldaRix.Client.Core.Services
     public interface IDatabaseManager
     {
         Task InitializeUserDatabases(ILocalUser user);
+
+        Task UninitializeCurrentUserDatabases();
+
+        Task DeleteDatabases();
     }
 
     /// <summary>
@@ -697,8 +702,8 @@ namespace MeldaRix.Client.Core.Services
     }
 
     /// <summary>
-    /// The server can order a device to forget its data. A pending order is kept in the
-    /// "RemoteWipePending" setting until it has been carried out.
+    /// The server can order a device to forget its data. A check takes the server's order and
+    /// keeps it in the "RemoteWipePending" setting until it has been carried out.
     /// </summary>
     public interface IRemoteWipeService
     {
@@ -715,10 +720,12 @@ namespace MeldaRix.Client.Core.Services
     {
         private const string RemoteWipePendingSetting = "RemoteWipePending";
         private readonly ISettingsProvider settingsProvider;
+        private readonly IMeldaRixClient client;
 
-        public RemoteWipeService(ISettingsProvider settingsProvider)
+        public RemoteWipeService(ISettingsProvider settingsProvider, IMeldaRixClient client)
         {
             this.settingsProvider = settingsProvider;
+            this.client = client;
         }
 
         public event EventHandler RemoteWipeStarted;
@@ -732,6 +739,13 @@ namespace MeldaRix.Client.Core.Services
 
         public Task<bool> PerformRemoteWipe()
         {
+            if (client is InternalMeldaRixClient server && server.RemoteWipeRequested)
+            {
+                settingsProvider[RemoteWipePendingSetting] = true;
+                settingsProvider.Save();
+                server.RemoteWipeRequested = false;
+            }
+
             if (!settingsProvider.TryGetValue(RemoteWipePendingSetting, out bool pending) || !pending)
             {
                 return Task.FromResult(false);

@@ -61,7 +61,9 @@ namespace MeldaRix.Client.Windows.Ui.ConnectorAuth
             }
 
             var finished = new TaskCompletionSource<ConnectorAuthResult>();
-            messenger.Register<ConnectorAuthCompleteMessage>(this, message => finished.TrySetResult(message.Result));
+            // Kept alive: the messenger holds a handler weakly otherwise, and a collection while the
+            // user signs in would drop the answer.
+            messenger.Register<ConnectorAuthCompleteMessage>(this, message => finished.TrySetResult(message.Result), keepTargetAlive: true);
             try
             {
                 logger.Info($"{LogTag} Signing in to {connector.Name} at {hostUri}");
