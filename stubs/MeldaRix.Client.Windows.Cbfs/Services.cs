@@ -402,7 +402,9 @@ namespace MeldaRix.Client.Windows.Cbfs.Services
         public AppState GetAppState()
         {
             var current = default(AppState);
-            if (identityService.AppUser != null)
+            // The app's user stays set after sign-out until the next sign-in; the session's local
+            // user does not.
+            if (identityService.LocalUser != null)
             {
                 current |= AppState.UserAuthenticated;
             }

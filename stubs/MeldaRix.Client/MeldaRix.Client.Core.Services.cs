@@ -462,7 +462,7 @@ namespace MeldaRix.Client.Core.Services
             this.identityService = identityService;
         }
 
-        public bool IsSyncEnabled => identityService.AppUser != null;
+        public bool IsSyncEnabled => identityService.LocalUser != null;
     }
 
     /// <summary>
