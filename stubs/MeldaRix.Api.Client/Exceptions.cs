@@ -31,18 +31,16 @@ namespace MeldaRix.Api.Client.Exceptions
     }
 
     /// <summary>
-    /// A request refused for its credentials (401), with the schemes the server asks for.
+    /// A request refused for its credentials (401).
     /// </summary>
     public class WebAuthenticationException : Exception
     {
         public WebAuthenticationException(string message, IEnumerable<AuthenticationHeaderValue> wwwAuthenticate, Exception innerException)
             : base(message, innerException)
         {
-            this.WWWAuthenticate = wwwAuthenticate;
         }
 
         public Uri RequestUri { get; set; }
-        public IEnumerable<AuthenticationHeaderValue> WWWAuthenticate { get; }
     }
 
     public static class AuthHeaderParser

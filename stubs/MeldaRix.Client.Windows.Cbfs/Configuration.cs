@@ -82,14 +82,9 @@ namespace MeldaRix.Client.Windows.Cbfs.Configuration.Cache
 
     public class LruCacheOptions<T>
     {
+        // No cache evicts here, so what it would keep is not asked.
         public LruCacheOptions(Func<T, bool> shouldExclude)
         {
-            ShouldExclude = shouldExclude;
         }
-
-        /// <summary>
-        /// An entry this answers true for is never evicted.
-        /// </summary>
-        public Func<T, bool> ShouldExclude { get; }
     }
 }

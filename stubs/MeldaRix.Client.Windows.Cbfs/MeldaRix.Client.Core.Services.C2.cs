@@ -192,7 +192,6 @@ namespace MeldaRix.Client.Core.Services
             FileToDownload = fileToDownload;
             DestinationPath = destinationPath;
             RootItem = rootItem;
-            RootId = rootId;
         }
 
         public FileSystemFile FileToDownload { get; }
@@ -203,7 +202,5 @@ namespace MeldaRix.Client.Core.Services
         /// The item the user chose to download, of which this file may be a part.
         /// </summary>
         public Item RootItem { get; }
-
-        public string RootId { get; }
     }
 }

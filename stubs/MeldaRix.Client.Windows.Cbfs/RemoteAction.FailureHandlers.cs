@@ -61,15 +61,10 @@ namespace MeldaRix.Client.Windows.Cbfs.RemoteAction.FailureHandlers
         public const string SearchItemLimitKey = "CyclicDependencySearchItemLimit";
         public const string SearchDepthLimitKey = "CyclicDependencySearchDepthLimit";
 
+        // No search for move cycles runs here, so the limits are not kept.
         public CyclicDependencyHandlerConfig(int searchDepthLimit, int searchItemLimit)
         {
-            SearchDepthLimit = searchDepthLimit;
-            SearchItemLimit = searchItemLimit;
         }
-
-        public int SearchDepthLimit { get; }
-
-        public int SearchItemLimit { get; }
     }
 
     public interface ICyclicDependencyHandler

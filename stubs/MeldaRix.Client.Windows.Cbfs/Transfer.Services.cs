@@ -26,7 +26,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Services
         public TransferConfig(int maxConcurrentTransfers, long lowestMaxPartSize)
         {
             MaxConcurrentTransfers = maxConcurrentTransfers;
-            LowestMaxPartSize = lowestMaxPartSize;
         }
 
         public int MaxConcurrentTransfers { get; }
@@ -35,8 +34,6 @@ namespace MeldaRix.Client.Windows.Cbfs.Transfer.Services
         /// Syncing downloads every file kept offline; it gets as many workers as other transfers.
         /// </summary>
         public int MaxConcurrentSyncDownloads => MaxConcurrentTransfers;
-
-        public long LowestMaxPartSize { get; }
     }
 
     /// <summary>

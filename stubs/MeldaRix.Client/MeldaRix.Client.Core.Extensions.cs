@@ -219,11 +219,14 @@ namespace MeldaRix.Client.Core.Extensions
 
     /// <summary>
     /// A text box that turns what is typed into tokens: ValidateText parses the text,
-    /// CanAddToken decides on each token and DataRequested looks up suggestions. Enter, or leaving
-    /// the box, adds the tokens to TokenItemsSource and clears the text.
+    /// CanAddToken decides on each token. Enter, or leaving the box, adds the tokens to
+    /// TokenItemsSource and clears the text. DataRequested, the caller's lookup of suggestions, is
+    /// taken but no suggestion list is shown.
     /// </summary>
     public class AutoCompleteTextBox : TextBox
     {
+        private readonly List<object> pendingTokens = new List<object>();
+
         /// <summary>
         /// The list the tokens are added to, e.g. the recipients of a share.
         /// </summary>
@@ -237,11 +240,7 @@ namespace MeldaRix.Client.Core.Extensions
 
         public bool HasErrors { get; private set; }
 
-        public object Suggestions { get; private set; }
-
-        public IList<object> Tokens { get; } = new List<object>();
-
-        protected override async void OnTextChanged(TextChangedEventArgs e)
+        protected override void OnTextChanged(TextChangedEventArgs e)
         {
             var text = Text ?? string.Empty;
             var parsed = string.IsNullOrWhiteSpace(text) ? null : ValidateText?.Invoke(text);
@@ -251,20 +250,12 @@ namespace MeldaRix.Client.Core.Extensions
                 tokens.Add(parsed);
             }
 
-            Tokens.Clear();
-            foreach (var token in tokens.Where(t => CanAddToken == null || CanAddToken(t)))
-            {
-                Tokens.Add(token);
-            }
+            pendingTokens.Clear();
+            pendingTokens.AddRange(tokens.Where(t => CanAddToken == null || CanAddToken(t)));
 
             HasErrors = !string.IsNullOrWhiteSpace(text) && tokens.Count == 0;
 
             base.OnTextChanged(e);
-
-            if (DataRequested != null)
-            {
-                Suggestions = await DataRequested(text);
-            }
         }
 
         protected override void OnKeyDown(System.Windows.Input.KeyEventArgs e)
@@ -286,12 +277,12 @@ namespace MeldaRix.Client.Core.Extensions
 
         private void AddTokens()
         {
-            if (TokenItemsSource == null || Tokens.Count == 0)
+            if (TokenItemsSource == null || pendingTokens.Count == 0)
             {
                 return;
             }
 
-            foreach (var token in Tokens.ToList())
+            foreach (var token in pendingTokens.ToList())
             {
                 TokenItemsSource.Add(token);
             }

@@ -1,16 +1,14 @@
 // Stand-in for the LaunchDarkly SDK: LaunchDarkly.Client (the user a flag client evaluates for).
-using System.Collections.Generic;
 
 namespace LaunchDarkly.Client
 {
     public class User
     {
-        private User(string key, string email, bool anonymous, IReadOnlyDictionary<string, object> custom)
+        private User(string key, string email, bool anonymous)
         {
             Key = key;
             Email = email;
             Anonymous = anonymous;
-            Custom = custom;
         }
 
         public string Key { get; }
@@ -18,8 +16,6 @@ namespace LaunchDarkly.Client
         public string Email { get; }
 
         public bool Anonymous { get; }
-
-        public IReadOnlyDictionary<string, object> Custom { get; }
 
         public static IUserBuilder Builder(string key)
         {
@@ -29,7 +25,6 @@ namespace LaunchDarkly.Client
         private class UserBuilder : IUserBuilder
         {
             private readonly string key;
-            private readonly Dictionary<string, object> custom = new Dictionary<string, object>();
             private string email;
             private bool anonymous;
 
@@ -50,15 +45,15 @@ namespace LaunchDarkly.Client
                 return this;
             }
 
+            // No flag is evaluated against custom attributes offline.
             public IUserBuilder Custom(string name, object value)
             {
-                custom[name] = value;
                 return this;
             }
 
             public User Build()
             {
-                return new User(key, email, anonymous, new Dictionary<string, object>(custom));
+                return new User(key, email, anonymous);
             }
         }
     }

@@ -6,42 +6,30 @@ using LaunchDarkly.Client;
 
 namespace LaunchDarkly.Xamarin
 {
+    /// <summary>
+    /// The client is offline, so it reads nothing of its configuration.
+    /// </summary>
     public class Configuration
     {
-        private Configuration(string mobileKey, HttpMessageHandler httpMessageHandler)
-        {
-            MobileKey = mobileKey;
-            HttpMessageHandler = httpMessageHandler;
-        }
-
-        public string MobileKey { get; }
-
-        public HttpMessageHandler HttpMessageHandler { get; }
-
         public static ConfigurationBuilder Builder(string mobileKey)
         {
-            return new ConfigurationBuilder(mobileKey);
+            return new ConfigurationBuilder();
         }
 
         public class ConfigurationBuilder
         {
-            private readonly string mobileKey;
-            private HttpMessageHandler httpMessageHandler;
-
-            internal ConfigurationBuilder(string mobileKey)
+            internal ConfigurationBuilder()
             {
-                this.mobileKey = mobileKey;
             }
 
             public ConfigurationBuilder HttpMessageHandler(HttpMessageHandler handler)
             {
-                httpMessageHandler = handler;
                 return this;
             }
 
             public Configuration Build()
             {
-                return new Configuration(mobileKey, httpMessageHandler);
+                return new Configuration();
             }
         }
     }
