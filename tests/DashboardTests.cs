@@ -70,7 +70,7 @@ namespace BackEnd.Tests
 
                 Assert.Equal(new List<TransferStatus> { TransferStatus.Queued, TransferStatus.InProgress, TransferStatus.Complete }, listed);
                 var finished = Assert.Single(transfers.Transfers);
-                var completed = new CompletedTransferViewModel(null, messenger, new Dispatcher(), null, new MountPointService(new Drive(folder)), new Log(), null, finished);
+                var completed = new CompletedTransferViewModel(null, messenger, new Dispatcher(), null, new MountPointService(new MountedDrive(folder)), new Log(), null, finished);
                 Assert.Equal("report.txt", completed.Item.Name);
                 Assert.True(server.ItemRecords.ContainsKey(completed.Item.Id));
                 Assert.Equal(TransferType.ExternalUpload, completed.TransferType);
@@ -156,68 +156,9 @@ namespace BackEnd.Tests
             public Task DeleteSession(LogoutReason logoutReason) => Task.CompletedTask;
         }
 
-        private class Drive : IFilesystemProvider
-        {
-            private readonly string root;
-
-            public Drive(string root) => this.root = root;
-
-            public Task LoadAsync() => Task.CompletedTask;
-            public Task Mount() => Task.CompletedTask;
-            public Task UnloadAsync(FileSystemUnloadMode unloadMode) => Task.CompletedTask;
-            public bool IsMounted() => true;
-            public MountPointPath GetCurrentMountPoint() => new MountPointPath(root);
-        }
-
         private class Eligible : IEligibilityValidatorService
         {
             public EligibilityResult CheckMigrationEligibility(Version minimumVersion, Version maximumVersion) => EligibilityResult.Eligible;
-        }
-
-        private class Settings : ISettingsProvider
-        {
-            private readonly Dictionary<string, object> values = new Dictionary<string, object>();
-
-            public object this[string key]
-            {
-                get => values[key];
-                set => values[key] = value;
-            }
-
-            public T Get<T>(string key) => (T)values[key];
-
-            public bool TryGetValue<T>(string key, out T value)
-            {
-                var found = values.TryGetValue(key, out var stored) && stored is T;
-                value = found ? (T)stored : default(T);
-                return found;
-            }
-
-            public bool Remove(string key) => values.Remove(key);
-            public void Save() { }
-            public string LocalStorageRootDirectoryPath => null;
-            public string RoamingStorageRootDirectoryPath => null;
-            public string WorkspaceCustomerId { get; set; }
-            public string WorkspaceUsername { get; set; }
-            public bool BetaFeaturesEnabledByUser { get; set; }
-            public bool BetaFeaturesEnabledByAdmin { get; set; }
-            public bool OfflineBetaBannerDismissed { get; set; }
-            public string AnalyticsId => null;
-        }
-
-        private class AppProbe : ISfWindowsApp
-        {
-            public event EventHandler<bool> LoginFinished;
-            public event EventHandler LogoutFinished;
-            public event EventHandler DriveMountStarted;
-
-            public Task LoginAtAppStartup(bool silent) => Task.CompletedTask;
-            public Task Login(bool silent = false) => Task.CompletedTask;
-            public Task Logout(LogoutReason logoutReason) => Task.CompletedTask;
-            public Task RemountFuse() => Task.CompletedTask;
-            public Task HandleAuthFailure() => Task.CompletedTask;
-            public Task RestartApp(params string[] arguments) => Task.CompletedTask;
-            public Task ExitApp() => Task.CompletedTask;
         }
     }
 }

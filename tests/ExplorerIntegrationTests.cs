@@ -418,26 +418,6 @@ namespace BackEnd.Tests
             return message;
         }
 
-        private class MountedDrive : IFilesystemProvider
-        {
-            private readonly string root;
-
-            public MountedDrive(string root)
-            {
-                this.root = root;
-            }
-
-            public Task LoadAsync() => Task.CompletedTask;
-
-            public Task Mount() => Task.CompletedTask;
-
-            public Task UnloadAsync(FileSystemUnloadMode unloadMode) => Task.CompletedTask;
-
-            public bool IsMounted() => true;
-
-            public MountPointPath GetCurrentMountPoint() => new MountPointPath(root);
-        }
-
         private class UserConnection : IUserConnectionService
         {
             public bool IsUserConnected { get; set; }
@@ -468,30 +448,6 @@ namespace BackEnd.Tests
             }
 
             public bool TryGetFileSelection(string filter, out string file) => throw new NotSupportedException();
-        }
-
-        /// <summary>
-        /// Settings whose local storage is the test's own folder.
-        /// </summary>
-        private class Settings : ISettingsProvider
-        {
-            public Settings(string root)
-            {
-                LocalStorageRootDirectoryPath = root;
-            }
-
-            public object this[string key] { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-            public string LocalStorageRootDirectoryPath { get; }
-            public string RoamingStorageRootDirectoryPath => LocalStorageRootDirectoryPath;
-            public string WorkspaceCustomerId { get; set; }
-            public string WorkspaceUsername { get; set; }
-            public bool BetaFeaturesEnabledByUser { get; set; }
-            public bool BetaFeaturesEnabledByAdmin { get; set; }
-            public bool OfflineBetaBannerDismissed { get; set; }
-            public string AnalyticsId => null;
-            public bool TryGetValue<T>(string key, out T value) => throw new NotSupportedException();
-            public bool Remove(string key) => throw new NotSupportedException();
-            public void Save() { }
         }
 
         /// <summary>

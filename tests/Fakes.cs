@@ -6,6 +6,11 @@ using System.Threading.Tasks;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Client.Core.Services;
 using MeldaRix.Client.Core.Services.Analytics;
+using MeldaRix.Client.Services;
+using MeldaRix.Client.Windows.Cbfs.Auth.Logout;
+using MeldaRix.Client.Windows.Cbfs.Enums;
+using MeldaRix.Client.Windows.Models.Types;
+using MeldaRix.Client.Windows.Ui;
 
 namespace BackEnd.Tests
 {
@@ -83,5 +88,85 @@ namespace BackEnd.Tests
         public int MaxLogFiles => 8;
         public string Path { get; }
         public string LogFileNamePrefix => "VelvaNo";
+    }
+
+    /// <summary>
+    /// Settings held in memory; the local storage is the folder a test names, if any.
+    /// </summary>
+    internal class Settings : ISettingsProvider
+    {
+        private readonly ConcurrentDictionary<string, object> values = new ConcurrentDictionary<string, object>();
+
+        public Settings(string root = null)
+        {
+            LocalStorageRootDirectoryPath = root;
+        }
+
+        public object this[string key]
+        {
+            get => values[key];
+            set => values[key] = value;
+        }
+
+        public T Get<T>(string key) => (T)values[key];
+
+        public bool TryGetValue<T>(string key, out T value)
+        {
+            var found = values.TryGetValue(key, out var stored) && stored is T;
+            value = found ? (T)stored : default(T);
+            return found;
+        }
+
+        public bool Remove(string key) => values.TryRemove(key, out _);
+
+        public void Save() { }
+
+        public string LocalStorageRootDirectoryPath { get; }
+        public string RoamingStorageRootDirectoryPath => LocalStorageRootDirectoryPath;
+        public string WorkspaceCustomerId { get; set; }
+        public string WorkspaceUsername { get; set; }
+        public bool BetaFeaturesEnabledByUser { get; set; }
+        public bool BetaFeaturesEnabledByAdmin { get; set; }
+        public bool OfflineBetaBannerDismissed { get; set; }
+        public string AnalyticsId => null;
+    }
+
+    /// <summary>
+    /// A drive mounted at the folder a test names.
+    /// </summary>
+    internal class MountedDrive : IFilesystemProvider
+    {
+        private readonly string root;
+
+        public MountedDrive(string root)
+        {
+            this.root = root;
+        }
+
+        public Task LoadAsync() => Task.CompletedTask;
+        public Task Mount() => Task.CompletedTask;
+        public Task UnloadAsync(FileSystemUnloadMode unloadMode) => Task.CompletedTask;
+        public bool IsMounted() => true;
+        public MountPointPath GetCurrentMountPoint() => new MountPointPath(root);
+    }
+
+    /// <summary>
+    /// The app: it does nothing asked of it, and a test raises its login.
+    /// </summary>
+    internal class AppProbe : ISfWindowsApp
+    {
+        public event EventHandler<bool> LoginFinished;
+        public event EventHandler LogoutFinished;
+        public event EventHandler DriveMountStarted;
+
+        public void FinishLogin() => LoginFinished?.Invoke(this, true);
+
+        public Task LoginAtAppStartup(bool silent) => Task.CompletedTask;
+        public Task Login(bool silent = false) => Task.CompletedTask;
+        public Task Logout(LogoutReason logoutReason) => Task.CompletedTask;
+        public Task RemountFuse() => Task.CompletedTask;
+        public Task HandleAuthFailure() => Task.CompletedTask;
+        public Task RestartApp(params string[] arguments) => Task.CompletedTask;
+        public Task ExitApp() => Task.CompletedTask;
     }
 }

@@ -290,39 +290,6 @@ namespace BackEnd.Tests
             public SyncMigrationState GetSyncMigrationState() => SyncMigrationState.NotSet;
         }
 
-        private class Settings : ISettingsProvider
-        {
-            private readonly ConcurrentDictionary<string, object> values = new ConcurrentDictionary<string, object>();
-
-            public object this[string key]
-            {
-                get => values[key];
-                set => values[key] = value;
-            }
-
-            public T Get<T>(string key) => (T)values[key];
-
-            public bool TryGetValue<T>(string key, out T value)
-            {
-                var found = values.TryGetValue(key, out var stored) && stored is T;
-                value = found ? (T)stored : default(T);
-                return found;
-            }
-
-            public bool Remove(string key) => values.TryRemove(key, out _);
-
-            public void Save() { }
-
-            public string LocalStorageRootDirectoryPath => null;
-            public string RoamingStorageRootDirectoryPath => null;
-            public string WorkspaceCustomerId { get; set; }
-            public string WorkspaceUsername { get; set; }
-            public bool BetaFeaturesEnabledByUser { get; set; }
-            public bool BetaFeaturesEnabledByAdmin { get; set; }
-            public bool OfflineBetaBannerDismissed { get; set; }
-            public string AnalyticsId => null;
-        }
-
         private class AppConfig : IAppConfigSettingsProvider
         {
             public int? PromptFrequencyDays { get; set; }

@@ -446,32 +446,6 @@ namespace BackEnd.Tests
             }
         }
 
-        private class AppProbe : ISfWindowsApp
-        {
-            public event EventHandler<bool> LoginFinished;
-            public event EventHandler LogoutFinished;
-            public event EventHandler DriveMountStarted;
-
-            public void FinishLogin()
-            {
-                LoginFinished?.Invoke(this, true);
-            }
-
-            public System.Threading.Tasks.Task LoginAtAppStartup(bool silent) => System.Threading.Tasks.Task.CompletedTask;
-
-            public System.Threading.Tasks.Task Login(bool silent = false) => System.Threading.Tasks.Task.CompletedTask;
-
-            public System.Threading.Tasks.Task Logout(MeldaRix.Client.Windows.Cbfs.Auth.Logout.LogoutReason logoutReason) => System.Threading.Tasks.Task.CompletedTask;
-
-            public System.Threading.Tasks.Task RemountFuse() => System.Threading.Tasks.Task.CompletedTask;
-
-            public System.Threading.Tasks.Task HandleAuthFailure() => System.Threading.Tasks.Task.CompletedTask;
-
-            public System.Threading.Tasks.Task RestartApp(params string[] arguments) => System.Threading.Tasks.Task.CompletedTask;
-
-            public System.Threading.Tasks.Task ExitApp() => System.Threading.Tasks.Task.CompletedTask;
-        }
-
         private class SyncQueueProbe : ISyncTransferQueue
         {
             public event EventHandler<bool> SyncStatusChanged;
