@@ -322,8 +322,8 @@ namespace BackEnd.Tests
         /// <summary>
         /// A file uploaded from Explorer into \Docs comes back byte for byte through the transfer the
         /// Download command queues for it (the command itself asks about overwriting in a WPF window
-        /// before it queues); uploaded again, it gets a second version, and opening the first version
-        /// gives the first bytes.
+        /// before it queues); uploaded again, the folder lists it once with the new bytes, it has two
+        /// versions, and opening the first version gives the first bytes.
         /// </summary>
         [Fact]
         public async Task AnUploadedFileDownloadsByteForByteAndItsEarlierVersionOpensWithItsBytes()
@@ -359,6 +359,10 @@ namespace BackEnd.Tests
                 System.IO.File.WriteAllText(picker.Picked, "second version");
                 await handler.ExecuteCommand("Upload", docs);
                 Assert.True(uploaded.TryTake(out upload, 10000) && upload.Status == TransferStatus.Complete);
+                await internalActionService.RefreshFolderByPath(docs[0]);
+                file = Held<FileSystemFile>(@"\Docs\report.bin");
+                Assert.Equal(TransferStatus.Complete, await queue.EnqueueExternalDownload(file, new MountPointPath(Path.Combine(local, "new")), file, Guid.NewGuid().ToString("D")));
+                Assert.Equal("second version", System.IO.File.ReadAllText(Path.Combine(local, "new", "report.bin")));
 
                 var ioc = new SimpleIoc();
                 ioc.Register<IDownloader>(() => new Downloader(server));

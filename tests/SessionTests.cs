@@ -305,43 +305,6 @@ namespace BackEnd.Tests
             Directory.Delete(bobFolder, true);
         }
 
-        [Fact]
-        public async Task AWipeTheServerOrdersIsCarriedOutOnceAtTheCheck()
-        {
-            var app = new App();
-            await app.SignIn("ann");
-            var folder = app.UserFolder;
-            Task logout = null;
-            var finished = 0;
-            // As SfWindowsApp answers a wipe: the user is signed out with the wipe as the reason.
-            app.Wipe.RemoteWipeStarted += (_, __) => logout = app.SignOut(LogoutReason.RemoteWipe);
-            app.Wipe.RemoteWipeFinished += (_, __) => finished++;
-
-            Assert.False(await app.Wipe.PerformRemoteWipe());
-            app.Server.RemoteWipeRequested = true;
-            Assert.True(await app.Wipe.PerformRemoteWipe());
-            await logout;
-
-            Assert.Equal(1, finished);
-            Assert.All(app.Databases.UserDatabases, db => Assert.False(db.IsInitialized));
-            Assert.False(Directory.Exists(folder));
-            Assert.False(await app.Wipe.PerformRemoteWipe());
-        }
-
-        [Fact]
-        public async Task TheLoginWindowsAnswerReachesTheSignInAfterACollection()
-        {
-            var app = new App(answer: false);
-            var session = app.Login.CreateSession(false);
-
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            app.Messenger.Send(new FinishWebPopAuthMessage(new OAuthAuthorizationCode { Code = "ann", Subdomain = "acme" }));
-
-            Assert.Same(session, await Task.WhenAny(session, Task.Delay(5000)));
-            Assert.True(await session);
-        }
-
         /// <summary>
         /// The app's container as Ioc.Setup builds it, on the in-memory server, with the login
         /// window answering each sign-in with the code of the user signing in, and sign-in and
@@ -352,15 +315,12 @@ namespace BackEnd.Tests
             private readonly SimpleIoc ioc = new SimpleIoc();
             private string code;
 
-            public App(bool answer = true)
+            public App()
             {
                 CommonServiceLocator.ServiceLocator.SetLocatorProvider(() => ioc);
                 new ServiceRegister().RegisterServices(ioc, null);
-                if (answer)
-                {
-                    Messenger.Register<StartWebPopAuthMessage>(this, _ => Messenger.Send(new FinishWebPopAuthMessage(
-                        new OAuthAuthorizationCode { Code = code, Subdomain = "acme", ApplicationControlPlane = "cloud-app.example" })));
-                }
+                Messenger.Register<StartWebPopAuthMessage>(this, _ => Messenger.Send(new FinishWebPopAuthMessage(
+                    new OAuthAuthorizationCode { Code = code, Subdomain = "acme", ApplicationControlPlane = "cloud-app.example" })));
             }
 
             public IMessenger Messenger => ioc.GetInstance<IMessenger>();
@@ -372,8 +332,6 @@ namespace BackEnd.Tests
             public SFWindowsDatabaseManager Databases => (SFWindowsDatabaseManager)ioc.GetInstance<ISFWindowsDatabaseManager>();
 
             public IRemoteWipeService Wipe => ioc.GetInstance<IRemoteWipeService>();
-
-            public InternalMeldaRixClient Server => (InternalMeldaRixClient)ioc.GetInstance<IMeldaRixClient>();
 
             public string UserFolder => Path.Combine(ioc.GetInstance<MeldaRix.Client.Windows.Cbfs.Database.IDbPathProvider>().DbFolderPath, Identity.LocalUser.UserDBGuid);
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Abstractions;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
@@ -203,7 +204,7 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void TheUpdateCheckOffersTheNewestItemUpToTheCanaryCeilingAndRefusesAnUnsignedInstaller()
+        public void TheOfferedUpdatesUnsignedInstallerIsRefusedReportedAndClosesTheDialog()
         {
             var folder = Path.Combine(Path.GetTempPath(), "AppCast-" + Guid.NewGuid().ToString("N"));
             var installers = Directory.CreateDirectory(Path.Combine(folder, "installers")).FullName;
@@ -213,9 +214,15 @@ namespace BackEnd.Tests
             System.IO.File.WriteAllText(appCast, "<rss xmlns:sparkle=\"http://www.andymatuschak.org/xml-namespaces/sparkle\"><channel>"
                 + string.Concat(new[] { "0.1", "200.0", "300.0" }.Select(v => $"<item><enclosure url=\"{new Uri(installer).AbsoluteUri}\" sparkle:version=\"{v}\" /></item>"))
                 + "</channel></rss>");
+            var messenger = new Messenger();
+            var closed = new ManualResetEventSlim();
+            messenger.Register<CloseUpdateAvailableWindowMessage>(this, _ => closed.Set());
+            var service = UpdateService(Settings(NewFile()), new InstallerProbe { ShouldRequestServiceForUpdate = false }, messenger);
 
-            // As UpdateService.InitNetSparkle configures it (its installer log path needs Windows) with
-            // the registry's app cast and canary ceiling and the signature check on.
+            // The updater as UpdateService.InitNetSparkle sets it up (its installer log path needs
+            // Windows), with the registry's app cast and canary ceiling and the signature check on,
+            // handed to the service with the item its update-available handler keeps (that handler
+            // shows a WPF dialog).
             var updater = new NetSparkle(new NetSparkleConfiguration(new Uri(appCast).AbsoluteUri)
             {
                 CanaryMaxVersion = new Version(250, 0),
@@ -224,19 +231,19 @@ namespace BackEnd.Tests
                 InstallerDirectory = installers
             });
             var offered = new TaskCompletionSource<NetSparkleAppCastItem>();
-            var downloaded = new TaskCompletionSource<DownloadCompletedEventArgs>();
             updater.UpdateAvailableEvent += (_, e) => offered.TrySetResult(e.UpdateItem);
-            updater.DownloadCompletedEvent += (_, e) => downloaded.TrySetResult(e);
-
             updater.StartLoop(true, TimeSpan.FromHours(1));
             Assert.True(offered.Task.Wait(TimeSpan.FromSeconds(10)));
             updater.StopLoop();
             Assert.Equal("200.0", offered.Task.Result.Version);
+            typeof(UpdateService).GetField("netSparkle", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, updater);
+            typeof(UpdateService).GetField("appCastItem", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, offered.Task.Result);
 
-            updater.DownloadInstaller(offered.Task.Result);
-            Assert.True(downloaded.Task.Wait(TimeSpan.FromSeconds(10)));
-            Assert.False(downloaded.Task.Result.Success);
-            Assert.IsType<CryptographicException>(downloaded.Task.Result.Exception);
+            service.InstallUpdate();
+
+            Assert.True(closed.Wait(TimeSpan.FromSeconds(10)));
+            var refused = Assert.IsType<AppUpdateException>(reporting.Exceptions.Single().exception);
+            Assert.IsType<CryptographicException>(refused.InnerException);
             Assert.Empty(Directory.GetFiles(installers));
             updater.Dispose();
             Directory.Delete(folder, true);
@@ -422,7 +429,7 @@ namespace BackEnd.Tests
         {
             public Version Canary { get; private set; }
 
-            public bool ShouldRequestServiceForUpdate => true;
+            public bool ShouldRequestServiceForUpdate { get; set; } = true;
 
             public Task RequestUpdate(Version canaryVersion, Action<int> progress)
             {

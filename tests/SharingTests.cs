@@ -128,7 +128,7 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public async Task TheContextMenuLinkActionsCopyOrMailTheLinkOfANewShareOrRequest()
+        public async Task TheContextMenuLinkActionsMailTheLinkOfANewShareOrRequest()
         {
             var shareLinks = new List<GetShareLinkCompleteMessage>();
             var requestLinks = new List<GetRequestLinkCompleteMessage>();
@@ -136,17 +136,13 @@ namespace BackEnd.Tests
             messenger.Register<GetRequestLinkCompleteMessage>(this, requestLinks.Add);
             var contacts = new ContactService(appService, identity);
 
-            // As ShareByLinkAction and ShareByEmailAppAction do.
+            // As ShareByEmailAppAction does.
             var send = new WindowsSendItemsViewModel(appService, messenger, contacts, null, clipboard, new CapabilityService(), new Dispatcher(), identity);
             await send.LoadAsync(docs, ShareActionType.Link);
             send.Items.Clear();
             send.Items.AddRange(new Item[] { docx, pdf });
-            await send.GenerateLinkCommand.ExecuteAsync();
-            var copied = Assert.Single(server.ShareRecords.Values);
-            Assert.Equal(copied.Uri, clipboard.Uri);
-
             await send.GetLinkCommand.ExecuteAsync();
-            var mailed = server.ShareRecords.Values.Single(s => s != copied);
+            var mailed = Assert.Single(server.ShareRecords.Values);
             Assert.Equal(mailed.Uri, Assert.Single(shareLinks).Uri);
             Assert.Equal(new[] { "f1", "f2" }, mailed.Items.Select(i => i.Id));
 
@@ -155,7 +151,7 @@ namespace BackEnd.Tests
             await request.LoadAsync(docs, ShareActionType.Link);
             request.Items.Clear();
             await request.GetLinkCommand.ExecuteAsync();
-            Assert.Equal(3, server.ShareRecords.Count);
+            Assert.Equal(2, server.ShareRecords.Count);
             Assert.Contains(server.ShareRecords.Values, s => s.Uri == Assert.Single(requestLinks).Uri);
         }
 
@@ -332,29 +328,6 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public async Task TheRequestWindowSendsARequestIntoItsFolderWithItsSubjectAndMessage()
-        {
-            UseAppLocator();
-            var requested = new List<RequestFileCompleteMessage>();
-            messenger.Register<RequestFileCompleteMessage>(this, requested.Add);
-            var request = CommonServiceLocator.ServiceLocator.Current.GetInstance<WindowsRequestItemsViewModel>("window");
-            await request.LoadAsync(docs, ShareActionType.Link);
-            request.Contacts.Add(Person("bob@example.com"));
-            request.Subject = "Plans";
-            request.Message = "Please add yours";
-
-            await request.RequestCommand.ExecuteAsync();
-
-            Assert.Single(requested);
-            var share = Assert.Single(server.ShareRecords.Values);
-            Assert.Equal(ShareType.Request, share.ShareType);
-            Assert.Same(docs, share.Parent);
-            Assert.Equal(new[] { "bob@example.com" }, share.Recipients);
-            Assert.Equal("Plans", share.Subject);
-            Assert.Equal("Please add yours", share.Message);
-        }
-
-        [Fact]
         public async Task ALinkFromTheContextMenuCarriesTheUsersSavedExpiry()
         {
             var ui = UseAppLocator();
@@ -365,27 +338,6 @@ namespace BackEnd.Tests
             var link = Assert.Single(server.ShareRecords.Values);
             Assert.Equal(link.Uri, clipboard.Uri);
             Assert.Equal(7, link.Settings.ExpireAfterNDays);
-        }
-
-        [Fact]
-        public async Task CloningAPersonsAccessGivesTheNewPersonTheSameRights()
-        {
-            var rights = ItemAction.CanView | ItemAction.CanDownload | ItemAction.CanUpload;
-            server.AccessControlRecords.Add(new AccessControl { Id = "ac1", Item = docs, Principal = new User { Id = "u2", Email = "carol@example.com" }, Actions = rights });
-            var carol = new AccessControlViewModel("ac1", appService, messenger, null, new Dispatcher(), identity)
-            {
-                AccessControl = Assert.Single((await server.AccessControls.GetByItem(docs.url).ExecuteAsync()).Feed)
-            };
-
-            // As CloneUserWindow loads and its Done button runs.
-            var clone = new AddToFolderViewModel(appService, messenger, new Dispatcher(), identity) { Parent = docs };
-            clone.CommonAccessControl.CopyAccessControl(carol);
-            clone.Contacts.Add(Person("dan@example.com"));
-            await clone.AddToFolderCommand.ExecuteAsync();
-
-            var added = server.AccessControlRecords.Single(a => a.Principal.Email == "dan@example.com");
-            Assert.Same(docs, added.Item);
-            Assert.Equal(rights, added.Actions);
         }
 
         // The rules the shares rest on

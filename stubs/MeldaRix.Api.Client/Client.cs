@@ -144,10 +144,16 @@ namespace MeldaRix.Api.Client
 
         /// <summary>
         /// Signs in the user the authorization's code was issued for: the user the server holds
-        /// under the code, else one it makes of the code and the authorization's subdomain.
+        /// under the code, else one it makes of the code and the authorization's subdomain. An
+        /// empty code is refused.
         /// </summary>
         public void SignIn(OAuthAuthorizationCode authorization)
         {
+            if (string.IsNullOrEmpty(authorization.Code))
+            {
+                throw new OAuthErrorException(new OAuthError { Error = "invalid_grant", ErrorDescription = "No authorization code." });
+            }
+
             CurrentUser = UserRecords.TryGetValue(authorization.Code, out var user)
                 ? user
                 : UserRecords[authorization.Code] = new User { Id = authorization.Code, Username = authorization.Code, Account = new Account { Subdomain = authorization.Subdomain } };

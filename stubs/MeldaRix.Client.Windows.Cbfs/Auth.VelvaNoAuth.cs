@@ -126,7 +126,15 @@ namespace MeldaRix.Client.Windows.Cbfs.Auth.VelvaNoAuth
                 authorization = await RequestAuthorizationAsync();
                 if (authorization != null)
                 {
-                    ServerRecords.Server(client).SignIn(authorization);
+                    try
+                    {
+                        ServerRecords.Server(client).SignIn(authorization);
+                    }
+                    catch (OAuthErrorException)
+                    {
+                        // The server refused the code, so no session is made.
+                        authorization = null;
+                    }
                 }
             }
 

@@ -286,18 +286,17 @@ namespace MeldaRix.Client.Windows.Cbfs.RemoteAction.Actions
 
         /// <summary>
         /// The items whose parent is the folder; the favorites folder holds the items marked as
-        /// favorites.
+        /// favorites. Of a file's versions only the newest is listed.
         /// </summary>
         public static IReadOnlyList<Item> GetChildren(InternalMeldaRixClient server, Item folder)
         {
             var record = Find(server, folder);
-            if (string.Equals(record.Id, "favorites", StringComparison.OrdinalIgnoreCase))
-            {
-                return server.ItemRecords.Values.Where(item => item.Favorite != null).ToList();
-            }
-
-            return server.ItemRecords.Values
-                .Where(item => string.Equals(item.Parent?.Id, record.Id, StringComparison.OrdinalIgnoreCase))
+            var children = string.Equals(record.Id, "favorites", StringComparison.OrdinalIgnoreCase)
+                ? server.ItemRecords.Values.Where(item => item.Favorite != null)
+                : server.ItemRecords.Values.Where(item => string.Equals(item.Parent?.Id, record.Id, StringComparison.OrdinalIgnoreCase));
+            return children
+                .GroupBy(item => item.StreamID ?? item.Id, StringComparer.OrdinalIgnoreCase)
+                .Select(versions => versions.OrderByDescending(item => item.CreationDate ?? DateTime.MinValue).First())
                 .ToList();
         }
 

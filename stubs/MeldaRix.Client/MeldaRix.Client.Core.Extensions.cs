@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using MeldaRix.Client.Core.Services;
 
 namespace MeldaRix.Client.Core.Extensions
@@ -221,11 +222,20 @@ namespace MeldaRix.Client.Core.Extensions
     /// A text box that turns what is typed into tokens: ValidateText parses the text,
     /// CanAddToken decides on each token. Enter, or leaving the box, adds the tokens to
     /// TokenItemsSource and clears the text. DataRequested, the caller's lookup of suggestions, is
-    /// taken but no suggestion list is shown.
+    /// asked as text is typed and what it finds is listed under the box; choosing one adds it when
+    /// CanAddToken allows.
     /// </summary>
     public class AutoCompleteTextBox : TextBox
     {
         private readonly List<object> pendingTokens = new List<object>();
+        private readonly ListBox suggestionList = new ListBox { DisplayMemberPath = "Email" };
+        private readonly Popup suggestionPopup;
+
+        public AutoCompleteTextBox()
+        {
+            suggestionList.SelectionChanged += SuggestionList_SelectionChanged;
+            suggestionPopup = new Popup { Child = suggestionList, PlacementTarget = this, Placement = PlacementMode.Bottom, StaysOpen = false };
+        }
 
         /// <summary>
         /// The list the tokens are added to, e.g. the recipients of a share.
@@ -254,6 +264,7 @@ namespace MeldaRix.Client.Core.Extensions
             pendingTokens.AddRange(tokens.Where(t => CanAddToken == null || CanAddToken(t)));
 
             HasErrors = !string.IsNullOrWhiteSpace(text) && tokens.Count == 0;
+            ShowSuggestionsAsync(text).Forget();
 
             base.OnTextChanged(e);
         }
@@ -287,6 +298,40 @@ namespace MeldaRix.Client.Core.Extensions
                 TokenItemsSource.Add(token);
             }
 
+            Text = string.Empty;
+        }
+
+        /// <summary>
+        /// Lists what DataRequested finds for the text, unless more has been typed meanwhile.
+        /// </summary>
+        private async Task ShowSuggestionsAsync(string text)
+        {
+            var suggestions = string.IsNullOrWhiteSpace(text) || DataRequested == null ? null : await DataRequested(text);
+            if (text != (Text ?? string.Empty))
+            {
+                return;
+            }
+
+            suggestionList.ItemsSource = (suggestions as IEnumerable)?.Cast<object>().ToList();
+            suggestionPopup.IsOpen = suggestionList.Items.Count > 0;
+        }
+
+        private void SuggestionList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var suggestion = suggestionList.SelectedItem;
+            if (suggestion == null)
+            {
+                return;
+            }
+
+            // Cleared, so choosing the same suggestion again is asked about again.
+            suggestionList.SelectedItem = null;
+            if (TokenItemsSource == null || (CanAddToken != null && !CanAddToken(suggestion)))
+            {
+                return;
+            }
+
+            TokenItemsSource.Add(suggestion);
             Text = string.Empty;
         }
     }

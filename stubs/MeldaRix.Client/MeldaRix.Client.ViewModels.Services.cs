@@ -42,7 +42,8 @@ namespace MeldaRix.Client.ViewModels.Services
         Task<IList<Contact>> GetDistributionGroupsAsync(CancellationToken cancellationToken);
 
         /// <summary>
-        /// The known contacts whose name or address contains the text, a page at a time.
+        /// The personal and shared contacts and the groups whose name or address contains the
+        /// text, a page at a time.
         /// </summary>
         Task<IList<Contact>> SearchAsync(string text, int skip, int top);
 
@@ -93,8 +94,10 @@ namespace MeldaRix.Client.ViewModels.Services
 
         public async Task<IList<Contact>> SearchAsync(string text, int skip, int top)
         {
+            var shared = await GetSharedContactsAsync(CancellationToken.None);
             var groups = await GetDistributionGroupsAsync(CancellationToken.None);
             return personalContacts.Values
+                .Concat(shared.Where(c => !personalContacts.ContainsKey(c.Email ?? c.Id ?? string.Empty)))
                 .Concat(groups)
                 .Where(c => Matches(c, text))
                 .OrderBy(DisplayName, StringComparer.CurrentCultureIgnoreCase)
