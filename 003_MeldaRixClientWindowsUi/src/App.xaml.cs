@@ -189,6 +189,7 @@ namespace MeldaRix.Client.Windows.Ui
             if (!ServiceLocator.Current.GetInstance<IGpoService>().EnableApplication ?? false)
             {
                 Logger?.Info("Application disabled by GPO, shutting down");
+                preventStartup = true;
                 Application.Current.Shutdown();
                 return;
             }
@@ -367,7 +368,8 @@ namespace MeldaRix.Client.Windows.Ui
             catch (Exception e)
             {
                 Logger.Error(e, LogTag + " Error during content-cache migration.");
-                Application.Current.Shutdown();
+                preventStartup = true;
+                Application.Current.Dispatcher.BeginInvoke(new Action(() => Application.Current.Shutdown()));
             }
         }
 
@@ -382,7 +384,7 @@ namespace MeldaRix.Client.Windows.Ui
                 return;
             }
 
-            using (ReportingService.PushRequestId("AppStartup"))
+            using (ReportingService?.PushRequestId("AppStartup"))
             {
                 if (!isFirstInstance)
                 {
