@@ -45,6 +45,7 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Actions
         private readonly IPathLengthUtils pathLengthUtils;
         private readonly Folder parent;
         private string destinationPath;
+        private IReadOnlyCollection<IFileSystemItem> filteredItems;
 
         public DownloadAction(
             IPermissionService permissionService,
@@ -97,6 +98,7 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Actions
                 // The picked path is kept in a field because Transfer, GetDestinationFolder and
                 // GetItemsToTransfer take no arguments and read it later; a cancelled picker
                 // leaves it null and nothing is transferred.
+                filteredItems = null;
                 destinationPath = GetDestinationPath();
                 if(destinationPath is null)
                 {
@@ -121,7 +123,7 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Actions
 
         protected override async Task Transfer()
         {
-            await DownloadToLocationAsync(destinationPath, itemsToDownload);
+            await DownloadToLocationAsync(destinationPath, filteredItems ?? await GetItemsToBeDownloaded(itemsToDownload, destinationPath));
         }
 
         protected override Task<string> GetDestinationFolder()
@@ -130,14 +132,14 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu.Actions
         }
 
         /// <summary>
-        /// The overwrite prompts run here, but the returned paths still cover every selected item,
-        /// including the ones the user chose not to overwrite.
+        /// The overwrite prompts run here, and the returned paths leave out the items the user
+        /// chose not to overwrite.
         /// </summary>
         protected override async Task<IEnumerable<string>> GetItemsToTransfer()
         {
-            await GetItemsToBeDownloaded(itemsToDownload, destinationPath);
+            filteredItems = await GetItemsToBeDownloaded(itemsToDownload, destinationPath);
 
-            return itemsToDownload.Select(item => item.LocalPath.ToString());
+            return filteredItems.Select(item => item.LocalPath.ToString());
         }
 
         private string GetDestinationPath()
