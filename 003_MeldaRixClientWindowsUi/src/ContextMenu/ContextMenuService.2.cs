@@ -86,6 +86,7 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu
                 }
 
                 started = true;
+                disposed = false;
             }
             
             // Initalize the CloseRequest event.
