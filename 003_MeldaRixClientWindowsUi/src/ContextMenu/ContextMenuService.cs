@@ -73,6 +73,7 @@ namespace MeldaRix.Client.Windows.Ui.ContextMenu
         }
 
         started = true;
+        disposed = false;
       }
 
       // Order matters. Both wait handles exist before the listener starts, and the ready event is
