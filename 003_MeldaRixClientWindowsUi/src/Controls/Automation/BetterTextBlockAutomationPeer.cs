@@ -15,7 +15,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Automation
         public override object GetPattern(PatternInterface patternInterface)
         {
             if (patternInterface == PatternInterface.Text)
-                return this;
+                return null;
             return base.GetPattern(patternInterface);
         }
 
