@@ -273,6 +273,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Share
                     // Recipient options are enabled only when the view model supports access
                     // rights.
                     this.RecipientsOptions.IsEnabled = this.ViewModel.SupportsAccessRights;
+                    this.LinkToLatest.IsEnabled = true;
                     this.SendMeACopy.Visibility = this.isCopyLink ? Visibility.Collapsed : Visibility.Visible;
                     this.RequireRecipientLogin.Header = this.isCopyLink ? AppResources.MessageOptions_RequireRecipientLoginCopyLink_Send : AppResources.MessageOptions_RequireRecipientLogin;
                     break;
