@@ -96,8 +96,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Share
             if (ViewModel != null)
             {
                 // The email counts as encrypted when the option is ticked or the send type itself
-                // is EncryptedEmail. The EncryptEmail handler below copies only the checkbox
-                // value.
+                // is EncryptedEmail, here and in the EncryptEmail handler below.
                 ViewModel.IsEncryptedEmail = MessageOptionsOverlay.MessageOptions.ViewModel.EncryptEmail 
                     || MessageOptionsOverlay.MessageOptions.ViewModel.SendType == SendType.EncryptedEmail;
             }
@@ -194,7 +193,8 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Share
                 }
                 else if (e.PropertyName == nameof(MessageOptionsViewModel.EncryptEmail))
                 {
-                    ViewModel.IsEncryptedEmail = MessageOptionsOverlay.MessageOptions.ViewModel.EncryptEmail;
+                    ViewModel.IsEncryptedEmail = MessageOptionsOverlay.MessageOptions.ViewModel.EncryptEmail
+                    || MessageOptionsOverlay.MessageOptions.ViewModel.SendType == SendType.EncryptedEmail;
                     MessageTextBox.ShowBanner = ViewModel.IsEncryptedEmail;
                     ViewModel.ValidateEncryptedEmailState();
                     ViewModel.ValidateRecipients();
@@ -268,6 +268,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Share
             // Connector items show the warning only while the share is not linking to the latest
             // version. Turning EffectiveLinkToLatest on hides the banner again.
             if (ViewModel.SelectedItems.Any(i => CoreUtils.IsConnectorItem(i))
+                && MessageOptionsOverlay.MessageOptions.ViewModel != null
                 && !MessageOptionsOverlay.MessageOptions.ViewModel.EffectiveLinkToLatest)
             {
                 ConnectorShareWarning.Visibility = Visibility.Visible;
@@ -294,7 +295,8 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Share
                 var localUser = ViewModel.IdentityService.LocalUser;
                 // When the shown condition fails, the file box branch leaves the warning's
                 // visibility and IsFileBoxDestination as they were.
-                if (localUser != null && (localUser.Send_Expiration == null || localUser.Send_Expiration == -1
+                if (localUser != null && MessageOptionsOverlay.MessageOptions.ViewModel?.SelectedExpirationOption != null
+                    && (localUser.Send_Expiration == null || localUser.Send_Expiration == -1
                     || localUser.Send_Expiration > MessageOptionsOverlay.MessageOptions.ViewModel.SelectedExpirationOption.ExpirationDays))
                 {
                     FileBoxShareWarning.Visibility = Visibility.Visible;
