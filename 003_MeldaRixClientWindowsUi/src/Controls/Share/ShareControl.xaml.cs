@@ -206,7 +206,9 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Share
                 }
                 else if (e.PropertyName == nameof(MessageOptionsViewModel.EncryptEmail))
                 {
-                    ViewModel.IsEncryptedEmail = MessageOptionsOverlay.MessageOptions.ViewModel.EncryptEmail;
+                    ViewModel.IsEncryptedEmail = MessageOptionsOverlay.MessageOptions.ViewModel.EncryptEmail ||
+                                                MessageOptionsOverlay.MessageOptions.ViewModel.SendType ==
+                                                 SendType.EncryptedEmail;
                     // The message banner follows the encryption flag, and both validations run
                     // only after that flag is updated.
                     MessageTextBox.ShowBanner = ViewModel.IsEncryptedEmail;
@@ -281,7 +283,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Share
             // The warning appears only when a connector item is selected and link-to-latest is
             // off.
             if (ViewModel.SelectedItems.Any(i => i.IsConnectorItem()) &&
-                !MessageOptionsOverlay.MessageOptions.ViewModel.EffectiveLinkToLatest)
+                MessageOptionsOverlay.MessageOptions.ViewModel?.EffectiveLinkToLatest == false)
             {
                 ConnectorShareWarning.Visibility = Visibility.Visible;
                 // The singular text depends on the total selection count. For example, one
@@ -310,7 +312,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Share
                 // A null or -1 limit counts as exceeding the chosen expiry. For example, a limit
                 // of 30 with 7 days chosen shows the warning, while a limit of 7 with 30 days
                 // chosen does not.
-                if (localUser != null && (localUser.Send_Expiration == null || localUser.Send_Expiration == -1 || localUser.Send_Expiration > MessageOptionsOverlay.MessageOptions.ViewModel.SelectedExpirationOption.ExpirationDays))
+                if (localUser != null && MessageOptionsOverlay.MessageOptions.ViewModel?.SelectedExpirationOption != null && (localUser.Send_Expiration == null || localUser.Send_Expiration == -1 || localUser.Send_Expiration > MessageOptionsOverlay.MessageOptions.ViewModel.SelectedExpirationOption.ExpirationDays))
                 {
                     FileBoxShareWarning.Visibility = Visibility.Visible;
                     FileBoxShareWarning.Message = string.Format(AppResources.Share_FileBoxWarning, MessageOptionsOverlay.MessageOptions.ViewModel.SelectedExpirationOption.ExpirationDays);
