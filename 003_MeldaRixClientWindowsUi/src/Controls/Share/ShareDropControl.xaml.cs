@@ -274,7 +274,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Share
             {
                 // A null AdornerStyle restores the default style resource.
                 dropControl.dropAdorner.Style = dropControl.AdornerStyle ?? dropControl.FindResource("ShareDragDropAdorner") as Style;
-                dropControl.Padding = dropControl.AdornerMargin;
+                dropControl.dropAdorner.Padding = dropControl.AdornerMargin;
             }
         }
 
