@@ -49,14 +49,16 @@ namespace MeldaRix.Client.Windows.Ui.Controls
         }
 
         /// <summary>
-        /// The selection and scroll handlers are added on every call and never removed here, so
-        /// calling LoadAsync again on the same control runs them more than once per event.
+        /// The selection and scroll handlers are removed before being added, so calling LoadAsync
+        /// again on the same control still runs them once per event.
         /// </summary>
         public Task LoadAsync(VersionsViewModel item)
         {
             ViewModel = item;
 
+            VersionsList.SelectionChanged -= VersionsList_SelectionChanged;
             VersionsList.SelectionChanged += VersionsList_SelectionChanged;
+            VersionsList.ListControl.ScrollAtEnd -= ListControl_ScrollAtEnd;
             VersionsList.ListControl.ScrollAtEnd += ListControl_ScrollAtEnd;
 
             // Reset for each load so paging starts again for the new item.
