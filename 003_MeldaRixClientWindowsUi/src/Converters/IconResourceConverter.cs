@@ -40,8 +40,8 @@ namespace MeldaRix.Client.Windows.Ui.Converters
                                                BitmapCreateOptions.DelayCreation,
                                                BitmapCacheOption.Default);
 
-            // SingleOrDefault throws if two frames share the requested width.
-            var frame = decoder.Frames.SingleOrDefault(
+            // If several frames share the requested width, the first of them is used.
+            var frame = decoder.Frames.FirstOrDefault(
                 (f) => f.Width == size);
 
             if (frame == null)
