@@ -130,12 +130,13 @@ namespace MeldaRix.Client.Windows.Ui.FeatureFlags
                 Thread.CurrentThread.CurrentUICulture = culture.ThreadUICulture;
             }
 
-            if (culture.DefaultThreadCulture != null)
+            // The defaults may legitimately have been null; restore them whenever a snapshot was taken.
+            if (culture.ThreadCulture != null)
             {
                 CultureInfo.DefaultThreadCurrentCulture = culture.DefaultThreadCulture;
             }
 
-            if (culture.DefaultThreadUICulture != null)
+            if (culture.ThreadUICulture != null)
             {
                 CultureInfo.DefaultThreadCurrentUICulture = culture.DefaultThreadUICulture;
             }
