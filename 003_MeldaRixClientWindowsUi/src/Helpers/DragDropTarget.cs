@@ -519,6 +519,7 @@ namespace MeldaRix.Client.Windows.Ui.Helpers
                     target.DragAdorner.IsHitTestVisible = false;
                     target.UnregisterControl(target.DragAdorner);
                 }
+                target.UnregisterControl(target.Target);
                 target.RegisterControl(target.Target);
             }
             else
