@@ -88,8 +88,8 @@ namespace MeldaRix.Client.Windows.Ui.Helpers
         private void WaitForLockFileDeleted()
         {
             var dir = fileSystem.Path.GetDirectoryName(lockFileName);
-            var watcher = fileSystem.FileSystemWatcher.CreateNew(dir);
             using (var deleteEventHappened = new ManualResetEventSlim())
+            using (var watcher = fileSystem.FileSystemWatcher.CreateNew(dir))
             {
                 watcher.Filter = fileSystem.Path.GetFileName(lockFileName);
                 watcher.EnableRaisingEvents = true;
