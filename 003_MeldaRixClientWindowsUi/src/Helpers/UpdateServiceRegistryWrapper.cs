@@ -128,12 +128,12 @@ namespace MeldaRix.Client.Windows.Ui.Helpers
         private RegistryKey GetRegistryKey(RegistryKey parentKey, string keyName)
         {
             // A missing key is created with read/write access; an existing one is opened with
-            // OpenSubKey.
+            // OpenWritableSubKey.
             if (!registryHelper.GetSubKeyNames(parentKey).Any(sk => sk.Equals(keyName)))
             {
                 return registryHelper.CreateSubKey(parentKey, keyName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryOptions.None);
             }
-            return registryHelper.OpenSubKey(parentKey, keyName);
+            return registryHelper.OpenWritableSubKey(parentKey, keyName);
         }
     }
 }
