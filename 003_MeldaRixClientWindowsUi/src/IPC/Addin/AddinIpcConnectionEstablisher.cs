@@ -108,6 +108,13 @@ namespace MeldaRix.Client.Windows.Ui.IPC.Addin
                 catch (System.IO.IOException ioe)
                 {
                     logger.Error($"{LogTag} Pipe is broken. Error message: {ioe.Message}");
+                    try
+                    {
+                        namedPipeServerStream.Disconnect();
+                    }
+                    catch (Exception e) when (e is InvalidOperationException || e is System.IO.IOException)
+                    {
+                    }
                 }
                 catch (InvalidOperationException ioe)
                 {
@@ -122,7 +129,14 @@ namespace MeldaRix.Client.Windows.Ui.IPC.Addin
         private bool IsDataHandshakeMessage(string data)
         {
             // A missing "message" property gives null here, which fails the comparison.
-            return (string)JObject.Parse(data)["message"] == HandShakeRequest;
+            try
+            {
+                return (string)JObject.Parse(data)["message"] == HandShakeRequest;
+            }
+            catch (Exception e) when (e is JsonException || e is ArgumentException)
+            {
+                return false;
+            }
         }
 
         private async Task HandleHandshakeSuccess()
