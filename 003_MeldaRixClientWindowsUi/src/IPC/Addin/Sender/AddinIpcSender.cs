@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO.Pipes;
 using System.Text;
 using System.Threading;
@@ -19,7 +20,7 @@ namespace MeldaRix.Client.Windows.Ui.IPC.Addin.Sender {
         private readonly AutoResetEvent waitHandle = new AutoResetEvent(initialState: false);
         private CancellationToken cancellationToken;
         private NamedPipeClientStream namedPipeClientStream;
-        private string message;
+        private readonly ConcurrentQueue<string> messages = new ConcurrentQueue<string>();
 
         public event EventHandler Disconnected;
 
@@ -38,8 +39,8 @@ namespace MeldaRix.Client.Windows.Ui.IPC.Addin.Sender {
 
         public void Send(string message)
         {
-            // The message is stored before signalling, so the loop finds it set when it wakes.
-            this.message = message;
+            // The message is queued before signalling, so the loop finds it when it wakes.
+            messages.Enqueue(message);
             waitHandle.Set();
         }
 
@@ -58,7 +59,11 @@ namespace MeldaRix.Client.Windows.Ui.IPC.Addin.Sender {
                     // Waits for the next Send. The cancellation check runs again only after a
                     // message has been written.
                     waitHandle.WaitOne();
-                    SendMessage(message);
+                    string next;
+                    while (messages.TryDequeue(out next))
+                    {
+                        SendMessage(next);
+                    }
                 }
             }
             catch (Exception e)
