@@ -185,8 +185,8 @@ namespace MeldaRix.Client.Windows.Ui.IPC
             isListenerRunning = true;
             stopListeners = false;
 
-            // Runs until Dispose sets stopListeners or Accept reports that the handle was
-            // cancelled or is gone.
+            // Runs until Dispose sets stopListeners, Listen fails, or Accept reports that the
+            // handle was cancelled or is gone.
             while (!stopListeners)
             {
                 var listenResult = WindowsIpc.WinIpcListen(listenerHandle);
@@ -196,6 +196,7 @@ namespace MeldaRix.Client.Windows.Ui.IPC
                     var errorDescription = functionName + " Failed to listen libSfIpc.dll. Result = " + listenResult;
                     logger.Error(errorDescription);
                     listenFailedEvent.Set();
+                    break;
                 }
 
                 logger.Trace(functionName + " Server started listening.");
@@ -225,14 +226,13 @@ namespace MeldaRix.Client.Windows.Ui.IPC
 
                     var clientWorker = new ClientWorker(connectionHandle, this, logger, reportingService, contextMenuActionHandler, connectionService, autoConflictResolutionLazy);
                     var clientThread = new Thread(clientWorker.ThreadMain);
-                    // Each accepted connection gets its own thread, so a slow command does not
-                    // hold up new clients.
-                    clientThread.Start();
-
                     lock (clientThreadsLock)
                     {
                         // Add throws if the same handle is still recorded.
                         clientThreads.Add(connectionHandle, clientThread);
+                        // Each accepted connection gets its own thread, so a slow command does not
+                        // hold up new clients.
+                        clientThread.Start();
                     }
                 }
                 else
