@@ -28,8 +28,8 @@ namespace MeldaRix.Client.Windows.Ui.Logging
                         IFormatProvider formatProvider = null)
         {
             var enrichingTextFormatter = new MessageTemplateTextFormatter(outputTemplate, formatProvider);
-            // Passing a null fileSystem is not replaced by anything here.
-            RollingLogFileWriter fileWriter = new RollingLogFileWriter(logPath, application, maxFileSize, enrichingTextFormatter, fileSystem);
+            // Passing a null fileSystem falls back to the real file system.
+            RollingLogFileWriter fileWriter = new RollingLogFileWriter(logPath, application, maxFileSize, enrichingTextFormatter, fileSystem ?? new FileSystem());
             return loggerConfiguration.Sink(
                 new QueuedRollingFileLogEventSink(capacity, fileWriter));
         }
