@@ -17,6 +17,8 @@ namespace MeldaRix.Client.Windows.Ui.Logging
 
         private bool disposed;
 
+        private Task pendingWrites = Task.CompletedTask;
+
         internal readonly List<LogEvent> LogEvents;
 
         /// <summary>
@@ -106,6 +108,9 @@ namespace MeldaRix.Client.Windows.Ui.Logging
                     eventListLock.Exit();
             }
 
+            if (disposing)
+                pendingWrites.Wait();
+
             if (queuedEvents != null)
             {
                 if (disposing)
@@ -117,10 +122,11 @@ namespace MeldaRix.Client.Windows.Ui.Logging
                 {
                     // A normal flush writes on the thread pool, so two batches can reach the
                     // writer at once; the writer's own lock keeps the file writes apart.
-                    Task.Run(() =>
+                    var write = Task.Run(() =>
                     {
                         WriteOutEvents(queuedEvents);
                     });
+                    pendingWrites = Task.WhenAll(pendingWrites, write).ContinueWith(t => { });
                 }
             }
             else
