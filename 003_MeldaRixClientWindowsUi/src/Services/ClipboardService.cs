@@ -24,15 +24,15 @@ namespace MeldaRix.Client.Windows.Ui.Services
 
         public void SetText(string text)
         {
-            // CheckBeginInvokeOnUI queues the work when called off the UI thread. Errors raised
-            // later on the UI thread then escape this retry loop.
-            InnerOperation(() => DispatcherHelper.CheckBeginInvokeOnUI(() => Clipboard.SetDataObject(text)))
+            // The work runs synchronously on the UI thread, so errors raised there reach this
+            // retry loop.
+            InnerOperation(() => DispatcherHelper.UIDispatcher.Invoke(() => Clipboard.SetDataObject(text)))
                 .Forget(reportingService);
         }
 
         public void SetUri(Uri uri)
         {
-            InnerOperation(() => DispatcherHelper.CheckBeginInvokeOnUI(() => Clipboard.SetDataObject(uri.ToString())))
+            InnerOperation(() => DispatcherHelper.UIDispatcher.Invoke(() => Clipboard.SetDataObject(uri.ToString())))
                 .Forget(reportingService);
         }
 
