@@ -410,9 +410,8 @@ namespace MeldaRix.Client.Windows.Ui.Services
 
             if (type.HasFlag(ConnectionType.Lan))
             {
-                // Ethernet is 6, so HasFlag also matches any interface type whose value contains
-                // those bits, not only Ethernet itself.
-                return networkInterfaces.Any(x => x.NetworkInterfaceType.HasFlag(NetworkInterfaceType.Ethernet));
+                // Only interfaces whose type is exactly Ethernet count as LAN.
+                return networkInterfaces.Any(x => x.NetworkInterfaceType == NetworkInterfaceType.Ethernet);
             }
 
             return false;
