@@ -31,9 +31,9 @@ namespace MeldaRix.Client.Windows.Ui.Services.EventLog
 			logger.Info($"{LogTag} LogName: {logName}, HowOld: {howOld}, EventSources: {eventSources}");
 			IEnumerable<string> sources = eventSources.GetDescriptions();
 
-			// The logName argument picks the log that is opened, but the XML query built by
-			// GetQuery always names the Application log in its Path attributes.
-			string query = GetQuery(howOld, sources.ToArray(), eventLevels);
+			// The logName argument picks the log that is opened, and the XML query built by
+			// GetQuery names the same log in its Path attributes.
+			string query = GetQuery(logName, howOld, sources.ToArray(), eventLevels);
 			var eventQuery = new EventLogQuery(logName, PathType.LogName, query)
 			{
 				ReverseDirection = true, // We want the events from the most recent ones
@@ -66,7 +66,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.EventLog
 		/// Builds an XPath-style QueryList that matches the given providers and levels and only
 		/// events no older than howOld.
 		/// </summary>
-		private string GetQuery(TimeSpan howOld, string[] sources, StandardEventLevel[] eventLevels)
+		private string GetQuery(string logName, TimeSpan howOld, string[] sources, StandardEventLevel[] eventLevels)
 		{
 			string provider = GetProviderQuery(sources);
 			string levels = GetEventLevelQuery(eventLevels);
@@ -79,8 +79,8 @@ namespace MeldaRix.Client.Windows.Ui.Services.EventLog
 			logger.Info($"{LogTag} using filter: {eventFilter}");
 			string query = $@"
                 <QueryList>
-                    <Query Id=""0"" Path=""Application"">
-                        <Select Path = ""Application"">*[System[{eventFilter}]]</Select>
+                    <Query Id=""0"" Path=""{logName}"">
+                        <Select Path = ""{logName}"">*[System[{eventFilter}]]</Select>
                     </Query>
                 </QueryList>";
 
