@@ -109,8 +109,10 @@ namespace MeldaRix.Client.Windows.Ui.Services
             // not block the caller's thread.
             await Task.Run(async () =>
             {
-               await Task.WhenAll(userDatabases.Select(
-                  db => UninitializeDatabase(db)));
+               foreach (var db in userDatabases)
+               {
+                  await UninitializeDatabase(db);
+               }
             });
          }
          finally
