@@ -210,7 +210,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.Share
                 Shareholders = null,
                 MaxDownloads = shareOptions.MaxDownloads,
                 LinkToLatest = shareOptions.LinkToLatest,
-                SendViewOnly = selectedSendType == SendType.SendViewOnly ? true : (selectedSendType == SendType.SendMixed ? true : false),
+                SendViewOnly = IsViewOnly(shareOptions, sendType),
                 RequireLogin = shareOptions.RequireRecipientLogin,
                 EncryptEmail = shareOptions.EncryptEmail,
                 SendAnonymous = false
