@@ -408,6 +408,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.Share
             bool isRetry = false)
         {
             ShareResult shareResult;
+            var itemLimitResult = ShareResult.Success;
 
             try
             {
@@ -435,6 +436,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.Share
                         itemsToBeSharedWithPersistentLink = itemsToShare.Take(maxItemsInPersistentLink).ToList();
                         shareResult = ShareResult.TooManyItemsToShare(maxItemsInPersistentLink, itemsToShare.Count);
                         logger.Error($"{LogTag} ShareResult Error Code: {shareResult.ErrorCode} when multiple (size: {itemsToShare.Count}) files are selected for persistent link");
+                        itemLimitResult = shareResult;
                     }
 
                     if (AppConfig.BackendFeaturesEnabled)
@@ -491,7 +493,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.Share
                     await query.ExecuteAsync();
                 }
 
-                return (shareInfo, ShareResult.Success);
+                return (shareInfo, itemLimitResult);
             }
             catch (ODataException oe)
             {
