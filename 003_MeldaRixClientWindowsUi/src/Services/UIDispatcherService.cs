@@ -47,9 +47,18 @@ namespace MeldaRix.Client.Windows.Ui.Services
          var op = DispatcherHelper.UIDispatcher.BeginInvoke(action);
          var waiter = new TaskCompletionSource<bool>();
 
-         op.Aborted += (s, e) => { waiter.SetResult(false); };
+         op.Aborted += (s, e) => { waiter.TrySetResult(false); };
 
-         op.Completed += (s, e) => { waiter.SetResult(true); };
+         op.Completed += (s, e) => { waiter.TrySetResult(true); };
+
+         if (op.Status == System.Windows.Threading.DispatcherOperationStatus.Completed)
+         {
+            waiter.TrySetResult(true);
+         }
+         else if (op.Status == System.Windows.Threading.DispatcherOperationStatus.Aborted)
+         {
+            waiter.TrySetResult(false);
+         }
 
          return waiter.Task;
       }
