@@ -73,7 +73,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
             {
                 logger.Error(LogTag + " Invalid json data passed");
             }
-            NamedPipeClientStream pipeClient;
+            NamedPipeClientStream pipeClient = null;
             try
             {
                 // With only a name given, the pipe is opened on the local machine.
@@ -85,6 +85,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
             catch (Exception e)
             {
                 logger.Error(e, LogTag + " Error in connecting to windows service");
+                pipeClient?.Dispose();
                 return;
             }
 
@@ -115,6 +116,10 @@ namespace MeldaRix.Client.Windows.Ui.Services
             catch (Exception e)
             {
                 logger.Error(e, "Error in sending json to windows service");
+            }
+            finally
+            {
+                pipeClient.Dispose();
             }
         }
     }
