@@ -78,8 +78,8 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 
             ShowItemSize = !rootFolder.IsAllShared() && !rootFolder.IsFavorites();
 
-            // A policy-managed folder is forced to false and, through SetIsSelected, registers a
-            // Cloud sync root even though no user acted.
+            // A policy-managed folder registers its current state as a sync root through
+            // SetIsSelected (whose argument is userTriggered), even though no user acted.
             if (IsGpoManaged)
             {
                 SetIsSelected(false);
@@ -326,7 +326,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
         private bool IsAnyChildSelectedOrPartial()
         {
             return syncSelectionViewModel.TempSyncRootSet.Array.Any(i =>
-                i.Path.IsDescendantOfExclusive(rootFolder.LocalPath));
+                i.SyncReason == SyncReason.Sync && i.Path.IsDescendantOfExclusive(rootFolder.LocalPath));
         }
 
         private void Expand()
@@ -373,14 +373,18 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 
 
         /// <summary>
-        /// The loop breaks on an exact path match. Otherwise the last matching Sync rule wins. With
-        /// an ancestor root /A and a descendant root /A/B/C, the child /A/B ends up null, or true
-        /// when the descendant comes first in the array.
+        /// The loop breaks on an exact path match. Otherwise the nearest ancestor root decides, and
+        /// a Sync root below the child gives null when no nearer Sync ancestor covers it.
         /// </summary>
         private (bool? syncState, bool managedState) GetChildState(SyncRootSet syncRootSet,
             FileSystemFolder child)
         {
-            bool? syncState = false;
+            var ancestors = syncRootSet.Array.Where(r => r.Path.IsAncestorOfExclusive(child.LocalPath)).ToList();
+            var nearestReason = ancestors.Where(a => !ancestors.Any(o => a.Path.IsAncestorOfExclusive(o.Path)))
+                .Select(a => (SyncReason?)a.SyncReason).FirstOrDefault();
+            var hasSyncedDescendant = syncRootSet.Array.Any(r =>
+                r.SyncReason == SyncReason.Sync && r.Path.IsDescendantOfExclusive(child.LocalPath));
+            bool? syncState = nearestReason == SyncReason.Sync ? true : (hasSyncedDescendant ? (bool?)null : false);
             // A policy-managed parent makes every child policy-managed as well.
             var managedState = IsGpoManaged || forcedSyncDecider.IsGpoManagedFolder(child.Id);
             
@@ -392,16 +396,6 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
                 {
                     syncState = syncRoot.SyncReason == SyncReason.Sync;
                     break;
-                }
-                if(syncRoot.SyncReason == SyncReason.Sync && syncRoot.Path.IsAncestorOfExclusive(child.LocalPath))
-                {
-                    // is ancestor of our child 
-                    syncState = true;
-                }
-                if (syncRoot.SyncReason == SyncReason.Sync && syncRoot.Path.IsDescendantOfExclusive(child.LocalPath))
-                {
-                    // is descendant of our child 
-                    syncState = null;
                 }
 
             }
