@@ -209,7 +209,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 
         private bool IsWorkflow => this.WorkflowOptions != null;
 
-        public bool CanAccessAddressBook => !IdentityService.AppUser.Roles.Contains(UserRole.Client);
+        public bool CanAccessAddressBook => IdentityService.AppUser.Roles?.Contains(UserRole.Client) != true;
 
         public override void Reset()
         {
@@ -625,11 +625,12 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
                    this.SendItemsViewModel.IsLoaded &&
                    (this.SendItemsViewModel.Items.Count + this.ItemsToUpload.Count == 1 &&
                    this.SendItemsViewModel.Contacts.Count > 0 &&
-                   this.WorkflowOptions.DueDateIsValid &&
+                   this.WorkflowOptions?.DueDateIsValid == true &&
+                   (this.SendItemsViewModel.Items.Count == 0 ||
                    this.ActionService.WorkflowActions.CanCreateWorkflow(
                        this.SendItemsViewModel.Capabilities,
                        this.SendItemsViewModel.Items[0],
-                       this.SendItemsViewModel.Items[0].Parent as Folder)); 
+                       this.SendItemsViewModel.Items[0].Parent as Folder))); 
         }
         #endregion
 
