@@ -475,7 +475,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             get
             {
                 // Users with the Client role cannot browse the address book.
-                return !IdentityService.AppUser.Roles.Contains(UserRole.Client);
+                return IdentityService.AppUser.Roles?.Contains(UserRole.Client) != true;
             }
         }
 
@@ -622,8 +622,8 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             // A workflow needs exactly one file in total, counting both shared items and pending
             // uploads. It also needs at least one To contact and a valid due date.
             return !IsFrozen && !IsBusy && !HasInvalidAddress && SendItemsViewModel != null && SendItemsViewModel.IsLoaded &&
-                   (SendItemsViewModel.Items.Count + ItemsToUpload.Count == 1 && SendItemsViewModel.Contacts.Count > 0 && WorkflowOptions.DueDateIsValid) &&
-                    ActionService.WorkflowActions.CanCreateWorkflow(SendItemsViewModel.Capabilities, SendItemsViewModel.Items[0], SendItemsViewModel.Items[0].Parent as Folder);
+                   (SendItemsViewModel.Items.Count + ItemsToUpload.Count == 1 && SendItemsViewModel.Contacts.Count > 0 && WorkflowOptions != null && WorkflowOptions.DueDateIsValid) &&
+                    (SendItemsViewModel.Items.Count == 0 || ActionService.WorkflowActions.CanCreateWorkflow(SendItemsViewModel.Capabilities, SendItemsViewModel.Items[0], SendItemsViewModel.Items[0].Parent as Folder));
         }
         #endregion
 
