@@ -68,6 +68,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
         private string description;
         private DateTime? lastUploadDate;
         private bool hasStatusIndicators;
+        private bool canEditNotes;
 
         public SfWindowsItemViewModel(
             [ServiceKey] Item item,
@@ -130,6 +131,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             this.actionService = actionService;
             Item = item;
             Description = item.Description;
+            LoadCanEditNotesAsync().Forget();
             // Key and the fallback URI require a non-null id and url when the view model is built.
             Key = Item.Id.NotNull(nameof(Item.Id));
             initialUri = item.url.NotNull(nameof(item.url));
@@ -254,12 +256,18 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
         [AutoCommand]
         public AsyncRelayCommand EditDescriptionCommand => editDescriptionCommand ??= new AsyncRelayCommand(ExecuteEditDescriptionCommand, CanExecuteEditDescriptionCommand);
 
-        private bool CanExecuteEditDescriptionCommand() => !IsBusy && permissionService.CanEditNotes(Item).Result;
+        private bool CanExecuteEditDescriptionCommand() => !IsBusy && canEditNotes;
+
+        private async Task LoadCanEditNotesAsync()
+        {
+            canEditNotes = await permissionService.CanEditNotes(Item);
+            editDescriptionCommand?.RaiseCanExecuteChanged();
+        }
 
         private async Task ExecuteEditDescriptionCommand()
         {
             // The trimmed text is both what gets saved and what is shown.
-            Description = Description.Trim();
+            Description = Description?.Trim();
             IsBusy = true;
             try
             {
