@@ -235,7 +235,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
             {
                 CurrentCompleteAction = async (success) =>
                 {
-                    if (success)
+                    if (success && EncryptEmailItem != null)
                     {
                         // Attachments are rebuilt as new items holding only Id, alias URL and file
                         // name.
@@ -488,6 +488,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified
             // IsRunning is cleared before the completion action runs. Reset at the end then drops
             // the action, so each action runs at most once.
             ResetFlags();
+            messenger.Unregister<QueueItemCompleteMessage>(this);
             if (CurrentCompleteAction != null)
             {
                 await CurrentCompleteAction(!ActionFailed);
