@@ -137,7 +137,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
                 }
                 if (SendType == SendType.RequestItems)
                 {
-                    return !UserAccountPreferences.RequireLoginOnUpload.GetValueOrDefault();
+                    return !(UserAccountPreferences?.RequireLoginOnUpload ?? false);
                 }
                 return true;
             }
@@ -510,7 +510,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
             AccessRights.SyncWith(accessRights);
             SupportedAccessRights.Clear();
             SupportedWatermarkAccessRights.Clear();
-            accessRights.ForEach(x =>
+            accessRights?.ForEach(x =>
             {
                 if (x.IsWatermarked.GetValueOrDefault())
                 {
