@@ -65,7 +65,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             var shareOptions = new ShareOptions
             {
                 NotifyMeOnDownload = NotifyMe,
-                ExpirationDays = SelectedExpirationOption.ExpirationDays,
+                ExpirationDays = SelectedExpirationOption?.ExpirationDays,
                 RequireRecipientLogin = RequireRecipientLogin,
                 SendMeACopy = SendMeACopy,
                 MaxDownloads = MaxDownloads,
@@ -459,13 +459,13 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             // Every flag except SendAnonymous must carry a value; a null one throws here.
             SendMeACopy = shareOptions.SendMeACopy.Value;
             NotifyMe = shareOptions.NotifyMeOnDownload.Value;
-            // This runs before userAccountPreferences and SelectedAccessRight are set, so login is
-            // not yet forced by them; it is forced later when the access right is selected.
+            userAccountPreferences = shareOptions.UserAccountPreferences;
+            // This runs before SelectedAccessRight is set, so login is not yet forced by the
+            // access right; that is forced later when the access right is selected.
             RequireRecipientLogin = shareOptions.RequireRecipientLogin.Value;
             MaxDownloads = shareOptions.MaxDownloads.Value;
             LinkToLatest = shareOptions.LinkToLatest.Value;
             EncryptEmail = shareOptions.EncryptEmail.Value;
-            userAccountPreferences = shareOptions.UserAccountPreferences;
 
             MaxDownloadOptions = DefaultMaxDownloadOptions;
             SendAnonymous = shareOptions.SendAnonymous ?? false;
