@@ -81,7 +81,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
             var currentShareOptions = new ShareOptions
             {
                 NotifyMeOnDownload = NotifyMe,
-                ExpirationDays = SelectedExpirationOption.ExpirationDays,
+                ExpirationDays = SelectedExpirationOption?.ExpirationDays,
                 RequireRecipientLogin = RequireRecipientLogin,
                 SendMeACopy = SendMeACopy,
                 MaxDownloads = IsEditPermissionSelected ? LoadedShareOptions.MaxDownloads : MaxDownloads,
@@ -168,8 +168,8 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
                     OnPropertyChanged(nameof(RequireLoginOnDownload));
                     if (SendType != SendType.RequestItems)
                     {
-                        RequireRecipientLogin = RequireLoginOnDownload;
                         IsEditPermissionSelected = selectedAccessRight?.AccessRightType == ShareAccessRightType.EditOnline;
+                        RequireRecipientLogin = RequireLoginOnDownload;
                     }
                 }
             }
