@@ -84,56 +84,67 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
         {
             IsLoaded = false;
             IsBusy = true;
-            await LoadVersionsAsync(20);
-            IsBusy = false;
-            IsLoaded = true;
+            try
+            {
+                await LoadVersionsAsync(20);
+            }
+            finally
+            {
+                IsBusy = false;
+                IsLoaded = true;
+            }
         }
 
         public async Task LoadVersionsAsync(int numberOfVersionsToLoad = 20)
         {
             IsBusy = true;
-            AppService.ReportingService.LeaveBreadcrumb(ItemBreadcrumb.ViewVersions.Breadcrumb);
-            ReportingService.SendEvent(EventAction.GetViewVersions());
-            // The versions are requested newest first, so the first entry of the feed is treated
-            // as the current version further down.
-            var collection = await AppService.MeldaRixClient.Items.Stream(Item.GetObjectUri(true))
-                .OrderBy("CreationDate desc")
-                .Top(numberOfVersionsToLoad)
-                .ExecuteAsync();
-            // A null response returns early and keeps the versions already shown. Only a real
-            // response replaces the lists.
-            if (collection == null)
+            try
+            {
+                AppService.ReportingService.LeaveBreadcrumb(ItemBreadcrumb.ViewVersions.Breadcrumb);
+                ReportingService.SendEvent(EventAction.GetViewVersions());
+                // The versions are requested newest first, so the first entry of the feed is treated
+                // as the current version further down.
+                var collection = await AppService.MeldaRixClient.Items.Stream(Item.GetObjectUri(true))
+                    .OrderBy("CreationDate desc")
+                    .Top(numberOfVersionsToLoad)
+                    .ExecuteAsync();
+                // A null response returns early and keeps the versions already shown. Only a real
+                // response replaces the lists.
+                if (collection == null)
+                {
+                    IsBusy = false;
+                    return;
+                }
+                // The selection is cleared along with the list, so a selection can never point at a
+                // version that is no longer shown.
+                ItemVersions.Clear();
+                SelectedVersions.Clear();
+
+                foreach (var item in collection.Feed)
+                {
+                    // We need this for the capability service. It works this way on the server
+                    item.Parent = Item.Parent;
+                    ItemVersions.Add(
+                        new ItemVersionViewModel(
+                            AppService,
+                            MessengerInstance,
+                            DispatcherService,
+                            capabilityService,
+                            IdentityService,
+                            item));
+                }
+
+                // Marking the current version only works because of the CreationDate descending order.
+                // An empty feed leaves no version marked.
+                if (ItemVersions.Count > 0)
+                {
+                    ItemVersions[0].IsCurrent = true;
+                }
+            }
+            finally
             {
                 IsBusy = false;
-                return;
             }
-            // The selection is cleared along with the list, so a selection can never point at a
-            // version that is no longer shown.
-            ItemVersions.Clear();
-            SelectedVersions.Clear();
-
-            foreach (var item in collection.Feed)
-            {
-                // We need this for the capability service. It works this way on the server
-                item.Parent = Item.Parent;
-                ItemVersions.Add(
-                    new ItemVersionViewModel(
-                        AppService,
-                        MessengerInstance,
-                        DispatcherService,
-                        capabilityService,
-                        IdentityService,
-                        item));
-            }
-
-            // Marking the current version only works because of the CreationDate descending order.
-            // An empty feed leaves no version marked.
-            if (ItemVersions.Count > 0)
-            {
-                ItemVersions[0].IsCurrent = true;
-            }
-
-            IsBusy = false;
         }
 
         public ObservableCollection<ItemVersionViewModel> ItemVersions { get; } =
@@ -322,13 +333,18 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 
         private async Task DownloadFile(string filePath)
         {
-            // OpenOrCreate does not truncate, so a longer file left over from an earlier write
-            // would keep its trailing bytes. The stream is disposed when the download finishes or
-            // throws.
-            using var writeStream = System.IO.File.Open(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
-            await ServiceLocator.Current.GetInstance<IDownloader>().Download(
-                (File)SelectedVersions[0].Item,
-                writeStream);
+            // The download is written to a separate file and moved to filePath only once it
+            // completes, so an interrupted download never leaves a file at filePath. The stream is
+            // disposed when the download finishes or throws.
+            var partialPath = filePath + ".part";
+            using (var writeStream = System.IO.File.Open(partialPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
+            {
+                await ServiceLocator.Current.GetInstance<IDownloader>().Download(
+                    (File)SelectedVersions[0].Item,
+                    writeStream);
+            }
+
+            System.IO.File.Move(partialPath, filePath);
         }
     }
 }
