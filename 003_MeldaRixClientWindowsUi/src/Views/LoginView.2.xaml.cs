@@ -217,14 +217,16 @@ namespace MeldaRix.Client.Windows.Ui.Views
             {
                 // Stops the browser requesting the completion page once its query has been read.
                 e.Cancel = true;
+                lastNavigatingUri = null;
             }
         }
 
         private void Browser_NavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
-            // Only the latest started navigation is rechecked, and against its starting address.
-            // Completions of older navigations are ignored.
-            if (e.NavigationId == this.lastNavigationId)
+            // Only the latest started navigation is rechecked, and against its starting address,
+            // unless it was already handled when it started. Completions of older navigations are
+            // ignored.
+            if (e.NavigationId == this.lastNavigationId && this.lastNavigatingUri != null)
             {
                 IsCompletionUri(new Uri(this.lastNavigatingUri));
             }
