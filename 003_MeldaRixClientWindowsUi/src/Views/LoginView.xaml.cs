@@ -377,6 +377,7 @@ namespace MeldaRix.Client.Windows.Ui.Views
             if (this.IsCompletionUri(new Uri(e.Uri)))
             {
                 e.Cancel = true;
+                lastNavigatingUri = null;
             }
         }
 
@@ -384,7 +385,7 @@ namespace MeldaRix.Client.Windows.Ui.Views
         {
             // Only the most recently started navigation is rechecked; completions of superseded
             // navigations are ignored.
-            if (e.NavigationId == lastNavigationId)
+            if (e.NavigationId == lastNavigationId && lastNavigatingUri is not null)
             {
                 IsCompletionUri(new Uri(lastNavigatingUri));
             }
