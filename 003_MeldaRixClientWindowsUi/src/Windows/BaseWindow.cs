@@ -135,13 +135,13 @@ public abstract class BaseWindow : Window, IPrimaryWindow
 
     protected override void OnClosing(CancelEventArgs e)
     {
+        base.OnClosing(e);
+
         // The handle may already be closed or invalid; Set on it would throw.
-        if (IsWindowWaiterValid())
+        if (!e.Cancel && IsWindowWaiterValid())
         {
             windowWaiter.Set();
         }
-
-        base.OnClosing(e);
     }
 
 
