@@ -87,7 +87,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
                 logger?.Info("[MainWindow] OnClosed blocking");
                 // Closing during a blocked session end waits here, on the UI thread, until pending
                 // work clears and the event is set.
-                blockingEvent.WaitOne();
+                WaitForBlockingEvent();
                 logger?.Info("[MainWindow] OnClosed after waiting");
             }
 
@@ -99,6 +99,15 @@ namespace MeldaRix.Client.Windows.Ui.Windows
         private void OnSourceInitialized(object sender, EventArgs eventArgs)
         {
             InitHandleSource();
+        }
+
+        private void WaitForBlockingEvent()
+        {
+            // Keeps the dispatcher running so the queued state handlers can set the event.
+            var frame = new System.Windows.Threading.DispatcherFrame();
+            ThreadPool.RegisterWaitForSingleObject(blockingEvent,
+                (state, timedOut) => frame.Continue = false, null, Timeout.Infinite, true);
+            System.Windows.Threading.Dispatcher.PushFrame(frame);
         }
         
         private void InitHandleSource()
@@ -244,7 +253,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
                         logger?.Info($"{LogTag}Ending session before waiting");
                         // Blocks until pending work clears so the process is not torn down
                         // mid-upload or mid-restore.
-                        blockingEvent.WaitOne();
+                        WaitForBlockingEvent();
                         logger?.Info($"{LogTag}Ending session after waiting");
                         handled = true;
                         break;
