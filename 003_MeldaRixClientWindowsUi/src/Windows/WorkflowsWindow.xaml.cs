@@ -167,8 +167,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 				return;
 			}
 
-			// The catch handles only non-connection errors, so a connection error propagates.
-			// IsBusy is then not reset and stays true.
+			// Only non-connection errors are logged. IsBusy is reset in every case.
 			this.ViewModel.IsBusy = true;
 			try
 			{
@@ -176,11 +175,17 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 				var link = await AppService.MeldaRixClient.Workflows.GetLink(clickedWorkflow.Workflow.url).ExecuteAsync();
 				Process.Start(link.Link);
 			}
-			catch (Exception exception) when (!exception.IsConnectionError())
+			catch (Exception exception)
 			{
-				AppService.LoggingService.Error(exception, "Could not get approvals view link");
+				if (!exception.IsConnectionError())
+				{
+					AppService.LoggingService.Error(exception, "Could not get approvals view link");
+				}
 			}
-			this.ViewModel.IsBusy = false;
+			finally
+			{
+				this.ViewModel.IsBusy = false;
+			}
 		}
 
 		private async void GridViewColumnHeader_Click(object sender, RoutedEventArgs e)
@@ -222,7 +227,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 				: "LastStatusUpdate";
 
 			var column = this.FullList.GetVisualChildren<GridViewColumnHeader>()
-				.First(i => i.Tag is string && (string)i.Tag == sort);
+				.FirstOrDefault(i => i.Tag is string && (string)i.Tag == sort);
 			// The popup buttons reuse the column header handler, so both paths sort and set the
 			// adorners the same way. The popup's "Due" and "LastStatusUpdate" must match the
 			// header Tags in the XAML.
@@ -294,7 +299,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 
 		private void ScrollToTop()
 		{
-			this.fullListScroller.ScrollToTop();
+			this.fullListScroller?.ScrollToTop();
 		}
 
 		/// <summary>
@@ -335,7 +340,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 			{
 				column = this.FullList
 					.GetVisualChildren<GridViewColumnHeader>()
-					.First(i => i.Tag is string && (string)i.Tag == sortBy);
+					.FirstOrDefault(i => i.Tag is string && (string)i.Tag == sortBy);
 				if (column == null)
 				{
 					return;
