@@ -45,8 +45,8 @@ namespace MeldaRix.Client.Windows.Ui.IPC
 
 		/// <summary>
 		/// Serves one pipe connection. It runs the handshake, then answers requests until a send or
-		/// receive fails, and finally destroys the connection and removes itself from the owner. If
-		/// the handshake fails, it returns without calling RemoveClientWorker.
+		/// receive fails, and finally destroys the connection and removes itself from the owner, also
+		/// when the handshake fails.
 		/// </summary>
 		public void ThreadMain()
 		{
@@ -56,6 +56,7 @@ namespace MeldaRix.Client.Windows.Ui.IPC
 			{
 				logger.Trace($"{LogTag} ValidateHandShake failed.");
 				WindowsIpc.WinIpcDestroy(ConnectionHandle);
+				owner.RemoveClientWorker(ConnectionHandle);
 				return;
 			}
 
