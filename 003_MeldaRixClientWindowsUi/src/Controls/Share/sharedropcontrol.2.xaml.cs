@@ -309,7 +309,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Share
             control.dropAdorner.Style = control.AdornerStyle ?? control.FindResource("ShareDragDropAdorner") as Style;
 
             // After the style has set update the padding to our property
-            control.Padding = control.AdornerMargin;
+            control.dropAdorner.Padding = control.AdornerMargin;
         }
 
         public bool ShowListSeparator
