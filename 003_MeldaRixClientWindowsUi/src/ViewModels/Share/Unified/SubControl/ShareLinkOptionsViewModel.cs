@@ -322,7 +322,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
         {
             base.LoadOptions(shareOptions);
             // The requested level is the starting point, and the access rules may still adjust it.
-            UpdateAccessLevels(shareOptions.ShareAccessLevel);
+            UpdateAccessLevels(shareOptions?.ShareAccessLevel);
         }
 
         /// <summary>
