@@ -116,7 +116,7 @@ namespace MeldaRix.Client.Windows.Ui.Services.Share
         {
             // Client-role users never see the encrypted email option, whatever the account
             // preference.
-            if (identityService.AppUser.Roles.Contains(UserRole.Client))
+            if (identityService.AppUser.Roles?.Contains(UserRole.Client) == true)
             {
                 return false;
             }
