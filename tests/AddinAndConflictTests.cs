@@ -67,6 +67,18 @@ namespace BackEnd.Tests
                 Assert.Equal("A new version", (string)prompt["message"]);
                 Assert.Equal(new[] { "Load new version", "Continue" }, prompt["command"].Values<string>());
             }
+
+            // Of two prompts told before the sender's loop wakes, the first is sent first.
+            using (var addin = AddinPipe(out var addinPipeName))
+            {
+                var sender = new AddinIpcSender(log, addinPipeName);
+                sender.Send(@"{""path"":""a.docx""}");
+                sender.Send(@"{""path"":""b.docx""}");
+                sender.Start(CancellationToken.None);
+                await Within(addin.WaitForConnectionAsync());
+
+                Assert.Equal("a.docx", (string)(await Read(addin))["path"]);
+            }
         }
 
         [Fact]

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
 using MeldaRix.Api.Client;
+using MeldaRix.Api.Client.Exceptions;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Client.Core.Actions;
@@ -281,6 +282,13 @@ namespace BackEnd.Tests
             Assert.Equal(new[] { "f1b", "f1" }, versions.ItemVersions.Select(v => v.Item.Id));
             Assert.Equal(new[] { true, false }, versions.ItemVersions.Select(v => v.IsCurrent));
             Assert.True(versions.IsLoaded);
+
+            // A request the server fails leaves the list loaded and no longer busy.
+            var gone = new File { Id = "gone", StreamID = "st9", Name = "c.docx", FileName = "c.docx", Parent = docs, url = server.EntityUri("Items", "gone") };
+            var failed = new VersionsViewModel(gone, appService, null, new CapabilityService(), messenger, new Dispatcher(), identity, null);
+            await Assert.ThrowsAsync<ODataException>(failed.LoadAsync);
+            Assert.False(failed.IsBusy);
+            Assert.True(failed.IsLoaded);
         }
 
         [Fact]
@@ -379,6 +387,20 @@ namespace BackEnd.Tests
             options.ShareAccessRight = options.ShareAccessRights.Single(r => r.AccessRightType == ShareAccessRightType.FullControl);
             shareService.OverrideShareOptionsIfNeeded(options, docs, new List<Item> { docx }, SendType.SendFile, true);
             Assert.Equal(-1, options.EffectiveMaxDownloads);
+        }
+
+        [Fact]
+        public async Task EditingOnlineRequiresTheRecipientsLoginAndAnotherRightDropsIt()
+        {
+            var options = await shareService.GetCurrentOptions(ShareActionType.Link);
+            options.UserAccountPreferences.EnableEmployeeLoginShareLinks = true;
+            var shareOptions = new ShareOptionsViewModel(appService, messenger, new UiThread(), identity, shareService);
+            shareOptions.Load(docs, new List<Item> { docx }, SendType.SendFile, ShareActionType.Link, options);
+
+            shareOptions.SelectedAccessRight = options.ShareAccessRights.Single(r => r.AccessRightType == ShareAccessRightType.EditOnline);
+            Assert.True(shareOptions.RequireRecipientLogin);
+            shareOptions.SelectedAccessRight = options.ShareAccessRights.Single(r => r.AccessRightType == ShareAccessRightType.FullControl);
+            Assert.False(shareOptions.RequireRecipientLogin);
         }
 
         [Fact]

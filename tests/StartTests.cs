@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -80,7 +81,11 @@ namespace BackEnd.Tests
             ioc.Register<IAuthRegistryWrapper, AuthRegistryWrapper>();
             ioc.Register<IFeatureSettings, FeatureSettings>();
             ioc.Register<IConflictDetectionService>(() => null);
+            // Registration runs on en-US, then puts back the process's default cultures, unset here.
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = null;
             ioc.RegisterFeatureFlags();
+            Assert.Null(CultureInfo.DefaultThreadCurrentCulture);
+            Assert.Null(CultureInfo.DefaultThreadCurrentUICulture);
             var registry = ioc.GetInstance<IReadOnlyFlagRegistry<string>>();
 
             registry.Get<FeatureFlag>("office-addin-registration").Execute();
