@@ -318,10 +318,8 @@ namespace MeldaRix.Client.Windows.Ui
 
         private void SetCacheLocationSettingMetadata()
         {
-            // Despite the name, this is true when GPO sets a non-empty cache location, and "True"
-            // is what gets reported.
-            bool isEmpty = !string.IsNullOrEmpty(Ioc.ServiceLocator.GetInstance<IGpoService>().CacheLocation);
-            ReportingService.SetMetadataForSession(CustomDimension.CacheLocationSet, isEmpty.ToString());
+            bool isCacheLocationSet = !string.IsNullOrEmpty(Ioc.ServiceLocator.GetInstance<IGpoService>().CacheLocation);
+            ReportingService.SetMetadataForSession(CustomDimension.CacheLocationSet, isCacheLocationSet.ToString());
         }
 
         private void SetMeldaRixToolsInstallationMetadata()

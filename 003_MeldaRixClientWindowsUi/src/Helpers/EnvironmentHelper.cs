@@ -96,8 +96,8 @@ namespace MeldaRix.Client.Windows.Ui.Helpers
                 // such as "6.3", is parsed instead.
                 if (windowsMajorver == null || windowsMinorver == null)
                 {
-                    registryHelper.TryGetValue(regkey, WindowsCurrentVersionValueName, out string bldNumber);
-                    return new System.Version(bldNumber);
+                    registryHelper.TryGetValue(regkey, WindowsCurrentVersionValueName, out string currentVersion);
+                    return new System.Version(currentVersion);
                 }
                 // For example, values 10, 0 and "19045" give 10.0.19045.
                 return new System.Version($"{windowsMajorver}.{windowsMinorver}.{windowsBuildNumber}");

@@ -849,13 +849,13 @@ namespace MeldaRix.Client.Windows.Ui.Services
             switch (message.State)
             {
                 case MeldaRixCopyState.Started:
-                    GetCopyOnMeldaRixStartMessageBody(message, out body, out title);
+                    GetCopyOnMeldaRixStartMessage(message, out title, out body);
                     break;
                 case MeldaRixCopyState.Completed:
-                    GetCopyOnMeldaRixCompleteMessage(message, out body, out title);
+                    GetCopyOnMeldaRixCompleteMessage(message, out title, out body);
                     break;
                 case MeldaRixCopyState.Failed:
-                    GetCopyOnMeldaRixFailedMessageBody(message, out body, out title);
+                    GetCopyOnMeldaRixFailedMessage(message, out title, out body);
                     break;
                 default:
                     logger.Warn($"Invalid state passed for MeldaRixCopyStateMessage: {message.State}");
@@ -866,11 +866,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
             // either one empty shows nothing.
             if (!string.IsNullOrEmpty(body) && !string.IsNullOrEmpty(title))
             {
-                // The getters above are called with body and title passed in swapped slots, so
-                // here "body" holds the title and "title" holds the body. Swapping these two
-                // arguments back puts each in its right place; change both places together or
-                // neither.
-                SendSystemTrayMessage(body, title);
+                SendSystemTrayMessage(title, body);
             }
         }
 
@@ -919,7 +915,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
         /// Uses the same single or multiple choice as the completed text, and also needs at least
         /// one item.
         /// </summary>
-        private void GetCopyOnMeldaRixFailedMessageBody(MeldaRixCopyStateMessage stateMessage, out string title, out string body)
+        private void GetCopyOnMeldaRixFailedMessage(MeldaRixCopyStateMessage stateMessage, out string title, out string body)
         {
             title = AppResources.Notification_CopyOnSFFailed_Title;
             if (stateMessage.ItemsToCopy.Count() > 1)
@@ -940,7 +936,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
         /// Uses the same single or multiple choice as the completed text, and also needs at least
         /// one item.
         /// </summary>
-        private void GetCopyOnMeldaRixStartMessageBody(MeldaRixCopyStateMessage stateMessage, out string title, out string body)
+        private void GetCopyOnMeldaRixStartMessage(MeldaRixCopyStateMessage stateMessage, out string title, out string body)
         {
             title = AppResources.Notification_CopyOnSF_Title;
             if (stateMessage.ItemsToCopy.Count() > 1)

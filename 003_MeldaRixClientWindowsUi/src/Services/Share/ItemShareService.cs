@@ -987,12 +987,12 @@ namespace MeldaRix.Client.Windows.Ui.Services.Share
             int maxExpirationDays = identityService.AppUser?.Account?.Preferences?.ShareIDMaxExpirationDays ?? DefaultMaxShareExpirationDays;
 
             // Check whether any of the selected items has more restrictive expiration date than max.
-            var neverExpiringItems = itemsToShare?.Where(i => i.ExpirationDate.GetValueOrDefault(DateTime.MaxValue).Year < 9999).ToList();
-            if (!neverExpiringItems.IsNullOrEmpty())
+            var expiringItems = itemsToShare?.Where(i => i.ExpirationDate.GetValueOrDefault(DateTime.MaxValue).Year < 9999).ToList();
+            if (!expiringItems.IsNullOrEmpty())
             {
                 // TimeSpan.Days truncates toward zero, so an item expiring in 10 days 20 hours
                 // counts as 10. The smallest value among the items becomes the candidate limit.
-                var maxExpirationDaysAmongItems = neverExpiringItems.Select(i => (i.ExpirationDate.GetValueOrDefault() - DateTime.UtcNow).Days).Min();
+                var maxExpirationDaysAmongItems = expiringItems.Select(i => (i.ExpirationDate.GetValueOrDefault() - DateTime.UtcNow).Days).Min();
                 // Here -1 is treated as no limit, so any item limit replaces it. Example: account
                 // max 366 and an item expiring in 10 days gives 10. A parent folder value of 30
                 // then leaves it at 10.

@@ -539,7 +539,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
                 var isViewOnlyEnable = ItemShareService.IsSupportedForView(ItemsSharing);
                 // Must run before the selection below so the lookup searches the list for the
                 // current watermark state.
-                GetDisplayAccessRight(AddWatermark, editOnlineEnable, isViewOnlyEnable);
+                UpdateDisplayAccessRights(AddWatermark, editOnlineEnable, isViewOnlyEnable);
                 // Matching is by converted AccessRightType, not by reference, because the display
                 // lists hold copies from WithUpdatedDisplayText. If nothing matches, the setter
                 // stores null and the FullControl fallback below is tried.
@@ -557,7 +557,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels.Share.Unified.SubControl
             }
         }
 
-        private void GetDisplayAccessRight(bool waterMark, bool editOnlineEnable, bool isViewOnlyEnable)
+        private void UpdateDisplayAccessRights(bool waterMark, bool editOnlineEnable, bool isViewOnlyEnable)
         {
             if (waterMark)
             {
