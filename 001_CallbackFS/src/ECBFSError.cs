@@ -38,7 +38,7 @@ namespace CallbackFS
 
 		public ECBFSError(String Message) : base(1359, Message) { }
 
-		private void my()
+		private void DisposeManagedResources()
 		{
 
         }
@@ -92,11 +92,11 @@ namespace CallbackFS
         /// <summary>
         /// Only the disposing path does work; there is no finalizer here.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			if (A_0)
+			if (disposing)
 			{
-				my();
+				DisposeManagedResources();
 			}
 		}
 

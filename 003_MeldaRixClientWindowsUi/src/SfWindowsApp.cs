@@ -247,12 +247,12 @@ namespace MeldaRix.Client.Windows.Ui
                 if (e is CryptographicException)
                 {
                     dictionary = new Dictionary<string, string>();
-                    string val = "false";
+                    string domainJoined = "false";
                     if (!(Environment.UserDomainName == Environment.MachineName))
                     {
-                        val = "true";
+                        domainJoined = "true";
                     }
-                    dictionary.Add("DomainJoined", val);
+                    dictionary.Add("DomainJoined", domainJoined);
                 }
                 reportingService.HandledException(e, false, dictionary);
                 isAuthenticating = false;
@@ -676,24 +676,24 @@ namespace MeldaRix.Client.Windows.Ui
 
         private async Task EnsurePendingActionsComplete()
         {
-            var taskcs = new TaskCompletionSource<bool>();
+            var queueDrained = new TaskCompletionSource<bool>();
 
-            // Note that taskcs.TrySetResult is idempotent, and it is permissible for this event handler to be called multiple times
+            // Note that queueDrained.TrySetResult is idempotent, and it is permissible for this event handler to be called multiple times
             ActionQueue.StateChanged += (sender, queueState) =>
             {
                 if ((queueState & QueueState.HasRunnableActions) == 0)
                 {
-                    taskcs.TrySetResult(true);
+                    queueDrained.TrySetResult(true);
                 }
             };
 
             // If the queue is empty to start with, StateChanged might never fire
             if ((ActionQueue.State & QueueState.HasRunnableActions) == 0)
             {
-                taskcs.TrySetResult(true);
+                queueDrained.TrySetResult(true);
             }
 
-            await taskcs.Task;
+            await queueDrained.Task;
         }
 
         private void HandleDriveMountFailure(Exception e)

@@ -149,15 +149,15 @@ namespace MeldaRix.Client.Windows.Ui.Logging
 
         private void CloseCurrentLogFile()
         {
-            var temp = streamWriter;
+            var writerToClose = streamWriter;
             streamWriter = null;
-            var temp2 = fileStream;
+            var streamToClose = fileStream;
             fileStream = null;
 
             // The old file is closed in the background so the logging thread is not held up.
             Task.Run(() =>
             {
-                CloseStream(temp, temp2);
+                CloseStream(writerToClose, streamToClose);
             });
         }
 

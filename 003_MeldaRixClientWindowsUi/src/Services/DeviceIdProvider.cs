@@ -109,7 +109,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
                     // whole rather than overwritten in part.
                     using (Stream stream = this.fileSystem.File.Open(this.deviceIdPath, FileMode.Create, FileAccess.ReadWrite))
                     {
-                        new BinaryFormatter().Serialize(stream, (object)this.deviceId);
+                        new BinaryFormatter().Serialize(stream, this.deviceId);
                     }
                 }
             }
@@ -131,7 +131,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
         /// </summary>
         private string LoadDeviceIdFileFromPath()
         {
-            string str = (string) null;
+            string deviceId = null;
             try
             {
                 if (this.fileSystem.File.Exists(this.deviceIdPath))
@@ -144,7 +144,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
                             // deserialization error.
                             if ((stream.Length > 0L))
                             {
-                                str = (string)new BinaryFormatter { Binder = new NoTypesBinder() }.Deserialize(stream);
+                                deviceId = (string)new BinaryFormatter { Binder = new NoTypesBinder() }.Deserialize(stream);
                             }
                         }
                     }
@@ -160,7 +160,7 @@ namespace MeldaRix.Client.Windows.Ui.Services
             {
                 this.reportingService.HandledException(exception);
             }
-            return str;
+            return deviceId;
         }
 
         /// <summary>

@@ -26,7 +26,6 @@ using MeldaRix.Client.Windows.Cbfs.ViewModels;
 using MeldaRix.Client.Windows.Models.App;
 using MeldaRix.Client.Windows.Models.Enums;
 using MeldaRix.Client.Windows.Models.Types;
-using Enu = MeldaRix.Client.Core.Extensions.LinqExtensions;
 using MeldaRix.Client.Windows.Ui.Messages;
 using MeldaRix.Client.Windows.Ui.Resources;
 using MeldaRix.Client.Windows.Ui.Services;
@@ -104,7 +103,7 @@ namespace MeldaRix.Client.Windows.Ui.ViewModels
 
             // Every value of the enum is listed in declaration order, so adding a member to the
             // enum also adds it to the picker.
-            Enu.AddRange(ConflictResolutionOptions,Enum.GetValues(typeof(FileConflictResolutionType)).Cast<FileConflictResolutionType>());
+            LinqExtensions.AddRange(ConflictResolutionOptions,Enum.GetValues(typeof(FileConflictResolutionType)).Cast<FileConflictResolutionType>());
           
             ResetCommand = new AsyncRelayCommand(ExecuteResetCommand);
             LogoutCommand = new RelayCommand<LogoutReason>(ExecuteLogoutCommand);

@@ -141,14 +141,14 @@ namespace MeldaRix.Client.Windows.Ui.IPC.Addin
 
         private async Task HandleHandshakeSuccess()
         {
-            var rt = new JObject
+            var response = new JObject
             {
                 { "message", HandShakeSuccess }
             };
 
             // The success reply goes first. The add-in sends its own pipe name only after reading
             // it.
-            SendHandshakeResponse(rt);
+            SendHandshakeResponse(response);
             (bool success, string addinServerName) = await TryGetAddinServerPipeName();
             if (!success)
             {
@@ -164,12 +164,12 @@ namespace MeldaRix.Client.Windows.Ui.IPC.Addin
 
         private void HandleHandshakeFailure()
         {
-            var rt = new JObject
+            var response = new JObject
             {
                 { "message", HandShakeFailure }
             };
 
-            SendHandshakeResponse(rt);
+            SendHandshakeResponse(response);
         }
 
         private void SendHandshakeResponse(JObject msg)

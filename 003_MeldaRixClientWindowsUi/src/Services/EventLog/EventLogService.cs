@@ -47,15 +47,15 @@ namespace MeldaRix.Client.Windows.Ui.Services.EventLog
 			{
 				// This assumes every record from an EventLogReader is an EventLogRecord. Any other
 				// type would be null here, and the next line would throw.
-				var record1 = record as EventLogRecord;
+				var eventLogRecord = record as EventLogRecord;
 				yield return new EventLog
 				{
-					CreationTime = record1.TimeCreated ?? DateTime.MinValue,
-					Description = record1.FormatDescription(),
-					EventId = record1.Id,
-					EventLevel = record1.Level != null ? (StandardEventLevel)record1.Level : StandardEventLevel.LogAlways,
+					CreationTime = eventLogRecord.TimeCreated ?? DateTime.MinValue,
+					Description = eventLogRecord.FormatDescription(),
+					EventId = eventLogRecord.Id,
+					EventLevel = eventLogRecord.Level != null ? (StandardEventLevel)eventLogRecord.Level : StandardEventLevel.LogAlways,
 					LogName = logName,
-					ProviderName = record1.ProviderName
+					ProviderName = eventLogRecord.ProviderName
 				};
 
 				record = logReader.ReadEvent();
