@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -102,7 +103,7 @@ namespace MeldaRix.Client.Windows.Ui.Controls
             catch (ODataException odataException)
             {
                 // Handle the error if the view is created before Item Versions are initiated.
-                if ((int)odataException.Code == 404 && !ViewModel.ItemVersions.Any())
+                if (odataException.Code == HttpStatusCode.NotFound && !ViewModel.ItemVersions.Any())
                 {
                     // A 404 while nothing has loaded stops paging; other OData errors are
                     // swallowed and leave it on so a later scroll tries again.

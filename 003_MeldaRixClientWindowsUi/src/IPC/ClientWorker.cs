@@ -112,7 +112,7 @@ namespace MeldaRix.Client.Windows.Ui.IPC
 
 			string message = string.Empty;
 			result = WindowsIpc.WinIpcReceiveString(ConnectionHandle, out message);
-			if ((uint)result != (uint)SfResult.SfSuccess)
+			if (result != SfResult.SfSuccess)
 			{
 				logger.Error($"{LogTag} ValidateHandShake: Init Receive packet failed. " + result);
 				return false;

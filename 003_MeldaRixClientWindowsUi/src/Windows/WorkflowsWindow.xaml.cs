@@ -227,7 +227,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 				: "LastStatusUpdate";
 
 			var column = this.FullList.GetVisualChildren<GridViewColumnHeader>()
-				.FirstOrDefault(i => i.Tag is string && (string)i.Tag == sort);
+				.FirstOrDefault(i => i.Tag is string tag && tag == sort);
 			// The popup buttons reuse the column header handler, so both paths sort and set the
 			// adorners the same way. The popup's "Due" and "LastStatusUpdate" must match the
 			// header Tags in the XAML.
@@ -340,7 +340,7 @@ namespace MeldaRix.Client.Windows.Ui.Windows
 			{
 				column = this.FullList
 					.GetVisualChildren<GridViewColumnHeader>()
-					.FirstOrDefault(i => i.Tag is string && (string)i.Tag == sortBy);
+					.FirstOrDefault(i => i.Tag is string tag && tag == sortBy);
 				if (column == null)
 				{
 					return;
