@@ -53,7 +53,7 @@ using PermissionService = MeldaRix.Client.Windows.Cbfs.Permissions.PermissionSer
 namespace BackEnd.Tests
 {
     /// <summary>
-    /// The Explorer extension's side of the app (issue 5): the native pipe, the JSON requests and
+    /// The Explorer extension's side of the app: the native pipe, the JSON requests and
     /// answers, the menu a selection gets and the commands the handler dispatches. The drive holds
     /// what the in-memory server lists: \Docs (a.txt, b.txt) and the personal folder \Mine (Plans).
     /// The GetAllowedActions test sets the locator JsonHandler resolves the action service from.

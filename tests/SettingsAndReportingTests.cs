@@ -53,7 +53,7 @@ namespace BackEnd.Tests
 {
     /// <summary>
     /// Settings, manage sync, vacuum, updates, the last run's crash, the log bundle and the user's
-    /// databases (issue 10). Their windows are WPF and do not load under Mono.
+    /// databases. Their windows are WPF and do not load under Mono.
     /// </summary>
     public class SettingsAndReportingTests
     {

@@ -42,7 +42,7 @@ using File = MeldaRix.Api.Client.Models.File;
 namespace BackEnd.Tests
 {
     /// <summary>
-    /// Sharing, file requests and versions (issue 6), through the in-memory server. It holds the
+    /// Sharing, file requests and versions, through the in-memory server. It holds the
     /// folder Docs (fo1) with a.docx (f1, a later version f1b), b.pdf (f2) and the folder Plans
     /// (fo2), and the file box (filebox) with c.txt. The account allows links of 30 days at most.
     /// </summary>
