@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using System.Windows.Threading;
 using GalaSoft.MvvmLight.Threading;
 using MeldaRix.Client.Core.Services;
 
@@ -51,11 +52,11 @@ namespace MeldaRix.Client.Windows.Ui.Services
 
          op.Completed += (s, e) => { waiter.TrySetResult(true); };
 
-         if (op.Status == System.Windows.Threading.DispatcherOperationStatus.Completed)
+         if (op.Status == DispatcherOperationStatus.Completed)
          {
             waiter.TrySetResult(true);
          }
-         else if (op.Status == System.Windows.Threading.DispatcherOperationStatus.Aborted)
+         else if (op.Status == DispatcherOperationStatus.Aborted)
          {
             waiter.TrySetResult(false);
          }

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
 using System.Windows.Interop;
+using System.Windows.Threading;
 using GalaSoft.MvvmLight.Threading;
 using MeldaRix.Api.Client.Logging;
 using MeldaRix.Client.Windows.Cbfs.RemoteAction;
@@ -104,10 +105,10 @@ namespace MeldaRix.Client.Windows.Ui.Windows
         private void WaitForBlockingEvent()
         {
             // Keeps the dispatcher running so the queued state handlers can set the event.
-            var frame = new System.Windows.Threading.DispatcherFrame();
+            var frame = new DispatcherFrame();
             ThreadPool.RegisterWaitForSingleObject(blockingEvent,
                 (state, timedOut) => frame.Continue = false, null, Timeout.Infinite, true);
-            System.Windows.Threading.Dispatcher.PushFrame(frame);
+            Dispatcher.PushFrame(frame);
         }
         
         private void InitHandleSource()
