@@ -43,6 +43,7 @@ using MeldaRix.Client.Windows.Ui.Services.Config;
 using MeldaRix.Client.Windows.Ui.Services.Logging;
 using MeldaRix.Client.Windows.Ui.Settings;
 using MeldaRix.Client.Windows.Ui.ViewModels;
+using MeldaRix.Client.Windows.Ui.ViewModels.SyncMigration;
 using MeldaRix.Client.Windows.NetSparkle;
 using Microsoft.Win32;
 using Mindscape.Raygun4Net.Messages;
@@ -68,6 +69,8 @@ namespace BackEnd.Tests
             var settings = Settings(file);
             settings.BetaFeaturesEnabledByUser = true;
             settings.Add("MountPoint", @"M:\");
+            settings.Add("MigrationMethod", MigrationMethod.Copy);
+            settings.Add("NextPromptTimeUtc", new DateTime(2030, 1, 2));
             var analyticsId = settings.AnalyticsId;
             settings.Save();
 
@@ -75,12 +78,25 @@ namespace BackEnd.Tests
             Assert.True(next.BetaFeaturesEnabledByUser);
             Assert.True(next.TryGetValue("MountPoint", out string mountPoint));
             Assert.Equal(@"M:\", mountPoint);
+            Assert.True(next.TryGetValue("MigrationMethod", out MigrationMethod method));
+            Assert.Equal(MigrationMethod.Copy, method);
+            Assert.True(next.TryGetValue("NextPromptTimeUtc", out DateTime nextPrompt));
+            Assert.Equal(new DateTime(2030, 1, 2), nextPrompt);
             Assert.Equal(analyticsId, next.AnalyticsId);
 
             next.ResetSettings();
             Assert.Empty(Settings(file).Keys);
 
             System.IO.File.WriteAllText(Path.Combine(next.RoamingStorageRootDirectoryPath, file), "not settings");
+            Assert.Empty(Settings(file).Keys);
+
+            // A file altered to hold a type that no setting keeps is not loaded.
+            using (var stream = System.IO.File.Create(Path.Combine(next.RoamingStorageRootDirectoryPath, file)))
+            {
+                new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(
+                    stream, new Dictionary<string, object> { ["MountPoint"] = new System.Collections.ArrayList { @"M:\" } });
+            }
+
             Assert.Empty(Settings(file).Keys);
         }
 

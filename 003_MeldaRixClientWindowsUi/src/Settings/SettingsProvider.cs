@@ -279,7 +279,7 @@ namespace MeldaRix.Client.Windows.Ui.Settings
             ConcurrentDictionary<string, dynamic> settingsConcurrentDictionaryValue;
             try
             {
-                var serializer = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                var serializer = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter { Binder = new SettingsBinder() };
                 var filePath = Path.Combine(path, this.settingsFile);
                 RoamingFileLock roamingFileLock = null;
 
@@ -377,6 +377,34 @@ namespace MeldaRix.Client.Windows.Ui.Settings
             this.Add(AnalyticsIdKey, analyticsId);
             this.Save();
             return analyticsId;
+        }
+
+        /// <summary>
+        /// Lets a settings file hold only the settings dictionary and the kinds of value kept in it
+        /// (numbers, flags, text, dates, versions and enums); any other type fails the load.
+        /// </summary>
+        private sealed class SettingsBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            private static readonly Type[] SettingsTypes =
+            {
+                typeof(Dictionary<string, object>),
+                typeof(KeyValuePair<string, object>),
+                EqualityComparer<string>.Default.GetType(),
+                typeof(string),
+                typeof(DateTime),
+                typeof(Version),
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType($"{typeName}, {assemblyName}");
+                if (type != null && (type.IsPrimitive || type.IsEnum || SettingsTypes.Contains(type)))
+                {
+                    return type;
+                }
+
+                throw new System.Runtime.Serialization.SerializationException($"{typeName} is not a settings value");
+            }
         }
     }
 }
