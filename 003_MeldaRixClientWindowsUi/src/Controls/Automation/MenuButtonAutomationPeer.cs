@@ -2,11 +2,12 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Automation
 {
     using System.Windows.Automation;
     using System.Windows.Automation.Peers;
+    using System.Windows.Automation.Provider;
 
     /// <summary>
     /// Exposes MenuButton as a Button, using its Label as the accessible name.
     /// </summary>
-    public class MenuButtonAutomationPeer : UIElementAutomationPeer
+    public class MenuButtonAutomationPeer : UIElementAutomationPeer, IInvokeProvider
     {
         public MenuButtonAutomationPeer(MenuButton owner)
             : base(owner)
@@ -55,6 +56,13 @@ namespace MeldaRix.Client.Windows.Ui.Controls.Automation
         protected override string GetNameCore()
         {
             return ((MenuButton)this.Owner).Label;
+        }
+
+        void IInvokeProvider.Invoke()
+        {
+            // Runs the command the menu entry runs when clicked.
+            var menuButton = (MenuButton)this.Owner;
+            menuButton.Command.Execute(menuButton.CommandParameter);
         }
     }
 }
