@@ -96,11 +96,12 @@ namespace MeldaRix.Client.Windows.Ui.Services.Logging
                     using (var stream = this.fileSystem.File.OpenText(file.FullName))
                     {
                         deserializedObject = JsonConvert.DeserializeObject<T>(stream.ReadToEnd());
-                        // Deleted only after it parsed; an unreadable file is skipped and kept for
-                        // a later read.
-                        file.Delete();
-                        messages.Add(deserializedObject);
                     }
+
+                    // Deleted only after it parsed and was closed; an unreadable file is skipped and
+                    // kept for a later read.
+                    file.Delete();
+                    messages.Add(deserializedObject);
                 }
                 catch (Exception e)
                 {
