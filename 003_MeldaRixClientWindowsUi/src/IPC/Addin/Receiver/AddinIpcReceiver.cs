@@ -49,9 +49,10 @@ namespace MeldaRix.Client.Windows.Ui.IPC.Addin.Receiver {
             }
             var pipeAccessRule = new PipeAccessRule(currentUser, PipeAccessRights.FullControl, AccessControlType.Allow);
             pipeSecurity.AddAccessRule(pipeAccessRule);
-            // Allows one server instance, so one add-in client per pipe name.
+            // Allows one server instance, so one add-in client per pipe name. Each write of the
+            // add-in arrives as one message.
             namedPipeServerStream = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, pipeSecurity);
+                PipeTransmissionMode.Message, PipeOptions.Asynchronous, 4096, 4096, pipeSecurity);
             try {
                 logger.Trace(LogTag + " CFWIN Receiver for Addin communication with pipe name " + pipeName +
                              " is now waiting for connection.");
@@ -88,14 +89,22 @@ namespace MeldaRix.Client.Windows.Ui.IPC.Addin.Receiver {
         }
 
         /// <summary>
-        /// Each read is taken to hold one whole message of up to 4096 bytes. Zero bytes gives an
-        /// empty string, which the loop skips.
+        /// Reads one whole message, in parts of up to 4096 bytes until the pipe marks it complete.
+        /// Zero bytes gives an empty string, which the loop skips.
         /// </summary>
         private string Read()
         {
             var bytes = new byte[4096];
-            var numberOfBytesRead = namedPipeServerStream.Read(bytes, 0, bytes.Length);
-            return Encoding.ASCII.GetString(bytes, 0, numberOfBytesRead);
+            var message = new StringBuilder();
+            int numberOfBytesRead;
+            do
+            {
+                numberOfBytesRead = namedPipeServerStream.Read(bytes, 0, bytes.Length);
+                message.Append(Encoding.ASCII.GetString(bytes, 0, numberOfBytesRead));
+            }
+            while (numberOfBytesRead > 0 && !namedPipeServerStream.IsMessageComplete);
+
+            return message.ToString();
         }
     }
 }
