@@ -59,10 +59,11 @@ namespace BackEnd.Tests
                 manager.StartNewConnection(addinPipeName, "CFWIN-Server-" + addinPipeName);
                 await Within(addin.WaitForConnectionAsync());
 
-                manager.Send(new ConflictMessage("A new version", @"\Docs\Plan.docx", "Content", new List<string> { "Load new version", "Continue" }));
+                // A path outside ASCII arrives whole.
+                manager.Send(new ConflictMessage("A new version", @"\Docs\Plän.docx", "Content", new List<string> { "Load new version", "Continue" }));
 
                 var prompt = await Read(addin);
-                Assert.Equal(@"\Docs\Plan.docx", (string)prompt["path"]);
+                Assert.Equal(@"\Docs\Plän.docx", (string)prompt["path"]);
                 Assert.Equal("Content", (string)prompt["conflictReason"]);
                 Assert.Equal("A new version", (string)prompt["message"]);
                 Assert.Equal(new[] { "Load new version", "Continue" }, prompt["command"].Values<string>());

@@ -8,6 +8,14 @@ namespace MeldaRix.Client.Windows.Ui.IPC.Addin
     public static class JsonSerializer
     {
         /// <summary>
+        /// The pipes carry ASCII, so any other character is written as a \u escape.
+        /// </summary>
+        private static readonly JsonSerializerSettings AsciiSettings = new JsonSerializerSettings
+        {
+            StringEscapeHandling = StringEscapeHandling.EscapeNonAscii
+        };
+
+        /// <summary>
         /// Builds {"command":...,"path":...}, the same keys AddinIpcCommandHandler reads, so the
         /// two must change together.
         /// </summary>
@@ -18,7 +26,7 @@ namespace MeldaRix.Client.Windows.Ui.IPC.Addin
                 new JProperty("path", path)
             );
 
-            return JsonConvert.SerializeObject(jObject);
+            return JsonConvert.SerializeObject(jObject, AsciiSettings);
         }
 
         /// <summary>
@@ -32,7 +40,7 @@ namespace MeldaRix.Client.Windows.Ui.IPC.Addin
                 new JProperty("message", conflictMessage.Message),
                 new JProperty("command", new JArray(conflictMessage.Actions.Select(action => new JValue(action))))
             );
-           return JsonConvert.SerializeObject(jObject);
+           return JsonConvert.SerializeObject(jObject, AsciiSettings);
         }
 
     }
